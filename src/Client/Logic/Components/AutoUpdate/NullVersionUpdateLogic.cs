@@ -1,0 +1,21 @@
+using Shared.Client.Logic.Components.AutoUpdate.Types;
+using System;
+using System.Threading.Tasks;
+using Shared.Client.Logic.Components.Ui.Types;
+
+namespace Shared.Client.Logic.Components.AutoUpdate;
+
+public class NullVersionUpdateLogic : IVersionUpdateLogic {
+    public event Func<UpdateClientResult, Task> UpdateStateChangedAsync;
+    public Task<bool> TriggerVersionUpdateAsync(string url, bool forceUpdate) {
+        return Task.FromResult(false);
+    }
+
+    public bool HasPendingVersionUpdate() {
+        return false;
+    }
+
+    public Task<(bool, ErrorMessage?)> StartUpdatingAsync() {
+        return Task.FromResult<(bool, ErrorMessage?)>((false, null));
+    }
+}

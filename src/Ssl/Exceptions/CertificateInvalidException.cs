@@ -1,0 +1,11 @@
+using System.IO;
+
+namespace Shared.Ssl.Exceptions;
+
+/// <summary>
+/// Derives from IOException, so handlers that catch IOException also catch certificate failures.
+/// </summary>
+public class CertificateInvalidException : IOException
+{
+    public bool InvalidCa { get; }
+}
