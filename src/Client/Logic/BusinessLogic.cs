@@ -5,7 +5,6 @@ using Shared.Client.Base.Primitives;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
-using Shared.Client.Profile.Interfaces;
 using Shared.Debug;
 using Shared.Extensions;
 

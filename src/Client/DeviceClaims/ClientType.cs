@@ -1,0 +1,10 @@
+namespace Shared.Client.DeviceClaims;
+
+public enum ClientType
+{
+    Desktop,
+    Headless,
+    Web,
+    Connector,
+    Sso
+}

@@ -1,0 +1,15 @@
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.IdentityProviders;
+
+namespace Shared.Client.Logic.Components.Controller.Interfaces;
+
+public interface IControllerLoginApi : IDisposable
+{
+    /// <summary>
+    /// Pins the controller's CA (checked against the fingerprint, or the next one) and resolves the
+    /// identity provider by name. Returns the provider, the controller version and the fingerprint
+    /// of the CA that was pinned.
+    /// </summary>
+    Task<(IdentityProvider, string?, string?)> InitializeControllerAsync(ControllerUrl controllerUrl,
+        string? caFingerprint = null, string loginName = "", string? nextCaFingerprint = null);
+}

@@ -1,0 +1,46 @@
+using Shared.Client.Logic.Components.Profiles;
+
+namespace Shared.Client.Logic.Components.Session;
+
+/// <summary>
+/// The stored profiles, the selected one and the sessions running for it.
+/// </summary>
+public class SessionCollection
+{
+    protected readonly List<ISessionLogic> SessionLogics = [];
+    private ISessionLogic? _currentSessionLogic;
+
+    /// <summary>
+    /// Raised with the incoming session before it becomes the current one.
+    /// </summary>
+    public event Action<ISessionLogic?>? OnSessionChanging;
+
+    public event Action? OnStartProfileSwitch;
+
+    public IList<Profile?> Profiles { get; protected set; } = [];
+
+    public Profile? SelectedProfile { get; protected set; }
+
+    public ISessionLogic? CurrentSessionLogic
+    {
+        get => _currentSessionLogic;
+        set
+        {
+            OnSessionChanging?.Invoke(value);
+            _currentSessionLogic = value;
+        }
+    }
+
+    protected void StartProfileSwitch() => OnStartProfileSwitch?.Invoke();
+
+    /// <summary>
+    /// The sessions of the selected profile, or of every profile in its group.
+    /// </summary>
+    public IEnumerable<ISessionLogic> GetSessionsForCurrentProfile()
+    {
+        var selected = SelectedProfile;
+        return SessionLogics.Where(session => selected != null &&
+                                          (session.Profile == selected ||
+                                           selected.Grouping != null && session.Profile.Grouping == selected.Grouping));
+    }
+}

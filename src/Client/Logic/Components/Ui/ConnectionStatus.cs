@@ -1,0 +1,13 @@
+namespace Shared.Client.Logic.Components.Ui
+{
+    public enum ConnectionStatus
+    {
+        Idle,
+        Connecting,
+        Connected,
+        AuthRedirect,
+        AuthConfirm,
+        Disconnected,
+        Disconnecting
+    }
+}

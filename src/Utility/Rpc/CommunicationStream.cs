@@ -1,0 +1,87 @@
+using Shared.Base.Stream.Interfaces;
+using StreamJsonRpc;
+
+namespace Shared.Utility.Rpc;
+
+/// <summary>
+/// A duplex stream over an ICommunication, so StreamJsonRpc can speak newline-delimited JSON on it.
+/// A lost connection reads as the end of the stream.
+/// </summary>
+public sealed class CommunicationStream(ICommunication communication) : System.IO.Stream
+{
+    private byte[] _pending = [];
+    private int _pendingOffset;
+
+    /// <summary>
+    /// Starts a JSON-RPC connection with the target's methods on the communication.
+    /// </summary>
+    public static JsonRpc Attach(ICommunication communication, object target, JsonRpcTargetOptions? options = null)
+    {
+        var stream = new CommunicationStream(communication);
+        var jsonRpc = new JsonRpc(new NewLineDelimitedMessageHandler(stream, stream, new SystemTextJsonFormatter()));
+        jsonRpc.AddLocalRpcTarget(target, options);
+        jsonRpc.StartListening();
+        return jsonRpc;
+    }
+
+    public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+    {
+        if (_pendingOffset >= _pending.Length)
+        {
+            try
+            {
+                _pending = await communication.ReadAsync().WaitAsync(cancellationToken).ConfigureAwait(false);
+                _pendingOffset = 0;
+            }
+            catch (IOException)
+            {
+                return 0;
+            }
+        }
+
+        var count = Math.Min(buffer.Length, _pending.Length - _pendingOffset);
+        _pending.AsMemory(_pendingOffset, count).CopyTo(buffer);
+        _pendingOffset += count;
+        return count;
+    }
+
+    public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) =>
+        ReadAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
+
+    public override int Read(byte[] buffer, int offset, int count) =>
+        ReadAsync(buffer, offset, count, CancellationToken.None).GetAwaiter().GetResult();
+
+    public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
+    {
+        await communication.SendAsync(buffer.ToArray()).ConfigureAwait(false);
+    }
+
+    public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) =>
+        WriteAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
+
+    public override void Write(byte[] buffer, int offset, int count) => communication.Send(buffer[offset..(offset + count)]);
+
+    public override void Flush()
+    {
+    }
+
+    public override Task FlushAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            communication.Dispose();
+        }
+
+        base.Dispose(disposing);
+    }
+
+    public override bool CanRead => true;
+    public override bool CanWrite => true;
+    public override bool CanSeek => false;
+    public override long Length => throw new NotSupportedException();
+    public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+    public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+    public override void SetLength(long value) => throw new NotSupportedException();
+}
