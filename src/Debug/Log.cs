@@ -1,5 +1,3 @@
-using System.Text;
-
 namespace Shared.Debug;
 
 /// <summary>
@@ -42,7 +40,7 @@ public static class Log
             Console.Error.WriteLine(line);
             if (FilePath != null)
             {
-                File.AppendAllText(FilePath, line + Environment.NewLine, Encoding.UTF8);
+                File.AppendAllText(FilePath, line + Environment.NewLine);
             }
         }
     }

@@ -23,4 +23,9 @@ public static class CollectionExtensions
     {
         return items.Where(existing => !EqualityComparer<T>.Default.Equals(existing, item)).ToList();
     }
+
+    /// <summary>
+    /// The items joined by ", "; null gives an empty string.
+    /// </summary>
+    public static string ToArrayString<T>(this IEnumerable<T>? items) => items == null ? "" : string.Join(", ", items);
 }

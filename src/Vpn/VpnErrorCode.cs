@@ -1,3 +1,4 @@
+using Shared.Client.Resources;
 using Shared.Ssl.Exceptions;
 
 namespace Shared.Vpn;
@@ -31,7 +32,7 @@ public static class VpnErrorCodeExtensions
             VpnErrorCode.BadCACertificate => new CertificateInvalidException(true),
             VpnErrorCode.BadClientCertificate or VpnErrorCode.BadServerCertificate or VpnErrorCode.ServerNameError
                 or VpnErrorCode.CrlMissing or VpnErrorCode.CrlCertRevoked => new CertificateInvalidException(false),
-            _ => new SslConnectException($"Connection failed ({code}).")
+            _ => new SslConnectException(I18NHelper.Localize("Exception.ConnectionFail"))
         };
     }
 }

@@ -521,6 +521,77 @@ int shim_unpack(unsigned char algorithm, const unsigned char *in, int inpos, int
     return (int)size;
 }
 
+static char *base64_encode(const unsigned char *data, int length)
+{
+    char *out = malloc((size_t)(length + 2) / 3 * 4 + 1);
+    EVP_EncodeBlock((unsigned char *)out, data, length);
+    return out;
+}
+
+static char *bio_to_string(BIO *bio)
+{
+    char *data = NULL;
+    long length = BIO_get_mem_data(bio, &data);
+    char *out = malloc((size_t)length + 1);
+    memcpy(out, data, (size_t)length);
+    out[length] = '\0';
+    return out;
+}
+
+/* A new RSA key as PKCS#8 PEM text; NULL on failure. */
+char *shim_rsa_keygen(int bits)
+{
+    EVP_PKEY *key = EVP_RSA_gen((unsigned int)bits);
+    BIO *bio = BIO_new(BIO_s_mem());
+    char *pem = NULL;
+    if (key != NULL && PEM_write_bio_PrivateKey(bio, key, NULL, NULL, 0, NULL, NULL) == 1) {
+        pem = bio_to_string(bio);
+    }
+    BIO_free(bio);
+    EVP_PKEY_free(key);
+    return pem;
+}
+
+/* Joins a certificate (PEM, or Base64 of PEM) and its private key (PEM) into Base64 DER
+ * PKCS#12 without a password; NULL when they do not fit together. */
+char *shim_pkcs12_create(const char *client_certificate, const char *client_private_key)
+{
+    int length = 0;
+    unsigned char *decoded = NULL;
+    const char *pem = client_certificate;
+    if (strstr(client_certificate, "-----BEGIN") == NULL) {
+        decoded = base64_decode(client_certificate, &length);
+        if (decoded == NULL) {
+            return NULL;
+        }
+        decoded = realloc(decoded, (size_t)length + 1);
+        decoded[length] = '\0';
+        pem = (const char *)decoded;
+    }
+    BIO *certificate_bio = BIO_new_mem_buf(pem, -1);
+    BIO *key_bio = BIO_new_mem_buf(client_private_key, -1);
+    X509 *certificate = PEM_read_bio_X509(certificate_bio, NULL, NULL, NULL);
+    EVP_PKEY *key = PEM_read_bio_PrivateKey(key_bio, NULL, NULL, NULL);
+    char *result = NULL;
+    if (certificate != NULL && key != NULL && X509_check_private_key(certificate, key) == 1) {
+        PKCS12 *pkcs12 = PKCS12_create("", NULL, key, certificate, NULL, 0, 0, 0, 0, 0);
+        unsigned char *der = NULL;
+        int der_length = pkcs12 == NULL ? -1 : i2d_PKCS12(pkcs12, &der);
+        if (der_length > 0) {
+            result = base64_encode(der, der_length);
+        }
+        OPENSSL_free(der);
+        PKCS12_free(pkcs12);
+    }
+    ERR_clear_error();
+    X509_free(certificate);
+    EVP_PKEY_free(key);
+    BIO_free(certificate_bio);
+    BIO_free(key_bio);
+    free(decoded);
+    return result;
+}
+
 /* No multi-user filter driver on this machine. */
 int shim_mum_enable(void)
 {

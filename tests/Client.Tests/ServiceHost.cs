@@ -22,14 +22,20 @@ public sealed class ServiceHost : IAsyncDisposable
 
     private readonly ServiceApp _service;
 
-    public ServiceHost()
+    private readonly bool _ownsDataDirectory;
+
+    /// <summary>
+    /// A new data directory, removed at the end, or one that a test keeps across services.
+    /// </summary>
+    public ServiceHost(string? dataDirectory = null)
     {
-        DataDirectory = Directory.CreateTempSubdirectory("client-test-").FullName;
+        _ownsDataDirectory = dataDirectory == null;
+        DataDirectory = dataDirectory ?? Directory.CreateTempSubdirectory("client-test-").FullName;
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        _service = Program.CreateService(DataDirectory, Port, PlatformTools, out var statusProvider);
+        _service = Shared.Program.CreateService(DataDirectory, Port, PlatformTools, out var statusProvider);
         StatusProvider = statusProvider;
         _service.StartServiceAsync().GetAwaiter().GetResult();
     }
@@ -72,9 +78,9 @@ public sealed class ServiceHost : IAsyncDisposable
     /// <summary>
     /// Polls until the condition holds, for what the business loop does on its own time.
     /// </summary>
-    public static async Task EventuallyAsync(Func<Task<bool>> condition)
+    public static async Task EventuallyAsync(Func<Task<bool>> condition, int seconds = 10)
     {
-        for (var i = 0; i < 100 && !await condition(); i++)
+        for (var i = 0; i < seconds * 10 && !await condition(); i++)
         {
             await Task.Delay(100);
         }
@@ -82,9 +88,14 @@ public sealed class ServiceHost : IAsyncDisposable
         Assert.True(await condition());
     }
 
+    public async Task<string?> StatusAsync(string field) => (string?)(await ResultAsync("get-status"))[field];
+
     public async ValueTask DisposeAsync()
     {
         await _service.DisposeAsync();
-        Directory.Delete(DataDirectory, true);
+        if (_ownsDataDirectory)
+        {
+            Directory.Delete(DataDirectory, true);
+        }
     }
 }

@@ -13,6 +13,20 @@ public static class AsyncEvent
         }
     }
 
+    /// <summary>
+    /// True when any handler answers true.
+    /// </summary>
+    public static async Task<bool> InvokeAsync(Func<Task<bool>>? handlers)
+    {
+        var any = false;
+        foreach (var handler in handlers?.GetInvocationList().Cast<Func<Task<bool>>>() ?? [])
+        {
+            any |= await handler().ConfigureAwait(false);
+        }
+
+        return any;
+    }
+
     public static async Task InvokeAsync<T>(Func<T, Task>? handlers, T argument)
     {
         foreach (var handler in handlers?.GetInvocationList().Cast<Func<T, Task>>() ?? [])

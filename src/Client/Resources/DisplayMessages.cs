@@ -21,6 +21,9 @@ public static class DisplayMessages
     public const string NotAController = "The address does not belong to a controller.";
     public const string OnBoardingFailedError = "On-boarding failed.";
     public const string PleaseContactYourAdministrator = "Please contact your administrator.";
+    public const string InvalidOtp = "The one-time password is not correct.";
+    public const string PushOtpFailed = "The sign-in was not approved on your device.";
+    public const string Fido2OtpFailed = "The security key was not accepted.";
     public const string ProfilesControlledByAdmin = "Profiles of this collective are controlled by your administrator.";
     public const string SamlFailed = "Sign-in with the identity provider failed.";
 }

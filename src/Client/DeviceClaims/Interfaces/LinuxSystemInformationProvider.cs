@@ -1,4 +1,5 @@
 using System.Net.NetworkInformation;
+using Shared.Utility.Version;
 
 namespace Shared.Client.DeviceClaims.Interfaces;
 
@@ -7,6 +8,20 @@ namespace Shared.Client.DeviceClaims.Interfaces;
 /// </summary>
 public class LinuxSystemInformationProvider(string resolvConfPath = "/etc/resolv.conf") : ISystemInformationProvider
 {
+    private const string MachineIdPath = "/etc/machine-id";
+
+    /// <summary>
+    /// The device is known by the machine id, else by its host name.
+    /// </summary>
+    public DeviceInfo DeviceInfo { get; } = new()
+    {
+        DeviceId = File.Exists(MachineIdPath) ? File.ReadAllText(MachineIdPath).Trim() : Environment.MachineName,
+        Hostname = Environment.MachineName,
+        Os = "Linux",
+        OsVersion = Environment.OSVersion.VersionString,
+        ClientVersion = ApplicationVersion.Current().Version
+    };
+
     public Task<IEnumerable<NetworkInterface>> GetFilteredNetworkInterfacesAsync()
     {
         return Task.FromResult(NetworkInterface.GetAllNetworkInterfaces()

@@ -16,5 +16,13 @@ public class ErrorMessageException : Exception
         ErrorMessage = errorMessage;
     }
 
+    /// <summary>
+    /// The controller's own words, when it gave any, follow the message.
+    /// </summary>
+    public ErrorMessageException(string message, string? serverMessage)
+        : this(string.IsNullOrEmpty(serverMessage) ? message : $"{message} ({serverMessage})")
+    {
+    }
+
     public ErrorMessage ErrorMessage { get; }
 }

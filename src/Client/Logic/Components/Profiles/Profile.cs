@@ -44,8 +44,6 @@ public class Profile
 
     public string? Grouping { get; set; }
 
-    public string? ControllerVersion { get; set; }
-
     /// <summary>
     /// Stable for the same controller address, identity provider and name.
     /// </summary>

@@ -102,14 +102,49 @@ public class Setup : SessionCollection
         }
     }
 
-    public async Task StoreProfileAsync(Profile profile, string? controllerVersion = null)
+    /// <summary>
+    /// A CA given with the profile is pinned for the profile's controller host.
+    /// </summary>
+    public async Task StoreProfileAsync(Profile profile, string? caCertificate = null)
     {
-        profile.ControllerVersion = controllerVersion ?? profile.ControllerVersion;
+        var host = profile.ControllerUrl.Url?.Host;
+        if (caCertificate != null && host != null)
+        {
+            await _secureStorage.StoreCaCertificateAsync(host, caCertificate).ConfigureAwait(false);
+        }
+
         await _secureStorage.StoreProfileAsync(profile.ExtractedId, Serializer.ToJson(profile)).ConfigureAwait(false);
         SynchronizeProfile(profile);
         if (SelectedProfile?.ExtractedId == profile.ExtractedId)
         {
             SelectedProfile = profile;
+        }
+    }
+
+    /// <summary>
+    /// The controller moved to its next CA: profiles known by the old fingerprint take the new one.
+    /// </summary>
+    public async Task MigrateProfilesCaFingerprintsAsync(string oldCaFingerprint, string nextCaFingerprint)
+    {
+        foreach (var profile in await FetchAllProfilesAsync().ConfigureAwait(false))
+        {
+            var changed = false;
+            if (string.Equals(profile.CaFingerprint, oldCaFingerprint, StringComparison.OrdinalIgnoreCase))
+            {
+                profile.CaFingerprint = nextCaFingerprint;
+                changed = true;
+            }
+
+            if (string.Equals(profile.ConfiguringCollective, oldCaFingerprint, StringComparison.OrdinalIgnoreCase))
+            {
+                profile.ConfiguringCollective = nextCaFingerprint;
+                changed = true;
+            }
+
+            if (changed)
+            {
+                await StoreProfileAsync(profile).ConfigureAwait(false);
+            }
         }
     }
 

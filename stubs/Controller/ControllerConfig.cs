@@ -1,0 +1,71 @@
+using System.Text.Json.Nodes;
+
+namespace ControllerStandIn;
+
+/// <summary>
+/// The stand-in's users, identity providers and sites, read from a JSON file (names as here, in
+/// any case).
+/// </summary>
+public class ControllerConfig
+{
+    public int Port { get; set; } = 8443;
+
+    /// <summary>
+    /// Keeps the CA (and the next CA) across starts, so profile links stay valid.
+    /// </summary>
+    public string DataDirectory { get; set; } = "controller-data";
+
+    /// <summary>
+    /// Offer a next CA at /certificate-authority/ca/next.
+    /// </summary>
+    public bool NextCa { get; set; }
+
+    /// <summary>
+    /// Serve TLS with a certificate from the next CA, as a controller that moved to it.
+    /// </summary>
+    public bool ServeWithNextCa { get; set; }
+
+    public int ClaimsTokenLifetimeSeconds { get; set; } = 3600;
+    public int EntitlementTokenLifetimeSeconds { get; set; } = 3600;
+    public int InactivityTimeoutMinutes { get; set; }
+
+    /// <summary>
+    /// More distinct users than this are refused at authorization (402).
+    /// </summary>
+    public int LicensedUsers { get; set; } = 100;
+
+    public List<IdentityProviderConfig> IdentityProviders { get; set; } = [];
+    public List<UserConfig> Users { get; set; } = [];
+
+    /// <summary>
+    /// Each site as its entitlement token carries it (snake_case), with at least "name".
+    /// </summary>
+    public List<JsonObject> Sites { get; set; } = [];
+
+    /// <summary>
+    /// Client settings sent with the entitlements (snake_case, as the client reads them).
+    /// </summary>
+    public JsonObject? ClientSettings { get; set; }
+
+    public string? MessageOfTheDay { get; set; }
+}
+
+public class IdentityProviderConfig
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public string Name { get; set; } = "";
+    public string Type { get; set; } = "Credentials";
+}
+
+public class UserConfig
+{
+    public string Username { get; set; } = "";
+    public string Password { get; set; } = "";
+    public string IdentityProvider { get; set; } = "";
+    public List<string> Sites { get; set; } = [];
+
+    /// <summary>
+    /// Base32 TOTP secret: the user on-boards each device with a one-time password.
+    /// </summary>
+    public string? OtpSecret { get; set; }
+}

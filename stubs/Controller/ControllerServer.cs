@@ -1,0 +1,322 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace ControllerStandIn;
+
+/// <summary>
+/// The stand-in controller: every request the client's ControllerFetcher sends, over TLS on
+/// 127.0.0.1 with a certificate from its own CA. Bodies are snake_case JSON; the Authorization
+/// header is "Bearer " + Base64 of {"ClaimsToken": ..., "UntrustedClaimsToken": ...}.
+/// It never issues a Verified DNS Names token, so the client drops its device scripts.
+/// </summary>
+public sealed class ControllerServer : IAsyncDisposable
+{
+    private readonly ControllerConfig _config;
+    private readonly WebApplication _app;
+    private readonly ConcurrentDictionary<string, bool> _revoked = new();
+    private readonly ConcurrentDictionary<string, bool> _authorizedUsers = new();
+
+    private ControllerServer(ControllerConfig config, CertificateAuthority ca, CertificateAuthority? nextCa, WebApplication app)
+    {
+        _config = config;
+        Ca = ca;
+        NextCa = nextCa;
+        _app = app;
+    }
+
+    public CertificateAuthority Ca { get; }
+
+    public CertificateAuthority? NextCa { get; }
+
+    /// <summary>
+    /// The CA that signs the server certificate and the tokens.
+    /// </summary>
+    public CertificateAuthority ServingCa => _config.ServeWithNextCa && NextCa != null ? NextCa : Ca;
+
+    public int Port { get; private set; }
+
+    public string LogsDirectory => Path.Combine(_config.DataDirectory, "logs");
+
+    /// <summary>
+    /// The profile link of an identity provider, with the CA's fingerprint (and the next CA's).
+    /// </summary>
+    public string ProfileLink(string identityProvider) =>
+        $"https://127.0.0.1:{Port}/?idp={Uri.EscapeDataString(identityProvider)}&fingerprint={Ca.Fingerprint}" +
+        (NextCa == null ? "" : $"&nextFingerprint={NextCa.Fingerprint}");
+
+    public static async Task<ControllerServer> StartAsync(ControllerConfig config)
+    {
+        var ca = CertificateAuthority.LoadOrCreate(config.DataDirectory, "ca");
+        var nextCa = config.NextCa ? CertificateAuthority.LoadOrCreate(config.DataDirectory, "next-ca") : null;
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        var servingCa = config.ServeWithNextCa && nextCa != null ? nextCa : ca;
+        var serverCertificate = servingCa.IssueServerCertificate();
+        builder.WebHost.ConfigureKestrel(kestrel =>
+            kestrel.Listen(IPAddress.Loopback, config.Port, listen => listen.UseHttps(serverCertificate)));
+        var app = builder.Build();
+        var server = new ControllerServer(config, ca, nextCa, app);
+        server.MapEndpoints();
+        await app.StartAsync();
+        server.Port = new Uri(app.Urls.First()).Port;
+        return server;
+    }
+
+    /// <summary>
+    /// Until Ctrl-C or SIGTERM.
+    /// </summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
+    public async ValueTask DisposeAsync()
+    {
+        await _app.StopAsync();
+        await _app.DisposeAsync();
+        Ca.Dispose();
+        NextCa?.Dispose();
+    }
+
+    private void MapEndpoints()
+    {
+        _app.MapGet("/certificate-authority/ca/", () => Json(new JsonObject { ["certificate"] = Ca.Base64Pem }));
+        _app.MapGet("/certificate-authority/ca/next", (HttpRequest request) => WithUser(request, _ =>
+            NextCa == null ? Error(404, "There is no next CA.") : Json(new JsonObject { ["certificate"] = NextCa.Base64Pem })));
+        _app.MapGet("/identity-providers/{name}", (string name) => Provider(p => p.Name == name));
+        _app.MapGet("/identity-providers/by-id/{id:guid}", (Guid id) => Provider(p => p.Id == id));
+        _app.MapPost("/authentication/", async (HttpRequest request) => Authenticate(await BodyAsync(request), false));
+        _app.MapGet("/authentication/refresh-token", (HttpRequest request) => WithUser(request, user => ClaimsTokenAnswer(user)));
+        _app.MapGet("/authorization/", (HttpRequest request) => WithUser(request, Authorize));
+        _app.MapPost("/authentication/on-boarding/otp/initialize/", async (HttpRequest request) => InitializeOnBoarding(await BodyAsync(request)));
+        _app.MapPost("/authentication/on-boarding/otp/", async (HttpRequest request) => Authenticate(await BodyAsync(request), true));
+        _app.MapPost("/authentication/otp/initialize/", (HttpRequest request) => WithUser(request, OtpSeed));
+        _app.MapGet("/authentication/otp/initialize/", (HttpRequest request) => WithUser(request, OtpSeed));
+        _app.MapPost("/authentication/otp/", async (HttpRequest request) =>
+        {
+            var body = await BodyAsync(request);
+            return WithUser(request, user => user.OtpSecret != null && Tokens.IsValidTotp(user.OtpSecret, (string?)body["otp"])
+                ? ClaimsTokenAnswer(user)
+                : Error(401, "The one-time password is not correct."));
+        });
+        _app.MapPost("/authentication/enter-password", async (HttpRequest request) =>
+        {
+            var body = await BodyAsync(request);
+            return WithUser(request, user => (string?)body["password"] == user.Password
+                ? ClaimsTokenAnswer(user)
+                : Error(401, "The password is not correct."));
+        });
+        _app.MapPost("/certificate-authority/csr/client/", async (HttpRequest request) =>
+        {
+            var body = await BodyAsync(request);
+            return WithUser(request, user =>
+            {
+                var certificate = ServingCa.IssueClientCertificate((string)body["public_key"]!, DistinguishedName(user));
+                return Json(new JsonObject { ["certificate"] = Convert.ToBase64String(Encoding.ASCII.GetBytes(certificate)) });
+            });
+        });
+        _app.MapGet("/device-scripts/download", (HttpRequest request) => WithUser(request, _ => Json(new JsonObject { ["data"] = new JsonArray() })));
+        _app.MapPost("/logs/{id}", async (HttpRequest request, string id) =>
+        {
+            if (UserOf(request) == null)
+            {
+                return Error(401, "Not signed in.");
+            }
+
+            Directory.CreateDirectory(LogsDirectory);
+            await using var file = File.Create(Path.Combine(LogsDirectory, Path.GetFileName(id) + ".zip"));
+            await request.Body.CopyToAsync(file);
+            return Json(new JsonObject());
+        });
+        _app.MapPost("/authentication/logout/", (HttpRequest request) => WithUser(request, _ =>
+        {
+            _revoked[(string)ClaimsOf(request)!["jti"]!] = true;
+            return Json(new JsonObject());
+        }));
+    }
+
+    private IResult Provider(Func<IdentityProviderConfig, bool> match)
+    {
+        var provider = _config.IdentityProviders.FirstOrDefault(match);
+        return provider == null
+            ? Error(404, "No such identity provider.")
+            : Json(new JsonObject { ["id"] = provider.Id, ["name"] = provider.Name, ["type"] = provider.Type });
+    }
+
+    /// <summary>
+    /// Checks the provider and password; a user with a TOTP secret on-boards each device once with
+    /// a code, after which the on-boarding cookie stands in for it.
+    /// </summary>
+    private IResult Authenticate(JsonObject body, bool withOtp)
+    {
+        var user = _config.Users.FirstOrDefault(u => u.Username == (string?)body["username"] && u.IdentityProvider == (string?)body["provider_name"]);
+        if (user == null || user.Password != (string?)body["password"])
+        {
+            return Error(401, "The user name or password is not correct.", new JsonObject { ["failure_type"] = "Login" });
+        }
+
+        string? cookie = null;
+        if (user.OtpSecret != null)
+        {
+            var onBoarded = Tokens.Verify((string?)body["on_boarding_cookie"], ServingCa.Key);
+            if (withOtp)
+            {
+                if (!Tokens.IsValidTotp(user.OtpSecret, (string?)body["otp"]?["otp"]))
+                {
+                    return Error(401, "The one-time password is not correct.", new JsonObject { ["failure_type"] = "Otp" });
+                }
+
+                cookie = Tokens.Sign(new JsonObject
+                {
+                    ["username"] = user.Username, ["device_id"] = (string?)body["device_id"], ["exp"] = Tokens.ExpiresIn(365 * 86400)
+                }, ServingCa.Key);
+            }
+            else if ((string?)onBoarded?["username"] != user.Username || (string?)onBoarded?["device_id"] != (string?)body["device_id"])
+            {
+                return Error(412, "This device is not on-boarded.", new JsonObject
+                {
+                    ["otp_required"] = true, ["otp_message"] = "Enter the code of your authenticator app.", ["username"] = user.Username
+                });
+            }
+        }
+
+        var answer = (JsonObject)ClaimsTokenBody(user);
+        answer["on_boarding_cookie"] = cookie;
+        answer["inactivity_timeout_minutes"] = _config.InactivityTimeoutMinutes;
+        return Json(answer);
+    }
+
+    private IResult InitializeOnBoarding(JsonObject body)
+    {
+        var user = _config.Users.FirstOrDefault(u => u.Username == (string?)body["username"] && u.Password == (string?)body["password"]);
+        if (user?.OtpSecret == null)
+        {
+            return Error(401, "The user name or password is not correct.");
+        }
+
+        return Json(new JsonObject
+        {
+            ["type"] = "Secret", ["secret"] = user.OtpSecret, ["input_type"] = "numeric",
+            ["otp_auth_url"] = $"otpauth://totp/Stand-in:{Uri.EscapeDataString(user.Username)}?secret={user.OtpSecret}"
+        });
+    }
+
+    private IResult OtpSeed(UserConfig user) =>
+        user.OtpSecret == null
+            ? Error(412, "The user has no second factor.")
+            : Json(new JsonObject { ["type"] = "NoSeed", ["input_type"] = "numeric" });
+
+    /// <summary>
+    /// One entitlement token per site of the user, beyond the licensed number of users a 402.
+    /// </summary>
+    private IResult Authorize(UserConfig user)
+    {
+        if (!_authorizedUsers.ContainsKey(user.Username) && _authorizedUsers.Count >= _config.LicensedUsers)
+        {
+            return Error(402, "The user licence limit is reached.");
+        }
+
+        _authorizedUsers[user.Username] = true;
+        var tokens = new JsonArray();
+        foreach (var site in _config.Sites.Where(site => user.Sites.Contains((string?)site["name"] ?? "")))
+        {
+            tokens.Add(Tokens.Sign(new JsonObject
+            {
+                ["jti"] = Guid.NewGuid().ToString(),
+                ["exp"] = Tokens.ExpiresIn(_config.EntitlementTokenLifetimeSeconds),
+                ["username"] = user.Username,
+                ["site"] = site.DeepClone(),
+                ["allocated_ipv4"] = $"100.64.0.{_config.Users.IndexOf(user) + 2}",
+                ["entitlements"] = new JsonObject
+                {
+                    ["site_name"] = (string?)site["name"],
+                    ["total_count"] = 1,
+                    ["entitlements"] = new JsonArray(new JsonObject
+                    {
+                        ["name"] = $"{site["name"]} for {user.Username}", ["policy_names"] = new JsonArray("stand-in policy")
+                    })
+                }
+            }, ServingCa.Key));
+        }
+
+        return Json(new JsonObject
+        {
+            ["entitlement_tokens"] = tokens,
+            ["client_settings"] = _config.ClientSettings?.DeepClone(),
+            ["message_of_the_day"] = _config.MessageOfTheDay
+        });
+    }
+
+    private IResult ClaimsTokenAnswer(UserConfig user) => Json(ClaimsTokenBody(user));
+
+    private JsonNode ClaimsTokenBody(UserConfig user) => new JsonObject
+    {
+        ["claims_token"] = Tokens.Sign(new JsonObject
+        {
+            ["jti"] = Guid.NewGuid().ToString(),
+            ["exp"] = Tokens.ExpiresIn(_config.ClaimsTokenLifetimeSeconds),
+            ["username"] = user.Username,
+            ["dn"] = DistinguishedName(user)
+        }, ServingCa.Key)
+    };
+
+    private static string DistinguishedName(UserConfig user) => $"CN={user.Username},OU={user.IdentityProvider}";
+
+    private IResult WithUser(HttpRequest request, Func<UserConfig, IResult> action)
+    {
+        var user = UserOf(request);
+        return user == null ? Error(401, "Not signed in.") : action(user);
+    }
+
+    private UserConfig? UserOf(HttpRequest request)
+    {
+        var claims = ClaimsOf(request);
+        if (claims == null || _revoked.ContainsKey((string?)claims["jti"] ?? ""))
+        {
+            return null;
+        }
+
+        return _config.Users.FirstOrDefault(u => u.Username == (string?)claims["username"]);
+    }
+
+    private JsonObject? ClaimsOf(HttpRequest request)
+    {
+        var header = request.Headers.Authorization.ToString();
+        if (!header.StartsWith("Bearer ", StringComparison.Ordinal))
+        {
+            return null;
+        }
+
+        try
+        {
+            var auth = JsonNode.Parse(Convert.FromBase64String(header["Bearer ".Length..]));
+            return Tokens.Verify((string?)auth?["ClaimsToken"], ServingCa.Key);
+        }
+        catch (Exception e) when (e is FormatException or JsonException)
+        {
+            return null;
+        }
+    }
+
+    private static async Task<JsonObject> BodyAsync(HttpRequest request)
+    {
+        try
+        {
+            return await JsonNode.ParseAsync(request.Body) as JsonObject ?? new JsonObject();
+        }
+        catch (JsonException)
+        {
+            return new JsonObject();
+        }
+    }
+
+    private static IResult Json(JsonNode body) => Results.Content(body.ToJsonString(), "application/json");
+
+    private static IResult Error(int status, string message, JsonObject? extra = null)
+    {
+        var body = extra ?? new JsonObject();
+        body["message"] = message;
+        return Results.Content(body.ToJsonString(), "application/json", Encoding.UTF8, status);
+    }
+}
