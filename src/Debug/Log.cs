@@ -38,9 +38,18 @@ public static class Log
         lock (FileLock)
         {
             Console.Error.WriteLine(line);
-            if (FilePath != null)
+            try
             {
-                File.AppendAllText(FilePath, line + Environment.NewLine);
+                if (FilePath != null)
+                {
+                    File.AppendAllText(FilePath, line + Environment.NewLine);
+                }
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                // A log file that cannot be written leaves standard error as the only log.
+                Console.Error.WriteLine($"Cannot write the log file '{FilePath}': {e.Message}");
+                FilePath = null;
             }
         }
     }

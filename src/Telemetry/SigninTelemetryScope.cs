@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Shared.Client.Logic.Components.Ui;
 
 namespace Shared.Telemetry;
 
@@ -42,6 +43,22 @@ public class SigninTelemetryScope(ActivitySource activitySource)
     public Task<T> RunControllerMfaChallengeAsync<T>(Func<Task<T>> action) =>
         RunAsync("signin.controller.mfa_challenge", action, null);
 
+    /// <summary>
+    /// Sign-in ends once the session shows connected.
+    /// </summary>
+    public void CompleteSigninForConnectionStatus(ConnectionStatus connectionStatus)
+    {
+        using var activity = activitySource.StartActivity("signin.complete");
+        activity?.SetTag("connection.status", connectionStatus.ToString());
+    }
+
+    public Task RunSignoutAsync(Func<Task> action) =>
+        RunAsync("signout", async () =>
+        {
+            await action().ConfigureAwait(false);
+            return true;
+        }, null);
+
     public void CompleteControllerMfa(SigninResult result)
     {
         using var activity = activitySource.StartActivity("signin.controller.mfa");
@@ -78,5 +95,28 @@ public static class StratusTelemetry
     {
         using var activity = Source.StartActivity(name);
         return action();
+    }
+}
+
+/// <summary>
+/// Traces one session from its start to its end, with its sign-in.
+/// </summary>
+public sealed class SessionTelemetryScope : IAsyncDisposable
+{
+    private readonly Activity? _session;
+
+    public SessionTelemetryScope(ActivitySource activitySource, string profileName)
+    {
+        _session = activitySource.StartActivity("session");
+        _session?.SetTag("profile.name", profileName);
+        Signin = new SigninTelemetryScope(activitySource);
+    }
+
+    public SigninTelemetryScope Signin { get; }
+
+    public ValueTask DisposeAsync()
+    {
+        _session?.Dispose();
+        return ValueTask.CompletedTask;
     }
 }

@@ -21,6 +21,11 @@ public class DeviceClaimsHandler(ISystemInformationProvider systemInformationPro
 
     public DeviceClaimsToken? DeviceClaimsToken { get; private set; }
 
+    /// <summary>
+    /// The claims the controller has are out of date.
+    /// </summary>
+    public event Action? DeviceClaimsNeedUpdate;
+
     public void CleanUp()
     {
         DeviceClaimsToken = null;

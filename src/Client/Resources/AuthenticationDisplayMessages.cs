@@ -5,7 +5,5 @@ namespace Shared.Client.Resources;
 /// </summary>
 public class AuthenticationDisplayMessages
 {
-    public static readonly AuthenticationDisplayMessages Credentials = new() { AuthenticationFailed = DisplayMessages.InvalidPassword };
-
-    public string AuthenticationFailed { get; init; } = DisplayMessages.LoginFailed;
+    public string AuthenticationFailed { get; init; } = DisplayMessages.InvalidPassword;
 }

@@ -1,5 +1,6 @@
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Debug;
 using Shared.Service.Configurator.Contracts;
 using Shared.Service.Interfaces;
@@ -40,12 +41,19 @@ public class ServiceUiHandler : IServiceConfigHandler, IDisposable
     public StatusResponseContract GetStatus(StatusContract? statusContract)
     {
         var setup = _statusProvider.AppSettings.Setup;
+        var details = _statusProvider.SessionDetailsHandler.SessionDetails;
         return new StatusResponseContract
         {
             ConnectionStatus = _statusProvider.ConnectionStatus.ToString(),
             Profile = setup.SelectedProfile?.Name,
+            User = details.Username,
+            Sites = details.Sites.Select(site => new SiteStatusContract
+            {
+                Name = site.Name, Description = site.Description, State = site.State.ToString()
+            }).ToList(),
             Suspended = Suspended || _statusProvider.Suspended,
-            Error = setup.ErrorMessage ?? _setupError
+            Error = _statusProvider.GetPendingConsumerActions().FindFirstLoginAction()?.ErrorMessage?.Message
+                    ?? setup.ErrorMessage ?? _setupError
         };
     }
 

@@ -30,6 +30,12 @@ public class FileSecureStorage : ISecureStorage
     public event Action? OnReload;
 
     /// <summary>
+    /// On a headless client the configuration's credentials are every profile's that has none of
+    /// its own.
+    /// </summary>
+    public string? SharedCredentialsId { get; init; }
+
+    /// <summary>
     /// Tells the listeners that the stored configuration changed.
     /// </summary>
     public void Reload() => OnReload?.Invoke();
@@ -41,6 +47,11 @@ public class FileSecureStorage : ISecureStorage
     public async Task<Credentials?> FetchCredentialsAsync(string profileId)
     {
         var data = await FetchAsync(CredentialsKind, profileId).ConfigureAwait(false);
+        if (data == null && SharedCredentialsId != null)
+        {
+            data = await FetchAsync(CredentialsKind, SharedCredentialsId).ConfigureAwait(false);
+        }
+
         var stored = data == null ? null : Serializer.ToObject<StoredCredentials>(data);
         return stored == null ? null : new Credentials(stored.Username, SecureBytes.FromString(stored.Password));
     }

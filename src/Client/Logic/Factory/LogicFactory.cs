@@ -1,32 +1,62 @@
+using Shared.Client.App;
+using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
+using Shared.Client.DeviceClaims.Interfaces;
+using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Provider;
+using Shared.Debug;
 using Shared.Telemetry;
 
 namespace Shared.Client.Logic.Factory;
 
 /// <summary>
-/// Joins the setup, the UI facade and the session collection into the business loop.
+/// Joins the setup, the UI facade, the sessions and the business loop over the platform's stores
+/// and tools. Each session gets its own tokens, certificates and controller link.
 /// </summary>
 public class LogicFactory
 {
-    private readonly SetupLogic _setupLogic;
-    private readonly StatusProvider _statusProvider;
-    private readonly SessionCollectionLogic _sessionCollectionLogic;
+    private const int ControllerConnectionTimeoutSeconds = 10;
+
+    private readonly Setup _setup;
+    private readonly AppConfiguration _appConfiguration;
+    private readonly ISystemInformationProvider _systemInformationProvider;
+    private readonly IVersionUpdateLogic _versionUpdateLogic;
+    private readonly IShortcutHandler _shortcutHandler;
     private readonly int _processLoopWait;
 
-    public LogicFactory(SetupLogic setupLogic, StatusProvider statusProvider, SessionCollectionLogic sessionCollectionLogic,
+    public LogicFactory(Setup setup, AppConfiguration appConfiguration, AppSettings appSettings, LogPackageHandler logPackageHandler,
+        ISystemInformationProvider systemInformationProvider, IVersionUpdateLogic versionUpdateLogic, IShortcutHandler shortcutHandler,
         int processLoopWait, Os osInformation, TelemetryBootstrapper telemetryBootstrapper)
     {
-        _setupLogic = setupLogic;
-        _statusProvider = statusProvider;
-        _sessionCollectionLogic = sessionCollectionLogic;
+        _setup = setup;
+        _appConfiguration = appConfiguration;
+        _systemInformationProvider = systemInformationProvider;
+        _versionUpdateLogic = versionUpdateLogic;
+        _shortcutHandler = shortcutHandler;
         _processLoopWait = processLoopWait;
         OsInformation = osInformation;
         TelemetryBootstrapper = telemetryBootstrapper;
-        _statusProvider.SessionCollectionLogic = sessionCollectionLogic;
+
+        SetupLogic = new SetupLogic(setup, appConfiguration.SettingsManager, () => CreateControllerLoginApi(new TokenProvider(), null).Item1);
+        StatusProvider = new StatusProvider(SetupLogic, logPackageHandler, appConfiguration.SettingsManager,
+            appConfiguration.SecureStorage, systemInformationProvider, versionUpdateLogic, appSettings, setup);
+        SessionCollectionLogic = new SessionCollectionLogic(setup, CreateSessionLogicAsync);
+        StatusProvider.SessionCollectionLogic = SessionCollectionLogic;
+        SetupLogic.OnSetupUpdated += SessionCollectionLogic.HandleSetupUpdated;
     }
+
+    public SetupLogic SetupLogic { get; }
+
+    public StatusProvider StatusProvider { get; }
+
+    public SessionCollectionLogic SessionCollectionLogic { get; }
 
     public Os OsInformation { get; }
 
@@ -34,6 +64,39 @@ public class LogicFactory
 
     public BusinessLogic CreateBusinessLogic(bool waitForReady)
     {
-        return BusinessLogic.CreateAsync(_setupLogic, _statusProvider, _sessionCollectionLogic, _processLoopWait, waitForReady);
+        return BusinessLogic.CreateAsync(SetupLogic, StatusProvider, SessionCollectionLogic, _processLoopWait, waitForReady);
+    }
+
+    /// <summary>
+    /// The controller link of one sign-in: its API over a certificate provider of the given tokens.
+    /// </summary>
+    private (ControllerLoginApi, ControllerApi, CertificateProvider, DeviceClaimsHandler) CreateControllerLoginApi(
+        TokenProvider tokenProvider, SigninTelemetryScope? signinTelemetry)
+    {
+        var settingsManager = _appConfiguration.SettingsManager;
+        var certificateProvider = new CertificateProvider(_appConfiguration.SecureStorage, tokenProvider);
+        var deviceClaimsHandler = new DeviceClaimsHandler(_systemInformationProvider, settingsManager);
+        var controllerApi = new ControllerApi(_appConfiguration.SecureStorage, _systemInformationProvider, certificateProvider,
+            tokenProvider, _setup, deviceClaimsHandler, new OverrideSrcIpProvider(), ControllerConnectionTimeoutSeconds);
+        var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, _appConfiguration.SecureStorage,
+            tokenProvider, settingsManager.ProtectionProfileMode, signinTelemetry);
+        return (controllerLoginApi, controllerApi, certificateProvider, deviceClaimsHandler);
+    }
+
+    private async Task<ISessionLogic> CreateSessionLogicAsync(Profile profile)
+    {
+        var tokenProvider = new TokenProvider();
+        var telemetry = new SessionTelemetryScope(TelemetryBootstrapper.ActivitySource, profile.Name);
+        var (controllerLoginApi, controllerApi, certificateProvider, deviceClaimsHandler) = CreateControllerLoginApi(tokenProvider, telemetry.Signin);
+        var actionCenter = new ActionCenter(_shortcutHandler);
+        var settingsManager = _appConfiguration.SettingsManager;
+        var loginLogicFactory = new LoginLogicFactory(actionCenter, StatusProvider.AppSettings, controllerLoginApi,
+            _appConfiguration.SecureStorage, settingsManager, telemetry.Signin);
+        var connectedLogicFactory = new ConnectedLogicFactory(tokenProvider, certificateProvider, _systemInformationProvider,
+            controllerApi, actionCenter, settingsManager);
+        Log.Debug($"Creating the session of {profile.ToLogString()}.");
+        return await SessionLogic.CreateAsync(actionCenter, profile, tokenProvider, deviceClaimsHandler, loginLogicFactory,
+            connectedLogicFactory, _appConfiguration, _versionUpdateLogic, StatusProvider, new SessionDetailsHandler(),
+            certificateProvider, StatusProvider.AppSettings.ClientType, controllerApi, controllerLoginApi, telemetry).ConfigureAwait(false);
     }
 }

@@ -1,6 +1,7 @@
 using System.Text.Json.Serialization;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.IdentityProviders.Interfaces;
 using Shared.Client.Tokens;
 
 namespace Shared.Client.Logic.IdentityProviders;
@@ -8,7 +9,7 @@ namespace Shared.Client.Logic.IdentityProviders;
 /// <summary>
 /// Signs in with a user name and password; they are kept in secure storage, not with the profile.
 /// </summary>
-public class CredentialProvider : IdentityProvider
+public class CredentialProvider : IdentityProvider, IRememberMe
 {
     public const string TypeName = "Credentials";
 
@@ -44,6 +45,8 @@ public class SamlProvider : IdentityProvider
     public const string TypeName = "Saml";
 
     public override string Type => TypeName;
+
+    public override bool RequireUiAction => true;
 
     [JsonIgnore]
     public string? SamlResponse { get; set; }

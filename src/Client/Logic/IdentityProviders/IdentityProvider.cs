@@ -24,6 +24,12 @@ public abstract class IdentityProvider
     public abstract string Type { get; }
 
     /// <summary>
+    /// Renewing its sign-in needs the user, as a web sign-in does.
+    /// </summary>
+    [JsonIgnore]
+    public virtual bool RequireUiAction => false;
+
+    /// <summary>
     /// Forgets what the last sign-in used; with clearCredentials also what the user entered.
     /// </summary>
     public virtual void DiscardToken(bool clearCredentials = true)

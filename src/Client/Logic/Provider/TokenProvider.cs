@@ -1,20 +1,106 @@
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
+using Shared.Debug;
 
 namespace Shared.Client.Logic.Provider;
 
 /// <summary>
-/// Holds one session's tokens.
+/// Holds one session's tokens and tells of their changes. New entitlement tokens are told on the
+/// thread pool, so a handler that waits for the business loop cannot block it.
 /// </summary>
 public class TokenProvider : ITokenProvider
 {
-    public ClaimsToken? ClaimsToken { get; set; }
+    private ClaimsToken? _claimsToken;
+    private AuthenticationData? _authenticationData;
+    private AuthorizationData? _authorizationData;
+    private TokenValidity _claimsTokenValidity;
 
-    public AuthenticationData? AuthenticationData { get; set; }
+    public event Action<AuthenticationData?>? OnClaimsTokenUpdated;
+    public event Action? OnClaimsTokenExpired;
+    public event Func<AuthorizationData?, Task>? OnEntitlementTokensUpdated;
 
-    public AuthorizationData? AuthorizationData { get; set; }
+    public ClaimsToken? ClaimsToken
+    {
+        get => _claimsToken;
+        set
+        {
+            _claimsToken = value;
+            if (value != null && _authenticationData != null)
+            {
+                _authenticationData = _authenticationData with { ClaimsToken = value };
+            }
 
-    public TokenValidity ClaimsTokenValidity { get; set; }
+            OnClaimsTokenUpdated?.Invoke(_authenticationData);
+        }
+    }
+
+    /// <summary>
+    /// Comes with a new claims token, which becomes the valid one.
+    /// </summary>
+    public AuthenticationData? AuthenticationData
+    {
+        get => _authenticationData;
+        set
+        {
+            _authenticationData = value;
+            _claimsTokenValidity = TokenValidity.Valid;
+            ClaimsToken = value?.ClaimsToken;
+        }
+    }
+
+    public AuthorizationData? AuthorizationData
+    {
+        get => _authorizationData;
+        set
+        {
+            _authorizationData = value;
+            EntitlementTokensValidity = TokenValidity.Valid;
+            var handlers = OnEntitlementTokensUpdated;
+            if (handlers != null)
+            {
+                _ = Task.Run(async () =>
+                {
+                    try
+                    {
+                        await AsyncEvent.InvokeAsync(handlers, value).ConfigureAwait(false);
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error($"Handling new entitlement tokens failed: {e}");
+                    }
+                });
+            }
+        }
+    }
+
+    public TokenValidity ClaimsTokenValidity
+    {
+        get => _claimsTokenValidity;
+        set
+        {
+            var expired = value == TokenValidity.Expired && _claimsTokenValidity != TokenValidity.Expired;
+            _claimsTokenValidity = value;
+            if (expired)
+            {
+                OnClaimsTokenExpired?.Invoke();
+            }
+        }
+    }
 
     public TokenValidity EntitlementTokensValidity { get; set; }
+
+    public EntitlementToken? GetEntitlementToken(string? siteName) =>
+        _authorizationData?.Tokens.FirstOrDefault(token => token.SiteInfo.Name == siteName);
+
+    /// <summary>
+    /// Forgets every token.
+    /// </summary>
+    public void CleanUp()
+    {
+        _authorizationData = null;
+        _authenticationData = null;
+        ClaimsToken = null;
+        _claimsTokenValidity = TokenValidity.Expired;
+        EntitlementTokensValidity = TokenValidity.Expired;
+    }
 }

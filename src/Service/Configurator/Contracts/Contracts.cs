@@ -64,9 +64,22 @@ public class StatusResponseContract
 
     public string? Profile { get; set; }
 
+    public string? User { get; set; }
+
+    public List<SiteStatusContract> Sites { get; set; } = [];
+
     public bool Suspended { get; set; }
 
     public string? Error { get; set; }
+}
+
+public class SiteStatusContract
+{
+    public string? Name { get; set; }
+
+    public string? Description { get; set; }
+
+    public string State { get; set; } = "";
 }
 
 /// <summary>

@@ -24,8 +24,8 @@ public partial class ControllerLogic
     private readonly UserAction.UserActionLifeCycleLogic _userActionLifeCycleLogic;
     private readonly ITokenProvider _tokenProvider;
     private readonly ICertificateProvider _certificateProvider;
-    private readonly Base.Types.RetryTimer _controllerRetryTimer;
-    private readonly Base.Types.RetryTimer _updateDeviceClaimsRetryTimer;
+    private readonly Shared.Base.Types.RetryTimer _controllerRetryTimer;
+    private readonly Shared.Base.Types.RetryTimer _updateDeviceClaimsRetryTimer;
     private readonly ControllerApi _controllerApi;
     private readonly ISiteStatusProvider _siteStatusProvider;
 
@@ -51,9 +51,9 @@ public partial class ControllerLogic
         _tokenProvider.EntitlementTokensValidity = TokenValidity.Valid;
         // Created in the Due state, so the first ProcessAsync call passes the due check at once.
         // The bounds are 1 and 60.
-        _controllerRetryTimer = new Base.Types.RetryTimerIncreasing((Base.Types.TimePassed)1d, (Base.Types.TimePassed)60d, Base.Types.RetryTimer.TimerState.Due);
+        _controllerRetryTimer = new Shared.Base.Types.RetryTimerIncreasing((Shared.Base.Types.TimePassed)1d, (Shared.Base.Types.TimePassed)60d, Shared.Base.Types.RetryTimer.TimerState.Due);
         // Starts Running rather than Due. ForceDeviceClaimUpdate sets it to Due to skip the wait.
-        _updateDeviceClaimsRetryTimer = new Base.Types.RetryTimer((Base.Types.TimePassed)(double)updateDeviceClaimsFrequencySeconds, Base.Types.RetryTimer.TimerState.Running);
+        _updateDeviceClaimsRetryTimer = new Shared.Base.Types.RetryTimer((Shared.Base.Types.TimePassed)(double)updateDeviceClaimsFrequencySeconds, Shared.Base.Types.RetryTimer.TimerState.Running);
         _certificateProvider = certificateProvider;
     }
 
@@ -101,7 +101,7 @@ public partial class ControllerLogic
         _controllerRetryTimer.ResetToDefault();
     }
 
-    public async Task ProcessAsync(Base.Types.Time currentTime)
+    public async Task ProcessAsync(Shared.Base.Types.Time currentTime)
     {
         if (!_controllerRetryTimer.IsDue(currentTime))
         {
@@ -273,7 +273,7 @@ public partial class ControllerLogic
         return _checkNextCaCertificate;
     }
 
-    private bool ShouldUpdateDeviceClaims(Base.Types.Time time)
+    private bool ShouldUpdateDeviceClaims(Shared.Base.Types.Time time)
     {
         // A suspended site or an expired claims token skips the device claims update even when the
         // timer is due.
@@ -284,7 +284,7 @@ public partial class ControllerLogic
 
     public void ForceDeviceClaimUpdate()
     {
-        _updateDeviceClaimsRetryTimer.State = Base.Types.RetryTimer.TimerState.Due;
+        _updateDeviceClaimsRetryTimer.State = Shared.Base.Types.RetryTimer.TimerState.Due;
     }
 
     private async Task InitiateTokenRenewalAsync()

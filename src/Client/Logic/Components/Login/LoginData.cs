@@ -11,15 +11,9 @@ namespace Shared.Client.Logic.Components.Login;
 /// </summary>
 public class LoginData
 {
-    public LoginData(ControllerUrl controllerUrl, IdentityProvider identityProvider)
-    {
-        ControllerUrl = controllerUrl;
-        IdentityProvider = identityProvider;
-    }
+    public required ControllerUrl ControllerUrl { get; set; }
 
-    public ControllerUrl ControllerUrl { get; set; }
-
-    public IdentityProvider IdentityProvider { get; set; }
+    public required IdentityProvider IdentityProvider { get; set; }
 
     public List<IConsumable> Consumables { get; } = [];
 

@@ -28,5 +28,6 @@ public interface ISessionLogic
     void PortalBannerShown();
     Task HandleProfileConfigurationChangedAsync(Func<Task> applyProfileConfiguration);
     Task AbortPendingUserActionsAsync(Type type);
+    Task EvaluateIdleTimeoutAsync(int userSecondsIdle, Time currentTime);
     ValueTask DisposeAsync();
 }

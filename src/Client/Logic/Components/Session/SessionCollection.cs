@@ -31,6 +31,10 @@ public class SessionCollection
         }
     }
 
+    public void AddSession(ISessionLogic session) => SessionLogics.Add(session);
+
+    public void RemoveSession(ISessionLogic session) => SessionLogics.Remove(session);
+
     protected void StartProfileSwitch() => OnStartProfileSwitch?.Invoke();
 
     /// <summary>

@@ -1,18 +1,21 @@
 using Shared.Base.Types;
+using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Types;
-using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.Session;
 
 /// <summary>
-/// Runs the sessions of the selected profile and forwards the UI's commands to the current one.
+/// Runs the session of the selected profile: starts one when a profile is selected, ends it when
+/// the selection goes or changes, and forwards the UI's commands to it. The user is idle for as long
+/// as no command came.
 /// </summary>
 public class SessionCollectionLogic : IAsyncDisposable
 {
     private readonly SessionCollection _sessionCollection;
-    private string? _selectedProfileId;
+    private readonly Func<Profile, Task<ISessionLogic>> _createSessionAsync;
+    private DateTimeOffset _lastUserActivity = DateTimeOffset.UtcNow;
     private bool _failoverPending;
 
     public event SendCurrentStateDelegate? OnSendCurrentState;
@@ -22,9 +25,10 @@ public class SessionCollectionLogic : IAsyncDisposable
     public event SendUiNavigationDelegate? OnSendUiNavigation;
     public event SendOsNotificationDelegate? OnSendOsNotification;
 
-    public SessionCollectionLogic(SessionCollection sessionCollection)
+    public SessionCollectionLogic(SessionCollection sessionCollection, Func<Profile, Task<ISessionLogic>> createSessionAsync)
     {
         _sessionCollection = sessionCollection;
+        _createSessionAsync = createSessionAsync;
     }
 
     private ISessionLogic? CurrentSessionLogic => _sessionCollection.CurrentSessionLogic;
@@ -41,33 +45,86 @@ public class SessionCollectionLogic : IAsyncDisposable
     public async Task<bool> ProcessAsync(Time currentTime)
     {
         var selectedProfile = _sessionCollection.SelectedProfile;
+        if (CurrentSessionLogic != null && CurrentSessionLogic.Profile.ExtractedId != selectedProfile?.ExtractedId)
+        {
+            await EndCurrentSessionAsync().ConfigureAwait(false);
+        }
+
         if (selectedProfile == null)
         {
-            _selectedProfileId = null;
             return false;
         }
 
-        if (selectedProfile.ExtractedId != _selectedProfileId)
+        if (CurrentSessionLogic == null)
         {
-            _selectedProfileId = selectedProfile.ExtractedId;
-            Log.Info($"Profile '{selectedProfile.Name}' selected.");
-            OnProfileSelected?.Invoke(_selectedProfileId);
-            OnFinishProfileSwitch?.Invoke();
-            if (_failoverPending)
-            {
-                _failoverPending = false;
-                FailoverJustCompleted = true;
-            }
-
-            OnSendCurrentState?.Invoke();
+            await StartSessionAsync(selectedProfile).ConfigureAwait(false);
         }
 
-        if (CurrentSessionLogic != null)
-        {
-            await CurrentSessionLogic.ProcessAsync(currentTime).ConfigureAwait(false);
-        }
-
+        await CurrentSessionLogic!.ProcessAsync(currentTime).ConfigureAwait(false);
+        await CurrentSessionLogic.EvaluateIdleTimeoutAsync((int)(DateTimeOffset.UtcNow - _lastUserActivity).TotalSeconds, currentTime)
+            .ConfigureAwait(false);
         return true;
+    }
+
+    private async Task StartSessionAsync(Profile profile)
+    {
+        Log.Info($"Starting the session of {profile.ToLogString()}.");
+        ProfileSelectionOngoing = true;
+        var session = await _createSessionAsync(profile).ConfigureAwait(false);
+        _sessionCollection.AddSession(session);
+        _sessionCollection.CurrentSessionLogic = session;
+        ProfileSelectionOngoing = false;
+        _lastUserActivity = DateTimeOffset.UtcNow;
+        OnProfileSelected?.Invoke(profile.ExtractedId);
+        OnFinishProfileSwitch?.Invoke();
+        if (_failoverPending)
+        {
+            _failoverPending = false;
+            FailoverJustCompleted = true;
+        }
+
+        OnSendCurrentState?.Invoke();
+    }
+
+    private Task EndCurrentSessionAsync()
+    {
+        var session = CurrentSessionLogic!;
+        _sessionCollection.CurrentSessionLogic = null;
+        return EndSessionAsync(session);
+    }
+
+    private async Task EndSessionAsync(ISessionLogic session)
+    {
+        Log.Info($"Ending the session of {session.Profile.ToLogString()}.");
+        _sessionCollection.RemoveSession(session);
+        await session.DisposeAsync().ConfigureAwait(false);
+        OnSendCurrentState?.Invoke();
+    }
+
+    /// <summary>
+    /// The setup changed on the business loop: a session whose profile is no longer selected ends
+    /// now, while the loop stays in setup.
+    /// </summary>
+    public void HandleSetupUpdated()
+    {
+        var session = CurrentSessionLogic;
+        if (session == null || session.Profile.ExtractedId == _sessionCollection.SelectedProfile?.ExtractedId)
+        {
+            return;
+        }
+
+        _sessionCollection.CurrentSessionLogic = null;
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                await EndSessionAsync(session).ConfigureAwait(false);
+            }
+            catch (Exception e)
+            {
+                Log.Error($"Ending the session of {session.Profile.ToLogString()} failed: {e}");
+            }
+        });
     }
 
     /// <summary>
@@ -90,14 +147,27 @@ public class SessionCollectionLogic : IAsyncDisposable
 
     public void Logout(bool clearCredentials, ErrorMessage? errorMessage)
     {
+        UserActive();
         CurrentSessionLogic?.Logout(clearCredentials, errorMessage);
     }
 
-    public Task SuspendAsync() => CurrentSessionLogic?.SuspendAsync() ?? Task.CompletedTask;
+    public Task SuspendAsync()
+    {
+        UserActive();
+        return CurrentSessionLogic?.SuspendAsync() ?? Task.CompletedTask;
+    }
 
-    public void Resume() => CurrentSessionLogic?.Resume();
+    public void Resume()
+    {
+        UserActive();
+        CurrentSessionLogic?.Resume();
+    }
 
-    public void PortalBannerShown() => CurrentSessionLogic?.PortalBannerShown();
+    public void PortalBannerShown()
+    {
+        UserActive();
+        CurrentSessionLogic?.PortalBannerShown();
+    }
 
     public void AbortProfileSelection()
     {
@@ -118,13 +188,18 @@ public class SessionCollectionLogic : IAsyncDisposable
         CurrentSessionLogic?.HandleProfileConfigurationChangedAsync(applyProfileConfiguration) ?? Task.CompletedTask;
 
     public Task RemoveProfileConfigurationUserActionAsync() =>
-        CurrentSessionLogic?.AbortPendingUserActionsAsync(typeof(ProfileConfigurationUpdateConsumable)) ?? Task.CompletedTask;
+        CurrentSessionLogic?.AbortPendingUserActionsAsync(typeof(Ui.ProviderActions.ProfileConfigurationUpdateAction)) ?? Task.CompletedTask;
+
+    private void UserActive()
+    {
+        _lastUserActivity = DateTimeOffset.UtcNow;
+    }
 
     public async ValueTask DisposeAsync()
     {
         if (CurrentSessionLogic != null)
         {
-            await CurrentSessionLogic.DisposeAsync().ConfigureAwait(false);
+            await EndCurrentSessionAsync().ConfigureAwait(false);
         }
     }
 }

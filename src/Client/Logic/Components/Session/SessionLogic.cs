@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Shared.Base.Exceptions;
 using Shared.Base.Types;
+using Shared.Client.Base.Primitives;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
@@ -702,7 +703,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
     {
         var rememberMe = (Profile.IdentityProvider as IRememberMe)?.RememberMe ?? false;
         Logout(removeCredentials: !rememberMe,
-            new ErrorMessage(I18NHelper.Localize("Warning.SignOutAfterIdle"), statusCode: 0));
+            new ErrorMessage(I18NHelper.Localize("Warning.SignOutAfterIdle"), code: 0));
         if (IsSuspended)
         {
             // Log in after idle timeout while suspended,
@@ -767,12 +768,12 @@ public class SessionLogic : IStateLogic, ISessionLogic
                 }
             }
 
-            if (_clientSettings.SamlAutoSignIn != ClientControlledSetting.Default)
+            if (_clientSettings.SamlAutoSignIn != Toggle.Default)
             {
                 _statusProvider.SetAutoSaml(_clientSettings.SamlAutoSignIn == Enabled);
             }
 
-            if (_clientSettings.AutoStart != ClientControlledSetting.Default)
+            if (_clientSettings.AutoStart != Toggle.Default)
             {
                 _statusProvider.SetAutoStart(_clientSettings.AutoStart == Enabled);
             }
@@ -962,7 +963,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         catch (VpnDriverMalfunctionException e)
         {
             Log.Error("Error in TUN driver. Error: " + e.Message);
-            Logout(removeCredentials: false, new ErrorMessage(e.Message, statusCode: 0));
+            Logout(removeCredentials: false, new ErrorMessage(e.Message, code: 0));
         }
     }
 

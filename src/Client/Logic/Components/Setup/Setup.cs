@@ -1,6 +1,8 @@
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Provider.Contracts;
 using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.IdentityProviders.Interfaces;
 using Shared.Client.Logic.Components.Session;
 using Shared.Debug;
 using Shared.Utility.Json;
@@ -192,6 +194,32 @@ public class Setup : SessionCollection
         foreach (var session in GetSessionsForCurrentProfile())
         {
             session.UnavailableAt = default;
+        }
+    }
+
+    /// <summary>
+    /// The selected profile takes the provider as the last sign-in left it.
+    /// </summary>
+    public async Task UpdateIdentityProviderAsync(IdentityProvider identityProvider)
+    {
+        if (SelectedProfile == null)
+        {
+            return;
+        }
+
+        SelectedProfile.IdentityProvider = identityProvider;
+        await StoreProfileAsync(SelectedProfile).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The selected profile no longer keeps its sign-in.
+    /// </summary>
+    public async Task ClearRememberMeAsync()
+    {
+        if (SelectedProfile?.IdentityProvider is IRememberMe { RememberMe: true } rememberMe)
+        {
+            rememberMe.RememberMe = false;
+            await StoreProfileAsync(SelectedProfile).ConfigureAwait(false);
         }
     }
 

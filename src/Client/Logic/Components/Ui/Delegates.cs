@@ -20,4 +20,5 @@ namespace Shared.Client.Logic.Components.Ui
     public delegate void ShutdownDelegate();
     public delegate void ReadyDelegate();
     public delegate void LogoutDelegate(bool clearCredentials, ErrorMessage? errorMessage);
+    public delegate bool RefreshSelectedProfileDelegate();
 }

@@ -51,7 +51,7 @@ public class StatusProvider : IActionCenterConsumer
     public event WeblinkActivatedDelegate? OnSendWeblink;
     public event RemoteSessionActivatedDelegate? OnSendRemoteSession;
     public event LogoutDelegate? OnLogout;
-    public event Action? OnWebStatusUpdated;
+    public event System.Action? OnWebStatusUpdated;
 
     public SetupLogic SetupLogic { get; }
 

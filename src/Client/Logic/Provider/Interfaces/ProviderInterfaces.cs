@@ -45,6 +45,19 @@ public interface ITokenProvider
     AuthorizationData? AuthorizationData { get; set; }
     TokenValidity ClaimsTokenValidity { get; set; }
     TokenValidity EntitlementTokensValidity { get; set; }
+    event Action<AuthenticationData?>? OnClaimsTokenUpdated;
+    event Action? OnClaimsTokenExpired;
+    event Func<AuthorizationData?, Task>? OnEntitlementTokensUpdated;
+    EntitlementToken? GetEntitlementToken(string? siteName);
+    void CleanUp();
+}
+
+/// <summary>
+/// Whether the sites are suspended, which holds back the controller's device claims too.
+/// </summary>
+public interface ISiteStatusProvider
+{
+    bool Suspended { get; set; }
 }
 
 public interface ICaCertificateFetcher

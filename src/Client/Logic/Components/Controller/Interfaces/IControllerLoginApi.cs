@@ -1,5 +1,9 @@
+using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Resources;
 
 namespace Shared.Client.Logic.Components.Controller.Interfaces;
 
@@ -12,4 +16,15 @@ public interface IControllerLoginApi : IDisposable
     /// </summary>
     Task<(IdentityProvider, string?, string?)> InitializeControllerAsync(ControllerUrl controllerUrl,
         string? caFingerprint = null, string loginName = "", string? nextCaFingerprint = null);
+
+    bool IsControllerInitialized();
+
+    /// <summary>
+    /// Claims token, entitlement tokens and client certificate, in that order.
+    /// </summary>
+    Task LoginAsync(LoginData loginData, AuthenticationDisplayMessages displayMessages);
+
+    Task<ProviderNameObject?> GetProviderDetailsAsync(string providerName);
+
+    Task<IOtpSeed> InitializeOnBoardingOtpSeedAsync();
 }

@@ -33,6 +33,27 @@ public class MotdConsumable(string? host, string message, bool fullScreen) : ICo
     public static IConsumable GetFullScreen(string? host, string message) => new MotdConsumable(host, message, true);
 }
 
+/// <summary>
+/// The controller asks for a one-time password to renew the sign-in.
+/// </summary>
+public class RenewalMfaConsumable(string? otpMessage, Func<PostAuthenticationResponse, Task> onSuccess, Action onExpired,
+    Action onFailed, Func<Task> onFailover) : IConsumable
+{
+    public string? OtpMessage { get; } = otpMessage;
+    public Func<PostAuthenticationResponse, Task> OnSuccess { get; } = onSuccess;
+    public Action OnExpired { get; } = onExpired;
+    public Action OnFailed { get; } = onFailed;
+    public Func<Task> OnFailover { get; } = onFailover;
+}
+
+/// <summary>
+/// The sign-in must be renewed through the user; onDone runs once the user has done it.
+/// </summary>
+public class TokenRenewalConsumable(Action onDone) : IConsumable
+{
+    public Action OnDone { get; } = onDone;
+}
+
 public static class ControllerCertificate
 {
     /// <summary>

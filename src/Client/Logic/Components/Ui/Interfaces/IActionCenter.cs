@@ -14,11 +14,49 @@ namespace Shared.Client.Logic.Components.Ui.Interfaces
         IUserAction? GetUserActionFromId(string id);
     }
 
-    public interface IActionCenter : IActionCenterConsumer
+    /// <summary>
+    /// What the session's logic asks of the user.
+    /// </summary>
+    public interface IActionCenterSession
+    {
+        Task RequestNewInputAsync(IAction action);
+        Task RemoveRequestAsync(IAction action, bool silent = false);
+        Task CleanUpAsync();
+    }
+
+    public interface IActionCenter : IActionCenterConsumer, IActionCenterSession
     {
         event WeblinkActivatedDelegate? OnSendWeblink;
         event RemoteSessionActivatedDelegate? OnSendRemoteSession;
         event SamlLinkDelegate? OnSendSamlLink;
         event SendCurrentStateDelegate? OnSendCurrentState;
+        event Func<string, string, bool, Task>? OnAppShortcutLaunchedAsync;
+        event MessageOfTheDayConfirmedDelegate? OnMessageOfTheDayConfirmed;
+        void SendCurrentState();
+    }
+
+    /// <summary>
+    /// Opens the links the user or a remedy asks for.
+    /// </summary>
+    public interface IShortcutHandler
+    {
+        event WeblinkActivatedDelegate? WeblinkActivated;
+        Task<bool> HandleUrlAsync(string url);
+    }
+
+    /// <summary>
+    /// A shortcut handler for a machine without a user's desktop: it hands the link to whoever shows
+    /// web links and reports that nothing was opened here.
+    /// </summary>
+    public class HeadlessShortcutHandler : IShortcutHandler
+    {
+        public event WeblinkActivatedDelegate? WeblinkActivated;
+
+        public Task<bool> HandleUrlAsync(string url)
+        {
+            Debug.Log.Info($"No desktop to open '{url}' on.");
+            WeblinkActivated?.Invoke(url);
+            return Task.FromResult(false);
+        }
     }
 }

@@ -1,0 +1,103 @@
+using Shared.Base.Types;
+using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.Provider;
+using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Tokens;
+using Shared.Client.Vpn;
+
+namespace Shared.Client.Logic.Components.Sites;
+
+/// <summary>
+/// Keeps the session's sites in step with the desired ones and knows each one's state.
+/// </summary>
+public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider)
+    : IAsyncDisposable
+{
+    private readonly List<SiteStatus> _sites = [];
+
+    /// <summary>
+    /// Asks whether the session fails over when no site can be reached.
+    /// </summary>
+    public event Func<Task<bool>>? OnAllSitesUnavailableAsync;
+
+    public LogicStatus Status => _sites.Any(site => site.State == SiteState.Connecting) ? LogicStatus.Working : LogicStatus.Idle;
+
+    /// <summary>
+    /// A changed set replaces the sites; sites kept keep their state.
+    /// </summary>
+    public Task SynchronizeSitesAsync(Types.Sites? desiredSites, bool changed, Time currentTime)
+    {
+        if (!changed || desiredSites == null)
+        {
+            return Task.CompletedTask;
+        }
+
+        var kept = _sites.ToDictionary(site => site.Name ?? "");
+        _sites.Clear();
+        _sites.AddRange(desiredSites.Select(site => kept.GetValueOrDefault(site.Name ?? "") ?? new SiteStatus
+        {
+            Name = site.Name,
+            Id = tokenProvider.GetEntitlementToken(site.Name)?.SiteInfo.Id
+        }));
+        return Task.CompletedTask;
+    }
+
+    public List<SiteStatus> GetSites() => _sites.ToList();
+
+    public SessionLogic.ConnectedSitesStatus? GetConnectedSites()
+    {
+        if (_sites.Count == 0)
+        {
+            return null;
+        }
+
+        var connected = _sites.Count(site => site.State == SiteState.Connected);
+        return connected == 0 ? SessionLogic.ConnectedSitesStatus.None
+            : connected == _sites.Count ? SessionLogic.ConnectedSitesStatus.All
+            : SessionLogic.ConnectedSitesStatus.Partially;
+    }
+
+    public void ResetAllSitesDownTimeStamp()
+    {
+        _sites.ForEach(site => site.DownSince = null);
+    }
+
+    /// <summary>
+    /// Marks the sites reached through a fallback gateway and those that cannot be reached.
+    /// </summary>
+    public void NotifySitesUnreachableUpdated(List<string> fallbackSites, List<string> unreachableSites)
+    {
+        foreach (var site in _sites)
+        {
+            if (unreachableSites.Contains(site.Name ?? ""))
+            {
+                site.State = SiteState.Unreachable;
+                site.DownSince ??= DateTimeOffset.UtcNow;
+            }
+            else if (site.State == SiteState.Unreachable)
+            {
+                site.State = SiteState.Disconnected;
+                site.DownSince = null;
+            }
+        }
+    }
+
+    /// <summary>
+    /// A site's id may change on the controller; the tokens carry the current one.
+    /// </summary>
+    public void UpdateSiteUuids(List<EntitlementToken> tokens)
+    {
+        foreach (var site in _sites)
+        {
+            site.Id = tokens.FirstOrDefault(token => token.SiteInfo.Name == site.Name)?.SiteInfo.Id ?? site.Id;
+        }
+    }
+
+    public ValueTask DisposeAsync()
+    {
+        _sites.Clear();
+        return ValueTask.CompletedTask;
+    }
+}

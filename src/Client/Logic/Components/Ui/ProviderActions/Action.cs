@@ -1,0 +1,228 @@
+using Shared.Client.Logic.Components.Ui.Types;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions
+{
+    public enum ActionState
+    {
+        Pending,
+        Active,
+        Inactive,
+        Cancelled,
+        Finished
+    }
+
+    public delegate void ProcessingDoneDelegate();
+
+    public delegate void StateChangeDelegate(ActionState state);
+
+    /// <summary>
+    /// An action pending for the user or the UI.
+    /// </summary>
+    public interface IAction
+    {
+        List<string> GroupIds { get; }
+        Task WaitForUserInputAsync();
+        Task FinishAsync();
+    }
+
+    /// <summary>
+    /// An action the UI shows and answers by its id.
+    /// </summary>
+    public interface IUserAction : IAction
+    {
+        string Id { get; }
+        bool Dismissable { get; }
+        bool NotSupported { get; }
+        Task ActivateAsync();
+        Task DeactivateAsync();
+    }
+
+    public interface IProcessingAction
+    {
+        bool Processing { get; set; }
+        event ProcessingDoneDelegate? OnProcessingDone;
+    }
+
+    public interface ILoginAction : IUserAction
+    {
+        ErrorMessage? ErrorMessage { get; set; }
+        bool AutoLoginOngoing { get; set; }
+    }
+
+    /// <summary>
+    /// Waits for the user: the wait ends when the action is submitted, cancelled or finished.
+    /// </summary>
+    public abstract class Action : IUserAction
+    {
+        private TaskCompletionSource _input = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        private ActionState _state = ActionState.Pending;
+
+        public event StateChangeDelegate? OnStateChange;
+
+        public string Id { get; } = Guid.NewGuid().ToString();
+
+        public List<string> GroupIds { get; } = [];
+
+        public virtual bool Dismissable => true;
+
+        public virtual bool NotSupported => false;
+
+        public ActionState State
+        {
+            get => _state;
+            protected set
+            {
+                _state = value;
+                OnStateChange?.Invoke(value);
+            }
+        }
+
+        public Task WaitForUserInputAsync()
+        {
+            if (_input.Task.IsCompleted)
+            {
+                _input = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            }
+
+            return _input.Task;
+        }
+
+        /// <summary>
+        /// The user answered.
+        /// </summary>
+        public virtual Task SubmitAsync()
+        {
+            _input.TrySetResult();
+            return Task.CompletedTask;
+        }
+
+        public virtual Task ActivateAsync()
+        {
+            State = ActionState.Active;
+            return Task.CompletedTask;
+        }
+
+        public virtual Task DeactivateAsync()
+        {
+            State = ActionState.Inactive;
+            return Task.CompletedTask;
+        }
+
+        public virtual Task CancelAsync()
+        {
+            State = ActionState.Cancelled;
+            _input.TrySetResult();
+            return Task.CompletedTask;
+        }
+
+        public virtual Task FinishAsync()
+        {
+            State = ActionState.Finished;
+            _input.TrySetResult();
+            return Task.CompletedTask;
+        }
+    }
+
+    /// <summary>
+    /// A sign-in the user answers, with the error of the last attempt.
+    /// </summary>
+    public abstract class LoginAction : ProcessingAction, ILoginAction
+    {
+        public ErrorMessage? ErrorMessage { get; set; }
+
+        public bool AutoLoginOngoing { get; set; }
+
+        public override bool Dismissable => false;
+
+        public void RemoveErrorMessage()
+        {
+            ErrorMessage = null;
+        }
+
+        public Task SubmitInputAsync() => SubmitWithProcessingAsync();
+    }
+
+    public abstract class AuthenticationLoginAction : LoginAction
+    {
+    }
+
+    public class CredentialsLoginAction : AuthenticationLoginAction
+    {
+        public string? Username { get; set; }
+        public Cryptography.SecureBytes? Password { get; set; }
+        public bool RememberMe { get; set; }
+        public bool UseStoredCredentials { get; set; }
+    }
+
+    public class MessageOfTheDayAction(string? collective, string message) : Action
+    {
+        public string? Collective { get; } = collective;
+        public string Message { get; } = message;
+    }
+
+    public class PasswordExpirationAction(string? message, DateTime? expires) : Action
+    {
+        public string? Message { get; } = message;
+        public DateTime? Expires { get; } = expires;
+    }
+
+    /// <summary>
+    /// A shortcut that this device cannot open.
+    /// </summary>
+    public class UnsupportedShortcutAction(string source) : Action
+    {
+        public string Source { get; } = source;
+        public override bool NotSupported => true;
+    }
+
+    /// <summary>
+    /// Applies a collective's profile configuration once the user agrees.
+    /// </summary>
+    public class ProfileConfigurationUpdateAction(Func<Task> applyProfileConfiguration) : Action
+    {
+        public override async Task ActivateAsync()
+        {
+            await base.ActivateAsync().ConfigureAwait(false);
+            await applyProfileConfiguration().ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// The user renews the sign-in through the web; Done tells the session it may go on.
+    /// </summary>
+    public class TokenRenewalAction(System.Action onDone) : Action
+    {
+        public void Done() => onDone();
+    }
+
+    /// <summary>
+    /// A one-time password asked for within a time; StopTaskAsync ends the wait.
+    /// </summary>
+    public class OtpAction(string? message, TimeSpan timeout) : Action
+    {
+        private readonly CancellationTokenSource _stop = new();
+
+        public string? Message { get; } = message;
+        public string? Otp { get; set; }
+
+        /// <summary>
+        /// Cancels the action when no answer comes in time.
+        /// </summary>
+        public async Task<bool> WaitForOtpAsync()
+        {
+            var answered = WaitForUserInputAsync();
+            var finished = await Task.WhenAny(answered, Task.Delay(timeout, _stop.Token)).ConfigureAwait(false);
+            if (finished != answered)
+            {
+                await CancelAsync().ConfigureAwait(false);
+            }
+
+            return finished == answered && State != ActionState.Cancelled;
+        }
+
+        public async Task StopTaskAsync()
+        {
+            await _stop.CancelAsync().ConfigureAwait(false);
+        }
+    }
+}

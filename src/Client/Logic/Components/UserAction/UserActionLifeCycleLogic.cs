@@ -1,0 +1,168 @@
+using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.Components.UserAction.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Debug;
+
+namespace Shared.Client.Logic.Components.UserAction;
+
+/// <summary>
+/// Turns what the session has for the user into actions of the action center, and carries out
+/// the user's answers. An action waits for its answer off the business loop.
+/// </summary>
+public class UserActionLifeCycleLogic(IActionCenterSession actionCenter, ISettingsManager settingsManager,
+    IControllerApi controllerApi, LoginData loginData) : IAsyncDisposable
+{
+    private static readonly TimeSpan OtpTimeout = TimeSpan.FromMinutes(5);
+    private readonly List<(IAction Action, Task Answer)> _shown = [];
+
+    public Task ConsumeAsync(IConsumable consumable)
+    {
+        var action = consumable switch
+        {
+            PasswordWarningConsumable warning => new PasswordExpirationAction(warning.Message, warning.Expires),
+            MotdConsumable motd when !settingsManager.IsConfirmedMessageOfTheDay(motd.Host, motd.Message) =>
+                new MessageOfTheDayAction(motd.Host, motd.Message),
+            MotdConsumable => null,
+            ProfileConfigurationUpdateConsumable update => new ProfileConfigurationUpdateAction(update.ApplyProfileConfiguration),
+            UnsupportedShortcutConsumable shortcut => new UnsupportedShortcutAction(shortcut.Source),
+            TokenRenewalConsumable renewal => new TokenRenewalAction(renewal.OnDone),
+            RenewalMfaConsumable mfa => (IAction)new OtpAction(mfa.OtpMessage, OtpTimeout),
+            _ => null
+        };
+        if (action == null)
+        {
+            Log.Debug($"Nothing to show for '{consumable.GetType().Name}'.");
+            return Task.CompletedTask;
+        }
+
+        lock (_shown)
+        {
+            _shown.Add((action, Task.Run(() => AnswerAsync(action, consumable))));
+        }
+
+        return Task.CompletedTask;
+    }
+
+    public async Task ConsumeAsync(IEnumerable<IConsumable> consumables)
+    {
+        foreach (var consumable in consumables)
+        {
+            await ConsumeAsync(consumable).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// Takes back the shown actions of the type.
+    /// </summary>
+    public async Task RemoveRequestsAsync(Type type)
+    {
+        foreach (var action in Shown().Where(type.IsInstanceOfType))
+        {
+            await actionCenter.RemoveRequestAsync(action).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// Forgets answered actions and takes back password warnings that have passed.
+    /// </summary>
+    public async Task ProcessAsync()
+    {
+        lock (_shown)
+        {
+            _shown.RemoveAll(shown => shown.Answer.IsCompleted);
+        }
+
+        foreach (var warning in Shown().OfType<PasswordExpirationAction>().Where(w => w.Expires < DateTime.UtcNow))
+        {
+            await actionCenter.RemoveRequestAsync(warning).ConfigureAwait(false);
+        }
+    }
+
+    public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider, bool interactive) => new(identityProvider, interactive);
+
+    /// <summary>
+    /// A token renewal ended: its prompt is taken back.
+    /// </summary>
+    public Task TokenRenewalResultAsync(PostAuthenticationResponse? result) => RemoveRequestsAsync(typeof(TokenRenewalAction));
+
+    public async ValueTask DisposeAsync()
+    {
+        foreach (var action in Shown())
+        {
+            await actionCenter.RemoveRequestAsync(action, true).ConfigureAwait(false);
+        }
+    }
+
+    private List<IAction> Shown()
+    {
+        lock (_shown)
+        {
+            return _shown.Select(shown => shown.Action).ToList();
+        }
+    }
+
+    private async Task AnswerAsync(IAction action, IConsumable consumable)
+    {
+        try
+        {
+            if (consumable is RenewalMfaConsumable mfa)
+            {
+                await AnswerMfaAsync((OtpAction)action, mfa).ConfigureAwait(false);
+                return;
+            }
+
+            await actionCenter.RequestNewInputAsync(action).ConfigureAwait(false);
+            if (action is TokenRenewalAction renewal && renewal.State != ActionState.Cancelled)
+            {
+                renewal.Done();
+            }
+
+            await actionCenter.RemoveRequestAsync(action).ConfigureAwait(false);
+        }
+        catch (Exception e)
+        {
+            Log.Error($"User action '{action.GetType().Name}' failed: {e.Message}");
+        }
+    }
+
+    /// <summary>
+    /// The code renews the sign-in through the controller; no answer in time, or a refused code,
+    /// ends it.
+    /// </summary>
+    private async Task AnswerMfaAsync(OtpAction action, RenewalMfaConsumable mfa)
+    {
+        _ = actionCenter.RequestNewInputAsync(action);
+        if (!await action.WaitForOtpAsync().ConfigureAwait(false))
+        {
+            mfa.OnExpired();
+            await actionCenter.RemoveRequestAsync(action).ConfigureAwait(false);
+            return;
+        }
+
+        try
+        {
+            var response = await controllerApi.ValidateOnBoardingOtpAsync(loginData.IdentityProvider, new NoSeed(null),
+                action.Otp ?? "", () => action.State == ActionState.Cancelled).ConfigureAwait(false);
+            if (response != null)
+            {
+                await mfa.OnSuccess(response).ConfigureAwait(false);
+            }
+        }
+        catch (Exception e) when (e is ErrorMessageException or Shared.Http.Exceptions.HttpException or IOException)
+        {
+            Log.Warn($"The one-time password did not renew the sign-in: {e.Message}");
+            mfa.OnFailed();
+        }
+
+        await actionCenter.RemoveRequestAsync(action).ConfigureAwait(false);
+    }
+}
