@@ -48,6 +48,12 @@ public class ControllerConfig
     public JsonObject? ClientSettings { get; set; }
 
     public string? MessageOfTheDay { get; set; }
+
+    /// <summary>
+    /// Device scripts by name: sign-in asks the client to run them, with their checksums. No Verified
+    /// DNS Names token comes with them.
+    /// </summary>
+    public Dictionary<string, string> DeviceScripts { get; set; } = [];
 }
 
 public class IdentityProviderConfig

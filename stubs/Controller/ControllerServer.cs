@@ -39,6 +39,11 @@ public sealed class ControllerServer : IAsyncDisposable
 
     public int Port { get; private set; }
 
+    /// <summary>
+    /// How often each path was asked for.
+    /// </summary>
+    public ConcurrentDictionary<string, int> RequestCounts { get; } = new();
+
     public string LogsDirectory => Path.Combine(_config.DataDirectory, "logs");
 
     /// <summary>
@@ -81,6 +86,11 @@ public sealed class ControllerServer : IAsyncDisposable
 
     private void MapEndpoints()
     {
+        _app.Use(async (context, next) =>
+        {
+            RequestCounts.AddOrUpdate(context.Request.Path.Value ?? "", 1, (_, count) => count + 1);
+            await next(context);
+        });
         _app.MapGet("/certificate-authority/ca/", () => Json(new JsonObject { ["certificate"] = Ca.Base64Pem }));
         _app.MapGet("/certificate-authority/ca/next", (HttpRequest request) => WithUser(request, _ =>
             NextCa == null ? Error(404, "There is no next CA.") : Json(new JsonObject { ["certificate"] = NextCa.Base64Pem })));
@@ -116,7 +126,11 @@ public sealed class ControllerServer : IAsyncDisposable
                 return Json(new JsonObject { ["certificate"] = Convert.ToBase64String(Encoding.ASCII.GetBytes(certificate)) });
             });
         });
-        _app.MapGet("/device-scripts/download", (HttpRequest request) => WithUser(request, _ => Json(new JsonObject { ["data"] = new JsonArray() })));
+        _app.MapGet("/device-scripts/download", (HttpRequest request) => WithUser(request, _ => Json(new JsonObject
+        {
+            ["data"] = new JsonArray(_config.DeviceScripts.Where(script => request.Query["name"].Contains(script.Key))
+                .Select(script => (JsonNode)new JsonObject { ["name"] = script.Key, ["content"] = script.Value }).ToArray())
+        })));
         _app.MapPost("/logs/{id}", async (HttpRequest request, string id) =>
         {
             if (UserOf(request) == null)
@@ -184,6 +198,13 @@ public sealed class ControllerServer : IAsyncDisposable
         var answer = (JsonObject)ClaimsTokenBody(user);
         answer["on_boarding_cookie"] = cookie;
         answer["inactivity_timeout_minutes"] = _config.InactivityTimeoutMinutes;
+        answer["on_demand_claims"] = new JsonArray(_config.DeviceScripts.Keys
+            .Select(name => (JsonNode)new JsonObject { ["command"] = "runScript", ["name"] = name }).ToArray());
+        answer["device_script_checksums"] = new JsonArray(_config.DeviceScripts
+            .Select(script => (JsonNode)new JsonObject
+            {
+                ["name"] = script.Key, ["sha256"] = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(script.Value)))
+            }).ToArray());
         return Json(answer);
     }
 

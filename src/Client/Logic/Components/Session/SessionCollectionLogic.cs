@@ -60,7 +60,14 @@ public class SessionCollectionLogic : IAsyncDisposable
             await StartSessionAsync(selectedProfile).ConfigureAwait(false);
         }
 
-        await CurrentSessionLogic!.ProcessAsync(currentTime).ConfigureAwait(false);
+        var wasLoggedIn = CurrentSessionLogic!.ConnectionStatus.IsLoggedIn();
+        await CurrentSessionLogic.ProcessAsync(currentTime).ConfigureAwait(false);
+        if (!wasLoggedIn && CurrentSessionLogic.ConnectionStatus.IsLoggedIn())
+        {
+            // A new sign-in starts the idle time afresh.
+            UserActive();
+        }
+
         await CurrentSessionLogic.EvaluateIdleTimeoutAsync((int)(DateTimeOffset.UtcNow - _lastUserActivity).TotalSeconds, currentTime)
             .ConfigureAwait(false);
         return true;
