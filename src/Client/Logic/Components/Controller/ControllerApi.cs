@@ -242,8 +242,8 @@ namespace Shared.Client.Logic.Components.Controller
                 Log.Info($"Received profile configuration with authorization failure, usually triggered by " +
                          $"a Stop Policy: {authorizationData.ProfileSettings}");
 
-                await AsyncEvent.InvokeAsync(OnForceProfileSettingsAsync, authorizationData.ProfileSettings)
-                    .ConfigureAwait(false);
+                // Raised off the business loop: the handler waits for the setup queue that loop drains.
+                _ = Task.Run(() => AsyncEvent.InvokeAsync(OnForceProfileSettingsAsync, authorizationData.ProfileSettings));
             }
 
             // A claims token in the response replaces the stored one even when no entitlement

@@ -10,7 +10,8 @@ using Shared.Client.Vpn;
 namespace Shared.Client.Logic.Components.Sites;
 
 /// <summary>
-/// Keeps the session's sites in step with the desired ones and knows each one's state.
+/// Keeps the session's sites in step with the desired ones and knows each one's state. New
+/// entitlements arrive off the business loop, so the list is locked.
 /// </summary>
 public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider)
     : IAsyncDisposable
@@ -22,7 +23,16 @@ public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic u
     /// </summary>
     public event Func<Task<bool>>? OnAllSitesUnavailableAsync;
 
-    public LogicStatus Status => _sites.Any(site => site.State == SiteState.Connecting) ? LogicStatus.Working : LogicStatus.Idle;
+    public LogicStatus Status
+    {
+        get
+        {
+            lock (_sites)
+            {
+                return _sites.Any(site => site.State == SiteState.Connecting) ? LogicStatus.Working : LogicStatus.Idle;
+            }
+        }
+    }
 
     /// <summary>
     /// A changed set replaces the sites; sites kept keep their state.
@@ -34,34 +44,45 @@ public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic u
             return Task.CompletedTask;
         }
 
-        var kept = _sites.ToDictionary(site => site.Name ?? "");
-        _sites.Clear();
-        _sites.AddRange(desiredSites.Select(site => kept.GetValueOrDefault(site.Name ?? "") ?? new SiteStatus
+        lock (_sites)
         {
-            Name = site.Name,
-            Id = tokenProvider.GetEntitlementToken(site.Name)?.SiteInfo.Id
-        }));
+            var kept = _sites.ToDictionary(site => site.Name ?? "");
+            _sites.Clear();
+            _sites.AddRange(desiredSites.Select(site => kept.GetValueOrDefault(site.Name ?? "") ?? new SiteStatus
+            {
+                Name = site.Name,
+                Id = tokenProvider.GetEntitlementToken(site.Name)?.SiteInfo.Id
+            }));
+        }
+
         return Task.CompletedTask;
     }
 
-    public List<SiteStatus> GetSites() => _sites.ToList();
+    public List<SiteStatus> GetSites()
+    {
+        lock (_sites)
+        {
+            return _sites.ToList();
+        }
+    }
 
     public SessionLogic.ConnectedSitesStatus? GetConnectedSites()
     {
-        if (_sites.Count == 0)
+        var sites = GetSites();
+        if (sites.Count == 0)
         {
             return null;
         }
 
-        var connected = _sites.Count(site => site.State == SiteState.Connected);
+        var connected = sites.Count(site => site.State == SiteState.Connected);
         return connected == 0 ? SessionLogic.ConnectedSitesStatus.None
-            : connected == _sites.Count ? SessionLogic.ConnectedSitesStatus.All
+            : connected == sites.Count ? SessionLogic.ConnectedSitesStatus.All
             : SessionLogic.ConnectedSitesStatus.Partially;
     }
 
     public void ResetAllSitesDownTimeStamp()
     {
-        _sites.ForEach(site => site.DownSince = null);
+        GetSites().ForEach(site => site.DownSince = null);
     }
 
     /// <summary>
@@ -69,7 +90,7 @@ public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic u
     /// </summary>
     public void NotifySitesUnreachableUpdated(List<string> fallbackSites, List<string> unreachableSites)
     {
-        foreach (var site in _sites)
+        foreach (var site in GetSites())
         {
             if (unreachableSites.Contains(site.Name ?? ""))
             {
@@ -89,7 +110,7 @@ public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic u
     /// </summary>
     public void UpdateSiteUuids(List<EntitlementToken> tokens)
     {
-        foreach (var site in _sites)
+        foreach (var site in GetSites())
         {
             site.Id = tokens.FirstOrDefault(token => token.SiteInfo.Name == site.Name)?.SiteInfo.Id ?? site.Id;
         }
@@ -97,7 +118,11 @@ public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic u
 
     public ValueTask DisposeAsync()
     {
-        _sites.Clear();
+        lock (_sites)
+        {
+            _sites.Clear();
+        }
+
         return ValueTask.CompletedTask;
     }
 }
