@@ -5,6 +5,11 @@
  * Base64 PEM CA when one is given. With `tunnel` set and a hostname given it sends
  * "CONNECT host:port HTTP/1.1" after the handshake and expects "HTTP/1.1 200". Single packet
  * authorization is not sent, and there is no multi-user filter (shim_mum_enable answers NO_DLL).
+ *
+ * It also holds the plain stand-in for the native sdp proxy: it keeps gateways, routes and DNS
+ * entries, reads each registered tunnel and hands every 0xfa control packet to the control
+ * callback, calls the close callback when a tunnel ends, reports its PAC URL, and sdp_proxy_run
+ * blocks until stopped. It carries no user traffic: IP packets from the tunnels are dropped.
  */
 #include <arpa/inet.h>
 #include <errno.h>
@@ -607,4 +612,272 @@ int shim_mum_add_mapping(const char *ip)
 int shim_mum_remove_mapping(void)
 {
     return -2;
+}
+
+/* ---- sdp proxy stand-in ---- */
+
+typedef void (*proxy_log_callback)(const char *message, int level);
+typedef void (*proxy_error_callback)(const char *message, void *param);
+typedef void (*proxy_pac_callback)(const char *url);
+typedef void (*vpn_ctrl_callback)(long long id, const unsigned char *buf, int len, void *param);
+typedef void (*vpn_close_callback)(long long id, void *param);
+
+#define MAX_GATEWAYS 64
+#define MAX_ENTRIES 256
+#define PROXY_LOG_INFO 3
+
+typedef struct {
+    long long id;
+    int active;
+    unsigned int tunnel;
+    char name[128];
+    vpn_ctrl_callback ctrl;
+    void *ctrl_param;
+    vpn_close_callback close;
+    void *close_param;
+    pthread_t reader;
+    int has_reader;
+    int detached; /* removed by its own reader, through the close callback */
+} proxy_gateway;
+
+typedef struct {
+    pthread_mutex_t lock;
+    pthread_cond_t stopped;
+    int stop;
+    char pac_host[128];
+    unsigned short pac_port;
+    proxy_log_callback log;
+    proxy_error_callback error;
+    void *error_param;
+    proxy_pac_callback pac;
+    long long next_id;
+    proxy_gateway gateways[MAX_GATEWAYS];
+    int routes, excluded_routes, dns_servers, search_domains;
+} sdp_proxy;
+
+static void proxy_log(sdp_proxy *proxy, const char *format, ...)
+{
+    char text[512];
+    va_list args;
+    if (proxy->log == NULL) {
+        return;
+    }
+    va_start(args, format);
+    vsnprintf(text, sizeof text, format, args);
+    va_end(args);
+    proxy->log(text, PROXY_LOG_INFO);
+}
+
+void *sdp_proxy_new(void)
+{
+    sdp_proxy *proxy = calloc(1, sizeof *proxy);
+    pthread_mutex_init(&proxy->lock, NULL);
+    pthread_cond_init(&proxy->stopped, NULL);
+    strcpy(proxy->pac_host, "localhost");
+    proxy->next_id = 1;
+    return proxy;
+}
+
+void sdp_proxy_set_listen_host(sdp_proxy *proxy, const char *host) { (void)proxy; (void)host; }
+void sdp_proxy_set_listen_port_range(sdp_proxy *proxy, unsigned short port, signed char count) { (void)proxy; (void)port; (void)count; }
+
+void sdp_proxy_set_pac_listen_host(sdp_proxy *proxy, const char *host)
+{
+    snprintf(proxy->pac_host, sizeof proxy->pac_host, "%s", host);
+}
+
+void sdp_proxy_set_pac_listen_port_range(sdp_proxy *proxy, unsigned short port, signed char count)
+{
+    (void)count;
+    proxy->pac_port = port;
+}
+
+void sdp_proxy_set_logcallback(sdp_proxy *proxy, proxy_log_callback callback, int level) { (void)level; proxy->log = callback; }
+void sdp_proxy_set_errorcallback(sdp_proxy *proxy, proxy_error_callback callback, void *param) { proxy->error = callback; proxy->error_param = param; }
+void sdp_proxy_set_paccallback(sdp_proxy *proxy, proxy_pac_callback callback) { proxy->pac = callback; }
+void sdp_proxy_set_current_pac_script(sdp_proxy *proxy, const char *script) { proxy_log(proxy, "fallback PAC script of %zu bytes", strlen(script)); }
+void sdp_proxy_update_current_pac_script(sdp_proxy *proxy, const char *script) { proxy_log(proxy, "policy PAC script of %zu bytes", strlen(script)); }
+void sdp_proxy_set_default_proxy(sdp_proxy *proxy, const char *host_port) { proxy_log(proxy, "upstream proxy %s", host_port); }
+void sdp_proxy_add_noproxy_regexp(sdp_proxy *proxy, const char *regexp) { proxy_log(proxy, "no proxy for %s", regexp); }
+
+/* Reports the PAC URL, then blocks until sdp_proxy_stop. */
+int sdp_proxy_run(sdp_proxy *proxy)
+{
+    char url[256];
+    snprintf(url, sizeof url, "http://%s:%u/sdp_proxy_pac_%d", proxy->pac_host, proxy->pac_port, (int)getpid());
+    if (proxy->pac != NULL) {
+        proxy->pac(url);
+    }
+    pthread_mutex_lock(&proxy->lock);
+    while (!proxy->stop) {
+        pthread_cond_wait(&proxy->stopped, &proxy->lock);
+    }
+    pthread_mutex_unlock(&proxy->lock);
+    return 0;
+}
+
+void sdp_proxy_stop(sdp_proxy *proxy)
+{
+    pthread_mutex_lock(&proxy->lock);
+    proxy->stop = 1;
+    pthread_cond_broadcast(&proxy->stopped);
+    pthread_mutex_unlock(&proxy->lock);
+}
+
+/* Length of the packet at the start of data: a control packet by its header, else an IP packet
+ * by its own header; 0 when more bytes are needed, -1 when it is neither. */
+static int packet_length(const unsigned char *data, int used)
+{
+    if (used < 4) {
+        return 0;
+    }
+    if (data[0] == 0xfa) {
+        return 4 + (data[2] << 8 | data[3]);
+    }
+    if ((data[0] >> 4) == 4) {
+        return data[2] << 8 | data[3];
+    }
+    if ((data[0] >> 4) == 6) {
+        return used < 6 ? 0 : 40 + (data[4] << 8 | data[5]);
+    }
+    return -1;
+}
+
+typedef struct {
+    sdp_proxy *proxy;
+    int slot;
+} reader_args;
+
+/* Reads the tunnel until the gateway is deleted or the tunnel ends. */
+static void *tunnel_reader(void *argument)
+{
+    reader_args args = *(reader_args *)argument;
+    free(argument);
+    proxy_gateway *gateway = &args.proxy->gateways[args.slot];
+    unsigned char *data = malloc(4 + 65535 + 16384);
+    int used = 0, closed = 0;
+    while (gateway->active) {
+        connection *c = lookup(gateway->tunnel);
+        if (c == NULL) {
+            closed = 1;
+            break;
+        }
+        int n = ssl_io(c, 0, data + used, 4 + 65535 + 16384 - used, 1);
+        if (n < 0) {
+            closed = 1;
+            break;
+        }
+        used += n;
+        int length;
+        while ((length = packet_length(data, used)) > 0 && length <= used) {
+            if (data[0] == 0xfa && gateway->ctrl != NULL) {
+                gateway->ctrl(gateway->id, data, length, gateway->ctrl_param);
+            }
+            memmove(data, data + length, (size_t)(used - length));
+            used -= length;
+        }
+        if (length < 0) {
+            used = 0;
+        }
+    }
+    free(data);
+    if (closed && gateway->active) {
+        gateway->active = 0;
+        proxy_log(args.proxy, "tunnel of %s closed", gateway->name);
+        if (gateway->close != NULL) {
+            gateway->close(gateway->id, gateway->close_param);
+        }
+    }
+    if (gateway->detached) {
+        /* The slot is free only once this thread no longer uses it. */
+        gateway->detached = 0;
+        gateway->has_reader = 0;
+    }
+    return NULL;
+}
+
+long long sdp_proxy_add_gateway(sdp_proxy *proxy, const char *name, const char *ip4, const char *ip6, unsigned int tunnel,
+                                vpn_ctrl_callback ctrl, void *ctrl_param, vpn_close_callback close, void *close_param)
+{
+    pthread_mutex_lock(&proxy->lock);
+    int slot = -1;
+    for (int i = 0; i < MAX_GATEWAYS; i++) {
+        if (!proxy->gateways[i].active && !proxy->gateways[i].has_reader) {
+            slot = i;
+            break;
+        }
+    }
+    if (slot < 0) {
+        pthread_mutex_unlock(&proxy->lock);
+        return -1;
+    }
+    proxy_gateway *gateway = &proxy->gateways[slot];
+    memset(gateway, 0, sizeof *gateway);
+    gateway->id = proxy->next_id++;
+    gateway->active = 1;
+    gateway->tunnel = tunnel;
+    snprintf(gateway->name, sizeof gateway->name, "%s", name);
+    gateway->ctrl = ctrl;
+    gateway->ctrl_param = ctrl_param;
+    gateway->close = close;
+    gateway->close_param = close_param;
+    reader_args *args = malloc(sizeof *args);
+    args->proxy = proxy;
+    args->slot = slot;
+    gateway->has_reader = pthread_create(&gateway->reader, NULL, tunnel_reader, args) == 0;
+    long long id = gateway->id;
+    pthread_mutex_unlock(&proxy->lock);
+    proxy_log(proxy, "gateway %lld for %s (%s %s) on tunnel %u", id, name, ip4, ip6, tunnel);
+    return id;
+}
+
+/* Stops reading the gateway's tunnel without telling of a close; the caller closes the tunnel. */
+static void remove_gateway(sdp_proxy *proxy, proxy_gateway *gateway)
+{
+    gateway->active = 0;
+    if (gateway->has_reader) {
+        if (pthread_equal(gateway->reader, pthread_self())) {
+            pthread_detach(gateway->reader);
+            gateway->detached = 1;
+        } else {
+            pthread_join(gateway->reader, NULL);
+            gateway->has_reader = 0;
+        }
+    }
+    proxy_log(proxy, "gateway %lld removed", gateway->id);
+}
+
+void sdp_proxy_del_gateway(sdp_proxy *proxy, long long id)
+{
+    for (int i = 0; i < MAX_GATEWAYS; i++) {
+        if (proxy->gateways[i].id == id && (proxy->gateways[i].active || (proxy->gateways[i].has_reader && !proxy->gateways[i].detached))) {
+            remove_gateway(proxy, &proxy->gateways[i]);
+        }
+    }
+}
+
+void sdp_proxy_reset(sdp_proxy *proxy)
+{
+    for (int i = 0; i < MAX_GATEWAYS; i++) {
+        if (proxy->gateways[i].active || (proxy->gateways[i].has_reader && !proxy->gateways[i].detached)) {
+            remove_gateway(proxy, &proxy->gateways[i]);
+        }
+    }
+    proxy->routes = proxy->excluded_routes = 0;
+}
+
+void sdp_proxy_add_route(sdp_proxy *proxy, const char *ip, const char *prefix, long long id) { proxy->routes++; proxy_log(proxy, "route %s/%s via %lld", ip, prefix, id); }
+void sdp_proxy_del_route(sdp_proxy *proxy, const char *ip, const char *prefix, long long id) { proxy->routes--; proxy_log(proxy, "no route %s/%s via %lld", ip, prefix, id); }
+void sdp_proxy_add_excluded_route(sdp_proxy *proxy, const char *ip, const char *prefix, long long id) { proxy->excluded_routes++; proxy_log(proxy, "excluded route %s/%s via %lld", ip, prefix, id); }
+void sdp_proxy_del_excluded_route(sdp_proxy *proxy, const char *ip, const char *prefix, long long id) { proxy->excluded_routes--; proxy_log(proxy, "no excluded route %s/%s via %lld", ip, prefix, id); }
+void sdp_proxy_add_dns_server(sdp_proxy *proxy, const char *ip) { proxy->dns_servers++; proxy_log(proxy, "DNS server %s", ip); }
+void sdp_proxy_add_dns_search_domain(sdp_proxy *proxy, const char *domain) { proxy->search_domains++; proxy_log(proxy, "DNS search domain %s", domain); }
+void sdp_proxy_setup_dns_rewriter(sdp_proxy *proxy, const char *servers, const char *entries) { proxy_log(proxy, "DNS rewriter %s: %s", servers, entries); }
+
+void sdp_proxy_free(sdp_proxy *proxy)
+{
+    sdp_proxy_reset(proxy);
+    pthread_mutex_destroy(&proxy->lock);
+    pthread_cond_destroy(&proxy->stopped);
+    free(proxy);
 }

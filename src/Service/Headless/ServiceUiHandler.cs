@@ -49,7 +49,7 @@ public class ServiceUiHandler : IServiceConfigHandler, IDisposable
             User = details.Username,
             Sites = details.Sites.Select(site => new SiteStatusContract
             {
-                Name = site.Name, Description = site.Description, State = site.State.ToString()
+                Name = site.Name, Description = site.Description, State = site.SiteState.ToString(), Gateway = site.Gateway
             }).ToList(),
             Suspended = Suspended || _statusProvider.Suspended,
             Error = _statusProvider.GetPendingConsumerActions().FindFirstLoginAction()?.ErrorMessage?.Message

@@ -8,16 +8,17 @@ using Shared.Utility.Json;
 namespace Shared.Client.Logic.Provider;
 
 /// <summary>
-/// Works out the sites the session should reach from its entitlement tokens: none while suspended.
-/// A change is handed out once through GetSitesOnChange.
+/// The hub of a session's sites: works out what the VPN driver is to carry from the entitlement
+/// tokens (none while suspended), and keeps the sites with the states the driver reports. A change
+/// of the sites is handed out once through GetSitesOnChange.
 /// </summary>
 public class SiteStatusProvider : ISiteStatusProvider, IDisposable
 {
     private readonly ITokenProvider _tokenProvider;
     private readonly ICertificateProvider _certificateProvider;
     private readonly object _lock = new();
-    private Sites _desiredSites = new();
-    private string _desiredSitesJson = "";
+    private Dictionary<string, SiteStatus> _sites = [];
+    private string _siteConfigJson = "";
     private bool _changed;
 
     public SiteStatusProvider(ITokenProvider tokenProvider, ICertificateProvider certificateProvider)
@@ -27,26 +28,64 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
         _tokenProvider.OnEntitlementTokensUpdated += HandleEntitlementTokensUpdatedAsync;
     }
 
+    /// <summary>
+    /// A new site config for the VPN driver.
+    /// </summary>
+    public event Action<SiteConfig>? OnSiteConfigChanged;
+
     public bool Suspended { get; set; }
+
+    public SiteConfig? SiteConfig { get; private set; }
 
     public void UpdateSiteConfig()
     {
-        var sites = Suspended
-            ? new Sites()
-            : new Sites((_tokenProvider.AuthorizationData?.Tokens ?? [])
-                .Select(token => SiteParser.CreateSite(token, SpaConfigWithMode.From(_certificateProvider.GetSpa(token)))));
-        var json = Serializer.ToJson(sites);
+        var tokens = Suspended ? [] : _tokenProvider.AuthorizationData?.Tokens ?? [];
+        var authentication = _tokenProvider.AuthenticationData;
+        var siteConfig = new SiteConfig(
+            tokens.Select(token => SiteParser.CreateSite(token, SpaConfigWithMode.From(_certificateProvider.GetSpa(token)))).ToList(),
+            _certificateProvider.VpnCertificate ?? "",
+            _certificateProvider.CaCertificate ?? "",
+            authentication?.DnsServers ?? [],
+            authentication?.DnsSearchDomains ?? [],
+            _tokenProvider.AuthorizationData?.ProxyAutoConfigUrl,
+            _tokenProvider.AuthorizationData?.ProxyAutoConfigPersist ?? false);
+        var json = Serializer.ToJson(siteConfig);
         lock (_lock)
         {
-            if (json == _desiredSitesJson)
+            if (json == _siteConfigJson)
             {
                 return;
             }
 
-            Log.Info($"Desired sites: [{string.Join(", ", sites.Select(site => site.Name))}]");
-            _desiredSites = sites;
-            _desiredSitesJson = json;
+            Log.Info($"Site config: {siteConfig}");
+            SiteConfig = siteConfig;
+            _siteConfigJson = json;
+            _sites = siteConfig.Sites.Where(site => site.Name != null)
+                .ToDictionary(site => site.Name!, site => _sites.GetValueOrDefault(site.Name!) ?? new SiteStatus { Name = site.Name });
             _changed = true;
+        }
+
+        OnSiteConfigChanged?.Invoke(siteConfig);
+    }
+
+    /// <summary>
+    /// Takes the states the VPN driver reports for the sites it carries.
+    /// </summary>
+    public void UpdateSiteStatuses(Sites reported)
+    {
+        lock (_lock)
+        {
+            foreach (var (name, status) in reported.Statuses ?? [])
+            {
+                if (!_sites.ContainsKey(name))
+                {
+                    continue;
+                }
+
+                status.Name = name;
+                _sites[name] = status;
+                _changed = true;
+            }
         }
     }
 
@@ -54,7 +93,7 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
     {
         lock (_lock)
         {
-            desiredSites = _changed ? _desiredSites : null;
+            desiredSites = _changed ? new Sites(new Dictionary<string, SiteStatus>(_sites)) : null;
             var changed = _changed;
             _changed = false;
             return changed;

@@ -80,6 +80,8 @@ public class SiteStatusContract
     public string? Description { get; set; }
 
     public string State { get; set; } = "";
+
+    public string? Gateway { get; set; }
 }
 
 /// <summary>

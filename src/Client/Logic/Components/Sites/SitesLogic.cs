@@ -29,7 +29,7 @@ public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic u
         {
             lock (_sites)
             {
-                return _sites.Any(site => site.State == SiteState.Connecting) ? LogicStatus.Working : LogicStatus.Idle;
+                return _sites.Any(site => site.SiteState == SiteState.Connecting) ? LogicStatus.Working : LogicStatus.Idle;
             }
         }
     }
@@ -46,13 +46,13 @@ public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic u
 
         lock (_sites)
         {
-            var kept = _sites.ToDictionary(site => site.Name ?? "");
             _sites.Clear();
-            _sites.AddRange(desiredSites.Select(site => kept.GetValueOrDefault(site.Name ?? "") ?? new SiteStatus
+            foreach (var (name, status) in desiredSites.Statuses ?? [])
             {
-                Name = site.Name,
-                Id = tokenProvider.GetEntitlementToken(site.Name)?.SiteInfo.Id
-            }));
+                status.Name = name;
+                status.Id ??= tokenProvider.GetEntitlementToken(name)?.SiteInfo.Id;
+                _sites.Add(status);
+            }
         }
 
         return Task.CompletedTask;
@@ -74,7 +74,7 @@ public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic u
             return null;
         }
 
-        var connected = sites.Count(site => site.State == SiteState.Connected);
+        var connected = sites.Count(site => site.SiteState == SiteState.Connected);
         return connected == 0 ? SessionLogic.ConnectedSitesStatus.None
             : connected == sites.Count ? SessionLogic.ConnectedSitesStatus.All
             : SessionLogic.ConnectedSitesStatus.Partially;
@@ -92,16 +92,8 @@ public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic u
     {
         foreach (var site in GetSites())
         {
-            if (unreachableSites.Contains(site.Name ?? ""))
-            {
-                site.State = SiteState.Unreachable;
-                site.DownSince ??= DateTimeOffset.UtcNow;
-            }
-            else if (site.State == SiteState.Unreachable)
-            {
-                site.State = SiteState.Disconnected;
-                site.DownSince = null;
-            }
+            site.Unreachable = unreachableSites.Contains(site.Name ?? "");
+            site.DownSince = site.Unreachable ? site.DownSince ?? DateTimeOffset.UtcNow : null;
         }
     }
 

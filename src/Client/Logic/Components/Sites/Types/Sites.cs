@@ -1,20 +1,24 @@
 using Shared.Client.Logic.Components.Gateway.Types;
 using Shared.Client.Spa;
+using Shared.Vpn;
 
 namespace Shared.Client.Logic.Components.Sites.Types;
 
 /// <summary>
-/// The sites the session should reach.
+/// Sites by name, each with its state.
 /// </summary>
-public class Sites : List<SiteDefinition>
+public class Sites
 {
-    public Sites()
+    public Sites() : this(new Dictionary<string, SiteStatus>())
     {
     }
 
-    public Sites(IEnumerable<SiteDefinition> sites) : base(sites)
+    public Sites(Dictionary<string, SiteStatus> statuses)
     {
+        Statuses = statuses;
     }
+
+    public Dictionary<string, SiteStatus>? Statuses { get; }
 }
 
 /// <summary>
@@ -31,6 +35,22 @@ public record SiteDefinition(
     List<string> ExcludedRoutes,
     SpaConfigWithMode SpaConfigWithMode);
 
+/// <summary>
+/// What the VPN driver is to carry: the sites, the client certificate (Base64 PKCS#12), the
+/// controller's CA (Base64 PEM) and the DNS the sites bring.
+/// </summary>
+public record SiteConfig(
+    List<SiteDefinition> Sites,
+    string ClientCertificateP12,
+    string CaCert,
+    List<string> DnsServers,
+    List<string> SearchDomains,
+    string? ProxyAutoConfigUrl,
+    bool ProxyAutoConfigPersist)
+{
+    public override string ToString() => $"Sites: [{string.Join(", ", Sites.Select(site => site.Name))}]";
+}
+
 public enum SiteState
 {
     Disconnected,
@@ -40,15 +60,34 @@ public enum SiteState
 }
 
 /// <summary>
-/// A site as the session shows it.
+/// A site's state: the driver's report of its tunnel ("disconnected", "connected" or "up"), through
+/// which gateway, and what the session knows of the site.
 /// </summary>
 public class SiteStatus
 {
-    public string? Name { get; init; }
+    public string? Name { get; set; }
     public string? Id { get; set; }
     public string? Description { get; set; }
     public int EntitlementCount { get; set; }
-    public SiteState State { get; set; }
     public string? Gateway { get; set; }
+    public string? Host { get; set; }
+    public string? Ip { get; set; }
+    public string? NatMode { get; set; }
+    public string Status { get; set; } = "disconnected";
+    public VpnErrorCode VpnErrorCode { get; set; }
+
+    /// <summary>
+    /// The gateway reports the site cannot be reached.
+    /// </summary>
+    public bool Unreachable { get; set; }
+
     public DateTimeOffset? DownSince { get; set; }
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public SiteState SiteState => Unreachable ? SiteState.Unreachable : Status switch
+    {
+        "up" => SiteState.Connected,
+        "connected" => SiteState.Connecting,
+        _ => SiteState.Disconnected
+    };
 }
