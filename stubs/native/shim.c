@@ -389,7 +389,9 @@ unsigned int shim_connect(const connect_args *args, const spa_args *spa, vpn_dri
 
     c->ssl = SSL_new(c->ctx);
     SSL_set_fd(c->ssl, c->fd);
-    const char *name = args->hostname != NULL && args->hostname[0] != '\0' ? args->hostname : args->id;
+    /* The server is known by the hostname given, else by the address connected to; id only names
+     * the connection in logs. */
+    const char *name = args->hostname != NULL && args->hostname[0] != '\0' ? args->hostname : args->ip;
     if (name != NULL && name[0] != '\0') {
         struct in6_addr address;
         int is_ip = inet_pton(AF_INET, name, &address) == 1 || inet_pton(AF_INET6, name, &address) == 1;

@@ -17,11 +17,14 @@ public sealed class SessionTests : IDisposable
         await host.ResultAsync("send-config",
             new { ProfileLink = controller.ProfileLink(ControllerHost.Provider), Username = "alice", Password = password });
 
+    /// <summary>
+    /// Signed in: connecting while the sites' tunnels come up (these sites have no gateway), or connected.
+    /// </summary>
     private static Task SignedInAsync(ServiceHost host, string user = "alice") =>
         ServiceHost.EventuallyAsync(async () =>
         {
             var status = await host.ResultAsync("get-status");
-            return (string?)status["ConnectionStatus"] == "Connected" && (string?)status["User"] == user;
+            return (string?)status["ConnectionStatus"] is "Connecting" or "Connected" && (string?)status["User"] == user;
         }, 20);
 
     private static int Count(ControllerServer controller, string path) => controller.RequestCounts.GetValueOrDefault(path);

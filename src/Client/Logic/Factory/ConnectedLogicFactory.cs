@@ -8,6 +8,7 @@ using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 
@@ -18,7 +19,7 @@ namespace Shared.Client.Logic.Factory;
 /// </summary>
 public class ConnectedLogicFactory(ITokenProvider tokenProvider, ICertificateProvider certificateProvider,
     ISystemInformationProvider systemInformationProvider, ControllerApi controllerApi, IActionCenterSession actionCenter,
-    ISettingsManager settingsManager)
+    ISettingsManager settingsManager, Func<Task<IVpnDriver>> getVpnDriverAsync)
 {
     private const int UpdateDeviceClaimsFrequencySeconds = 300;
 
@@ -28,7 +29,7 @@ public class ConnectedLogicFactory(ITokenProvider tokenProvider, ICertificatePro
     public IDeviceNetworkLogic CreateDeviceNetworkLogic(SiteStatusProvider siteStatusProvider) =>
         new DeviceNetworkLogic(tokenProvider, siteStatusProvider, systemInformationProvider);
 
-    public VpnDriverLogic CreateVpnDriverLogic(SiteStatusProvider siteStatusProvider) => new(siteStatusProvider);
+    public VpnDriverLogic CreateVpnDriverLogic(SiteStatusProvider siteStatusProvider) => new(siteStatusProvider, getVpnDriverAsync);
 
     public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData) =>
         new(actionCenter, settingsManager, controllerApi, loginData);

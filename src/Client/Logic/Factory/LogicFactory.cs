@@ -1,3 +1,4 @@
+using Microsoft.VisualStudio.Threading;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
@@ -10,6 +11,7 @@ using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider;
 using Shared.Debug;
 using Shared.Telemetry;
@@ -30,11 +32,16 @@ public class LogicFactory
     private readonly IVersionUpdateLogic _versionUpdateLogic;
     private readonly IShortcutHandler _shortcutHandler;
     private readonly int _processLoopWait;
+    private readonly AsyncLazy<IVpnDriver> _vpnDriver;
 
+    /// <summary>
+    /// The VPN driver is made once, when a session first needs it.
+    /// </summary>
     public LogicFactory(Setup setup, AppConfiguration appConfiguration, AppSettings appSettings, LogPackageHandler logPackageHandler,
         ISystemInformationProvider systemInformationProvider, IVersionUpdateLogic versionUpdateLogic, IShortcutHandler shortcutHandler,
-        int processLoopWait, Os osInformation, TelemetryBootstrapper telemetryBootstrapper)
+        Func<Task<IVpnDriver>> createVpnDriverAsync, int processLoopWait, Os osInformation, TelemetryBootstrapper telemetryBootstrapper)
     {
+        _vpnDriver = new AsyncLazy<IVpnDriver>(createVpnDriverAsync, null);
         _setup = setup;
         _appConfiguration = appConfiguration;
         _systemInformationProvider = systemInformationProvider;
@@ -93,7 +100,7 @@ public class LogicFactory
         var loginLogicFactory = new LoginLogicFactory(actionCenter, StatusProvider.AppSettings, controllerLoginApi,
             _appConfiguration.SecureStorage, settingsManager, telemetry.Signin);
         var connectedLogicFactory = new ConnectedLogicFactory(tokenProvider, certificateProvider, _systemInformationProvider,
-            controllerApi, actionCenter, settingsManager);
+            controllerApi, actionCenter, settingsManager, () => _vpnDriver.GetValueAsync());
         Log.Debug($"Creating the session of {profile.ToLogString()}.");
         return await SessionLogic.CreateAsync(actionCenter, profile, tokenProvider, deviceClaimsHandler, loginLogicFactory,
             connectedLogicFactory, _appConfiguration, _versionUpdateLogic, StatusProvider, new SessionDetailsHandler(),

@@ -1,24 +1,120 @@
 using Shared.Base.Types;
+using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Vpn;
+using Shared.Debug;
+using Shared.Vpn;
 
 namespace Shared.Client.Logic.Components.VpnDriver;
 
 /// <summary>
-/// Drives the VPN driver with the session's sites. The driver itself is joined with the gateways.
+/// Drives the VPN driver with the session's site config and hands the states it reports to the
+/// site status provider. A deployment waits for the tunnels, so it runs off the business loop.
 /// </summary>
-public class VpnDriverLogic(SiteStatusProvider siteStatusProvider) : IAsyncDisposable
+public class VpnDriverLogic : IAsyncDisposable
 {
+    private readonly SiteStatusProvider _siteStatusProvider;
+    private readonly Func<Task<IVpnDriver>> _getDriverAsync;
+    private IVpnDriver? _driver;
+    private SiteConfig? _pendingConfig;
+    private Task? _deployment;
+
+    public VpnDriverLogic(SiteStatusProvider siteStatusProvider, Func<Task<IVpnDriver>> getDriverAsync)
+    {
+        _siteStatusProvider = siteStatusProvider;
+        _getDriverAsync = getDriverAsync;
+        _pendingConfig = siteStatusProvider.SiteConfig;
+        _siteStatusProvider.OnSiteConfigChanged += HandleSiteConfigChanged;
+    }
+
     /// <summary>
     /// Seconds without traffic, as the driver reports them.
     /// </summary>
     public event Action<uint>? OnNetworkIdleStatus;
 
-    public LogicStatus Status => LogicStatus.Idle;
+    public LogicStatus Status =>
+        _pendingConfig != null || _deployment is { IsCompleted: false } || _driver?.OutOfSync == true
+            ? LogicStatus.Working
+            : LogicStatus.Idle;
 
-    public Task ProcessAsync(Time currentTime) => Task.CompletedTask;
+    public async Task ProcessAsync(Time currentTime)
+    {
+        if (_driver == null)
+        {
+            _driver = await _getDriverAsync().ConfigureAwait(false);
+            _driver.OnSiteStatusChanged += HandleSiteStatusChanged;
+            _driver.OnNetworkIdleStatus += HandleNetworkIdleStatus;
+            _driver.OnError += HandleError;
+        }
 
-    public Task LogExtraInfoAsync() => Task.CompletedTask;
+        if (_deployment is { IsCompleted: false })
+        {
+            return;
+        }
 
-    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+        if (_deployment is { IsFaulted: true })
+        {
+            Log.Error($"Deploying the sites failed: {_deployment.Exception?.GetBaseException().Message}");
+        }
+
+        var siteConfig = Interlocked.Exchange(ref _pendingConfig, null);
+        if (siteConfig == null)
+        {
+            return;
+        }
+
+        if (!_driver.Connected)
+        {
+            await _driver.ConnectAsync().ConfigureAwait(false);
+        }
+
+        var driver = _driver;
+        _deployment = siteConfig.Sites.Count == 0
+            ? driver.UnDeployAsync()
+            : Task.Run(() => driver.SynchronizeSiteConfigAsync(siteConfig));
+    }
+
+    public Task LogExtraInfoAsync()
+    {
+        Log.Info($"VPN driver '{_driver?.DriverName}': connected {_driver?.Connected}, out of sync {_driver?.OutOfSync}.");
+        return Task.CompletedTask;
+    }
+
+    private void HandleSiteConfigChanged(SiteConfig siteConfig)
+    {
+        _pendingConfig = siteConfig;
+    }
+
+    private void HandleSiteStatusChanged(Sites.Types.Sites sites, string? ip4, string? ip6)
+    {
+        _siteStatusProvider.UpdateSiteStatuses(sites);
+    }
+
+    private void HandleNetworkIdleStatus(uint secondsIdle)
+    {
+        OnNetworkIdleStatus?.Invoke(secondsIdle);
+    }
+
+    private void HandleError(VpnErrorCode errorCode, string? message)
+    {
+        Log.Error($"VPN driver error {errorCode}: {message}");
+    }
+
+    /// <summary>
+    /// Tears the session's tunnels down.
+    /// </summary>
+    public async ValueTask DisposeAsync()
+    {
+        _siteStatusProvider.OnSiteConfigChanged -= HandleSiteConfigChanged;
+        if (_driver == null)
+        {
+            return;
+        }
+
+        _driver.OnSiteStatusChanged -= HandleSiteStatusChanged;
+        _driver.OnNetworkIdleStatus -= HandleNetworkIdleStatus;
+        _driver.OnError -= HandleError;
+        await _driver.UnDeployAsync().ConfigureAwait(false);
+    }
 }

@@ -1,0 +1,23 @@
+using GatewayStandIn;
+
+// Usage: gateway-stand-in CONTROLLER-DATA-DIRECTORY PORT
+// Serves tunnels with a certificate from the controller's CA. Lines on standard input push to the
+// connected clients: "routes 10.1.2.0/24 ...", "health TOTAL UNHEALTHY", "drop".
+await using var gateway = GatewayServer.Start(args[0], int.Parse(args[1]));
+Console.WriteLine($"Gateway on 127.0.0.1:{gateway.Port}");
+while (Console.ReadLine() is { } line)
+{
+    var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    switch (words.FirstOrDefault())
+    {
+        case "routes":
+            await gateway.PushAsync(GatewayServer.Routes, Packets.Routes(words.Skip(1)));
+            break;
+        case "health":
+            await gateway.PushAsync(GatewayServer.AppHealth, Packets.AppHealth(uint.Parse(words[1]), uint.Parse(words[2])));
+            break;
+        case "drop":
+            gateway.DropConnections();
+            break;
+    }
+}
