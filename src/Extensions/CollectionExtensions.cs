@@ -30,6 +30,11 @@ public static class CollectionExtensions
     public static string ToArrayString<T>(this IEnumerable<T>? items) => items == null ? "" : string.Join(", ", items);
 
     /// <summary>
+    /// The items quoted and joined by ", ": 'a', 'b'.
+    /// </summary>
+    public static string ToQuotedArrayString(this IEnumerable<string?> items) => string.Join(", ", items.Select(item => $"'{item}'"));
+
+    /// <summary>
     /// Awaits each handler in turn; no handler does nothing.
     /// </summary>
     public static async Task InvokeAsync(this Func<Task>? handlers)

@@ -24,12 +24,14 @@ public sealed class GatewayServer : IAsyncDisposable
     private readonly TcpListener _listener;
     private readonly CancellationTokenSource _stop = new();
     private readonly ConcurrentDictionary<GatewayConnection, bool> _connections = new();
+    private readonly ControlChannel _controlChannel;
     private readonly Task _accepting;
 
     private GatewayServer(CertificateAuthority ca, int port)
     {
         _ca = ca;
         _certificate = ca.IssueServerCertificate();
+        _controlChannel = new ControlChannel(ca);
         _listener = new TcpListener(IPAddress.Loopback, port);
         _listener.Start();
         Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
@@ -44,6 +46,17 @@ public sealed class GatewayServer : IAsyncDisposable
     public ConcurrentQueue<(byte Subtype, byte[] Payload)> Received { get; } = new();
 
     public int ConnectionCount => _connections.Count;
+
+    /// <summary>
+    /// The users whose control channel login was accepted, in order.
+    /// </summary>
+    public ConcurrentQueue<string> Logins => _controlChannel.Logins;
+
+    /// <summary>
+    /// Calls a method of every client's control channel (a JSON-RPC notification).
+    /// </summary>
+    public Task PushMethodAsync(string method, System.Text.Json.Nodes.JsonNode parameters) =>
+        PushAsync(JsonRpc, ControlChannel.Notification(method, parameters));
 
     /// <summary>
     /// A gateway whose certificate comes from the CA in the controller's data directory.
@@ -106,7 +119,7 @@ public sealed class GatewayServer : IAsyncDisposable
             Console.WriteLine($"Client '{ssl.RemoteCertificate?.Subject}' connected.");
             connection = new GatewayConnection(ssl, client);
             _connections[connection] = true;
-            await connection.RunAsync(Received, _stop.Token).ConfigureAwait(false);
+            await connection.RunAsync(Received, _controlChannel, _stop.Token).ConfigureAwait(false);
         }
         catch (Exception e) when (e is IOException or System.Security.Authentication.AuthenticationException or ObjectDisposedException)
         {
@@ -161,7 +174,7 @@ public sealed class GatewayConnection(SslStream ssl, TcpClient client) : IDispos
     private static readonly TimeSpan PingInterval = TimeSpan.FromSeconds(10);
     private readonly SemaphoreSlim _writeLock = new(1, 1);
 
-    public async Task RunAsync(ConcurrentQueue<(byte, byte[])> received, CancellationToken stop)
+    public async Task RunAsync(ConcurrentQueue<(byte, byte[])> received, ControlChannel controlChannel, CancellationToken stop)
     {
         var buffer = new byte[70000];
         var used = 0;
@@ -205,6 +218,10 @@ public sealed class GatewayConnection(SslStream ssl, TcpClient client) : IDispos
                 if (buffer[1] == GatewayServer.Ping)
                 {
                     await SendAsync(GatewayServer.Pong, payload).ConfigureAwait(false);
+                }
+                else if (buffer[1] == GatewayServer.JsonRpc && controlChannel.Answer(payload) is { } answer)
+                {
+                    await SendAsync(GatewayServer.JsonRpc, answer).ConfigureAwait(false);
                 }
 
                 Array.Copy(buffer, length, buffer, 0, used - length);

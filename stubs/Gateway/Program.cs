@@ -2,7 +2,8 @@ using GatewayStandIn;
 
 // Usage: gateway-stand-in CONTROLLER-DATA-DIRECTORY PORT
 // Serves tunnels with a certificate from the controller's CA. Lines on standard input push to the
-// connected clients: "routes 10.1.2.0/24 ...", "health TOTAL UNHEALTHY", "drop".
+// connected clients: "routes 10.1.2.0/24 ...", "excluded 10.1.3.0/24 ...", "health TOTAL UNHEALTHY",
+// "push METHOD JSON-PARAMS" (a control channel notification) and "drop".
 await using var gateway = GatewayServer.Start(args[0], int.Parse(args[1]));
 Console.WriteLine($"Gateway on 127.0.0.1:{gateway.Port}");
 while (Console.ReadLine() is { } line)
@@ -12,6 +13,12 @@ while (Console.ReadLine() is { } line)
     {
         case "routes":
             await gateway.PushAsync(GatewayServer.Routes, Packets.Routes(words.Skip(1)));
+            break;
+        case "excluded":
+            await gateway.PushAsync(GatewayServer.ExcludedRoutes, Packets.Routes(words.Skip(1)));
+            break;
+        case "push":
+            await gateway.PushMethodAsync(words[1], System.Text.Json.Nodes.JsonNode.Parse(string.Join(' ', words.Skip(2)))!);
             break;
         case "health":
             await gateway.PushAsync(GatewayServer.AppHealth, Packets.AppHealth(uint.Parse(words[1]), uint.Parse(words[2])));

@@ -12,28 +12,53 @@ public sealed class SiteTests : IDisposable
 
     public void Dispose() => Directory.Delete(_controllerData, true);
 
-    [Fact]
-    public async Task AnEntitledSiteIsConnectedThroughItsGatewayAndRemoveConfigClosesTheTunnel()
-    {
-        await using var gateway = GatewayServer.Start(_controllerData);
-        await using var controller = await ControllerHost.StartAsync(_controllerData, c =>
+    private static Task<ControllerStandIn.ControllerServer> StartControllerAsync(string data, GatewayServer gateway) =>
+        ControllerHost.StartAsync(data, c =>
             c.Sites[0]["gateways"] = new JsonArray(new JsonObject
             {
                 ["name"] = "gateway-a", ["host"] = $"127.0.0.1:{gateway.Port}", ["vpn_protocol"] = "Tcp", ["weight"] = 100
             }));
-        await using var host = new ServiceHost();
 
+    private static async Task ConnectAsync(ServiceHost host, ControllerStandIn.ControllerServer controller, GatewayServer gateway)
+    {
         await host.ResultAsync("send-config",
             new { ProfileLink = controller.ProfileLink(ControllerHost.Provider), Username = "alice", Password = "alice-password" });
-
         await ServiceHost.EventuallyAsync(async () =>
         {
             var sites = (await host.ResultAsync("get-status"))["Sites"]!.AsArray();
             return sites.Count == 1 && (string?)sites[0]!["State"] == "Connected" && (string?)sites[0]!["Gateway"] == "gateway-a";
         }, 20);
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Logins.Contains("alice")), 20);
+    }
+
+    [Fact]
+    public async Task AnEntitledSiteIsConnectedThroughItsGatewayAndRemoveConfigClosesTheTunnel()
+    {
+        await using var gateway = GatewayServer.Start(_controllerData);
+        await using var controller = await StartControllerAsync(_controllerData, gateway);
+        await using var host = new ServiceHost();
+
+        await ConnectAsync(host, controller, gateway);
         Assert.Equal(1, gateway.ConnectionCount);
 
         await host.ResultAsync("remove-config");
         await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.ConnectionCount == 0), 15);
+    }
+
+    [Fact]
+    public async Task WhatTheGatewayPushesReachesItsEffect()
+    {
+        await using var gateway = GatewayServer.Start(_controllerData);
+        await using var controller = await StartControllerAsync(_controllerData, gateway);
+        await using var host = new ServiceHost();
+        await ConnectAsync(host, controller, gateway);
+
+        await gateway.PushMethodAsync("display-message", new JsonObject { ["message"] = "Update your browser.", ["actionIdentifier"] = "a1" });
+        await gateway.PushMethodAsync("send-logs", new JsonObject { ["id"] = "log-1", ["hostname"] = "127.0.0.1" });
+
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(host.StatusProvider.GetPendingConsumerActions()
+            .OfType<Shared.Client.Logic.Components.Ui.ProviderActions.RemedyAction>()
+            .Any(action => action.Remedy.Message == "Update your browser.")));
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(File.Exists(Path.Combine(controller.LogsDirectory, "log-1.zip"))), 20);
     }
 }

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Cryptography;
 using Shared.Debug;
@@ -14,7 +15,7 @@ namespace Shared.Client.DeviceClaims;
 /// SHA-256 matches the checksum the controller gave.
 /// </summary>
 public class DeviceClaimsHandler(ISystemInformationProvider systemInformationProvider, ISettingsManager settingsManager)
-    : IDeviceClaimsHandler
+    : IDeviceClaimsHandler, IDeviceClaimsTokenConsumer
 {
     private const string RunScriptCommand = "runScript";
     private static readonly TimeSpan ScriptTimeout = TimeSpan.FromSeconds(30);
@@ -25,6 +26,8 @@ public class DeviceClaimsHandler(ISystemInformationProvider systemInformationPro
     /// The claims the controller has are out of date.
     /// </summary>
     public event Action? DeviceClaimsNeedUpdate;
+
+    public event Action<DeviceClaimsToken?>? DeviceClaimsUpdated;
 
     public void CleanUp()
     {
@@ -68,6 +71,7 @@ public class DeviceClaimsHandler(ISystemInformationProvider systemInformationPro
         }
 
         DeviceClaimsToken = new DeviceClaimsToken(claims);
+        DeviceClaimsUpdated?.Invoke(DeviceClaimsToken);
     }
 
     private async Task<List<(string, string)>> RunScriptsAsync(List<OnDemandClaimContract> scripts,

@@ -26,6 +26,31 @@ public class SiteInfo
     public string? SpaKey { get; set; }
     public string? SpaKeyName { get; set; }
     public int? ApiVersion { get; set; }
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public OtelCollector OtelCollector { get; } = new();
+}
+
+/// <summary>
+/// The collector a site's gateway relays traces to, as the gateway last told it.
+/// </summary>
+public class OtelCollector
+{
+    public Shared.Client.Logic.Components.ControlChannel.Types.OtelCollectorEndpoint? Endpoint { get; private set; }
+
+    /// <summary>
+    /// Takes the endpoint; false when it is the one already known.
+    /// </summary>
+    public bool IsUpdated(Shared.Client.Logic.Components.ControlChannel.Types.OtelCollectorEndpoint endpoint)
+    {
+        if (Endpoint?.ToString() == endpoint.ToString())
+        {
+            return false;
+        }
+
+        Endpoint = endpoint;
+        return true;
+    }
 }
 
 public enum VpnProtocol

@@ -1,13 +1,16 @@
+using System.Text;
 using Shared.Base.Stream.Interfaces;
 using StreamJsonRpc;
 
 namespace Shared.Utility.Rpc;
 
 /// <summary>
-/// A duplex stream over an ICommunication, so StreamJsonRpc can speak newline-delimited JSON on it.
-/// A lost connection reads as the end of the stream.
+/// A duplex stream over an ICommunication, or over the messages of an ITextMessageCommunication, so
+/// StreamJsonRpc can speak newline-delimited JSON on it. A lost connection reads as the end of the
+/// stream.
 /// </summary>
-public sealed class CommunicationStream(ICommunication communication) : System.IO.Stream
+public sealed class CommunicationStream(Func<Task<byte[]>> receiveAsync, Func<byte[], Task> sendAsync, IDisposable communication)
+    : System.IO.Stream
 {
     private byte[] _pending = [];
     private int _pendingOffset;
@@ -15,9 +18,18 @@ public sealed class CommunicationStream(ICommunication communication) : System.I
     /// <summary>
     /// Starts a JSON-RPC connection with the target's methods on the communication.
     /// </summary>
-    public static JsonRpc Attach(ICommunication communication, object target, JsonRpcTargetOptions? options = null)
+    public static JsonRpc Attach(ICommunication communication, object target, JsonRpcTargetOptions? options = null) =>
+        Attach(new CommunicationStream(communication.ReadAsync, communication.SendAsync, communication), target, options);
+
+    /// <summary>
+    /// Each message is one line of the stream.
+    /// </summary>
+    public static JsonRpc Attach(ITextMessageCommunication communication, object target, JsonRpcTargetOptions? options = null) =>
+        Attach(new CommunicationStream(async () => Encoding.UTF8.GetBytes(await communication.ReadMessageAsync().ConfigureAwait(false) + "\n"),
+            bytes => communication.SendMessageAsync(Encoding.UTF8.GetString(bytes)), communication), target, options);
+
+    private static JsonRpc Attach(CommunicationStream stream, object target, JsonRpcTargetOptions? options)
     {
-        var stream = new CommunicationStream(communication);
         var jsonRpc = new JsonRpc(new NewLineDelimitedMessageHandler(stream, stream, new SystemTextJsonFormatter()));
         jsonRpc.AddLocalRpcTarget(target, options);
         jsonRpc.StartListening();
@@ -30,7 +42,7 @@ public sealed class CommunicationStream(ICommunication communication) : System.I
         {
             try
             {
-                _pending = await communication.ReadAsync().WaitAsync(cancellationToken).ConfigureAwait(false);
+                _pending = await receiveAsync().WaitAsync(cancellationToken).ConfigureAwait(false);
                 _pendingOffset = 0;
             }
             catch (IOException)
@@ -53,13 +65,14 @@ public sealed class CommunicationStream(ICommunication communication) : System.I
 
     public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
     {
-        await communication.SendAsync(buffer.ToArray()).ConfigureAwait(false);
+        await sendAsync(buffer.ToArray()).ConfigureAwait(false);
     }
 
     public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) =>
         WriteAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
 
-    public override void Write(byte[] buffer, int offset, int count) => communication.Send(buffer[offset..(offset + count)]);
+    public override void Write(byte[] buffer, int offset, int count) =>
+        sendAsync(buffer[offset..(offset + count)]).GetAwaiter().GetResult();
 
     public override void Flush()
     {

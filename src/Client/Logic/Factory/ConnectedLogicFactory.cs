@@ -11,6 +11,8 @@ using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Logic.Components.Gateway.Factory;
+using Shared.Debug;
 
 namespace Shared.Client.Logic.Factory;
 
@@ -19,8 +21,11 @@ namespace Shared.Client.Logic.Factory;
 /// </summary>
 public class ConnectedLogicFactory(ITokenProvider tokenProvider, ICertificateProvider certificateProvider,
     ISystemInformationProvider systemInformationProvider, ControllerApi controllerApi, IActionCenterSession actionCenter,
-    ISettingsManager settingsManager, Func<Task<IVpnDriver>> getVpnDriverAsync)
+    ISettingsManager settingsManager, Func<Task<IVpnDriver>> getVpnDriverAsync, IDeviceClaimsTokenConsumer deviceClaimsTokenConsumer,
+    LogPackageHandler logPackageHandler)
 {
+    private readonly ClientAppSource _clientAppSource = new();
+
     private const int UpdateDeviceClaimsFrequencySeconds = 300;
 
     public Task<SiteStatusProvider> CreateSiteStatusProviderAsync(LoginData loginData) =>
@@ -34,8 +39,19 @@ public class ConnectedLogicFactory(ITokenProvider tokenProvider, ICertificatePro
     public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData) =>
         new(actionCenter, settingsManager, controllerApi, loginData);
 
+    /// <summary>
+    /// The sites reach their gateways' control channels through the VPN driver that carries their
+    /// tunnels; it exists by the time a tunnel is up.
+    /// </summary>
     public SitesLogic CreateSitesLogic(ITokenProvider sessionTokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic,
-        SiteStatusProvider siteStatusProvider) => new(sessionTokenProvider, userActionLifeCycleLogic, siteStatusProvider);
+        SiteStatusProvider siteStatusProvider)
+    {
+        var controlChannels = new VpnDriverControlChannelFactory(() =>
+            (IVpnDriverControlChannelCommunication)getVpnDriverAsync().GetAwaiter().GetResult());
+        var gatewayLogicFactory = new GatewayLogicFactory(controlChannels, sessionTokenProvider, deviceClaimsTokenConsumer,
+            siteStatusProvider, userActionLifeCycleLogic, logPackageHandler);
+        return new SitesLogic(sessionTokenProvider, userActionLifeCycleLogic, siteStatusProvider, gatewayLogicFactory, _clientAppSource);
+    }
 
     public ClientAppLogic CreateClientAppLogic(ITokenProvider sessionTokenProvider, SitesLogic sitesLogic,
         UserActionLifeCycleLogic userActionLifeCycleLogic) => new(sessionTokenProvider, sitesLogic, userActionLifeCycleLogic);

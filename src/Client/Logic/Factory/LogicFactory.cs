@@ -33,6 +33,7 @@ public class LogicFactory
     private readonly IShortcutHandler _shortcutHandler;
     private readonly int _processLoopWait;
     private readonly AsyncLazy<IVpnDriver> _vpnDriver;
+    private readonly LogPackageHandler _logPackageHandler;
 
     /// <summary>
     /// The VPN driver is made once, when a session first needs it.
@@ -42,6 +43,7 @@ public class LogicFactory
         Func<Task<IVpnDriver>> createVpnDriverAsync, int processLoopWait, Os osInformation, TelemetryBootstrapper telemetryBootstrapper)
     {
         _vpnDriver = new AsyncLazy<IVpnDriver>(createVpnDriverAsync, null);
+        _logPackageHandler = logPackageHandler;
         _setup = setup;
         _appConfiguration = appConfiguration;
         _systemInformationProvider = systemInformationProvider;
@@ -100,7 +102,7 @@ public class LogicFactory
         var loginLogicFactory = new LoginLogicFactory(actionCenter, StatusProvider.AppSettings, controllerLoginApi,
             _appConfiguration.SecureStorage, settingsManager, telemetry.Signin);
         var connectedLogicFactory = new ConnectedLogicFactory(tokenProvider, certificateProvider, _systemInformationProvider,
-            controllerApi, actionCenter, settingsManager, () => _vpnDriver.GetValueAsync());
+            controllerApi, actionCenter, settingsManager, () => _vpnDriver.GetValueAsync(), deviceClaimsHandler, _logPackageHandler);
         Log.Debug($"Creating the session of {profile.ToLogString()}.");
         return await SessionLogic.CreateAsync(actionCenter, profile, tokenProvider, deviceClaimsHandler, loginLogicFactory,
             connectedLogicFactory, _appConfiguration, _versionUpdateLogic, StatusProvider, new SessionDetailsHandler(),

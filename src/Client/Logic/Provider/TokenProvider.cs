@@ -1,3 +1,4 @@
+using Shared.Base.Threading;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Debug;
@@ -58,17 +59,7 @@ public class TokenProvider : ITokenProvider
             var handlers = OnEntitlementTokensUpdated;
             if (handlers != null)
             {
-                _ = Task.Run(async () =>
-                {
-                    try
-                    {
-                        await AsyncEvent.InvokeAsync(handlers, value).ConfigureAwait(false);
-                    }
-                    catch (Exception e)
-                    {
-                        Log.Error($"Handling new entitlement tokens failed: {e}");
-                    }
-                });
+                BackgroundTask.Run(() => AsyncEvent.InvokeAsync(handlers, value), "Handling new entitlement tokens");
             }
         }
     }
@@ -88,6 +79,48 @@ public class TokenProvider : ITokenProvider
     }
 
     public TokenValidity EntitlementTokensValidity { get; set; }
+
+    public (string DebugName, string Id, string Hostname, string? FilePath)? SendLogs { get; set; }
+
+    public bool RefreshClaimsToken(string? tokenId)
+    {
+        if (tokenId == null || _claimsToken?.Info.TokenId != tokenId)
+        {
+            return false;
+        }
+
+        ClaimsTokenValidity = TokenValidity.Expiring;
+        return true;
+    }
+
+    /// <summary>
+    /// An expiring token is renewed by the controller loop; one with no time left is dropped first.
+    /// </summary>
+    public bool UpdateTokenId(string? tokenId, int timeLeft)
+    {
+        var validity = timeLeft <= 0 ? TokenValidity.Expired : TokenValidity.Expiring;
+        if (tokenId != null && _claimsToken?.Info.TokenId == tokenId)
+        {
+            ClaimsTokenValidity = validity;
+            return true;
+        }
+
+        if (tokenId != null && _authorizationData?.Tokens.Any(token => token.TokenInfo.TokenId == tokenId) == true)
+        {
+            EntitlementTokensValidity = validity;
+            return true;
+        }
+
+        return false;
+    }
+
+    /// <summary>
+    /// Tells of the entitlement tokens again, so the sites follow the new gateways.
+    /// </summary>
+    public void GatewaysUpdated()
+    {
+        AuthorizationData = _authorizationData;
+    }
 
     public EntitlementToken? GetEntitlementToken(string? siteName) =>
         _authorizationData?.Tokens.FirstOrDefault(token => token.SiteInfo.Name == siteName);

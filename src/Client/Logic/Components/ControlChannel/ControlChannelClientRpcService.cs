@@ -178,12 +178,12 @@ public class ControlChannelClientRpcService(IControlChannelRemedyEvents receiver
 		}
 		catch (NotImplementedException)
 		{
-			throw new RemoteInvocationException("Log collection is not supported on this Client.", (int)LogGatheringErrorCodes.LogGatheringNotSupportedOnClient);
+			throw new LocalRpcException("Log collection is not supported on this Client.") { ErrorCode = (int)LogGatheringErrorCodes.LogGatheringNotSupportedOnClient };
 		}
 		catch (Exception e)
 		{
 			Log.Error("Failed to collect logs. " + e);
-			throw new RemoteInvocationException("Failed to collect logs. " + e.Message, (int)LogGatheringErrorCodes.GenericErrorOnClient);
+			throw new LocalRpcException("Failed to collect logs. " + e.Message) { ErrorCode = (int)LogGatheringErrorCodes.GenericErrorOnClient };
 		}
 	}
 
@@ -209,7 +209,7 @@ public class ControlChannelClientRpcService(IControlChannelRemedyEvents receiver
 		}
 
 		Log.Warn("Failed to convert control channel contract.");
-		throw new RemoteInvocationException("Invalid request", (int)RequestErrors.InvalidRequest);
+		throw new LocalRpcException("Invalid request") { ErrorCode = (int)RequestErrors.InvalidRequest };
 	}
 
 }

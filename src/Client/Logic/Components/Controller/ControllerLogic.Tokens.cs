@@ -94,6 +94,14 @@ public partial class ControllerLogic
             _updateDeviceClaimsRetryTimer.Start(currentTime);
             await _controllerApi.StartScheduledDeviceClaimUpdateAsync().ConfigureAwait(false);
         }
+
+        // A log package a gateway asked for goes to the controller once.
+        if (_tokenProvider.SendLogs is { FilePath: not null } sendLogs)
+        {
+            _tokenProvider.SendLogs = null;
+            await _controllerApi.UploadLogsAsync(sendLogs.Id, sendLogs.Hostname, sendLogs.FilePath).ConfigureAwait(false);
+            Log.Info($"Log package '{sendLogs.Id}' asked for by '{sendLogs.DebugName}' uploaded.");
+        }
     }
 
     /// <summary>

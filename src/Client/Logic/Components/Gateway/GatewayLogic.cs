@@ -511,7 +511,7 @@ namespace Shared.Client.Logic.Components.Gateway
         /// be built, so the caller clears Login. Continue while the reply is pending. Failed when
         /// the gateway rejects the login.
         /// </summary>
-        private ProcessResult HandleLoginRequest([NotNull] IControlChannelClient controlChannelClient)
+        private ProcessResult HandleLoginRequest([JetBrains.Annotations.NotNull] IControlChannelClient controlChannelClient)
         {
             var tokenInfo = _tokenProvider.GetEntitlementToken(_siteId)?.TokenInfo;
             
@@ -592,7 +592,7 @@ namespace Shared.Client.Logic.Components.Gateway
         /// <summary>
         /// Aborted when there is no token to send at all.
         /// </summary>
-        private ProcessResult HandleUpdateTokensRequest([NotNull] IControlChannelClient controlChannelClient)
+        private ProcessResult HandleUpdateTokensRequest([JetBrains.Annotations.NotNull] IControlChannelClient controlChannelClient)
         {
             if (_updateTokensRequestHandler == null)
             {

@@ -1,3 +1,4 @@
+using Shared.Base.Threading;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Ui;
@@ -121,17 +122,7 @@ public class SessionCollectionLogic : IAsyncDisposable
         }
 
         _sessionCollection.CurrentSessionLogic = null;
-        _ = Task.Run(async () =>
-        {
-            try
-            {
-                await EndSessionAsync(session).ConfigureAwait(false);
-            }
-            catch (Exception e)
-            {
-                Log.Error($"Ending the session of {session.Profile.ToLogString()} failed: {e}");
-            }
-        });
+        BackgroundTask.Run(() => EndSessionAsync(session), $"Ending the session of {session.Profile.ToLogString()}");
     }
 
     /// <summary>

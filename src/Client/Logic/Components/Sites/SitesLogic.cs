@@ -1,4 +1,6 @@
 using Shared.Base.Types;
+using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.Gateway.Interfaces;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.UserAction;
@@ -13,10 +15,16 @@ namespace Shared.Client.Logic.Components.Sites;
 /// Keeps the session's sites in step with the desired ones and knows each one's state. New
 /// entitlements arrive off the business loop, so the list is locked.
 /// </summary>
-public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider)
+public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider,
+    IGatewayLogicFactory gatewayLogicFactory, ClientAppSource clientAppSource)
     : IAsyncDisposable
 {
     private readonly List<SiteStatus> _sites = [];
+
+    /// <summary>
+    /// The control channel of each site whose tunnel is up, by site name.
+    /// </summary>
+    private readonly Dictionary<string, IGatewayLogic> _gatewayLogics = [];
 
     /// <summary>
     /// Asks whether the session fails over when no site can be reached.
@@ -35,15 +43,26 @@ public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic u
     }
 
     /// <summary>
-    /// A changed set replaces the sites; sites kept keep their state.
+    /// A changed set replaces the sites. A site whose tunnel is up gets its gateway's control
+    /// channel; the channels of the others end. Each pass runs the channels.
     /// </summary>
     public Task SynchronizeSitesAsync(Types.Sites? desiredSites, bool changed, Time currentTime)
     {
-        if (!changed || desiredSites == null)
+        if (changed && desiredSites != null)
         {
-            return Task.CompletedTask;
+            ReplaceSites(desiredSites);
         }
 
+        foreach (var gatewayLogic in _gatewayLogics.Values)
+        {
+            gatewayLogic.Process(currentTime);
+        }
+
+        return Task.CompletedTask;
+    }
+
+    private void ReplaceSites(Types.Sites desiredSites)
+    {
         lock (_sites)
         {
             _sites.Clear();
@@ -55,7 +74,24 @@ public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic u
             }
         }
 
-        return Task.CompletedTask;
+        foreach (var (name, gatewayLogic) in _gatewayLogics.ToList())
+        {
+            var site = _sites.Find(s => s.Name == name);
+            if (site?.SiteState != SiteState.Connected || site.Gateway != gatewayLogic.GatewayName)
+            {
+                gatewayLogic.Dispose();
+                _gatewayLogics.Remove(name);
+            }
+        }
+
+        foreach (var site in _sites.Where(s => s.SiteState == SiteState.Connected && s.Gateway != null && !_gatewayLogics.ContainsKey(s.Name!)))
+        {
+            var gatewayLogic = gatewayLogicFactory.CreateGatewayLogic(site.Name!, site.Gateway!, $"{site.Name}/{site.Gateway}", clientAppSource);
+            if (gatewayLogic != null)
+            {
+                _gatewayLogics[site.Name!] = gatewayLogic;
+            }
+        }
     }
 
     public List<SiteStatus> GetSites()
@@ -95,6 +131,12 @@ public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic u
             site.Unreachable = unreachableSites.Contains(site.Name ?? "");
             site.DownSince = site.Unreachable ? site.DownSince ?? DateTimeOffset.UtcNow : null;
         }
+
+        var unreachable = GetSites().Where(site => site.Unreachable).Select(site => new SiteIdentifier(site.Name, site.Id)).ToList();
+        foreach (var gatewayLogic in _gatewayLogics.Values)
+        {
+            gatewayLogic.NotifySitesUnreachableUpdated(unreachable);
+        }
     }
 
     /// <summary>
@@ -110,6 +152,12 @@ public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic u
 
     public ValueTask DisposeAsync()
     {
+        foreach (var gatewayLogic in _gatewayLogics.Values)
+        {
+            gatewayLogic.Dispose();
+        }
+
+        _gatewayLogics.Clear();
         lock (_sites)
         {
             _sites.Clear();

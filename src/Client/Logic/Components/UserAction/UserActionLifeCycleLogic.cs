@@ -19,7 +19,7 @@ namespace Shared.Client.Logic.Components.UserAction;
 /// the user's answers. An action waits for its answer off the business loop.
 /// </summary>
 public class UserActionLifeCycleLogic(IActionCenterSession actionCenter, ISettingsManager settingsManager,
-    IControllerApi controllerApi, LoginData loginData) : IAsyncDisposable
+    IControllerApi controllerApi, LoginData loginData) : IRemedyConsumer, IAsyncDisposable
 {
     private static readonly TimeSpan OtpTimeout = TimeSpan.FromMinutes(5);
     private readonly List<(IAction Action, Task Answer)> _shown = [];
@@ -47,6 +47,20 @@ public class UserActionLifeCycleLogic(IActionCenterSession actionCenter, ISettin
         lock (_shown)
         {
             _shown.Add((action, Task.Run(() => AnswerAsync(action, consumable))));
+        }
+
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// A gateway's remedy becomes an action the user answers.
+    /// </summary>
+    public Task ConsumeAsync(Remedy remedy, ConsumableProperties properties)
+    {
+        var action = new RemedyAction(remedy);
+        lock (_shown)
+        {
+            _shown.Add((action, Task.Run(() => AnswerAsync(action, null))));
         }
 
         return Task.CompletedTask;
@@ -110,7 +124,7 @@ public class UserActionLifeCycleLogic(IActionCenterSession actionCenter, ISettin
         }
     }
 
-    private async Task AnswerAsync(IAction action, IConsumable consumable)
+    private async Task AnswerAsync(IAction action, IConsumable? consumable)
     {
         try
         {

@@ -50,6 +50,35 @@ public interface ITokenProvider
     event Func<AuthorizationData?, Task>? OnEntitlementTokensUpdated;
     EntitlementToken? GetEntitlementToken(string? siteName);
     void CleanUp();
+
+    /// <summary>
+    /// The claims token with this id is to be refreshed; false when it is not the current one.
+    /// </summary>
+    bool RefreshClaimsToken(string? tokenId);
+
+    /// <summary>
+    /// The token with this id expires in timeLeft seconds (0: now); false when no token has the id.
+    /// </summary>
+    bool UpdateTokenId(string? tokenId, int timeLeft);
+
+    /// <summary>
+    /// A site's gateway list changed in its entitlement token.
+    /// </summary>
+    void GatewaysUpdated();
+
+    /// <summary>
+    /// A log package a gateway asked for, waiting to be uploaded to the controller.
+    /// </summary>
+    (string DebugName, string Id, string Hostname, string? FilePath)? SendLogs { get; set; }
+}
+
+/// <summary>
+/// The device's claims as the gateways get them.
+/// </summary>
+public interface IDeviceClaimsTokenConsumer
+{
+    DeviceClaimsToken? DeviceClaimsToken { get; }
+    event Action<DeviceClaimsToken?>? DeviceClaimsUpdated;
 }
 
 /// <summary>

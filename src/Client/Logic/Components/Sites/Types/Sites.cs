@@ -51,6 +51,11 @@ public record SiteConfig(
     public override string ToString() => $"Sites: [{string.Join(", ", Sites.Select(site => site.Name))}]";
 }
 
+/// <summary>
+/// A site as the gateway knows it.
+/// </summary>
+public record SiteIdentifier(string? Name, string? Id);
+
 public enum SiteState
 {
     Disconnected,

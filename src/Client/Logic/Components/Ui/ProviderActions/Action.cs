@@ -188,6 +188,24 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
     }
 
     /// <summary>
+    /// What a gateway asks the user to do for access: read a message, give a reason, a one-time
+    /// password or the password again.
+    /// </summary>
+    public class RemedyAction : Action
+    {
+        public RemedyAction(UserAction.Types.Remedy remedy)
+        {
+            Remedy = remedy;
+            if (remedy.GroupId != null)
+            {
+                GroupIds.Add(remedy.GroupId);
+            }
+        }
+
+        public UserAction.Types.Remedy Remedy { get; }
+    }
+
+    /// <summary>
     /// The user renews the sign-in through the web; Done tells the session it may go on.
     /// </summary>
     public class TokenRenewalAction(System.Action onDone) : Action

@@ -5,8 +5,50 @@ namespace Shared.Client.Logic.Components.UserAction.Types;
 /// </summary>
 public class RemedyProperties
 {
+    public RemedyProperties()
+    {
+    }
+
+    public RemedyProperties(string? claimSuffix, Guid providerId, string? name)
+    {
+        ClaimSuffix = claimSuffix;
+        ProviderId = providerId;
+        Name = name;
+    }
+
     public string? ClaimSuffix { get; init; }
     public Guid ProviderId { get; init; }
+
+    /// <summary>
+    /// What the user is told the remedy is for.
+    /// </summary>
+    public string? Name { get; init; }
+}
+
+/// <summary>
+/// What a gateway asks the user to do for access: its message, the action it answers and the group
+/// of alternatives it belongs to.
+/// </summary>
+public abstract record Remedy(string? Message, string? ActionIdentifier, string? GroupId);
+
+public record RemedyDisplayMessage(string? Message, string? ActionIdentifier, string? GroupId = null)
+    : Remedy(Message, ActionIdentifier, GroupId);
+
+public record RemedyOtp(string? Message, RemedyProperties Properties, string? ActionIdentifier, string? GroupId = null)
+    : Remedy(Message, ActionIdentifier, GroupId);
+
+public record RemedyEnterPassword(string? Message, RemedyProperties Properties, string? ActionIdentifier, string? GroupId = null)
+    : Remedy(Message, ActionIdentifier, GroupId);
+
+public record RemedyReason(string? Message, RemedyProperties Properties, string? ActionIdentifier, string? GroupId = null)
+    : Remedy(Message, ActionIdentifier, GroupId);
+
+/// <summary>
+/// Shared by the remedies of one control channel.
+/// </summary>
+public class ConsumableProperties
+{
+    public DateTimeOffset Created { get; } = DateTimeOffset.UtcNow;
 }
 
 public class OtpRequestInformation
