@@ -762,7 +762,7 @@ namespace Shared.Proxy
                         // outstanding including it, which on the first fragment is the whole
                         // message length.
                         UInt32 fragtotallen = (uint)GetUInt32(packet, 6);
-                        UInt32 datalen = (UInt32)(pos - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                        UInt32 datalen = (UInt32)(pos - CTRL_FRAGMENT_HDR_SIZE);
                         ulong fragremaining = (ulong)fragtotallen + datalen;
 
                         // A position of zero means no reassembly is in progress, so this fragment
@@ -1082,7 +1082,7 @@ namespace Shared.Proxy
                     newpacket[2] = (byte)((fragment_len + CTRL_FRAGMENT_HDR_SIZE) / 256);
                     newpacket[3] = (byte)((fragment_len + CTRL_FRAGMENT_HDR_SIZE) % 256);
                     newpacket[4] = VpnSubTypeJsonRpc;
-                    newpacket[5] = ZlibCompression;
+                    newpacket[5] = packet[4];
                     // Bytes 6-9 carry, big-endian, how many data bytes follow this fragment, and
                     // the last fragment sends zero. For 100000 data bytes the first fragment holds
                     // 65529 with 34471 remaining, the second 34471 with 0.
