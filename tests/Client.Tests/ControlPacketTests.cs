@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
+using Shared.Debug;
 using Shared.Proxy;
 using Shared.Vpn;
 
@@ -54,5 +55,48 @@ public class ControlPacketTests
         Feed(badLength);
 
         Assert.Equal(["plain", "zlib", "fragmented", "fragmented-zlib"], received);
+    }
+
+    [Fact]
+    public async Task RoutePacketsReplaceTheSitesDynamicRoutesAndOnlyTheDifferenceReachesTheProxy()
+    {
+        var device = await ProxyVpnDevice.CreateAsync(new NullProxyAutoConfig());
+        var site = new VpnProxySite(new VpnSite
+        {
+            Name = "site-a", Gateways = [], Ip4 = "100.64.0.2", Routes = ["10.1.0.0/16"], EntitlementBasedRouting = true
+        }, device);
+        var ignoring = new VpnProxySite(new VpnSite { Name = "site-b", Gateways = [], Ip4 = "100.64.0.3" }, device);
+        var (level, file) = (Log.Level, Log.FilePath);
+        Log.Level = EventLevel.Debug;
+        Log.FilePath = Path.GetTempFileName();
+        void Feed(VpnProxySite target, byte subtype, byte[] payload)
+        {
+            var packet = Packet(subtype, payload);
+            target.HandleControlPacket(packet, packet.Length, true);
+        }
+
+        try
+        {
+            Feed(site, 5, [0, 4, 24, 10, 1, 2, 0, 4, 24, 10, 1, 2, 0, 4, 16, 10, 1, 0, 0, 4, 0, 0, 0, 0, 0, 4, 8, 127, 0, 0, 0]);
+            Assert.Equal(["10.1.2.0/24", "10.1.0.0/16"], site.DynamicRoutes);
+            Feed(site, 5, [0, 4, 24, 10, 3, 0, 0]);
+            Feed(site, 10, [2, .. Zlib([4, 32, 10, 3, 0, 9])]);
+            Feed(ignoring, 5, [0, 4, 24, 10, 4, 0, 0]);
+
+            Assert.Equal(["10.3.0.0/24"], site.DynamicRoutes);
+            Assert.Equal(["10.3.0.9/32"], site.DynamicExcludedRoutes);
+            Assert.Empty(ignoring.DynamicRoutes);
+            var log = await File.ReadAllTextAsync(Log.FilePath);
+            Assert.Single(log.Split("Adding route 10.1.2.0/24")[1..]);
+            Assert.DoesNotContain("Adding route 10.1.0.0/16", log);
+            Assert.Contains("Removing route 10.1.2.0/24", log);
+            Assert.Contains("Adding route 10.3.0.0/24", log);
+            Assert.Contains("Adding Excluded route 10.3.0.9/32", log);
+        }
+        finally
+        {
+            File.Delete(Log.FilePath!);
+            (Log.Level, Log.FilePath) = (level, file);
+        }
     }
 }

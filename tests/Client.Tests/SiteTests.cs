@@ -12,12 +12,15 @@ public sealed class SiteTests : IDisposable
 
     public void Dispose() => Directory.Delete(_controllerData, true);
 
-    private static Task<ControllerStandIn.ControllerServer> StartControllerAsync(string data, GatewayServer gateway) =>
+    private static Task<ControllerStandIn.ControllerServer> StartControllerAsync(string data, params (string Name, GatewayServer Server, int Weight)[] gateways) =>
         ControllerHost.StartAsync(data, c =>
-            c.Sites[0]["gateways"] = new JsonArray(new JsonObject
+            c.Sites[0]["gateways"] = new JsonArray(gateways.Select(gateway => (JsonNode)new JsonObject
             {
-                ["name"] = "gateway-a", ["host"] = $"127.0.0.1:{gateway.Port}", ["vpn_protocol"] = "Tcp", ["weight"] = 100
-            }));
+                ["name"] = gateway.Name, ["host"] = $"127.0.0.1:{gateway.Server.Port}", ["vpn_protocol"] = "Tcp", ["weight"] = gateway.Weight
+            }).ToArray()));
+
+    private static Task<ControllerStandIn.ControllerServer> StartControllerAsync(string data, GatewayServer gateway) =>
+        StartControllerAsync(data, ("gateway-a", gateway, 100));
 
     private static async Task ConnectAsync(ServiceHost host, ControllerStandIn.ControllerServer controller, GatewayServer gateway)
     {
@@ -60,5 +63,23 @@ public sealed class SiteTests : IDisposable
             .OfType<Shared.Client.Logic.Components.Ui.ProviderActions.RemedyAction>()
             .Any(action => action.Remedy.Message == "Update your browser.")));
         await ServiceHost.EventuallyAsync(() => Task.FromResult(File.Exists(Path.Combine(controller.LogsDirectory, "log-1.zip"))), 20);
+    }
+
+    [Fact]
+    public async Task TheSiteMovesToAHealthierGatewayAndComesBackAfterADroppedTunnel()
+    {
+        await using var gatewayA = GatewayServer.Start(_controllerData);
+        await using var gatewayB = GatewayServer.Start(_controllerData);
+        await using var controller = await StartControllerAsync(_controllerData, ("gateway-b", gatewayB, 0), ("gateway-a", gatewayA, 100));
+        await using var host = new ServiceHost();
+        await ConnectAsync(host, controller, gatewayA);
+        Assert.Equal(0, gatewayB.ConnectionCount);
+
+        await gatewayA.PushAsync(GatewayServer.AppHealth, [0, 0, 0, 0, 5, 0, 0, 0, 3]);
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(gatewayB.Logins.Count == 1 && gatewayA.ConnectionCount == 0), 20);
+        Assert.Equal("gateway-b", (string?)(await host.ResultAsync("get-status"))["Sites"]![0]!["Gateway"]);
+
+        gatewayB.DropConnections();
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(gatewayB.Logins.Count == 2 && gatewayB.ConnectionCount == 1), 20);
     }
 }

@@ -51,7 +51,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             var mumResult = SslWrapper.shim_mum_enable();
             switch (mumResult)
             {
-                case SslWrapper.ShimMumResult.SUCCESS:
+                case SslWrapper.ShimMumResult.OK:
                     _isMultiClient = true;
                     Log.Info("Multi-user mode enabled");
                     break;
