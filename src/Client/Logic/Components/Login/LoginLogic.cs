@@ -47,8 +47,7 @@ public class LoginLogic(Func<ILoginHandler> createHandler, Func<bool> shouldAuto
                 return true;
             }
 
-            Log.Warn("Sign-in needs a one-time password to on-board this device, which only the UI can give.");
-            return false;
+            Log.Warn("Sign-in needs a one-time password to on-board this device, which only the UI can give. Will try again.");
         }
         catch (OperationCanceledException)
         {
