@@ -35,10 +35,16 @@ public sealed class GatewayServer : IAsyncDisposable
         _listener = new TcpListener(IPAddress.Loopback, port);
         _listener.Start();
         Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
+        Collector = OtlpCollector.StartAsync().GetAwaiter().GetResult();
         _accepting = AcceptAsync();
     }
 
     public int Port { get; }
+
+    /// <summary>
+    /// The trace collector a client learns of through the otel-config push.
+    /// </summary>
+    public OtlpCollector Collector { get; }
 
     /// <summary>
     /// Control packets the clients sent, subtype and payload, in order.
@@ -161,6 +167,7 @@ public sealed class GatewayServer : IAsyncDisposable
         _listener.Stop();
         DropConnections();
         await _accepting.ConfigureAwait(false);
+        await Collector.DisposeAsync().ConfigureAwait(false);
         _certificate.Dispose();
         _ca.Dispose();
     }

@@ -3,9 +3,10 @@ using GatewayStandIn;
 // Usage: gateway-stand-in CONTROLLER-DATA-DIRECTORY PORT
 // Serves tunnels with a certificate from the controller's CA. Lines on standard input push to the
 // connected clients: "routes 10.1.2.0/24 ...", "excluded 10.1.3.0/24 ...", "health TOTAL UNHEALTHY",
-// "push METHOD JSON-PARAMS" (a control channel notification) and "drop".
+// "push METHOD JSON-PARAMS" (a control channel notification) and "drop". Its trace collector
+// prints each body it receives.
 await using var gateway = GatewayServer.Start(args[0], int.Parse(args[1]));
-Console.WriteLine($"Gateway on 127.0.0.1:{gateway.Port}");
+Console.WriteLine($"Gateway on 127.0.0.1:{gateway.Port}, OTLP collector on http://127.0.0.1:{gateway.Collector.Port}/v1/traces");
 while (Console.ReadLine() is { } line)
 {
     var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);

@@ -58,11 +58,13 @@ public sealed class SiteTests : IDisposable
 
         await gateway.PushMethodAsync("display-message", new JsonObject { ["message"] = "Update your browser.", ["actionIdentifier"] = "a1" });
         await gateway.PushMethodAsync("send-logs", new JsonObject { ["id"] = "log-1", ["hostname"] = "127.0.0.1" });
+        await gateway.PushMethodAsync("otel-config", new JsonObject { ["collectorIpv4"] = "127.0.0.1", ["collectorPort"] = gateway.Collector.Port });
 
         await ServiceHost.EventuallyAsync(() => Task.FromResult(host.StatusProvider.GetPendingConsumerActions()
             .OfType<Shared.Client.Logic.Components.Ui.ProviderActions.RemedyAction>()
             .Any(action => action.Remedy.Message == "Update your browser.")));
         await ServiceHost.EventuallyAsync(() => Task.FromResult(File.Exists(Path.Combine(controller.LogsDirectory, "log-1.zip"))), 20);
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Collector.Traces.Any(body => body.Contains("\"signin.complete\""))), 30);
     }
 
     [Fact]

@@ -4,6 +4,7 @@ using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Profiles;
@@ -15,6 +16,7 @@ using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider;
 using Shared.Debug;
 using Shared.Telemetry;
+using Shared.Telemetry.Uplink;
 
 namespace Shared.Client.Logic.Factory;
 
@@ -96,6 +98,11 @@ public class LogicFactory
     {
         var tokenProvider = new TokenProvider();
         var telemetry = new SessionTelemetryScope(TelemetryBootstrapper.ActivitySource, profile.Name);
+        TelemetryBootstrapper.CollectorTargets = () => (tokenProvider.AuthorizationData?.Tokens ?? [])
+            .Select(token => token.SiteInfo.OtelCollector.Endpoint).OfType<OtelCollectorEndpoint>()
+            .SelectMany(endpoint => new[] { endpoint.Ipv4, endpoint.Ipv6 }
+                .Where(ip => System.Net.IPAddress.TryParse(ip, out _)).Select(ip => new OtlpCollectorTarget(ip!, endpoint.Port)))
+            .Distinct().ToList();
         var (controllerLoginApi, controllerApi, certificateProvider, deviceClaimsHandler) = CreateControllerLoginApi(tokenProvider, telemetry.Signin);
         var actionCenter = new ActionCenter(_shortcutHandler);
         var settingsManager = _appConfiguration.SettingsManager;

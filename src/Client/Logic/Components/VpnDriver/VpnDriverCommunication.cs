@@ -24,7 +24,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
     public class VpnDriverCommunication
     {
         /// <summary>
-        /// Set only in the constructor, and only when the shim reports SUCCESS. It gates every
+        /// Set only in the constructor, and only when the shim reports OK. It gates every
         /// multi-user mapping call, so those calls do nothing otherwise.
         /// </summary>
         private readonly bool _isMultiClient;
