@@ -19,8 +19,8 @@ public static class SiteConfigToDeploy
             Sites = siteConfig.Sites.Select(site => new VpnSite
             {
                 Name = site.Name,
-                Ip4 = site.Ip4,
-                Ip6 = site.Ip6,
+                Ip4 = site.AllocatedIpv4,
+                Ip6 = site.AllocatedIpv6,
                 Routes = site.Routes,
                 ExcludedRoutes = site.ExcludedRoutes,
                 Gateways = site.Gateways?.Select(ToVpnGateway).ToList(),

@@ -25,9 +25,10 @@ public sealed class ServiceHost : IAsyncDisposable
     private readonly bool _ownsDataDirectory;
 
     /// <summary>
-    /// A new data directory, removed at the end, or one that a test keeps across services.
+    /// A new data directory, removed at the end, or one that a test keeps across services; the
+    /// proxy driver, or the TUN driver on its port.
     /// </summary>
-    public ServiceHost(string? dataDirectory = null)
+    public ServiceHost(string? dataDirectory = null, int? tunDriverPort = null)
     {
         _ownsDataDirectory = dataDirectory == null;
         DataDirectory = dataDirectory ?? Directory.CreateTempSubdirectory("client-test-").FullName;
@@ -35,7 +36,7 @@ public sealed class ServiceHost : IAsyncDisposable
         listener.Start();
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        _service = Shared.Program.CreateService(DataDirectory, Port, PlatformTools, out var statusProvider);
+        _service = Shared.Program.CreateService(DataDirectory, Port, PlatformTools, out var statusProvider, tunDriverPort);
         StatusProvider = statusProvider;
         _service.StartServiceAsync().GetAwaiter().GetResult();
     }

@@ -22,7 +22,11 @@ public sealed class SiteTests : IDisposable
     private static Task<ControllerStandIn.ControllerServer> StartControllerAsync(string data, GatewayServer gateway) =>
         StartControllerAsync(data, ("gateway-a", gateway, 100));
 
-    private static async Task ConnectAsync(ServiceHost host, ControllerStandIn.ControllerServer controller, GatewayServer gateway)
+    /// <summary>
+    /// Signs alice in and waits for site-a through gateway-a, and for the gateway's login when the
+    /// tunnel ends there.
+    /// </summary>
+    private static async Task ConnectAsync(ServiceHost host, ControllerStandIn.ControllerServer controller, GatewayServer? gateway)
     {
         await host.ResultAsync("send-config",
             new { ProfileLink = controller.ProfileLink(ControllerHost.Provider), Username = "alice", Password = "alice-password" });
@@ -31,7 +35,10 @@ public sealed class SiteTests : IDisposable
             var sites = (await host.ResultAsync("get-status"))["Sites"]!.AsArray();
             return sites.Count == 1 && (string?)sites[0]!["State"] == "Connected" && (string?)sites[0]!["Gateway"] == "gateway-a";
         }, 20);
-        await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Logins.Contains("alice")), 20);
+        if (gateway != null)
+        {
+            await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Logins.Contains("alice")), 20);
+        }
     }
 
     [Fact]
@@ -83,5 +90,21 @@ public sealed class SiteTests : IDisposable
 
         gatewayB.DropConnections();
         await ServiceHost.EventuallyAsync(() => Task.FromResult(gatewayB.Logins.Count == 2 && gatewayB.ConnectionCount == 1), 20);
+    }
+
+    [Fact]
+    public async Task WithTheTunDriverTheSitesAreDeployedThroughItAndRemoveConfigUndeploysThem()
+    {
+        await using var driver = VpnDriverStandIn.VpnDriverServer.Start();
+        await using var gateway = GatewayServer.Start(_controllerData);
+        await using var controller = await StartControllerAsync(_controllerData, gateway);
+        await using var host = new ServiceHost(tunDriverPort: driver.Port);
+
+        await ConnectAsync(host, controller, null);
+        Assert.Equal(["hello", "deploy"], driver.Calls.Take(2));
+        Assert.Equal(0, gateway.ConnectionCount);
+
+        await host.ResultAsync("remove-config");
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(driver.Calls.Contains("undeploy")), 15);
     }
 }

@@ -3,6 +3,7 @@ using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Vpn;
+using Shared.Client.Vpn.Exceptions;
 using Shared.Debug;
 using Shared.Vpn;
 
@@ -66,7 +67,14 @@ public class VpnDriverLogic : IAsyncDisposable
 
         if (!_driver.Connected)
         {
-            await _driver.ConnectAsync().ConfigureAwait(false);
+            try
+            {
+                await _driver.ConnectAsync().ConfigureAwait(false);
+            }
+            catch (IOException e)
+            {
+                throw new VpnDriverMalfunctionException($"Cannot reach the VPN driver '{_driver.DriverName}': {e.Message}");
+            }
         }
 
         var driver = _driver;

@@ -26,8 +26,8 @@ public class Sites
 /// </summary>
 public record SiteDefinition(
     string? Name,
-    string? Ip4,
-    string? Ip6,
+    string? AllocatedIpv4,
+    string? AllocatedIpv6,
     List<Gateway.Types.Gateway>? Gateways,
     List<ConnectionBroker> ConnectionBrokers,
     bool EntitlementBasedRouting,

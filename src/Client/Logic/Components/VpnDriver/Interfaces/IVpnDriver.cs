@@ -12,6 +12,13 @@ public delegate void ControlChannelMessageReceivedDelegate(string siteId, object
 public delegate void ControlChannelErrorReceivedDelegate(string siteId);
 public delegate void ConnectionChangedDelegate(bool connected);
 public delegate void NetworkIdleStatusDelegate(uint secondsIdle);
+public delegate void CommunicationStatusChangedDelegate(VpnDriverCommunicationStatus status);
+
+public enum VpnDriverCommunicationStatus
+{
+    Connected,
+    Disconnected
+}
 
 /// <summary>
 /// Carries the sites' tunnels.
