@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -11,10 +12,10 @@ public static class Tokens
 {
     public static string Sign(JsonObject payload, RSA key)
     {
-        var header = Base64Url(Encoding.UTF8.GetBytes("""{"alg":"RS256","typ":"JWT"}"""));
-        var body = Base64Url(Encoding.UTF8.GetBytes(payload.ToJsonString()));
+        var header = Base64Url.EncodeToString(Encoding.UTF8.GetBytes("""{"alg":"RS256","typ":"JWT"}"""));
+        var body = Base64Url.EncodeToString(Encoding.UTF8.GetBytes(payload.ToJsonString()));
         var signature = key.SignData(Encoding.ASCII.GetBytes(header + "." + body), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        return $"{header}.{body}.{Base64Url(signature)}";
+        return $"{header}.{body}.{Base64Url.EncodeToString(signature)}";
     }
 
     /// <summary>
@@ -30,13 +31,13 @@ public static class Tokens
 
         try
         {
-            if (!key.VerifyData(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]), FromBase64Url(parts[2]),
+            if (!key.VerifyData(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]), Base64Url.DecodeFromChars(parts[2]),
                     HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
             {
                 return null;
             }
 
-            var payload = JsonNode.Parse(FromBase64Url(parts[1])) as JsonObject;
+            var payload = JsonNode.Parse(Base64Url.DecodeFromChars(parts[1])) as JsonObject;
             var expires = payload?["exp"]?.GetValue<long>() ?? 0;
             return expires > DateTimeOffset.UtcNow.ToUnixTimeSeconds() ? payload : null;
         }
@@ -89,13 +90,5 @@ public static class Tokens
         }
 
         return bytes.ToArray();
-    }
-
-    public static string Base64Url(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-    public static byte[] FromBase64Url(string text)
-    {
-        var base64 = text.Replace('-', '+').Replace('_', '/');
-        return Convert.FromBase64String(base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '='));
     }
 }

@@ -89,7 +89,7 @@ public sealed class ControlChannel(CertificateAuthority ca)
         var parts = token?.Split('.');
         try
         {
-            return parts is { Length: 3 } ? (string?)JsonNode.Parse(Tokens.FromBase64Url(parts[1]))?["jti"] : null;
+            return parts is { Length: 3 } ? (string?)JsonNode.Parse(System.Buffers.Text.Base64Url.DecodeFromChars(parts[1]))?["jti"] : null;
         }
         catch (Exception e) when (e is FormatException or System.Text.Json.JsonException)
         {

@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -88,8 +89,8 @@ public static class TokenParser
     /// </summary>
     public static string CreateDeviceClaimsToken(DeviceClaimsToken deviceClaimsToken)
     {
-        var header = Base64Url(JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, string> { ["alg"] = "none", ["typ"] = "JWT" }));
-        var payload = Base64Url(JsonSerializer.SerializeToUtf8Bytes(deviceClaimsToken.Claims));
+        var header = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, string> { ["alg"] = "none", ["typ"] = "JWT" }));
+        var payload = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(deviceClaimsToken.Claims));
         return $"{header}.{payload}.";
     }
 
@@ -107,7 +108,7 @@ public static class TokenParser
 
         using var rsa = RSA.Create();
         rsa.ImportFromPem(publicKeyPem);
-        if (!rsa.VerifyData(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]), FromBase64Url(parts[2]),
+        if (!rsa.VerifyData(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]), Base64Url.DecodeFromChars(parts[2]),
                 HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
         {
             throw new CryptographicException("The JWT's signature does not verify.");
@@ -126,22 +127,13 @@ public static class TokenParser
 
         try
         {
-            return JsonSerializer.Deserialize<T>(FromBase64Url(parts[1]), Serializer.SnakeCaseJson)
+            return JsonSerializer.Deserialize<T>(Base64Url.DecodeFromChars(parts[1]), Serializer.SnakeCaseJson)
                    ?? throw new FormatException("The JWT has no payload.");
         }
         catch (JsonException e)
         {
             throw new FormatException($"The JWT's payload is not valid: {e.Message}");
         }
-    }
-
-    private static string Base64Url(byte[] bytes) =>
-        Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-    private static byte[] FromBase64Url(string text)
-    {
-        var base64 = text.Replace('-', '+').Replace('_', '/');
-        return Convert.FromBase64String(base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '='));
     }
 
     private class ClaimsTokenPayload
