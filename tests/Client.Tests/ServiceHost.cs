@@ -94,6 +94,9 @@ public sealed class ServiceHost : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await _service.DisposeAsync();
+        // Work still finishing in the background logs to standard error only, not into a data
+        // directory that is being removed.
+        Shared.Debug.Log.FilePath = null;
         if (_ownsDataDirectory)
         {
             Directory.Delete(DataDirectory, true);
