@@ -126,13 +126,14 @@ public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic u
     /// </summary>
     public void NotifySitesUnreachableUpdated(List<string> fallbackSites, List<string> unreachableSites)
     {
-        foreach (var site in GetSites())
+        var sites = GetSites();
+        foreach (var site in sites)
         {
             site.Unreachable = unreachableSites.Contains(site.Name ?? "");
             site.DownSince = site.Unreachable ? site.DownSince ?? DateTimeOffset.UtcNow : null;
         }
 
-        var unreachable = GetSites().Where(site => site.Unreachable).Select(site => new SiteIdentifier(site.Name, site.Id)).ToList();
+        var unreachable = sites.Where(site => site.Unreachable).Select(site => new SiteIdentifier(site.Name, site.Id)).ToList();
         foreach (var gatewayLogic in _gatewayLogics.Values)
         {
             gatewayLogic.NotifySitesUnreachableUpdated(unreachable);
