@@ -7,20 +7,45 @@ using StreamJsonRpc;
 namespace Shared.Service;
 
 /// <summary>
-/// Accepts configurator connections and serves each until it closes.
+/// Accepts connections, configurators' or the UI's, and serves each until it closes.
 /// </summary>
 public class ServiceListener : IDisposable
 {
     private readonly ICommunicationServer _server;
-    private readonly HeadlessConnectionFactory _connectionFactory;
+    private readonly Func<ICommunication, JsonRpc> _createConnection;
+    private readonly string _name;
     private readonly List<JsonRpc> _connections = [];
 
     public ServiceListener(IServiceServerCommunicationFactory communicationServerFactory,
         HeadlessConnectionFactory connectionFactory, string? workingDirectory)
+        : this(communicationServerFactory.CreateCommunicationServer(workingDirectory), connectionFactory.CreateConnection, "Configurator")
     {
-        _connectionFactory = connectionFactory;
-        _server = communicationServerFactory.CreateCommunicationServer(workingDirectory);
+    }
+
+    protected ServiceListener(ICommunicationServer server, Func<ICommunication, JsonRpc> createConnection, string name)
+    {
+        _createConnection = createConnection;
+        _name = name;
+        _server = server;
         _server.OnConnectionOpen += HandleConnectionOpen;
+    }
+
+    protected List<JsonRpc> Connections
+    {
+        get
+        {
+            lock (_connections)
+            {
+                return _connections.ToList();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Raised when a connection has closed.
+    /// </summary>
+    protected virtual void OnDisconnected()
+    {
     }
 
     public void Start()
@@ -30,8 +55,8 @@ public class ServiceListener : IDisposable
 
     private void HandleConnectionOpen(ICommunication communication)
     {
-        Log.Debug("Configurator connected");
-        var connection = _connectionFactory.CreateConnection(communication);
+        Log.Debug($"{_name} connected");
+        var connection = _createConnection(communication);
         lock (_connections)
         {
             _connections.Add(connection);
@@ -39,21 +64,23 @@ public class ServiceListener : IDisposable
 
         connection.Disconnected += (_, _) =>
         {
-            Log.Debug("Configurator disconnected");
+            Log.Debug($"{_name} disconnected");
             lock (_connections)
             {
                 _connections.Remove(connection);
             }
+
+            OnDisconnected();
         };
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         _server.OnConnectionOpen -= HandleConnectionOpen;
         _server.Dispose();
         lock (_connections)
         {
-            foreach (var connection in _connections)
+            foreach (var connection in _connections.ToList())
             {
                 connection.Dispose();
             }

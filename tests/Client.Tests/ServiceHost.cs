@@ -32,16 +32,22 @@ public sealed class ServiceHost : IAsyncDisposable
     {
         _ownsDataDirectory = dataDirectory == null;
         DataDirectory = dataDirectory ?? Directory.CreateTempSubdirectory("client-test-").FullName;
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        Port = FreePort();
         _service = Shared.Program.CreateService(DataDirectory, Port, PlatformTools, out var statusProvider, tunDriverPort);
         StatusProvider = statusProvider;
         _service.StartServiceAsync().GetAwaiter().GetResult();
     }
 
     public string DataDirectory { get; }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
 
     public int Port { get; }
 

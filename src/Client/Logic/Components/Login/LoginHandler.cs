@@ -80,18 +80,26 @@ public abstract class LoginHandler<T> : ILoginHandler where T : class, ILoginAct
     protected abstract Task HandleInputAsync(T action);
 
     /// <summary>
-    /// Shows the action and handles the user's answer; with showOnly it is only shown.
+    /// Shows the action, done with any earlier answer and with its error, and handles the user's
+    /// answer; with showOnly it is only shown.
     /// </summary>
     protected async Task RequestNewInputAsync(T action, bool showOnly = false)
     {
         action.AutoLoginOngoing = AutoLoginOngoing;
+        if (action is IProcessingAction processingAction)
+        {
+            processingAction.Processing = false;
+        }
+
+        // The action center adds the action before it waits, and tells of it only once answered.
+        var input = _actionCenter.RequestNewInputAsync(action);
+        _actionCenter.SendCurrentState();
         if (showOnly)
         {
-            _ = _actionCenter.RequestNewInputAsync(action);
             return;
         }
 
-        await _actionCenter.RequestNewInputAsync(action).ConfigureAwait(false);
+        await input.ConfigureAwait(false);
         if (_result.Task.IsCompleted)
         {
             return;

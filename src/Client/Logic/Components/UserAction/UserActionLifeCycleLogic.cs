@@ -165,7 +165,7 @@ public class UserActionLifeCycleLogic(IActionCenterSession actionCenter, ISettin
         try
         {
             var response = await controllerApi.ValidateOnBoardingOtpAsync(loginData.IdentityProvider, new NoSeed(null),
-                action.Otp ?? "", () => action.State == ActionState.Cancelled).ConfigureAwait(false);
+                action.Answer?.Value ?? "", () => action.State == ActionState.Cancelled).ConfigureAwait(false);
             if (response != null)
             {
                 await mfa.OnSuccess(response).ConfigureAwait(false);

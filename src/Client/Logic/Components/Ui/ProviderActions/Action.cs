@@ -16,6 +16,26 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
     public delegate void StateChangeDelegate(ActionState state);
 
     /// <summary>
+    /// How the user answered an action.
+    /// </summary>
+    public enum AnswerKind
+    {
+        Confirm,
+        Reason,
+        Password,
+        Certificate,
+        External,
+        Code,
+        Fido2,
+        Push
+    }
+
+    /// <summary>
+    /// The user's answer, with what was typed (a reason, a password, a code or a PIN) when any.
+    /// </summary>
+    public record UserAnswer(AnswerKind Kind, string? Value);
+
+    /// <summary>
     /// An action pending for the user or the UI.
     /// </summary>
     public interface IAction
@@ -67,6 +87,8 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 
         public virtual bool NotSupported => false;
 
+        public UserAnswer? Answer { get; private set; }
+
         public ActionState State
         {
             get => _state;
@@ -94,6 +116,12 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         {
             _input.TrySetResult();
             return Task.CompletedTask;
+        }
+
+        public Task SubmitAsync(UserAnswer answer)
+        {
+            Answer = answer;
+            return SubmitAsync();
         }
 
         public virtual Task ActivateAsync()
@@ -152,6 +180,33 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         public Cryptography.SecureBytes? Password { get; set; }
         public bool RememberMe { get; set; }
         public bool UseStoredCredentials { get; set; }
+    }
+
+    /// <summary>
+    /// A sign-in through the browser; the identity provider's link goes to the UI.
+    /// </summary>
+    public class SamlLoginAction : AuthenticationLoginAction
+    {
+        public bool SwitchUser { get; set; }
+        public Guid? LiveAppInstance { get; set; }
+    }
+
+    /// <summary>
+    /// A sign-in with a client certificate, chosen by its thumbprint, and its PIN.
+    /// </summary>
+    public class CertificateLoginAction : AuthenticationLoginAction
+    {
+        public string? Thumbprint { get; set; }
+        public string? Pin { get; set; }
+        public bool CancelPin { get; set; }
+        public bool Refresh { get; set; }
+    }
+
+    /// <summary>
+    /// The second factor of a sign-in: a code, a FIDO2 key with its PIN, or a push to approve.
+    /// </summary>
+    public class MfaLoginAction : LoginAction
+    {
     }
 
     public class MessageOfTheDayAction(string? collective, string message) : Action
@@ -221,7 +276,6 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         private readonly CancellationTokenSource _stop = new();
 
         public string? Message { get; } = message;
-        public string? Otp { get; set; }
 
         /// <summary>
         /// Cancels the action when no answer comes in time.
