@@ -47,7 +47,7 @@ public abstract class LoginHandler<T> : ILoginHandler where T : class, ILoginAct
     {
         _action = new T();
         await DefaultActionDataAsync(_action).ConfigureAwait(false);
-        _action.ErrorMessage = errorMessage;
+        _action.ErrorMessage = errorMessage ?? _action.ErrorMessage;
         if (await CanAutoLoginAsync(allowAutoLogin).ConfigureAwait(false))
         {
             AutoLoginOngoing = true;

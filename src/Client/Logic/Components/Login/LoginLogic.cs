@@ -1,4 +1,5 @@
 using Shared.Base.Types;
+using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Exceptions;
 using Shared.Debug;
@@ -7,9 +8,10 @@ namespace Shared.Client.Logic.Components.Login;
 
 /// <summary>
 /// Runs a sign-in off the business loop and tells each pass whether it is done. A sign-in that
+/// asks for the on-boarding one-time password goes on with the handler for it. A sign-in that
 /// cannot reach the controller, or fails otherwise without the user, is tried again later.
 /// </summary>
-public class LoginLogic(Func<ILoginHandler> createHandler, Func<bool> shouldAutoLogin) : IAsyncDisposable
+public class LoginLogic(Func<LoginState, ILoginHandler> createHandler, Func<bool> shouldAutoLogin) : IAsyncDisposable
 {
     private readonly RetryTimer _retryTimer = new RetryTimerIncreasing(1d, 30d);
     private ILoginHandler? _handler;
@@ -27,7 +29,7 @@ public class LoginLogic(Func<ILoginHandler> createHandler, Func<bool> shouldAuto
                 return false;
             }
 
-            _handler = createHandler();
+            _handler = createHandler(LoginState.LoggingIn);
             var handler = _handler;
             var allowAutoLogin = shouldAutoLogin() && !removedCredentials;
             _login = Task.Run(() => handler.RunAsync(allowAutoLogin, logoutMessage));
@@ -47,13 +49,17 @@ public class LoginLogic(Func<ILoginHandler> createHandler, Func<bool> shouldAuto
                 return true;
             }
 
-            Log.Warn("Sign-in needs a one-time password to on-board this device, which only the UI can give. Will try again.");
+            await ResetAsync().ConfigureAwait(false);
+            _handler = createHandler(LoginState.OnBoardingOtp);
+            var otpHandler = _handler;
+            _login = Task.Run(() => otpHandler.RunAsync(false, null));
+            return false;
         }
         catch (OperationCanceledException)
         {
             Log.Info("Sign-in was cancelled.");
         }
-        catch (Exception e) when (e is ErrorMessageException or IOException or InvalidOperationException)
+        catch (Exception e) when (e is ErrorMessageException or IOException or InvalidOperationException or OnBoardingLoginException)
         {
             Log.Warn($"Sign-in failed: {e.Message}. Will try again.");
         }

@@ -16,11 +16,17 @@ public class LoginLogicFactory(IActionCenter actionCenter, AppSettings appSettin
 {
     public LoginLogic Create(LoginData loginData, Func<bool> shouldAutoLogin, bool isSso)
     {
-        return new LoginLogic(() => CreateHandler(loginData, isSso), shouldAutoLogin);
+        return new LoginLogic(state => CreateHandler(loginData, isSso, state), shouldAutoLogin);
     }
 
-    private ILoginHandler CreateHandler(LoginData loginData, bool isSso)
+    private ILoginHandler CreateHandler(LoginData loginData, bool isSso, LoginState state)
     {
+        if (state == LoginState.OnBoardingOtp)
+        {
+            return new OnBoardingOtpLoginHandler(actionCenter, appSettings, controllerLoginApi, loginData, signinTelemetry,
+                settingsManager.IsService);
+        }
+
         return loginData.IdentityProvider switch
         {
             CredentialProvider provider when !isSso => new ConnectCredentialsLoginHandler(actionCenter, appSettings, controllerLoginApi,

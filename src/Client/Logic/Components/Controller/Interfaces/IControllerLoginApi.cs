@@ -27,4 +27,6 @@ public interface IControllerLoginApi : IDisposable
     Task<ProviderNameObject?> GetProviderDetailsAsync(string providerName);
 
     Task<IOtpSeed> InitializeOnBoardingOtpSeedAsync();
+
+    Task LoginWithOnBoardingOtpAsync(LoginData loginData, string otp, Func<bool> isCanceled);
 }

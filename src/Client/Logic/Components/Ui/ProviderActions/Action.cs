@@ -203,10 +203,13 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
     }
 
     /// <summary>
-    /// The second factor of a sign-in: a code, a FIDO2 key with its PIN, or a push to approve.
+    /// The second factor of a sign-in: a code, a FIDO2 key with its PIN, or a push to approve. The
+    /// seed tells how the controller wants it, with what to enrol.
     /// </summary>
     public class MfaLoginAction : LoginAction
     {
+        public string? Message { get; set; }
+        public object? Seed { get; set; }
     }
 
     public class MessageOfTheDayAction(string? collective, string message) : Action

@@ -1,0 +1,70 @@
+using System.Text.Json.Nodes;
+using ControllerStandIn;
+using Shared.Client.Resources;
+
+namespace Client.Tests;
+
+/// <summary>
+/// Sign-ins beyond a password, answered from the UI: the on-boarding one-time password.
+/// </summary>
+public sealed class LoginTests : IDisposable
+{
+    private const string BobSecret = "JBSWY3DPEHPK3PXP";
+    private readonly string _controllerData = Directory.CreateTempSubdirectory("controller-test-").FullName;
+
+    public void Dispose() => Directory.Delete(_controllerData, true);
+
+    private static JsonNode? Action(JsonNode state, string kind) =>
+        state["Actions"]!.AsArray().FirstOrDefault(action => (string?)action!["Kind"] == kind);
+
+    private static async Task<UiClient> ReadyWithProfileAsync(AppHost host, ControllerServer controller)
+    {
+        var ui = await host.ConnectAsync();
+        await ui.ResultAsync("readyAsync", true);
+        await ui.ResultAsync("setProvidedUrlAsync", controller.ProfileLink(ControllerHost.Provider));
+        await ui.StateAsync(s => Action(s, "CredentialsLoginAction") != null);
+        return ui;
+    }
+
+    [Fact]
+    public async Task BobOnBoardsThisDeviceWithTheCodeOfHisSeedAfterAWrongOneAndLaterSignsInWithoutACode()
+    {
+        await using var controller = await ControllerHost.StartAsync(_controllerData);
+        await using var host = new AppHost();
+        var ui = await ReadyWithProfileAsync(host, controller);
+
+        await ui.ResultAsync("loginCredentialsAsync", "bob", "bob-password");
+        var mfa = Action(await ui.StateAsync(s => Action(s, "MfaLoginAction") != null), "MfaLoginAction")!;
+        Assert.Equal(BobSecret, (string?)mfa["Details"]!["Seed"]!["Secret"]);
+
+        await ui.ResultAsync("loginMfaCodeAsync", "000000");
+        var state = await ui.StateAsync(s => Action(s, "MfaLoginAction")?["Details"]!["ErrorMessage"] != null);
+        Assert.StartsWith(DisplayMessages.InvalidOtp, (string?)Action(state, "MfaLoginAction")!["Details"]!["ErrorMessage"]!["Message"]);
+
+        await ui.ResultAsync("loginMfaCodeAsync", Tokens.Totp(BobSecret, DateTimeOffset.UtcNow));
+        await ui.StateAsync(s => (string?)s["Session"]!["Username"] == "bob");
+        Assert.Equal(1, controller.RequestCounts["/authentication/on-boarding/otp/initialize/"]);
+        Assert.Single(Directory.GetFiles(Path.Combine(host.DataDirectory, "secure", "on-boarding")));
+
+        await ui.ResultAsync("logout");
+        await ui.StateAsync(s => Action(s, "CredentialsLoginAction") != null);
+        await ui.ResultAsync("loginCredentialsAsync", "bob", "bob-password");
+        await ui.StateAsync(s => (string?)s["Session"]!["Username"] == "bob");
+        Assert.Equal(1, controller.RequestCounts["/authentication/on-boarding/otp/initialize/"]);
+    }
+
+    [Fact]
+    public async Task TheHeadlessServiceCannotAnswerTheOnBoardingCodeAndSaysSoWithoutAskingAgain()
+    {
+        await using var controller = await ControllerHost.StartAsync(_controllerData);
+        await using var host = new ServiceHost();
+
+        await host.ResultAsync("send-config",
+            new { ProfileLink = controller.ProfileLink(ControllerHost.Provider), Username = "bob", Password = "bob-password" });
+
+        await ServiceHost.EventuallyAsync(async () => await host.StatusAsync("Error") == DisplayMessages.OnBoardingOtpNeedsUi, 20);
+        await Task.Delay(3000);
+        Assert.Equal(1, controller.RequestCounts["/authentication/on-boarding/otp/initialize/"]);
+        Assert.Equal(DisplayMessages.OnBoardingOtpNeedsUi, await host.StatusAsync("Error"));
+    }
+}
