@@ -74,4 +74,11 @@ public class UserConfig
     /// Base32 TOTP secret: the user on-boards each device with a one-time password.
     /// </summary>
     public string? OtpSecret { get; set; }
+
+    /// <summary>
+    /// How the second factor is asked for: "Totp" (the code of the secret), "Radius" (the same
+    /// code, answering a challenge's state) or "Push" (approved with "approve USER" on the
+    /// stand-in's standard input).
+    /// </summary>
+    public string Mfa { get; set; } = "Totp";
 }

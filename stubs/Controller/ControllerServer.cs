@@ -19,6 +19,8 @@ public sealed class ControllerServer : IAsyncDisposable
     private readonly WebApplication _app;
     private readonly ConcurrentDictionary<string, bool> _revoked = new();
     private readonly ConcurrentDictionary<string, bool> _authorizedUsers = new();
+    private readonly ConcurrentDictionary<string, string> _radiusStates = new();
+    private readonly ConcurrentDictionary<string, TaskCompletionSource> _pushes = new();
 
     private ControllerServer(ControllerConfig config, CertificateAuthority ca, CertificateAuthority? nextCa, WebApplication app)
     {
@@ -100,7 +102,11 @@ public sealed class ControllerServer : IAsyncDisposable
         _app.MapGet("/authentication/refresh-token", (HttpRequest request) => WithUser(request, user => ClaimsTokenAnswer(user)));
         _app.MapGet("/authorization/", (HttpRequest request) => WithUser(request, Authorize));
         _app.MapPost("/authentication/on-boarding/otp/initialize/", async (HttpRequest request) => InitializeOnBoarding(await BodyAsync(request)));
-        _app.MapPost("/authentication/on-boarding/otp/", async (HttpRequest request) => Authenticate(await BodyAsync(request), true));
+        _app.MapPost("/authentication/on-boarding/otp/", async (HttpRequest request) =>
+        {
+            var body = await BodyAsync(request);
+            return await SecondFactorAsync(body) ?? Authenticate(body, true);
+        });
         _app.MapPost("/authentication/otp/initialize/", (HttpRequest request) => WithUser(request, OtpSeed));
         _app.MapGet("/authentication/otp/initialize/", (HttpRequest request) => WithUser(request, OtpSeed));
         _app.MapPost("/authentication/otp/", async (HttpRequest request) =>
@@ -176,7 +182,7 @@ public sealed class ControllerServer : IAsyncDisposable
             var onBoarded = Tokens.Verify((string?)body["on_boarding_cookie"], ServingCa.Key);
             if (withOtp)
             {
-                if (!Tokens.IsValidTotp(user.OtpSecret, (string?)body["otp"]?["otp"]))
+                if (user.Mfa == "Totp" && !Tokens.IsValidTotp(user.OtpSecret, (string?)body["otp"]?["otp"]))
                 {
                     return Error(401, "The one-time password is not correct.", new JsonObject { ["failure_type"] = "Otp" });
                 }
@@ -216,11 +222,56 @@ public sealed class ControllerServer : IAsyncDisposable
             return Error(401, "The user name or password is not correct.");
         }
 
-        return Json(new JsonObject
+        switch (user.Mfa)
         {
-            ["type"] = "Secret", ["secret"] = user.OtpSecret, ["input_type"] = "numeric",
-            ["otp_auth_url"] = $"otpauth://totp/Stand-in:{Uri.EscapeDataString(user.Username)}?secret={user.OtpSecret}"
-        });
+            case "Radius":
+                var state = _radiusStates[user.Username] = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8));
+                return Json(new JsonObject
+                {
+                    ["type"] = "RadiusChallenge", ["response_message"] = "Enter the code of your token.", ["state"] = state,
+                    ["input_type"] = "numeric"
+                });
+            case "Push":
+                _pushes[user.Username] = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+                return Json(new JsonObject { ["type"] = "Push", ["send_password"] = false, ["timeout"] = PushTimeoutSeconds });
+            default:
+                return Json(new JsonObject
+                {
+                    ["type"] = "Secret", ["secret"] = user.OtpSecret, ["input_type"] = "numeric",
+                    ["otp_auth_url"] = $"otpauth://totp/Stand-in:{Uri.EscapeDataString(user.Username)}?secret={user.OtpSecret}"
+                });
+        }
+    }
+
+    private const int PushTimeoutSeconds = 30;
+
+    /// <summary>
+    /// A user's pending push sign-in is approved, as on the user's phone.
+    /// </summary>
+    public bool ApprovePush(string username) => _pushes.TryGetValue(username, out var push) && push.TrySetResult();
+
+    /// <summary>
+    /// Checks the second factor of a RADIUS or push user before the usual on-boarding; null when it
+    /// passes. A wrong RADIUS answer ends its challenge.
+    /// </summary>
+    private async Task<IResult?> SecondFactorAsync(JsonObject body)
+    {
+        var user = _config.Users.FirstOrDefault(u => u.Username == (string?)body["username"] && u.Password == (string?)body["password"]);
+        if (user?.Mfa == "Radius" && (!_radiusStates.TryRemove(user.Username, out var state) || state != (string?)body["otp"]?["state"]
+                                      || !Tokens.IsValidTotp(user.OtpSecret!, (string?)body["otp"]?["otp"])))
+        {
+            return Error(401, "The challenge was not answered.", new JsonObject { ["failure_type"] = "Otp" });
+        }
+
+        if (user?.Mfa == "Push")
+        {
+            var approved = _pushes.TryGetValue(user.Username, out var push) &&
+                           await Task.WhenAny(push.Task, Task.Delay(TimeSpan.FromSeconds(PushTimeoutSeconds))) == push.Task;
+            _pushes.TryRemove(user.Username, out _);
+            return approved ? null : Error(401, "The sign-in was not approved.", new JsonObject { ["failure_type"] = "Otp" });
+        }
+
+        return null;
     }
 
     private IResult OtpSeed(UserConfig user) =>

@@ -11,4 +11,15 @@ foreach (var provider in config.IdentityProviders)
     Console.WriteLine($"{provider.Name}: {server.ProfileLink(provider.Name)}");
 }
 
+// "approve USER" on standard input approves that user's pending push sign-in.
+_ = Task.Run(() =>
+{
+    while (Console.ReadLine() is { } line)
+    {
+        if (line.Split(' ', 2) is ["approve", var user])
+        {
+            Console.WriteLine(server.ApprovePush(user) ? $"Approved {user}." : $"No push pending for {user}.");
+        }
+    }
+});
 await server.WaitForShutdownAsync();

@@ -5,7 +5,8 @@ using Shared.Client.Resources;
 namespace Client.Tests;
 
 /// <summary>
-/// Sign-ins beyond a password, answered from the UI: the on-boarding one-time password.
+/// Sign-ins beyond a password, answered from the UI: the on-boarding one-time password, a RADIUS
+/// challenge and a push.
 /// </summary>
 public sealed class LoginTests : IDisposable
 {
@@ -51,6 +52,44 @@ public sealed class LoginTests : IDisposable
         await ui.ResultAsync("loginCredentialsAsync", "bob", "bob-password");
         await ui.StateAsync(s => (string?)s["Session"]!["Username"] == "bob");
         Assert.Equal(1, controller.RequestCounts["/authentication/on-boarding/otp/initialize/"]);
+    }
+
+    [Fact]
+    public async Task ARadiusChallengeIsAnsweredWithItsStateAndAWrongAnswerBringsANewChallenge()
+    {
+        await using var controller = await ControllerHost.StartAsync(_controllerData, c => c.Users[1].Mfa = "Radius");
+        await using var host = new AppHost();
+        var ui = await ReadyWithProfileAsync(host, controller);
+
+        await ui.ResultAsync("loginCredentialsAsync", "bob", "bob-password");
+        var first = (string?)Action(await ui.StateAsync(s => Action(s, "MfaLoginAction") != null), "MfaLoginAction")!["Details"]!["Seed"]!["State"];
+        Assert.NotNull(first);
+
+        await ui.ResultAsync("loginMfaCodeAsync", "000000");
+        var state = await ui.StateAsync(s => Action(s, "MfaLoginAction")?["Details"]!["ErrorMessage"] != null);
+        Assert.NotEqual(first, (string?)Action(state, "MfaLoginAction")!["Details"]!["Seed"]!["State"]);
+        Assert.Equal(2, controller.RequestCounts["/authentication/on-boarding/otp/initialize/"]);
+
+        await ui.ResultAsync("loginMfaCodeAsync", Tokens.Totp(BobSecret, DateTimeOffset.UtcNow));
+        await ui.StateAsync(s => (string?)s["Session"]!["Username"] == "bob");
+    }
+
+    [Fact]
+    public async Task APushSignInWaitsForItsApproval()
+    {
+        await using var controller = await ControllerHost.StartAsync(_controllerData, c => c.Users[1].Mfa = "Push");
+        await using var host = new AppHost();
+        var ui = await ReadyWithProfileAsync(host, controller);
+
+        await ui.ResultAsync("loginCredentialsAsync", "bob", "bob-password");
+        var mfa = Action(await ui.StateAsync(s => Action(s, "MfaLoginAction") != null), "MfaLoginAction")!;
+        Assert.Equal(30, (int?)mfa["Details"]!["Seed"]!["Timeout"]);
+
+        await ui.ResultAsync("loginMfaPushAsync");
+        await Task.Delay(2000);
+        Assert.Null(ui.State!["Session"]!["Username"]);
+        Assert.True(controller.ApprovePush("bob"));
+        await ui.StateAsync(s => (string?)s["Session"]!["Username"] == "bob");
     }
 
     [Fact]
