@@ -99,6 +99,7 @@ public sealed class ControllerServer : IAsyncDisposable
         _app.MapGet("/identity-providers/{name}", (string name) => Provider(p => p.Name == name));
         _app.MapGet("/identity-providers/by-id/{id:guid}", (Guid id) => Provider(p => p.Id == id));
         _app.MapPost("/authentication/", async (HttpRequest request) => Authenticate(await BodyAsync(request), false));
+        _app.MapGet("/saml/sso", (string provider, string? username, string? password) => SingleSignOn(provider, username, password));
         _app.MapGet("/authentication/refresh-token", (HttpRequest request) => WithUser(request, user => ClaimsTokenAnswer(user)));
         _app.MapGet("/authorization/", (HttpRequest request) => WithUser(request, Authorize));
         _app.MapPost("/authentication/on-boarding/otp/initialize/", async (HttpRequest request) => InitializeOnBoarding(await BodyAsync(request)));
@@ -170,10 +171,30 @@ public sealed class ControllerServer : IAsyncDisposable
     /// </summary>
     private IResult Authenticate(JsonObject body, bool withOtp)
     {
-        var user = _config.Users.FirstOrDefault(u => u.Username == (string?)body["username"] && u.IdentityProvider == (string?)body["provider_name"]);
-        if (user == null || user.Password != (string?)body["password"])
+        var providerName = (string?)body["provider_name"];
+        UserConfig? user;
+        if (_config.IdentityProviders.FirstOrDefault(p => p.Name == providerName)?.Type == "Saml")
         {
-            return Error(401, "The user name or password is not correct.", new JsonObject { ["failure_type"] = "Login" });
+            if (body["saml_response"] == null)
+            {
+                return Results.Content(new JsonObject { ["location"] = $"https://127.0.0.1:{Port}/saml/sso?provider={providerName}" }
+                    .ToJsonString(), "application/json", statusCode: 303);
+            }
+
+            var assertion = Tokens.Verify((string?)body["saml_response"], ServingCa.Key);
+            user = _config.Users.FirstOrDefault(u => u.Username == (string?)assertion?["username"] && u.IdentityProvider == providerName);
+            if (user == null || (string?)assertion?["provider"] != providerName)
+            {
+                return Error(401, "The identity provider's response is not valid.", new JsonObject { ["failure_type"] = "Login" });
+            }
+        }
+        else
+        {
+            user = _config.Users.FirstOrDefault(u => u.Username == (string?)body["username"] && u.IdentityProvider == providerName);
+            if (user == null || user.Password != (string?)body["password"])
+            {
+                return Error(401, "The user name or password is not correct.", new JsonObject { ["failure_type"] = "Login" });
+            }
         }
 
         string? cookie = null;
@@ -212,6 +233,24 @@ public sealed class ControllerServer : IAsyncDisposable
                 ["name"] = script.Key, ["sha256"] = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(script.Value)))
             }).ToArray());
         return Json(answer);
+    }
+
+    /// <summary>
+    /// The SAML identity provider's page: a user of the provider who gives the password is sent back
+    /// to the client's own URL scheme with a signed response, which the client sends to
+    /// /authentication/ as its saml_response.
+    /// </summary>
+    private IResult SingleSignOn(string provider, string? username, string? password)
+    {
+        var user = _config.Users.FirstOrDefault(u => u.Username == username && u.IdentityProvider == provider);
+        if (user == null || user.Password != password)
+        {
+            return Results.Text("Unknown user or wrong password.", statusCode: 401);
+        }
+
+        var response = Tokens.Sign(new JsonObject { ["username"] = user.Username, ["provider"] = provider, ["exp"] = Tokens.ExpiresIn(300) },
+            ServingCa.Key);
+        return Results.Redirect($"zta-client://saml?response={Uri.EscapeDataString(response)}");
     }
 
     private IResult InitializeOnBoarding(JsonObject body)

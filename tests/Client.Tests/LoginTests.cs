@@ -6,7 +6,7 @@ namespace Client.Tests;
 
 /// <summary>
 /// Sign-ins beyond a password, answered from the UI: the on-boarding one-time password, a RADIUS
-/// challenge and a push.
+/// challenge, a push, and the browser's SAML sign-in.
 /// </summary>
 public sealed class LoginTests : IDisposable
 {
@@ -90,6 +90,38 @@ public sealed class LoginTests : IDisposable
         Assert.Null(ui.State!["Session"]!["Username"]);
         Assert.True(controller.ApprovePush("bob"));
         await ui.StateAsync(s => (string?)s["Session"]!["Username"] == "bob");
+    }
+
+    [Fact]
+    public async Task AutoSamlSendsTheIdentityProvidersLinkWhoseResponseSignsCarolInWhileAForgedOneIsRefused()
+    {
+        await using var controller = await ControllerHost.StartAsync(_controllerData, c =>
+        {
+            c.IdentityProviders.Add(new IdentityProviderConfig { Name = "sso", Type = "Saml" });
+            c.Users.Add(new UserConfig { Username = "carol", Password = "carol-password", IdentityProvider = "sso", Sites = ["site-a"] });
+        });
+        await using var host = new AppHost();
+        var ui = await host.ConnectAsync();
+        await ui.ResultAsync("readyAsync", true);
+        await ui.ResultAsync("setAutoSamlAsync", true);
+        await ui.ResultAsync("setProvidedUrlAsync", controller.ProfileLink("sso"));
+
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(ui.Notifications.Any(n => n.Method == "sendSamlLink")));
+        var link = (string)ui.Notifications.First(n => n.Method == "sendSamlLink").Params[0]!;
+        using var browser = new HttpClient(new HttpClientHandler
+        {
+            AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator
+        });
+        Assert.Equal(401, (int)(await browser.GetAsync(link + "&username=mallory&password=x")).StatusCode);
+        var clientLink = (await browser.GetAsync(link + "&username=carol&password=carol-password")).Headers.Location!.ToString();
+
+        await ui.ResultAsync("setMimeUrlAsync", clientLink.Replace("response=", "response=forged"), true);
+        var state = await ui.StateAsync(s => Action(s, "SamlLoginAction")?["Details"]!["ErrorMessage"] != null);
+        Assert.Equal(new AuthenticationDisplayMessages().AuthenticationFailed,
+            (string?)Action(state, "SamlLoginAction")!["Details"]!["ErrorMessage"]!["Message"]);
+
+        await ui.ResultAsync("setMimeUrlAsync", clientLink, true);
+        await ui.StateAsync(s => (string?)s["Session"]!["Username"] == "carol");
     }
 
     [Fact]

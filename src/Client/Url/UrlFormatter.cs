@@ -12,6 +12,20 @@ namespace Shared.Client.Url;
 /// </summary>
 public static partial class UrlFormatter
 {
+    /// <summary>
+    /// The client's own URL scheme, which the browser opens and the UI hands on with setMimeUrlAsync.
+    /// </summary>
+    public const string ClientScheme = "zta-client";
+
+    /// <summary>
+    /// The identity provider's response in a link of the client's scheme
+    /// (zta-client://saml?response=...), else null.
+    /// </summary>
+    public static string? SamlResponse(string? url) =>
+        Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Scheme == ClientScheme && uri.Host == "saml"
+            ? HttpUtility.ParseQueryString(uri.Query)["response"]
+            : null;
+
     [GeneratedRegex("^[0-9a-fA-F]{64}$")]
     private static partial Regex FingerprintPattern();
 

@@ -31,6 +31,7 @@ public class LoginLogicFactory(IActionCenter actionCenter, AppSettings appSettin
         {
             CredentialProvider provider when !isSso => new ConnectCredentialsLoginHandler(actionCenter, appSettings, controllerLoginApi,
                 secureStorage, settingsManager, loginData, signinTelemetry, provider),
+            SamlProvider provider => new SamlLoginHandler(actionCenter, appSettings, controllerLoginApi, loginData, signinTelemetry, provider),
             var provider => throw new InvalidOperationException($"No sign-in here for {provider}.")
         };
     }

@@ -33,6 +33,7 @@ namespace Shared.Client.Logic.Components.Ui.Interfaces
         event Func<string, string, bool, Task>? OnAppShortcutLaunchedAsync;
         event MessageOfTheDayConfirmedDelegate? OnMessageOfTheDayConfirmed;
         void SendCurrentState();
+        void SendSamlLink(string url, Guid? liveAppInstance);
     }
 
     /// <summary>

@@ -183,12 +183,16 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
     }
 
     /// <summary>
-    /// A sign-in through the browser; the identity provider's link goes to the UI.
+    /// A sign-in through the browser; the identity provider's link goes to the UI, and its response
+    /// comes back through the client's own URL.
     /// </summary>
     public class SamlLoginAction : AuthenticationLoginAction
     {
         public bool SwitchUser { get; set; }
         public Guid? LiveAppInstance { get; set; }
+
+        [System.Text.Json.Serialization.JsonIgnore]
+        public string? SamlResponse { get; set; }
     }
 
     /// <summary>

@@ -15,6 +15,14 @@ public class OnBoardingRestErrorContract
     [JsonPropertyName("message")] public string? Message { get; set; }
 }
 
+/// <summary>
+/// A See Other answer: where the user signs in first, e.g. the SAML identity provider's page.
+/// </summary>
+public class SeeOtherContract
+{
+    [JsonPropertyName("location")] public string? Location { get; set; }
+}
+
 public class AuthenticationErrorContract
 {
     [JsonPropertyName("failure_type")] public string? FailureType { get; set; }

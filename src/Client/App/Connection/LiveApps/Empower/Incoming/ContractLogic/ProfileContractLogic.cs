@@ -1,5 +1,6 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Url;
 using StreamJsonRpc;
@@ -36,13 +37,22 @@ public class AbortProfileSelectionContractLogic(EmptyContract contract) : Contra
 }
 
 /// <summary>
-/// A profile link becomes a profile and the selected one; with AutoLogin its sign-in may start by
-/// itself.
+/// A link of the client's scheme carries the identity provider's response to the pending browser
+/// sign-in. A profile link becomes a profile and the selected one; with AutoLogin its sign-in may
+/// start by itself.
 /// </summary>
 public class SetMimeUrlContractLogic(UrlContract contract) : ContractLogic<UrlContract>(contract)
 {
     public override async Task<object?> RespondAsync(StatusProvider statusProvider)
     {
+        if (UrlFormatter.SamlResponse(Contract.Url) is { } samlResponse)
+        {
+            var action = PendingAction<SamlLoginAction>(statusProvider);
+            action.SamlResponse = samlResponse;
+            await action.SubmitInputAsync().ConfigureAwait(false);
+            return action.Id;
+        }
+
         var profile = await statusProvider.SetupLogic.CreateNewProfileAsync(Contract.Url ?? "").ConfigureAwait(false);
         if (Contract.AutoLogin is { } autoLogin)
         {
