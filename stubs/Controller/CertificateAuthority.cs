@@ -77,6 +77,41 @@ public sealed class CertificateAuthority : IDisposable
         return certificate.ExportCertificatePem();
     }
 
+    /// <summary>
+    /// A user's authentication certificate with its key, as PKCS#12 protected by the password.
+    /// </summary>
+    public byte[] IssueUserPkcs12(string username, string password)
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest($"CN={username}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.2")], false));
+        using var certificate = Issue(request, DateTimeOffset.UtcNow.AddYears(1));
+        using var withKey = certificate.CopyWithPrivateKey(key);
+        return withKey.Export(X509ContentType.Pkcs12, password);
+    }
+
+    /// <summary>
+    /// The user named by a certificate (Base64 DER) that this CA issued, and its public key; else null.
+    /// </summary>
+    public (string User, RSA Key)? CheckUserCertificate(string? base64Der)
+    {
+        try
+        {
+            var certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(base64Der ?? ""));
+            using var chain = new X509Chain();
+            chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+            chain.ChainPolicy.CustomTrustStore.Add(Certificate);
+            chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            return chain.Build(certificate) && certificate.GetRSAPublicKey() is { } key
+                ? (certificate.GetNameInfo(X509NameType.SimpleName, false), key)
+                : null;
+        }
+        catch (Exception e) when (e is FormatException or CryptographicException)
+        {
+            return null;
+        }
+    }
+
     private X509Certificate2 Issue(CertificateRequest request, DateTimeOffset notAfter)
     {
         var serial = RandomNumberGenerator.GetBytes(16);

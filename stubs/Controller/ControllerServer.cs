@@ -68,9 +68,29 @@ public sealed class ControllerServer : IAsyncDisposable
         var app = builder.Build();
         var server = new ControllerServer(config, ca, nextCa, app);
         server.MapEndpoints();
+        server.WriteUserCertificates();
         await app.StartAsync();
         server.Port = new Uri(app.Urls.First()).Port;
         return server;
+    }
+
+    public string CertificatesDirectory => Path.Combine(_config.DataDirectory, "certificates");
+
+    /// <summary>
+    /// Each user of a certificate provider gets CERTIFICATES/USER.p12, protected by the user's
+    /// password, unless it is there.
+    /// </summary>
+    private void WriteUserCertificates()
+    {
+        Directory.CreateDirectory(CertificatesDirectory);
+        foreach (var user in _config.Users.Where(u => _config.IdentityProviders.Any(p => p.Name == u.IdentityProvider && p.Type == "Certificate")))
+        {
+            var path = Path.Combine(CertificatesDirectory, user.Username + ".p12");
+            if (!File.Exists(path))
+            {
+                File.WriteAllBytes(path, ServingCa.IssueUserPkcs12(user.Username, user.Password));
+            }
+        }
     }
 
     /// <summary>
@@ -188,6 +208,14 @@ public sealed class ControllerServer : IAsyncDisposable
                 return Error(401, "The identity provider's response is not valid.", new JsonObject { ["failure_type"] = "Login" });
             }
         }
+        else if (_config.IdentityProviders.FirstOrDefault(p => p.Name == providerName)?.Type == "Certificate")
+        {
+            user = CertificateUser(body, providerName!);
+            if (user == null)
+            {
+                return Error(401, "The certificate is not accepted.", new JsonObject { ["failure_type"] = "Login" });
+            }
+        }
         else
         {
             user = _config.Users.FirstOrDefault(u => u.Username == (string?)body["username"] && u.IdentityProvider == providerName);
@@ -233,6 +261,36 @@ public sealed class ControllerServer : IAsyncDisposable
                 ["name"] = script.Key, ["sha256"] = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(script.Value)))
             }).ToArray());
         return Json(answer);
+    }
+
+    /// <summary>
+    /// The user of a certificate provider whose certificate this CA issued, when the client signed
+    /// "PROVIDER|DEVICE|SIGNED_AT" with its key within the last five minutes.
+    /// </summary>
+    private UserConfig? CertificateUser(JsonObject body, string providerName)
+    {
+        var signedAt = (long?)body["signed_at"] ?? 0;
+        if (ServingCa.CheckUserCertificate((string?)body["certificate"]) is not var (username, key) ||
+            Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - signedAt) > 300)
+        {
+            return null;
+        }
+
+        using (key)
+        {
+            var signed = Encoding.UTF8.GetBytes($"{providerName}|{(string?)body["device_id"]}|{signedAt}");
+            try
+            {
+                return key.VerifyData(signed, Convert.FromBase64String((string?)body["signature"] ?? ""), HashAlgorithmName.SHA256,
+                    RSASignaturePadding.Pkcs1)
+                    ? _config.Users.FirstOrDefault(u => u.Username == username && u.IdentityProvider == providerName)
+                    : null;
+            }
+            catch (FormatException)
+            {
+                return null;
+            }
+        }
     }
 
     /// <summary>

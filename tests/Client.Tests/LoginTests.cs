@@ -6,7 +6,7 @@ namespace Client.Tests;
 
 /// <summary>
 /// Sign-ins beyond a password, answered from the UI: the on-boarding one-time password, a RADIUS
-/// challenge, a push, and the browser's SAML sign-in.
+/// challenge, a push, the browser's SAML sign-in and a certificate with its PIN.
 /// </summary>
 public sealed class LoginTests : IDisposable
 {
@@ -122,6 +122,52 @@ public sealed class LoginTests : IDisposable
 
         await ui.ResultAsync("setMimeUrlAsync", clientLink, true);
         await ui.StateAsync(s => (string?)s["Session"]!["Username"] == "carol");
+    }
+
+    private Task<ControllerServer> StartWithCertificateUserAsync() =>
+        ControllerHost.StartAsync(_controllerData, c =>
+        {
+            c.IdentityProviders.Add(new IdentityProviderConfig { Name = "certs", Type = "Certificate" });
+            c.Users.Add(new UserConfig { Username = "dave", Password = "dave-pin", IdentityProvider = "certs", Sites = ["site-a"] });
+        });
+
+    [Fact]
+    public async Task DaveOpensHisCertificateWithItsPinAfterAWrongOne()
+    {
+        await using var controller = await StartWithCertificateUserAsync();
+        await using var host = new AppHost();
+        Directory.CreateDirectory(Path.Combine(host.DataDirectory, "certificates"));
+        File.Copy(Path.Combine(controller.CertificatesDirectory, "dave.p12"), Path.Combine(host.DataDirectory, "certificates", "dave.p12"));
+        var ui = await host.ConnectAsync();
+        await ui.ResultAsync("readyAsync", true);
+        await ui.ResultAsync("setProvidedUrlAsync", controller.ProfileLink("certs"));
+        var login = Action(await ui.StateAsync(s => Action(s, "CertificateLoginAction") != null), "CertificateLoginAction")!;
+        Assert.Equal("dave", (string?)login["Details"]!["Certificates"]![0]!["Name"]);
+
+        await ui.ResultAsync("loginCertificateAsync", "dave");
+        await ui.StateAsync(s => Action(s, "CertificateLoginAction")?["Details"]!["ErrorMessage"] != null);
+        await ui.ResultAsync("loginCertificatePinAsync", "wrong");
+        await ui.StateAsync(s => Action(s, "CertificateLoginAction")?["Details"]!["ErrorMessage"] != null);
+        Assert.Equal(0, controller.RequestCounts.GetValueOrDefault("/authentication/"));
+
+        await ui.ResultAsync("loginCertificatePinAsync", "dave-pin");
+        await ui.StateAsync(s => (string?)s["Session"]!["Username"] == "dave");
+    }
+
+    [Fact]
+    public async Task TheHeadlessServiceSignsInWithItsConfiguredCertificate()
+    {
+        await using var controller = await StartWithCertificateUserAsync();
+        await using var host = new ServiceHost();
+
+        await host.ResultAsync("send-config", new
+        {
+            ProfileLink = controller.ProfileLink("certs"),
+            AuthenticationCertificatePath = Path.Combine(controller.CertificatesDirectory, "dave.p12"),
+            AuthenticationCertificatePassword = "dave-pin"
+        });
+
+        await ServiceHost.EventuallyAsync(async () => await host.StatusAsync("User") == "dave", 20);
     }
 
     [Fact]

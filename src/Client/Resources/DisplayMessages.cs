@@ -24,6 +24,7 @@ public static class DisplayMessages
     public const string InvalidOtp = "The one-time password is not correct.";
     public const string PushOtpFailed = "The sign-in was not approved on your device.";
     public const string Fido2OtpFailed = "The security key was not accepted.";
+    public const string NoAuthenticationCertificate = "No authentication certificate is there to sign in with.";
     public const string OnBoardingOtpNeedsUi = "This device is on-boarded with a one-time password, which only the UI can give.";
     public const string ProfilesControlledByAdmin = "Profiles of this collective are controlled by your administrator.";
     public const string SamlFailed = "Sign-in with the identity provider failed.";

@@ -14,12 +14,25 @@ public class ConfiguratorManager : IConfiguratorManager
 
     private readonly JsonSettingsManager _settingsManager;
     private readonly FileSecureStorage _secureStorage;
+    private readonly string _certificatesDirectory;
 
-    public ConfiguratorManager(JsonSettingsManager settingsManager, FileSecureStorage secureStorage)
+    /// <summary>
+    /// The machine's own authentication certificates are the PKCS#12 files in the certificates
+    /// directory.
+    /// </summary>
+    public ConfiguratorManager(JsonSettingsManager settingsManager, FileSecureStorage secureStorage, string certificatesDirectory)
     {
         _settingsManager = settingsManager;
         _secureStorage = secureStorage;
+        _certificatesDirectory = certificatesDirectory;
     }
+
+    public Task<List<SecureCertificate>> GetLocalComputerCertificatesAsync() =>
+        Task.FromResult(Directory.Exists(_certificatesDirectory)
+            ? Directory.GetFiles(_certificatesDirectory, "*.p12").Order()
+                .Select(path => new SecureCertificate(Path.GetFileNameWithoutExtension(path), Convert.ToBase64String(File.ReadAllBytes(path))))
+                .ToList()
+            : []);
 
     /// <summary>
     /// Reads the settings file again and tells the listeners of the secure storage, so the setup

@@ -107,7 +107,7 @@ public class LogicFactory
         var actionCenter = new ActionCenter(_shortcutHandler);
         var settingsManager = _appConfiguration.SettingsManager;
         var loginLogicFactory = new LoginLogicFactory(actionCenter, StatusProvider.AppSettings, controllerLoginApi,
-            _appConfiguration.SecureStorage, settingsManager, telemetry.Signin);
+            _appConfiguration.SecureStorage, settingsManager, _appConfiguration.ConfiguratorManager, telemetry.Signin);
         var connectedLogicFactory = new ConnectedLogicFactory(tokenProvider, certificateProvider, _systemInformationProvider,
             controllerApi, actionCenter, settingsManager, () => _vpnDriver.GetValueAsync(), deviceClaimsHandler, _logPackageHandler);
         Log.Debug($"Creating the session of {profile.ToLogString()}.");

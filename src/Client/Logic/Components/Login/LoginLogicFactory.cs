@@ -12,7 +12,8 @@ namespace Shared.Client.Logic.Components.Login;
 /// Makes a session's sign-in with the handler of its identity provider.
 /// </summary>
 public class LoginLogicFactory(IActionCenter actionCenter, AppSettings appSettings, ControllerLoginApi controllerLoginApi,
-    ISecureStorage secureStorage, ISettingsManager settingsManager, SigninTelemetryScope signinTelemetry)
+    ISecureStorage secureStorage, ISettingsManager settingsManager, IConfiguratorManager configuratorManager,
+    SigninTelemetryScope signinTelemetry)
 {
     public LoginLogic Create(LoginData loginData, Func<bool> shouldAutoLogin, bool isSso)
     {
@@ -31,6 +32,8 @@ public class LoginLogicFactory(IActionCenter actionCenter, AppSettings appSettin
         {
             CredentialProvider provider when !isSso => new ConnectCredentialsLoginHandler(actionCenter, appSettings, controllerLoginApi,
                 secureStorage, settingsManager, loginData, signinTelemetry, provider),
+            CertificateIdentityProvider provider => new CertificateLoginHandler(actionCenter, appSettings, controllerLoginApi, loginData,
+                signinTelemetry, configuratorManager, settingsManager.IsService, provider),
             SamlProvider provider => new SamlLoginHandler(actionCenter, appSettings, controllerLoginApi, loginData, signinTelemetry, provider),
             var provider => throw new InvalidOperationException($"No sign-in here for {provider}.")
         };

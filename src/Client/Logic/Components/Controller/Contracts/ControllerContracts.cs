@@ -119,6 +119,9 @@ public class LoginContract
     public string? ClientVersion { get; set; }
     public string? OnBoardingCookie { get; set; }
     public OnBoardingOtp? Otp { get; set; }
+    public string? Certificate { get; set; }
+    public long? SignedAt { get; set; }
+    public string? Signature { get; set; }
 }
 
 public class OnBoardingOtp

@@ -196,15 +196,21 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
     }
 
     /// <summary>
-    /// A sign-in with a client certificate, chosen by its thumbprint, and its PIN.
+    /// A sign-in with one of the listed certificates, chosen by its thumbprint (or its name while its
+    /// PIN locks it), and its PIN.
     /// </summary>
     public class CertificateLoginAction : AuthenticationLoginAction
     {
+        public List<CertificateChoice> Certificates { get; set; } = [];
         public string? Thumbprint { get; set; }
+
+        [System.Text.Json.Serialization.JsonIgnore]
         public string? Pin { get; set; }
-        public bool CancelPin { get; set; }
+
         public bool Refresh { get; set; }
     }
+
+    public record CertificateChoice(string Name, string? Thumbprint);
 
     /// <summary>
     /// The second factor of a sign-in: a code, a FIDO2 key with its PIN, or a push to approve. The

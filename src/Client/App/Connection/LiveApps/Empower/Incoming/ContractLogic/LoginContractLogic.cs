@@ -45,9 +45,14 @@ public class LoginCertificateContractLogic(LoginCertificateContract contract) : 
     public override async Task<object?> RespondAsync(StatusProvider statusProvider)
     {
         var action = PendingAction<CertificateLoginAction>(statusProvider);
-        action.Thumbprint = Contract.Thumbprint;
+        if (Contract.CancelPin)
+        {
+            await action.CancelAsync().ConfigureAwait(false);
+            return action.Id;
+        }
+
+        action.Thumbprint = Contract.Thumbprint ?? action.Thumbprint;
         action.Pin = Contract.Pin;
-        action.CancelPin = Contract.CancelPin;
         action.Refresh = Contract.Refresh;
         await action.SubmitInputAsync().ConfigureAwait(false);
         return action.Id;
