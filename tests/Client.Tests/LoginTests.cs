@@ -171,6 +171,20 @@ public sealed class LoginTests : IDisposable
     }
 
     [Fact]
+    public async Task AProviderKindWithoutASignInHereIsNeverSentTheConfiguredPassword()
+    {
+        await using var controller = await ControllerHost.StartAsync(_controllerData,
+            c => c.IdentityProviders.Add(new IdentityProviderConfig { Name = "oidc", Type = "Oidc" }));
+        await using var host = new ServiceHost();
+
+        await host.ResultAsync("send-config", new { ProfileLink = controller.ProfileLink("oidc"), Username = "alice", Password = "alice-password" });
+
+        await ServiceHost.EventuallyAsync(async () => await host.StatusAsync("Profile") != null);
+        await Task.Delay(3000);
+        Assert.Equal(0, controller.RequestCounts.GetValueOrDefault("/authentication/"));
+    }
+
+    [Fact]
     public async Task TheHeadlessServiceCannotAnswerTheOnBoardingCodeAndSaysSoWithoutAskingAgain()
     {
         await using var controller = await ControllerHost.StartAsync(_controllerData);

@@ -11,6 +11,7 @@ namespace Shared.Client.Logic.IdentityProviders;
 [JsonDerivedType(typeof(CredentialProvider), "credentials")]
 [JsonDerivedType(typeof(SamlProvider), "saml")]
 [JsonDerivedType(typeof(CertificateIdentityProvider), "certificate")]
+[JsonDerivedType(typeof(UnsupportedIdentityProvider), "unsupported")]
 public abstract class IdentityProvider
 {
     public string? Name { get; set; }
@@ -53,15 +54,16 @@ public abstract class IdentityProvider
     }
 
     /// <summary>
-    /// The provider of the kind the controller names; an unknown kind signs in with credentials.
+    /// The provider of the kind the controller names; no sign-in is known for an unknown kind.
     /// </summary>
     public static IdentityProvider CreateDefaultProviderFromContract(ProviderNameObject contract)
     {
         IdentityProvider provider = contract.Type switch
         {
+            CredentialProvider.TypeName or null => new CredentialProvider(),
             SamlProvider.TypeName => new SamlProvider(),
             CertificateIdentityProvider.TypeName => new CertificateIdentityProvider(),
-            _ => new CredentialProvider()
+            var type => new UnsupportedIdentityProvider { ControllerType = type }
         };
         provider.Name = contract.Name;
         provider.Id = contract.Id;
@@ -69,4 +71,14 @@ public abstract class IdentityProvider
     }
 
     public override string ToString() => $"{Type} '{Name}'";
+}
+
+/// <summary>
+/// A kind of provider that this client has no sign-in for.
+/// </summary>
+public class UnsupportedIdentityProvider : IdentityProvider
+{
+    public string ControllerType { get; set; } = "";
+
+    public override string Type => ControllerType;
 }
