@@ -19,6 +19,19 @@ public static class Fido2Wrapper
         Level2 = 2,
     }
 
+    /// <summary>
+    /// A new key of the authenticator as PEM, encrypted with the PIN when one is given.
+    /// </summary>
+    [DllImport(DLLNAME, EntryPoint = "shim_fido2_make_key")]
+    public static extern string? shim_fido2_make_key(string? pin);
+
+    /// <summary>
+    /// The challenge signed with the key that the PIN opens, with the public key when asked; null
+    /// when the PIN does not open it.
+    /// </summary>
+    [DllImport(DLLNAME, EntryPoint = "shim_fido2_sign")]
+    public static extern string? shim_fido2_sign(string keyPem, string? pin, string challenge, bool withPublicKey);
+
     [DllImport(DLLNAME, EntryPoint = "shim_fido2_set_log_callback")]
     public static extern void shim_fido2_set_log_callback([MarshalAs(UnmanagedType.FunctionPtr)] LogCallback callbackPointer, Fido2ShimLogLevel logLevel);
 }

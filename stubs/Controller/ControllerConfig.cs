@@ -77,8 +77,8 @@ public class UserConfig
 
     /// <summary>
     /// How the second factor is asked for: "Totp" (the code of the secret), "Radius" (the same
-    /// code, answering a challenge's state) or "Push" (approved with "approve USER" on the
-    /// stand-in's standard input).
+    /// code, answering a challenge's state), "Push" (approved with "approve USER" on the
+    /// stand-in's standard input) or "Fido2" (a security key signs a challenge; the first enrols).
     /// </summary>
     public string Mfa { get; set; } = "Totp";
 }

@@ -21,6 +21,8 @@ public sealed class ControllerServer : IAsyncDisposable
     private readonly ConcurrentDictionary<string, bool> _authorizedUsers = new();
     private readonly ConcurrentDictionary<string, string> _radiusStates = new();
     private readonly ConcurrentDictionary<string, TaskCompletionSource> _pushes = new();
+    private readonly ConcurrentDictionary<string, string> _fido2Challenges = new();
+    private readonly ConcurrentDictionary<string, string> _fido2Keys = new();
 
     private ControllerServer(ControllerConfig config, CertificateAuthority ca, CertificateAuthority? nextCa, WebApplication app)
     {
@@ -328,6 +330,12 @@ public sealed class ControllerServer : IAsyncDisposable
                     ["type"] = "RadiusChallenge", ["response_message"] = "Enter the code of your token.", ["state"] = state,
                     ["input_type"] = "numeric"
                 });
+            case "Fido2":
+                var challenge = _fido2Challenges[user.Username] = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
+                return Json(new JsonObject
+                {
+                    ["type"] = "Fido2", ["challenge"] = challenge, ["is_registration_flow"] = !_fido2Keys.ContainsKey(user.Username)
+                });
             case "Push":
                 _pushes[user.Username] = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
                 return Json(new JsonObject { ["type"] = "Push", ["send_password"] = false, ["timeout"] = PushTimeoutSeconds });
@@ -341,6 +349,40 @@ public sealed class ControllerServer : IAsyncDisposable
     }
 
     private const int PushTimeoutSeconds = 30;
+
+    /// <summary>
+    /// The answer is the challenge signed by the user's security key, "SIGNATURE[.PUBLIC-KEY]" in
+    /// Base64; at enrolment it brings its public key (PEM), which is kept for the user.
+    /// </summary>
+    private bool IsFido2Answer(string username, string? answer)
+    {
+        var parts = answer?.Split('.') ?? [];
+        if (!_fido2Challenges.TryRemove(username, out var challenge) || parts.Length is < 1 or > 2)
+        {
+            return false;
+        }
+
+        try
+        {
+            var publicKey = parts.Length == 2 && !_fido2Keys.ContainsKey(username)
+                ? Encoding.ASCII.GetString(Convert.FromBase64String(parts[1]))
+                : _fido2Keys.GetValueOrDefault(username);
+            using var key = ECDsa.Create();
+            key.ImportFromPem(publicKey);
+            if (!key.VerifyData(Encoding.UTF8.GetBytes(challenge), Convert.FromBase64String(parts[0]), HashAlgorithmName.SHA256,
+                    DSASignatureFormat.Rfc3279DerSequence))
+            {
+                return false;
+            }
+
+            _fido2Keys.TryAdd(username, publicKey!);
+            return true;
+        }
+        catch (Exception e) when (e is FormatException or ArgumentException or CryptographicException)
+        {
+            return false;
+        }
+    }
 
     /// <summary>
     /// A user's pending push sign-in is approved, as on the user's phone.
@@ -358,6 +400,11 @@ public sealed class ControllerServer : IAsyncDisposable
                                       || !Tokens.IsValidTotp(user.OtpSecret!, (string?)body["otp"]?["otp"])))
         {
             return Error(401, "The challenge was not answered.", new JsonObject { ["failure_type"] = "Otp" });
+        }
+
+        if (user?.Mfa == "Fido2" && !IsFido2Answer(user.Username, (string?)body["otp"]?["otp"]))
+        {
+            return Error(401, "The security key did not answer the challenge.", new JsonObject { ["failure_type"] = "Otp" });
         }
 
         if (user?.Mfa == "Push")

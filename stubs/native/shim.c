@@ -559,6 +559,62 @@ char *shim_rsa_keygen(int bits)
     return pem;
 }
 
+/* The FIDO2 key stands in as one software authenticator: a P-256 key pair, kept by the caller as
+ * PEM text, encrypted with the PIN when one is given. */
+char *shim_fido2_make_key(const char *pin)
+{
+    EVP_PKEY *key = EVP_EC_gen("P-256");
+    BIO *bio = BIO_new(BIO_s_mem());
+    char *pem = NULL;
+    int has_pin = pin != NULL && *pin != '\0';
+    if (key != NULL && PEM_write_bio_PrivateKey(bio, key, has_pin ? EVP_aes_256_cbc() : NULL, NULL, 0, NULL,
+                                                (void *)(has_pin ? pin : NULL)) == 1) {
+        pem = bio_to_string(bio);
+    }
+    if (fido2_log_function != NULL) {
+        fido2_log_function(pem != NULL ? "fido2: key made" : "fido2: no key made");
+    }
+    BIO_free(bio);
+    EVP_PKEY_free(key);
+    return pem;
+}
+
+/* Signs the challenge (ECDSA, SHA-256) with the key that the PIN opens: Base64 of the signature,
+ * and with_public_key, "." and Base64 of the public key's PEM; NULL when the PIN does not open it. */
+char *shim_fido2_sign(const char *key_pem, const char *pin, const char *challenge, int with_public_key)
+{
+    BIO *in = BIO_new_mem_buf(key_pem, -1);
+    EVP_PKEY *key = PEM_read_bio_PrivateKey(in, NULL, NULL, (void *)(pin != NULL ? pin : ""));
+    BIO_free(in);
+    EVP_MD_CTX *context = EVP_MD_CTX_new();
+    unsigned char signature[256];
+    size_t signature_length = sizeof signature;
+    char *result = NULL;
+    if (key != NULL && EVP_DigestSignInit(context, NULL, EVP_sha256(), NULL, key) == 1 &&
+        EVP_DigestSign(context, signature, &signature_length, (const unsigned char *)challenge, strlen(challenge)) == 1) {
+        char *signed_part = base64_encode(signature, (int)signature_length);
+        char *public_part = NULL;
+        BIO *bio = BIO_new(BIO_s_mem());
+        if (with_public_key && PEM_write_bio_PUBKEY(bio, key) == 1) {
+            char *pem = bio_to_string(bio);
+            public_part = base64_encode((const unsigned char *)pem, (int)strlen(pem));
+            free(pem);
+        }
+        BIO_free(bio);
+        result = malloc(strlen(signed_part) + (public_part != NULL ? strlen(public_part) + 1 : 0) + 1);
+        sprintf(result, public_part != NULL ? "%s.%s" : "%s", signed_part, public_part);
+        free(signed_part);
+        free(public_part);
+    }
+    if (fido2_log_function != NULL) {
+        fido2_log_function(result != NULL ? "fido2: challenge signed" : "fido2: the PIN does not open the key");
+    }
+    ERR_clear_error();
+    EVP_MD_CTX_free(context);
+    EVP_PKEY_free(key);
+    return result;
+}
+
 /* Joins a certificate (PEM, or Base64 of PEM) and its private key (PEM) into Base64 DER
  * PKCS#12 without a password; NULL when they do not fit together. */
 char *shim_pkcs12_create(const char *client_certificate, const char *client_private_key)

@@ -1,12 +1,13 @@
 using System.Text.Json.Nodes;
 using ControllerStandIn;
+using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Resources;
 
 namespace Client.Tests;
 
 /// <summary>
 /// Sign-ins beyond a password, answered from the UI: the on-boarding one-time password, a RADIUS
-/// challenge, a push, the browser's SAML sign-in and a certificate with its PIN.
+/// challenge, a push, a security key, the browser's SAML sign-in and a certificate with its PIN.
 /// </summary>
 public sealed class LoginTests : IDisposable
 {
@@ -43,7 +44,7 @@ public sealed class LoginTests : IDisposable
         Assert.StartsWith(DisplayMessages.InvalidOtp, (string?)Action(state, "MfaLoginAction")!["Details"]!["ErrorMessage"]!["Message"]);
 
         await ui.ResultAsync("loginMfaCodeAsync", Tokens.Totp(BobSecret, DateTimeOffset.UtcNow));
-        await ui.StateAsync(s => (string?)s["Session"]!["Username"] == "bob");
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(host.StatusProvider.ConnectionStatus is ConnectionStatus.Connecting or ConnectionStatus.Connected));
         Assert.Equal(1, controller.RequestCounts["/authentication/on-boarding/otp/initialize/"]);
         Assert.Single(Directory.GetFiles(Path.Combine(host.DataDirectory, "secure", "on-boarding")));
 
@@ -89,6 +90,34 @@ public sealed class LoginTests : IDisposable
         await Task.Delay(2000);
         Assert.Null(ui.State!["Session"]!["Username"]);
         Assert.True(controller.ApprovePush("bob"));
+        await ui.StateAsync(s => (string?)s["Session"]!["Username"] == "bob");
+    }
+
+    [Fact]
+    public async Task TheSecurityKeyEnrolsWithItsPinAndLaterAnswersOnlyToThatPin()
+    {
+        await using var controller = await ControllerHost.StartAsync(_controllerData, c => c.Users[1].Mfa = "Fido2");
+        await using var host = new AppHost();
+        var ui = await ReadyWithProfileAsync(host, controller);
+
+        await ui.ResultAsync("loginCredentialsAsync", "bob", "bob-password");
+        var mfa = Action(await ui.StateAsync(s => Action(s, "MfaLoginAction") != null), "MfaLoginAction")!;
+        Assert.True((bool)mfa["Details"]!["Seed"]!["IsRegistrationFlow"]!);
+        var enrolment = mfa["Id"]!.ToString();
+        await ui.ResultAsync("loginMfaFido2PinAsync", "1234");
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(host.StatusProvider.ConnectionStatus is ConnectionStatus.Connecting or ConnectionStatus.Connected));
+
+        await ui.ResultAsync("logout");
+        Directory.Delete(Path.Combine(host.DataDirectory, "secure", "on-boarding"), true);
+        await ui.StateAsync(s => Action(s, "CredentialsLoginAction") != null);
+        await ui.ResultAsync("loginCredentialsAsync", "bob", "bob-password");
+        mfa = Action(await ui.StateAsync(s => Action(s, "MfaLoginAction") is { } action && action["Id"]!.ToString() != enrolment),
+            "MfaLoginAction")!;
+        Assert.False((bool)mfa["Details"]!["Seed"]!["IsRegistrationFlow"]!);
+        await ui.ResultAsync("loginMfaFido2PinAsync", "0000");
+        var state = await ui.StateAsync(s => Action(s, "MfaLoginAction")?["Details"]!["ErrorMessage"] != null);
+        Assert.Equal(DisplayMessages.Fido2OtpFailed, (string?)Action(state, "MfaLoginAction")!["Details"]!["ErrorMessage"]!["Message"]);
+        await ui.ResultAsync("loginMfaFido2PinAsync", "1234");
         await ui.StateAsync(s => (string?)s["Session"]!["Username"] == "bob");
     }
 

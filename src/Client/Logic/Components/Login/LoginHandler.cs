@@ -85,6 +85,12 @@ public abstract class LoginHandler<T> : ILoginHandler where T : class, ILoginAct
     /// </summary>
     protected async Task RequestNewInputAsync(T action, bool showOnly = false)
     {
+        // A sign-in that was ended meanwhile, e.g. by a logout, asks for nothing more.
+        if (_result.Task.IsCompleted)
+        {
+            return;
+        }
+
         action.AutoLoginOngoing = AutoLoginOngoing;
         if (action is IProcessingAction processingAction)
         {

@@ -25,7 +25,7 @@ public class LoginLogicFactory(IActionCenter actionCenter, AppSettings appSettin
         if (state == LoginState.OnBoardingOtp)
         {
             return new OnBoardingOtpLoginHandler(actionCenter, appSettings, controllerLoginApi, loginData, signinTelemetry,
-                settingsManager.IsService);
+                secureStorage, settingsManager.IsService);
         }
 
         return loginData.IdentityProvider switch

@@ -1,11 +1,14 @@
 using Shared.Client.App;
+using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Resources;
+using Shared.FIDO2;
 using Shared.Telemetry;
 
 namespace Shared.Client.Logic.Components.Login.Handler;
@@ -13,7 +16,8 @@ namespace Shared.Client.Logic.Components.Login.Handler;
 /// <summary>
 /// The second half of a sign-in that on-boards this device: the user enrols the seed the controller
 /// gave and answers with a code, until the controller accepts one. A new RADIUS challenge replaces
-/// the seed. Without a UI nobody can answer, and the sign-in says so.
+/// the seed. A FIDO2 seed is answered by the security key, whose key pair is made at first use and
+/// kept in the secure storage. Without a UI nobody can answer, and the sign-in says so.
 /// </summary>
 public class OnBoardingOtpLoginHandler(
     IActionCenter actionCenter,
@@ -21,9 +25,12 @@ public class OnBoardingOtpLoginHandler(
     IControllerLoginApi controllerLoginApi,
     LoginData loginData,
     SigninTelemetryScope signinTelemetry,
+    ISecureStorage secureStorage,
     bool headless)
     : ConnectLoginHandler<MfaLoginAction>(actionCenter, appSettings, controllerLoginApi, loginData, signinTelemetry)
 {
+    private const string Fido2KeyName = "fido2-authenticator";
+
     protected override Task HandleCancelAsync(MfaLoginAction action) => Task.CompletedTask;
 
     protected override Task DefaultActionDataAsync(MfaLoginAction action)
@@ -50,8 +57,10 @@ public class OnBoardingOtpLoginHandler(
     {
         try
         {
-            await LoginApi.LoginWithOnBoardingOtpAsync(LoginData, action.Answer?.Value ?? "",
-                () => action.State == ActionState.Cancelled).ConfigureAwait(false);
+            var otp = action.Answer is { Kind: AnswerKind.Fido2 } && LoginData.OnBoardingOtpSeed is FIDO2Otp fido2
+                ? await SignWithSecurityKeyAsync(fido2, action.Answer.Value).ConfigureAwait(false)
+                : action.Answer?.Value ?? "";
+            await LoginApi.LoginWithOnBoardingOtpAsync(LoginData, otp, () => action.State == ActionState.Cancelled).ConfigureAwait(false);
             await FinishAsync(LoginState.LoggingIn).ConfigureAwait(false);
             return;
         }
@@ -72,5 +81,18 @@ public class OnBoardingOtpLoginHandler(
         }
 
         await RequestNewInputAsync(action).ConfigureAwait(false);
+    }
+
+    private async Task<string> SignWithSecurityKeyAsync(FIDO2Otp seed, string? pin)
+    {
+        var key = await secureStorage.FetchClientCertificateAsync(Fido2KeyName).ConfigureAwait(false);
+        if (key == null && Fido2Wrapper.shim_fido2_make_key(pin) is { } newKey)
+        {
+            await secureStorage.StoreClientCertificateAsync(Fido2KeyName, newKey).ConfigureAwait(false);
+            key = newKey;
+        }
+
+        return (key == null ? null : Fido2Wrapper.shim_fido2_sign(key, pin, seed.Challenge, seed.IsRegistrationFlow))
+               ?? throw new ErrorMessageException(DisplayMessages.Fido2OtpFailed);
     }
 }
