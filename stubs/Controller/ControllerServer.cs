@@ -136,14 +136,14 @@ public sealed class ControllerServer : IAsyncDisposable
         {
             var body = await BodyAsync(request);
             return WithUser(request, user => user.OtpSecret != null && Tokens.IsValidTotp(user.OtpSecret, (string?)body["otp"])
-                ? ClaimsTokenAnswer(user)
+                ? Json(ClaimsTokenBody(user, GrantedClaims(request, body)))
                 : Error(401, "The one-time password is not correct."));
         });
         _app.MapPost("/authentication/enter-password", async (HttpRequest request) =>
         {
             var body = await BodyAsync(request);
             return WithUser(request, user => (string?)body["password"] == user.Password
-                ? ClaimsTokenAnswer(user)
+                ? Json(ClaimsTokenBody(user, GrantedClaims(request, body)))
                 : Error(401, "The password is not correct."));
         });
         _app.MapPost("/certificate-authority/csr/client/", async (HttpRequest request) =>
@@ -466,16 +466,31 @@ public sealed class ControllerServer : IAsyncDisposable
 
     private IResult ClaimsTokenAnswer(UserConfig user) => Json(ClaimsTokenBody(user));
 
-    private JsonNode ClaimsTokenBody(UserConfig user) => new JsonObject
+    private JsonNode ClaimsTokenBody(UserConfig user, JsonArray? claims = null) => new JsonObject
     {
         ["claims_token"] = Tokens.Sign(new JsonObject
         {
             ["jti"] = Guid.NewGuid().ToString(),
             ["exp"] = Tokens.ExpiresIn(_config.ClaimsTokenLifetimeSeconds),
             ["username"] = user.Username,
-            ["dn"] = DistinguishedName(user)
+            ["dn"] = DistinguishedName(user),
+            ["claims"] = claims
         }, ServingCa.Key)
     };
+
+    /// <summary>
+    /// The claims of the request's claims token and the one that the remedy grants.
+    /// </summary>
+    private JsonArray GrantedClaims(HttpRequest request, JsonObject body)
+    {
+        var claims = (ClaimsOf(request)?["claims"]?.DeepClone() as JsonArray) ?? [];
+        if ((string?)body["claim_suffix"] is { } suffix && claims.All(claim => (string?)claim != suffix))
+        {
+            claims.Add(suffix);
+        }
+
+        return claims;
+    }
 
     private static string DistinguishedName(UserConfig user) => $"CN={user.Username},OU={user.IdentityProvider}";
 

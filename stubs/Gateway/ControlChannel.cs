@@ -17,6 +17,11 @@ public sealed class ControlChannel(CertificateAuthority ca)
 {
     public ConcurrentQueue<string> Logins { get; } = new();
 
+    /// <summary>
+    /// The claims of every claims token that a login or token update brought.
+    /// </summary>
+    public ConcurrentQueue<string> Claims { get; } = new();
+
     public static byte[] Notification(string method, JsonNode parameters) =>
         [0, .. Encoding.UTF8.GetBytes(new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method, ["params"] = parameters }.ToJsonString())];
 
@@ -71,6 +76,12 @@ public sealed class ControlChannel(CertificateAuthority ca)
         if (method == "login")
         {
             Logins.Enqueue((string)claims!["username"]!);
+        }
+
+        foreach (var claim in (claims?["claims"] as JsonArray ?? []).Select(claim => (string?)claim).OfType<string>())
+        {
+            Console.WriteLine($"Control channel: claim '{claim}'");
+            Claims.Enqueue(claim);
         }
 
         return new JsonObject { ["result"] = true };

@@ -58,6 +58,8 @@ public sealed class GatewayServer : IAsyncDisposable
     /// </summary>
     public ConcurrentQueue<string> Logins => _controlChannel.Logins;
 
+    public ConcurrentQueue<string> Claims => _controlChannel.Claims;
+
     /// <summary>
     /// Calls a method of every client's control channel (a JSON-RPC notification).
     /// </summary>

@@ -1,9 +1,11 @@
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
@@ -18,8 +20,8 @@ namespace Shared.Client.Logic.Components.UserAction;
 /// Turns what the session has for the user into actions of the action center, and carries out
 /// the user's answers. An action waits for its answer off the business loop.
 /// </summary>
-public class UserActionLifeCycleLogic(IActionCenterSession actionCenter, ISettingsManager settingsManager,
-    IControllerApi controllerApi, LoginData loginData) : IRemedyConsumer, IAsyncDisposable
+public class UserActionLifeCycleLogic(IActionCenter actionCenter, ISettingsManager settingsManager,
+    ControllerApi controllerApi, LoginData loginData) : IRemedyConsumer, IAsyncDisposable
 {
     private static readonly TimeSpan OtpTimeout = TimeSpan.FromMinutes(5);
     private readonly List<(IAction Action, Task Answer)> _shown = [];
@@ -60,7 +62,7 @@ public class UserActionLifeCycleLogic(IActionCenterSession actionCenter, ISettin
         var action = new RemedyAction(remedy);
         lock (_shown)
         {
-            _shown.Add((action, Task.Run(() => AnswerAsync(action, null))));
+            _shown.Add((action, Task.Run(() => AnswerRemedyAsync(action))));
         }
 
         return Task.CompletedTask;
@@ -116,6 +118,17 @@ public class UserActionLifeCycleLogic(IActionCenterSession actionCenter, ISettin
         }
     }
 
+    /// <summary>
+    /// The action center tells of an action only once it is answered, so the UI is told here when
+    /// it is shown.
+    /// </summary>
+    private Task ShowAsync(IAction action)
+    {
+        var input = actionCenter.RequestNewInputAsync(action);
+        actionCenter.SendCurrentState();
+        return input;
+    }
+
     private List<IAction> Shown()
     {
         lock (_shown)
@@ -134,7 +147,7 @@ public class UserActionLifeCycleLogic(IActionCenterSession actionCenter, ISettin
                 return;
             }
 
-            await actionCenter.RequestNewInputAsync(action).ConfigureAwait(false);
+            await ShowAsync(action).ConfigureAwait(false);
             if (action is TokenRenewalAction renewal && renewal.State != ActionState.Cancelled)
             {
                 renewal.Done();
@@ -149,12 +162,98 @@ public class UserActionLifeCycleLogic(IActionCenterSession actionCenter, ISettin
     }
 
     /// <summary>
+    /// A one-time password (its seed asked for first) or the password again goes to the controller,
+    /// whose new claims token grants the remedy's claim and reaches the gateways; a refused answer
+    /// asks again with its error. A message read or a reason given ends the remedy, and an answer
+    /// ends its one-of group.
+    /// </summary>
+    private async Task AnswerRemedyAsync(RemedyAction action)
+    {
+        try
+        {
+            if (action.Remedy is RemedyOtp otp)
+            {
+                action.Seed = await InitializeRemedySeedAsync(otp).ConfigureAwait(false);
+            }
+
+            while (true)
+            {
+                await ShowAsync(action).ConfigureAwait(false);
+                if (action.State is ActionState.Cancelled or ActionState.Finished)
+                {
+                    return;
+                }
+
+                action.ErrorMessage = await ApplyRemedyAnswerAsync(action).ConfigureAwait(false);
+                if (action.ErrorMessage == null)
+                {
+                    await actionCenter.RemoveRequestAsync(action).ConfigureAwait(false);
+                    return;
+                }
+
+                actionCenter.SendCurrentState();
+            }
+        }
+        catch (Exception e)
+        {
+            Log.Error($"Remedy '{action.Kind}' failed: {e.Message}");
+        }
+    }
+
+    private async Task<IOtpSeed?> InitializeRemedySeedAsync(RemedyOtp otp)
+    {
+        var (success, seed) = await controllerApi.InitializeOtpSeedAsync(loginData.IdentityProvider, otp.Properties.ProviderId)
+            .ConfigureAwait(false);
+        return success ? seed : null;
+    }
+
+    private async Task<ErrorMessage?> ApplyRemedyAnswerAsync(RemedyAction action)
+    {
+        switch (action.Remedy)
+        {
+            case RemedyOtp otp:
+                var seed = action.Seed as IOtpSeed;
+                try
+                {
+                    await controllerApi.ValidateOtpAsync(loginData.IdentityProvider, new OtpRequestInformation
+                    {
+                        RemedyProperties = otp.Properties,
+                        Otp = action.Answer?.Value,
+                        State = (seed as RadiusChallenge)?.State,
+                        Timeout = (seed as OtpSeedWithTimeout)?.Timeout ?? 0,
+                        Push = action.Answer?.Kind == AnswerKind.Push,
+                        SendPassword = (seed as PushOtp)?.SendPassword == true
+                    }, () => action.State == ActionState.Cancelled).ConfigureAwait(false);
+                    return null;
+                }
+                catch (RadiusReinitializeException e)
+                {
+                    action.Seed = await InitializeRemedySeedAsync(otp).ConfigureAwait(false);
+                    return new ErrorMessage(e.Message);
+                }
+                catch (ErrorMessageException e)
+                {
+                    return e.ErrorMessage;
+                }
+            case RemedyEnterPassword password:
+                var (valid, errorMessage) = await controllerApi.ValidateEnterPasswordAsync(new EnterPasswordInfo
+                {
+                    RemedyProperties = password.Properties, Password = action.Answer?.Value
+                }).ConfigureAwait(false);
+                return valid ? null : errorMessage;
+            default:
+                Log.Info($"Remedy '{action.Kind}' answered ({action.Answer?.Kind}).");
+                return null;
+        }
+    }
+
+    /// <summary>
     /// The code renews the sign-in through the controller; no answer in time, or a refused code,
     /// ends it.
     /// </summary>
     private async Task AnswerMfaAsync(OtpAction action, RenewalMfaConsumable mfa)
     {
-        _ = actionCenter.RequestNewInputAsync(action);
+        _ = ShowAsync(action);
         if (!await action.WaitForOtpAsync().ConfigureAwait(false))
         {
             mfa.OnExpired();

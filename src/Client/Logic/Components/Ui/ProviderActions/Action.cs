@@ -99,14 +99,17 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
             }
         }
 
-        public Task WaitForUserInputAsync()
+        /// <summary>
+        /// An answer given while the last one is still being handled waits for the next call.
+        /// </summary>
+        public async Task WaitForUserInputAsync()
         {
-            if (_input.Task.IsCompleted)
+            var input = _input;
+            await input.Task.ConfigureAwait(false);
+            if (State is not (ActionState.Cancelled or ActionState.Finished))
             {
-                _input = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+                Interlocked.CompareExchange(ref _input, new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously), input);
             }
-
-            return _input.Task;
         }
 
         /// <summary>
@@ -271,6 +274,15 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         }
 
         public UserAction.Types.Remedy Remedy { get; }
+
+        public string Kind => Remedy.GetType().Name;
+
+        /// <summary>
+        /// How the controller wants a one-time password answered, when the remedy asks for one.
+        /// </summary>
+        public object? Seed { get; set; }
+
+        public ErrorMessage? ErrorMessage { get; set; }
     }
 
     /// <summary>

@@ -1,0 +1,93 @@
+using System.Text.Json.Nodes;
+using ControllerStandIn;
+using GatewayStandIn;
+using Shared.Client.Resources;
+
+namespace Client.Tests;
+
+/// <summary>
+/// What a gateway asks of the user for access, answered from the UI: the answer goes to the
+/// controller, whose new claims token reaches the gateway.
+/// </summary>
+public sealed class RemedyTests : IDisposable
+{
+    private readonly string _controllerData = Directory.CreateTempSubdirectory("controller-test-").FullName;
+
+    public void Dispose() => Directory.Delete(_controllerData, true);
+
+    private static JsonNode? Remedy(JsonNode state, string kind) =>
+        state["Actions"]!.AsArray().FirstOrDefault(action => (string?)action!["Details"]!["Kind"] == kind);
+
+    private async Task<(GatewayServer, ControllerServer, AppHost, UiClient)> SignInAsync(string user, string password)
+    {
+        var gateway = GatewayServer.Start(_controllerData);
+        var controller = await ControllerHost.StartAsync(_controllerData, c => c.Sites[0]["gateways"] = new JsonArray(new JsonObject
+        {
+            ["name"] = "gateway-a", ["host"] = $"127.0.0.1:{gateway.Port}", ["vpn_protocol"] = "Tcp", ["weight"] = 100
+        }));
+        var host = new AppHost();
+        var ui = await host.ConnectAsync();
+        await ui.ResultAsync("readyAsync", true);
+        await ui.ResultAsync("setProvidedUrlAsync", controller.ProfileLink(ControllerHost.Provider));
+        await ui.StateAsync(s => s["Actions"]!.AsArray().Any(a => (string?)a!["Kind"] == "CredentialsLoginAction"));
+        await ui.ResultAsync("loginCredentialsAsync", user, password);
+        if (user == "bob")
+        {
+            await ui.StateAsync(s => s["Actions"]!.AsArray().Any(a => (string?)a!["Kind"] == "MfaLoginAction"));
+            await ui.ResultAsync("loginMfaCodeAsync", Tokens.Totp("JBSWY3DPEHPK3PXP", DateTimeOffset.UtcNow));
+        }
+
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Logins.Contains(user)), 20);
+        return (gateway, controller, host, ui);
+    }
+
+    [Fact]
+    public async Task AOneOfGroupEndsWithACodeAfterAWrongOneAndItsClaimReachesTheGateway()
+    {
+        var (gateway, controller, host, ui) = await SignInAsync("bob", "bob-password");
+        await using var _ = gateway;
+        await using var __ = controller;
+        await using var ___ = host;
+
+        await gateway.PushMethodAsync("remedy-actions-one-of", new JsonObject
+        {
+            ["groupId"] = "g1", ["displayName"] = "Finance", ["actions"] = new JsonArray(
+                new JsonObject { ["type"] = "otp-authentication", ["message"] = "Your code", ["actionIdentifier"] = "a1", ["claimSuffix"] = "mfa" },
+                new JsonObject { ["type"] = "display-message", ["message"] = "Or ask the help desk", ["actionIdentifier"] = "a2" })
+        });
+        var state = await ui.StateAsync(s => Remedy(s, "RemedyOtp") != null && Remedy(s, "RemedyDisplayMessage") != null);
+        var otp = (string)Remedy(state, "RemedyOtp")!["Id"]!;
+        Assert.Equal("numeric", (string?)Remedy(state, "RemedyOtp")!["Details"]!["Seed"]!["InputType"]);
+
+        await ui.ResultAsync("respondMfaCodeAsync", otp, "000000");
+        state = await ui.StateAsync(s => Remedy(s, "RemedyOtp")?["Details"]!["ErrorMessage"] != null);
+        Assert.StartsWith(DisplayMessages.InvalidOtp, (string?)Remedy(state, "RemedyOtp")!["Details"]!["ErrorMessage"]!["Message"]);
+
+        await ui.ResultAsync("respondMfaCodeAsync", otp, Tokens.Totp("JBSWY3DPEHPK3PXP", DateTimeOffset.UtcNow));
+        await ui.StateAsync(s => Remedy(s, "RemedyOtp") == null && Remedy(s, "RemedyDisplayMessage") == null);
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Claims.Contains("mfa")));
+    }
+
+    [Fact]
+    public async Task ThePasswordAgainGrantsItsClaimAfterAWrongOneWhileAReasonEndsItsRemedy()
+    {
+        var (gateway, controller, host, ui) = await SignInAsync("alice", "alice-password");
+        await using var _ = gateway;
+        await using var __ = controller;
+        await using var ___ = host;
+
+        await gateway.PushMethodAsync("password-authentication", new JsonObject { ["message"] = "Your password again", ["claimSuffix"] = "pw" });
+        await gateway.PushMethodAsync("reason", new JsonObject { ["message"] = "Why?", ["claimSuffix"] = "why" });
+        var state = await ui.StateAsync(s => Remedy(s, "RemedyEnterPassword") != null && Remedy(s, "RemedyReason") != null);
+        var password = (string)Remedy(state, "RemedyEnterPassword")!["Id"]!;
+
+        await ui.ResultAsync("respondEnterPasswordAsync", password, "wrong");
+        state = await ui.StateAsync(s => Remedy(s, "RemedyEnterPassword")?["Details"]!["ErrorMessage"] != null);
+        Assert.Equal(DisplayMessages.InvalidPassword, (string?)Remedy(state, "RemedyEnterPassword")!["Details"]!["ErrorMessage"]!["Message"]);
+        await ui.ResultAsync("respondEnterPasswordAsync", password, "alice-password");
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Claims.Contains("pw")));
+
+        await ui.ResultAsync("respondReasonAsync", (string)Remedy(state, "RemedyReason")!["Id"]!, "month-end report");
+        await ui.StateAsync(s => Remedy(s, "RemedyEnterPassword") == null && Remedy(s, "RemedyReason") == null);
+    }
+}
