@@ -81,4 +81,9 @@ public class UserConfig
     /// stand-in's standard input) or "Fido2" (a security key signs a challenge; the first enrols).
     /// </summary>
     public string Mfa { get; set; } = "Totp";
+
+    /// <summary>
+    /// Days until the password expires: the sign-in's answer warns of it.
+    /// </summary>
+    public int? PasswordExpiresInDays { get; set; }
 }

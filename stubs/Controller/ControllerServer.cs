@@ -254,6 +254,14 @@ public sealed class ControllerServer : IAsyncDisposable
 
         var answer = (JsonObject)ClaimsTokenBody(user);
         answer["on_boarding_cookie"] = cookie;
+        if (user.PasswordExpiresInDays is { } days)
+        {
+            answer["password_warning"] = new JsonObject
+            {
+                ["message"] = $"Your password expires in {days} days.", ["expires"] = DateTime.UtcNow.AddDays(days).ToString("O")
+            };
+        }
+
         answer["inactivity_timeout_minutes"] = _config.InactivityTimeoutMinutes;
         answer["on_demand_claims"] = new JsonArray(_config.DeviceScripts.Keys
             .Select(name => (JsonNode)new JsonObject { ["command"] = "runScript", ["name"] = name }).ToArray());

@@ -90,4 +90,39 @@ public sealed class RemedyTests : IDisposable
         await ui.ResultAsync("respondReasonAsync", (string)Remedy(state, "RemedyReason")!["Id"]!, "month-end report");
         await ui.StateAsync(s => Remedy(s, "RemedyEnterPassword") == null && Remedy(s, "RemedyReason") == null);
     }
+
+    [Fact]
+    public async Task TheMessageOfTheDayIsConfirmedOnceWhileThePasswordWarningComesWithEachSignIn()
+    {
+        await using var controller = await ControllerHost.StartAsync(_controllerData, c =>
+        {
+            c.MessageOfTheDay = "Welcome";
+            c.Users[0].PasswordExpiresInDays = 5;
+        });
+        await using var host = new AppHost();
+        var ui = await host.ConnectAsync();
+        await ui.ResultAsync("readyAsync", true);
+        await ui.ResultAsync("setProvidedUrlAsync", controller.ProfileLink(ControllerHost.Provider));
+        await ui.StateAsync(s => Kinds(s).Contains("CredentialsLoginAction"));
+        await ui.ResultAsync("loginCredentialsAsync", "alice", "alice-password");
+
+        var state = await ui.StateAsync(s => Kinds(s).Contains("MessageOfTheDayAction") && Kinds(s).Contains("PasswordExpirationAction"));
+        Assert.Single(Kinds(state), "MessageOfTheDayAction");
+        await ui.ResultAsync("respondMotdAsync", Id(state, "MessageOfTheDayAction"));
+        await ui.ResultAsync("respondMessageAsync", Id(state, "PasswordExpirationAction"));
+        await ui.StateAsync(s => !Kinds(s).Contains("MessageOfTheDayAction") && !Kinds(s).Contains("PasswordExpirationAction"));
+
+        await ui.ResultAsync("logout");
+        await ui.StateAsync(s => Kinds(s).Contains("CredentialsLoginAction"));
+        await ui.ResultAsync("loginCredentialsAsync", "alice", "alice-password");
+        await ui.StateAsync(s => Kinds(s).Contains("PasswordExpirationAction"));
+        await Task.Delay(1000);
+        Assert.DoesNotContain("MessageOfTheDayAction", Kinds(ui.State!));
+        Assert.Single(Kinds(ui.State!), "PasswordExpirationAction");
+    }
+
+    private static List<string?> Kinds(JsonNode state) => state["Actions"]!.AsArray().Select(a => (string?)a!["Kind"]).ToList();
+
+    private static string Id(JsonNode state, string kind) =>
+        (string)state["Actions"]!.AsArray().First(a => (string?)a!["Kind"] == kind)!["Id"]!;
 }

@@ -1074,6 +1074,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
                 // Add user actions to action center
                 await _userActionLifeCycleLogic.ConsumeAsync(_loginData.Consumables).ConfigureAwait(false);
+                _loginData.Consumables.Clear();
 
                 _sitesLogic = _connectedLogicFactory.CreateSitesLogic(
                     _tokenProvider, _userActionLifeCycleLogic, _siteStatusProvider);
