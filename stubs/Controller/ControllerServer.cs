@@ -135,9 +135,13 @@ public sealed class ControllerServer : IAsyncDisposable
         _app.MapPost("/authentication/otp/", async (HttpRequest request) =>
         {
             var body = await BodyAsync(request);
-            return WithUser(request, user => user.OtpSecret != null && Tokens.IsValidTotp(user.OtpSecret, (string?)body["otp"])
-                ? Json(ClaimsTokenBody(user, GrantedClaims(request, body)))
-                : Error(401, "The one-time password is not correct."));
+            if (UserOf(request) is not { OtpSecret: not null } user)
+            {
+                return Error(401, "Not signed in.");
+            }
+
+            return await CheckSecondFactorAsync(user, (string?)body["otp"], (string?)body["state"])
+                   ?? Json(ClaimsTokenBody(user, GrantedClaims(request, body)));
         });
         _app.MapPost("/authentication/enter-password", async (HttpRequest request) =>
         {
@@ -329,6 +333,18 @@ public sealed class ControllerServer : IAsyncDisposable
             return Error(401, "The user name or password is not correct.");
         }
 
+        return Seed(user, Json(new JsonObject
+        {
+            ["type"] = "Secret", ["secret"] = user.OtpSecret, ["input_type"] = "numeric",
+            ["otp_auth_url"] = $"otpauth://totp/Stand-in:{Uri.EscapeDataString(user.Username)}?secret={user.OtpSecret}"
+        }));
+    }
+
+    /// <summary>
+    /// How the user's second factor is asked for; a code of the enrolled secret as totp says.
+    /// </summary>
+    private IResult Seed(UserConfig user, IResult totp)
+    {
         switch (user.Mfa)
         {
             case "Radius":
@@ -348,11 +364,7 @@ public sealed class ControllerServer : IAsyncDisposable
                 _pushes[user.Username] = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
                 return Json(new JsonObject { ["type"] = "Push", ["send_password"] = false, ["timeout"] = PushTimeoutSeconds });
             default:
-                return Json(new JsonObject
-                {
-                    ["type"] = "Secret", ["secret"] = user.OtpSecret, ["input_type"] = "numeric",
-                    ["otp_auth_url"] = $"otpauth://totp/Stand-in:{Uri.EscapeDataString(user.Username)}?secret={user.OtpSecret}"
-                });
+                return totp;
         }
     }
 
@@ -395,7 +407,8 @@ public sealed class ControllerServer : IAsyncDisposable
     /// <summary>
     /// A user's pending push sign-in is approved, as on the user's phone.
     /// </summary>
-    public bool ApprovePush(string username) => _pushes.TryGetValue(username, out var push) && push.TrySetResult();
+    public bool ApprovePush(string username) =>
+        _pushes.TryGetValue(username, out var push) && (push.TrySetResult() || push.Task.IsCompletedSuccessfully);
 
     /// <summary>
     /// Checks the second factor of a RADIUS or push user before the usual on-boarding; null when it
@@ -404,32 +417,33 @@ public sealed class ControllerServer : IAsyncDisposable
     private async Task<IResult?> SecondFactorAsync(JsonObject body)
     {
         var user = _config.Users.FirstOrDefault(u => u.Username == (string?)body["username"] && u.Password == (string?)body["password"]);
-        if (user?.Mfa == "Radius" && (!_radiusStates.TryRemove(user.Username, out var state) || state != (string?)body["otp"]?["state"]
-                                      || !Tokens.IsValidTotp(user.OtpSecret!, (string?)body["otp"]?["otp"])))
-        {
-            return Error(401, "The challenge was not answered.", new JsonObject { ["failure_type"] = "Otp" });
-        }
+        return user == null || user.Mfa == "Totp"
+            ? null
+            : await CheckSecondFactorAsync(user, (string?)body["otp"]?["otp"], (string?)body["otp"]?["state"]);
+    }
 
-        if (user?.Mfa == "Fido2" && !IsFido2Answer(user.Username, (string?)body["otp"]?["otp"]))
+    /// <summary>
+    /// Null when the user's second factor answers: a code (of a RADIUS challenge, with its state),
+    /// an approved push or the security key's signature.
+    /// </summary>
+    private async Task<IResult?> CheckSecondFactorAsync(UserConfig user, string? otp, string? state)
+    {
+        var passed = user.Mfa switch
         {
-            return Error(401, "The security key did not answer the challenge.", new JsonObject { ["failure_type"] = "Otp" });
-        }
-
-        if (user?.Mfa == "Push")
-        {
-            var approved = _pushes.TryGetValue(user.Username, out var push) &&
-                           await Task.WhenAny(push.Task, Task.Delay(TimeSpan.FromSeconds(PushTimeoutSeconds))) == push.Task;
-            _pushes.TryRemove(user.Username, out _);
-            return approved ? null : Error(401, "The sign-in was not approved.", new JsonObject { ["failure_type"] = "Otp" });
-        }
-
-        return null;
+            "Radius" => _radiusStates.TryRemove(user.Username, out var expected) && expected == state && Tokens.IsValidTotp(user.OtpSecret!, otp),
+            "Fido2" => IsFido2Answer(user.Username, otp),
+            "Push" => _pushes.TryGetValue(user.Username, out var push) &&
+                      await Task.WhenAny(push.Task, Task.Delay(TimeSpan.FromSeconds(PushTimeoutSeconds))) == push.Task,
+            _ => Tokens.IsValidTotp(user.OtpSecret!, otp)
+        };
+        _pushes.TryRemove(user.Username, out _);
+        return passed ? null : Error(401, "The second factor was not accepted.", new JsonObject { ["failure_type"] = "Otp" });
     }
 
     private IResult OtpSeed(UserConfig user) =>
         user.OtpSecret == null
             ? Error(412, "The user has no second factor.")
-            : Json(new JsonObject { ["type"] = "NoSeed", ["input_type"] = "numeric" });
+            : Seed(user, Json(new JsonObject { ["type"] = "NoSeed", ["input_type"] = "numeric" }));
 
     /// <summary>
     /// One entitlement token per site of the user, beyond the licensed number of users a 402.

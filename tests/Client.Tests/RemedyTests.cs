@@ -18,13 +18,17 @@ public sealed class RemedyTests : IDisposable
     private static JsonNode? Remedy(JsonNode state, string kind) =>
         state["Actions"]!.AsArray().FirstOrDefault(action => (string?)action!["Details"]!["Kind"] == kind);
 
-    private async Task<(GatewayServer, ControllerServer, AppHost, UiClient)> SignInAsync(string user, string password)
+    private async Task<(GatewayServer, ControllerServer, AppHost, UiClient)> SignInAsync(string user, string password, string mfa = "Totp")
     {
         var gateway = GatewayServer.Start(_controllerData);
-        var controller = await ControllerHost.StartAsync(_controllerData, c => c.Sites[0]["gateways"] = new JsonArray(new JsonObject
+        var controller = await ControllerHost.StartAsync(_controllerData, c =>
         {
-            ["name"] = "gateway-a", ["host"] = $"127.0.0.1:{gateway.Port}", ["vpn_protocol"] = "Tcp", ["weight"] = 100
-        }));
+            c.Users[1].Mfa = mfa;
+            c.Sites[0]["gateways"] = new JsonArray(new JsonObject
+            {
+                ["name"] = "gateway-a", ["host"] = $"127.0.0.1:{gateway.Port}", ["vpn_protocol"] = "Tcp", ["weight"] = 100
+            });
+        });
         var host = new AppHost();
         var ui = await host.ConnectAsync();
         await ui.ResultAsync("readyAsync", true);
@@ -34,7 +38,9 @@ public sealed class RemedyTests : IDisposable
         if (user == "bob")
         {
             await ui.StateAsync(s => s["Actions"]!.AsArray().Any(a => (string?)a!["Kind"] == "MfaLoginAction"));
-            await ui.ResultAsync("loginMfaCodeAsync", Tokens.Totp("JBSWY3DPEHPK3PXP", DateTimeOffset.UtcNow));
+            await (mfa == "Push"
+                ? ui.ResultAsync("loginMfaPushAsync").ContinueWith(_ => ServiceHost.EventuallyAsync(() => Task.FromResult(controller.ApprovePush(user)))).Unwrap()
+                : ui.ResultAsync("loginMfaCodeAsync", Tokens.Totp("JBSWY3DPEHPK3PXP", DateTimeOffset.UtcNow)));
         }
 
         await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Logins.Contains(user)), 20);
@@ -66,6 +72,25 @@ public sealed class RemedyTests : IDisposable
         await ui.ResultAsync("respondMfaCodeAsync", otp, Tokens.Totp("JBSWY3DPEHPK3PXP", DateTimeOffset.UtcNow));
         await ui.StateAsync(s => Remedy(s, "RemedyOtp") == null && Remedy(s, "RemedyDisplayMessage") == null);
         await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Claims.Contains("mfa")));
+    }
+
+    [Fact]
+    public async Task APushRemedyGrantsItsClaimOnceApproved()
+    {
+        var (gateway, controller, host, ui) = await SignInAsync("bob", "bob-password", "Push");
+        await using var _ = gateway;
+        await using var __ = controller;
+        await using var ___ = host;
+
+        await gateway.PushMethodAsync("otp-authentication", new JsonObject { ["message"] = "Approve on your phone", ["claimSuffix"] = "push" });
+        var state = await ui.StateAsync(s => Remedy(s, "RemedyOtp") != null);
+        Assert.Equal(30, (int?)Remedy(state, "RemedyOtp")!["Details"]!["Seed"]!["Timeout"]);
+
+        await ui.ResultAsync("respondMfaPushAsync", (string)Remedy(state, "RemedyOtp")!["Id"]!);
+        await Task.Delay(1000);
+        Assert.DoesNotContain("push", gateway.Claims);
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(controller.ApprovePush("bob")));
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Claims.Contains("push")));
     }
 
     [Fact]
