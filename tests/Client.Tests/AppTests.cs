@@ -34,8 +34,13 @@ public sealed class AppTests : IDisposable
         await host.App.RestartServiceListenerIfNeededAsync();
         Assert.False(host.Run.IsCompleted);
         var ui = await host.ConnectAsync();
-        await host.App.RestartServiceListenerIfNeededAsync();
-        var state = await ui.StateAsync(_ => true);
+        // As the program does from time to time: a UI that answers gets the state.
+        await ServiceHost.EventuallyAsync(async () =>
+        {
+            await host.App.RestartServiceListenerIfNeededAsync();
+            return ui.State != null;
+        });
+        var state = ui.State!;
         Assert.Equal("Idle", (string?)state["ConnectionStatus"]);
         Assert.True((bool)state["Settings"]!["AutoLogin"]!);
     }

@@ -38,9 +38,12 @@ public sealed class RemedyTests : IDisposable
         if (user == "bob")
         {
             await ui.StateAsync(s => s["Actions"]!.AsArray().Any(a => (string?)a!["Kind"] == "MfaLoginAction"));
-            await (mfa == "Push"
-                ? ui.ResultAsync("loginMfaPushAsync").ContinueWith(_ => ServiceHost.EventuallyAsync(() => Task.FromResult(controller.ApprovePush(user)))).Unwrap()
-                : ui.ResultAsync("loginMfaCodeAsync", Tokens.Totp("JBSWY3DPEHPK3PXP", DateTimeOffset.UtcNow)));
+            await (mfa switch
+            {
+                "Push" => ui.ResultAsync("loginMfaPushAsync").ContinueWith(_ => ServiceHost.EventuallyAsync(() => Task.FromResult(controller.ApprovePush(user)))).Unwrap(),
+                "Fido2" => ui.ResultAsync("loginMfaFido2PinAsync", "1234"),
+                _ => ui.ResultAsync("loginMfaCodeAsync", Tokens.Totp("JBSWY3DPEHPK3PXP", DateTimeOffset.UtcNow))
+            });
         }
 
         await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Logins.Contains(user)), 20);
@@ -91,6 +94,22 @@ public sealed class RemedyTests : IDisposable
         Assert.DoesNotContain("push", gateway.Claims);
         await ServiceHost.EventuallyAsync(() => Task.FromResult(controller.ApprovePush("bob")));
         await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Claims.Contains("push")));
+    }
+
+    [Fact]
+    public async Task TheSecurityKeyThatSignedInAnswersARemedyWithItsPin()
+    {
+        var (gateway, controller, host, ui) = await SignInAsync("bob", "bob-password", "Fido2");
+        await using var _ = gateway;
+        await using var __ = controller;
+        await using var ___ = host;
+
+        await gateway.PushMethodAsync("otp-authentication", new JsonObject { ["message"] = "Touch your key", ["claimSuffix"] = "key" });
+        var state = await ui.StateAsync(s => Remedy(s, "RemedyOtp") != null);
+        Assert.False((bool)Remedy(state, "RemedyOtp")!["Details"]!["Seed"]!["IsRegistrationFlow"]!);
+
+        await ui.ResultAsync("respondMfaFido2PinAsync", (string)Remedy(state, "RemedyOtp")!["Id"]!, "1234");
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Claims.Contains("key")));
     }
 
     [Fact]

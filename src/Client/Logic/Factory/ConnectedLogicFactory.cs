@@ -13,6 +13,7 @@ using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Logic.Components.Gateway.Factory;
 using Shared.Debug;
+using Shared.FIDO2;
 
 namespace Shared.Client.Logic.Factory;
 
@@ -22,7 +23,7 @@ namespace Shared.Client.Logic.Factory;
 public class ConnectedLogicFactory(ITokenProvider tokenProvider, ICertificateProvider certificateProvider,
     ISystemInformationProvider systemInformationProvider, ControllerApi controllerApi, IActionCenter actionCenter,
     ISettingsManager settingsManager, Func<Task<IVpnDriver>> getVpnDriverAsync, IDeviceClaimsTokenConsumer deviceClaimsTokenConsumer,
-    LogPackageHandler logPackageHandler)
+    LogPackageHandler logPackageHandler, Fido2Authenticator securityKey)
 {
     private readonly ClientAppSource _clientAppSource = new();
 
@@ -37,7 +38,7 @@ public class ConnectedLogicFactory(ITokenProvider tokenProvider, ICertificatePro
     public VpnDriverLogic CreateVpnDriverLogic(SiteStatusProvider siteStatusProvider) => new(siteStatusProvider, getVpnDriverAsync);
 
     public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData) =>
-        new(actionCenter, settingsManager, controllerApi, loginData);
+        new(actionCenter, settingsManager, controllerApi, loginData, securityKey);
 
     /// <summary>
     /// The sites reach their gateways' control channels through the VPN driver that carries their

@@ -15,6 +15,7 @@ using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider;
 using Shared.Debug;
+using Shared.FIDO2;
 using Shared.Telemetry;
 using Shared.Telemetry.Uplink;
 
@@ -109,7 +110,8 @@ public class LogicFactory
         var loginLogicFactory = new LoginLogicFactory(actionCenter, StatusProvider.AppSettings, controllerLoginApi,
             _appConfiguration.SecureStorage, settingsManager, _appConfiguration.ConfiguratorManager, telemetry.Signin);
         var connectedLogicFactory = new ConnectedLogicFactory(tokenProvider, certificateProvider, _systemInformationProvider,
-            controllerApi, actionCenter, settingsManager, () => _vpnDriver.GetValueAsync(), deviceClaimsHandler, _logPackageHandler);
+            controllerApi, actionCenter, settingsManager, () => _vpnDriver.GetValueAsync(), deviceClaimsHandler, _logPackageHandler,
+            new Fido2Authenticator(_appConfiguration.SecureStorage));
         Log.Debug($"Creating the session of {profile.ToLogString()}.");
         return await SessionLogic.CreateAsync(actionCenter, profile, tokenProvider, deviceClaimsHandler, loginLogicFactory,
             connectedLogicFactory, _appConfiguration, _versionUpdateLogic, StatusProvider, new SessionDetailsHandler(),

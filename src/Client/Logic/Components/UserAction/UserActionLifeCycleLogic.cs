@@ -13,6 +13,7 @@ using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Debug;
+using Shared.FIDO2;
 
 namespace Shared.Client.Logic.Components.UserAction;
 
@@ -21,7 +22,7 @@ namespace Shared.Client.Logic.Components.UserAction;
 /// the user's answers. An action waits for its answer off the business loop.
 /// </summary>
 public class UserActionLifeCycleLogic(IActionCenter actionCenter, ISettingsManager settingsManager,
-    ControllerApi controllerApi, LoginData loginData) : IRemedyConsumer, IAsyncDisposable
+    ControllerApi controllerApi, LoginData loginData, Fido2Authenticator securityKey) : IRemedyConsumer, IAsyncDisposable
 {
     private static readonly TimeSpan OtpTimeout = TimeSpan.FromMinutes(5);
     private readonly List<(IAction Action, Task Answer)> _shown = [];
@@ -218,10 +219,13 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ISettingsManag
                     await controllerApi.ValidateOtpAsync(loginData.IdentityProvider, new OtpRequestInformation
                     {
                         RemedyProperties = otp.Properties,
-                        Otp = action.Answer?.Value,
+                        Otp = action.Answer is { Kind: AnswerKind.Fido2 } && seed is FIDO2Otp fido2
+                            ? await securityKey.SignAsync(fido2, action.Answer.Value).ConfigureAwait(false)
+                            : action.Answer?.Value,
                         State = (seed as RadiusChallenge)?.State,
                         Timeout = (seed as OtpSeedWithTimeout)?.Timeout ?? 0,
                         Push = action.Answer?.Kind == AnswerKind.Push,
+                        FIDO2 = action.Answer?.Kind == AnswerKind.Fido2,
                         SendPassword = (seed as PushOtp)?.SendPassword == true
                     }, () => action.State == ActionState.Cancelled).ConfigureAwait(false);
                     return null;

@@ -5,8 +5,8 @@ using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
-using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 using Shared.FIDO2;
 using Shared.Telemetry;
@@ -29,7 +29,7 @@ public class OnBoardingOtpLoginHandler(
     bool headless)
     : ConnectLoginHandler<MfaLoginAction>(actionCenter, appSettings, controllerLoginApi, loginData, signinTelemetry)
 {
-    private const string Fido2KeyName = "fido2-authenticator";
+    private readonly Fido2Authenticator _securityKey = new(secureStorage);
 
     protected override Task HandleCancelAsync(MfaLoginAction action) => Task.CompletedTask;
 
@@ -58,7 +58,7 @@ public class OnBoardingOtpLoginHandler(
         try
         {
             var otp = action.Answer is { Kind: AnswerKind.Fido2 } && LoginData.OnBoardingOtpSeed is FIDO2Otp fido2
-                ? await SignWithSecurityKeyAsync(fido2, action.Answer.Value).ConfigureAwait(false)
+                ? await _securityKey.SignAsync(fido2, action.Answer.Value).ConfigureAwait(false)
                 : action.Answer?.Value ?? "";
             await LoginApi.LoginWithOnBoardingOtpAsync(LoginData, otp, () => action.State == ActionState.Cancelled).ConfigureAwait(false);
             await FinishAsync(LoginState.LoggingIn).ConfigureAwait(false);
@@ -81,18 +81,5 @@ public class OnBoardingOtpLoginHandler(
         }
 
         await RequestNewInputAsync(action).ConfigureAwait(false);
-    }
-
-    private async Task<string> SignWithSecurityKeyAsync(FIDO2Otp seed, string? pin)
-    {
-        var key = await secureStorage.FetchClientCertificateAsync(Fido2KeyName).ConfigureAwait(false);
-        if (key == null && Fido2Wrapper.shim_fido2_make_key(pin) is { } newKey)
-        {
-            await secureStorage.StoreClientCertificateAsync(Fido2KeyName, newKey).ConfigureAwait(false);
-            key = newKey;
-        }
-
-        return (key == null ? null : Fido2Wrapper.shim_fido2_sign(key, pin, seed.Challenge, seed.IsRegistrationFlow))
-               ?? throw new ErrorMessageException(DisplayMessages.Fido2OtpFailed);
     }
 }
