@@ -86,4 +86,10 @@ public class UserConfig
     /// Days until the password expires: the sign-in's answer warns of it.
     /// </summary>
     public int? PasswordExpiresInDays { get; set; }
+
+    /// <summary>
+    /// The claims token is renewed only by signing in again with the second factor: the refresh
+    /// gives no new token, and every sign-in without the code asks for it.
+    /// </summary>
+    public bool RenewalNeedsMfa { get; set; }
 }

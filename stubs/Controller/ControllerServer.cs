@@ -122,7 +122,8 @@ public sealed class ControllerServer : IAsyncDisposable
         _app.MapGet("/identity-providers/by-id/{id:guid}", (Guid id) => Provider(p => p.Id == id));
         _app.MapPost("/authentication/", async (HttpRequest request) => Authenticate(await BodyAsync(request), false));
         _app.MapGet("/saml/sso", (string provider, string? username, string? password) => SingleSignOn(provider, username, password));
-        _app.MapGet("/authentication/refresh-token", (HttpRequest request) => WithUser(request, user => ClaimsTokenAnswer(user)));
+        _app.MapGet("/authentication/refresh-token", (HttpRequest request) =>
+            WithUser(request, user => user.RenewalNeedsMfa ? Json(new JsonObject()) : ClaimsTokenAnswer(user)));
         _app.MapGet("/authorization/", (HttpRequest request) => WithUser(request, Authorize));
         _app.MapPost("/authentication/on-boarding/otp/initialize/", async (HttpRequest request) => InitializeOnBoarding(await BodyAsync(request)));
         _app.MapPost("/authentication/on-boarding/otp/", async (HttpRequest request) =>
@@ -247,7 +248,8 @@ public sealed class ControllerServer : IAsyncDisposable
                     ["username"] = user.Username, ["device_id"] = (string?)body["device_id"], ["exp"] = Tokens.ExpiresIn(365 * 86400)
                 }, ServingCa.Key);
             }
-            else if ((string?)onBoarded?["username"] != user.Username || (string?)onBoarded?["device_id"] != (string?)body["device_id"])
+            else if (user.RenewalNeedsMfa || (string?)onBoarded?["username"] != user.Username ||
+                     (string?)onBoarded?["device_id"] != (string?)body["device_id"])
             {
                 return Error(412, "This device is not on-boarded.", new JsonObject
                 {

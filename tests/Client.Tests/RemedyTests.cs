@@ -136,6 +136,30 @@ public sealed class RemedyTests : IDisposable
     }
 
     [Fact]
+    public async Task ARenewalThatAsksForTheSecondFactorKeepsTheSessionWithTheCode()
+    {
+        await using var controller = await ControllerHost.StartAsync(_controllerData, c =>
+        {
+            c.Users[1].RenewalNeedsMfa = true;
+            c.ClaimsTokenLifetimeSeconds = 40;
+        });
+        await using var host = new AppHost();
+        var ui = await host.ConnectAsync();
+        await ui.ResultAsync("readyAsync", true);
+        await ui.ResultAsync("setProvidedUrlAsync", controller.ProfileLink(ControllerHost.Provider));
+        await ui.StateAsync(s => Kinds(s).Contains("CredentialsLoginAction"));
+        await ui.ResultAsync("loginCredentialsAsync", "bob", "bob-password");
+        await ui.StateAsync(s => Kinds(s).Contains("MfaLoginAction"));
+        await ui.ResultAsync("loginMfaCodeAsync", Tokens.Totp("JBSWY3DPEHPK3PXP", DateTimeOffset.UtcNow));
+
+        var state = await ui.StateAsync(s => Kinds(s).Contains("OtpAction"), 40);
+        await ui.ResultAsync("respondMfaCodeAsync", Id(state, "OtpAction"), Tokens.Totp("JBSWY3DPEHPK3PXP", DateTimeOffset.UtcNow));
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(controller.RequestCounts["/authentication/on-boarding/otp/"] == 2));
+        await ui.StateAsync(s => !Kinds(s).Contains("OtpAction"));
+        Assert.Equal("bob", (string?)ui.State!["Session"]!["Username"]);
+    }
+
+    [Fact]
     public async Task TheMessageOfTheDayIsConfirmedOnceWhileThePasswordWarningComesWithEachSignIn()
     {
         await using var controller = await ControllerHost.StartAsync(_controllerData, c =>
