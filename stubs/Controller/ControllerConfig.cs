@@ -47,6 +47,13 @@ public class ControllerConfig
     /// </summary>
     public JsonObject? ClientSettings { get; set; }
 
+    /// <summary>
+    /// The collective's profile configuration, as the authorization answer carries it
+    /// ({controlled_by_admin, force, silent, profiles: [{name, controller_url, identity_provider_name,
+    /// ca_fingerprint, grouping}]}).
+    /// </summary>
+    public JsonObject? ProfileSettings { get; set; }
+
     public string? MessageOfTheDay { get; set; }
 
     /// <summary>

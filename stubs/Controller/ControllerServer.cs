@@ -484,6 +484,7 @@ public sealed class ControllerServer : IAsyncDisposable
         {
             ["entitlement_tokens"] = tokens,
             ["client_settings"] = _config.ClientSettings?.DeepClone(),
+            ["profile_settings"] = _config.ProfileSettings?.DeepClone(),
             ["message_of_the_day"] = _config.MessageOfTheDay
         });
     }

@@ -160,6 +160,31 @@ public sealed class RemedyTests : IDisposable
     }
 
     [Fact]
+    public async Task TheCollectivesProfileConfigurationIsAppliedOnceTheUserAgrees()
+    {
+        ControllerConfig? config = null;
+        await using var controller = await ControllerHost.StartAsync(_controllerData, c => config = c);
+        config!.ProfileSettings = new JsonObject
+        {
+            ["controlled_by_admin"] = true, ["profiles"] = new JsonArray(new JsonObject
+            {
+                ["name"] = "finance", ["controller_url"] = $"https://127.0.0.1:{controller.Port}/", ["identity_provider_name"] = "local",
+                ["ca_fingerprint"] = controller.Ca.Fingerprint
+            })
+        };
+        await using var host = new AppHost();
+        var ui = await host.ConnectAsync();
+        await ui.ResultAsync("readyAsync", true);
+        await ui.ResultAsync("setProvidedUrlAsync", controller.ProfileLink(ControllerHost.Provider));
+        await ui.StateAsync(s => Kinds(s).Contains("CredentialsLoginAction"));
+        await ui.ResultAsync("loginCredentialsAsync", "alice", "alice-password");
+
+        var state = await ui.StateAsync(s => Kinds(s).Contains("ProfileConfigurationUpdateAction"));
+        await ui.ResultAsync("respondProfileConfigurationUpdateAsync", Id(state, "ProfileConfigurationUpdateAction"));
+        await ui.StateAsync(s => s["Profiles"]!.AsArray().Any(p => (string?)p!["Name"] == "finance"));
+    }
+
+    [Fact]
     public async Task TheMessageOfTheDayIsConfirmedOnceWhileThePasswordWarningComesWithEachSignIn()
     {
         await using var controller = await ControllerHost.StartAsync(_controllerData, c =>
