@@ -87,6 +87,10 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 
         public virtual bool NotSupported => false;
 
+        /// <summary>
+        /// Not shown: it may hold a password, a code or a PIN.
+        /// </summary>
+        [System.Text.Json.Serialization.JsonIgnore]
         public UserAnswer? Answer { get; private set; }
 
         public ActionState State
