@@ -97,15 +97,13 @@ public abstract class LoginHandler<T> : ILoginHandler where T : class, ILoginAct
             processingAction.Processing = false;
         }
 
-        // The action center adds the action before it waits, and tells of it only once answered.
-        var input = _actionCenter.RequestNewInputAsync(action);
-        _actionCenter.SendCurrentState();
         if (showOnly)
         {
+            _ = _actionCenter.RequestNewInputAsync(action);
             return;
         }
 
-        await input.ConfigureAwait(false);
+        await _actionCenter.RequestNewInputAsync(action).ConfigureAwait(false);
         if (_result.Task.IsCompleted)
         {
             return;

@@ -186,8 +186,10 @@ namespace Shared.Client.Logic.Components.Ui
             }
 
             Log.Debug($"Request new input for '{action.PrintClassName()}'");
-            // Listeners are notified only after the user input completes, not when the action is
-            // added.
+            // The state shows the action, with what it carries now, while it waits. Listeners of
+            // the pending actions are notified only after the user input completes, not when the
+            // action is added.
+            SendCurrentState();
             await action.WaitForUserInputAsync().ConfigureAwait(false);
 
             await NotifyActionUpdatedAsync(action).ConfigureAwait(false);

@@ -21,7 +21,7 @@ namespace Shared.Client.Logic.Components.UserAction;
 /// Turns what the session has for the user into actions of the action center, and carries out
 /// the user's answers. An action waits for its answer off the business loop.
 /// </summary>
-public class UserActionLifeCycleLogic(IActionCenter actionCenter, ISettingsManager settingsManager,
+public class UserActionLifeCycleLogic(IActionCenterSession actionCenter, ISettingsManager settingsManager,
     ControllerApi controllerApi, LoginData loginData, Fido2Authenticator securityKey) : IRemedyConsumer, IAsyncDisposable
 {
     private static readonly TimeSpan OtpTimeout = TimeSpan.FromMinutes(5);
@@ -119,17 +119,6 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ISettingsManag
         }
     }
 
-    /// <summary>
-    /// The action center tells of an action only once it is answered, so the UI is told here when
-    /// it is shown.
-    /// </summary>
-    private Task ShowAsync(IAction action)
-    {
-        var input = actionCenter.RequestNewInputAsync(action);
-        actionCenter.SendCurrentState();
-        return input;
-    }
-
     private List<IAction> Shown()
     {
         lock (_shown)
@@ -148,7 +137,7 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ISettingsManag
                 return;
             }
 
-            await ShowAsync(action).ConfigureAwait(false);
+            await actionCenter.RequestNewInputAsync(action).ConfigureAwait(false);
             if (action is TokenRenewalAction renewal && renewal.State != ActionState.Cancelled)
             {
                 renewal.Done();
@@ -179,7 +168,7 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ISettingsManag
 
             while (true)
             {
-                await ShowAsync(action).ConfigureAwait(false);
+                await actionCenter.RequestNewInputAsync(action).ConfigureAwait(false);
                 if (action.State is ActionState.Cancelled or ActionState.Finished)
                 {
                     return;
@@ -191,8 +180,6 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ISettingsManag
                     await actionCenter.RemoveRequestAsync(action).ConfigureAwait(false);
                     return;
                 }
-
-                actionCenter.SendCurrentState();
             }
         }
         catch (Exception e)
@@ -257,7 +244,7 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ISettingsManag
     /// </summary>
     private async Task AnswerMfaAsync(OtpAction action, RenewalMfaConsumable mfa)
     {
-        _ = ShowAsync(action);
+        _ = actionCenter.RequestNewInputAsync(action);
         if (!await action.WaitForOtpAsync().ConfigureAwait(false))
         {
             mfa.OnExpired();
