@@ -58,6 +58,18 @@ public sealed class AppHost : IAsyncDisposable
         return ui;
     }
 
+    /// <summary>
+    /// A UI that is ready and has added the profile link, once its credentials sign-in is asked.
+    /// </summary>
+    public async Task<UiClient> ReadyWithProfileAsync(string profileLink)
+    {
+        var ui = await ConnectAsync();
+        await ui.ResultAsync("readyAsync", true);
+        await ui.ResultAsync("setProvidedUrlAsync", profileLink);
+        await ui.StateAsync(s => UiClient.Action(s, "CredentialsLoginAction") != null);
+        return ui;
+    }
+
     public async ValueTask DisposeAsync()
     {
         StatusProvider.Shutdown();
@@ -89,6 +101,12 @@ public sealed class UiClient : IDisposable
     public ConcurrentQueue<(string Method, JsonArray Params)> Notifications { get; } = new();
 
     public JsonNode? State => Notifications.LastOrDefault(n => n.Method == "sendCurrentState").Params?[0];
+
+    /// <summary>
+    /// The state's pending action of the kind.
+    /// </summary>
+    public static JsonNode? Action(JsonNode state, string kind) =>
+        state["Actions"]!.AsArray().FirstOrDefault(action => (string?)action!["Kind"] == kind);
 
     public async Task<JsonNode> CallAsync(string method, params object?[] parameters)
     {

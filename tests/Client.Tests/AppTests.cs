@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using GatewayStandIn;
 using Shared.Client.Resources;
+using static Client.Tests.UiClient;
 
 namespace Client.Tests;
 
@@ -13,9 +14,6 @@ public sealed class AppTests : IDisposable
     private readonly string _controllerData = Directory.CreateTempSubdirectory("controller-test-").FullName;
 
     public void Dispose() => Directory.Delete(_controllerData, true);
-
-    private static string? Action(JsonNode state, string kind) =>
-        (string?)state["Actions"]!.AsArray().FirstOrDefault(action => (string?)action!["Kind"] == kind)?["Id"];
 
     [Fact]
     public async Task TheHostWaitsForReadyAndAnUnansweringUiIsReplacedByAFreshListenerThatSendsTheState()
@@ -85,15 +83,13 @@ public sealed class AppTests : IDisposable
     {
         await using var controller = await ControllerHost.StartAsync(_controllerData);
         await using var host = new AppHost();
-        var ui = await host.ConnectAsync();
-        await ui.ResultAsync("readyAsync", true);
-        await ui.ResultAsync("setProvidedUrlAsync", controller.ProfileLink(ControllerHost.Provider));
-        var login = Action(await ui.StateAsync(s => Action(s, "CredentialsLoginAction") != null), "CredentialsLoginAction");
+        var ui = await host.ReadyWithProfileAsync(controller.ProfileLink(ControllerHost.Provider));
+        var login = (string?)Action(ui.State!, "CredentialsLoginAction")!["Id"];
 
         await ui.ResultAsync("loginCredentialsAsync", "", "alice-password");
         var state = await ui.StateAsync(s => s["Error"] != null);
         Assert.Equal(new AuthenticationDisplayMessages().AuthenticationFailed, (string?)state["Error"]);
-        Assert.Equal(login, Action(state, "CredentialsLoginAction"));
+        Assert.Equal(login, (string?)Action(state, "CredentialsLoginAction")?["Id"]);
 
         await ui.ResultAsync("removeLoginErrorAsync");
         await ui.StateAsync(s => s["Error"] == null);

@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using ControllerStandIn;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Resources;
+using static Client.Tests.UiClient;
 
 namespace Client.Tests;
 
@@ -16,24 +17,12 @@ public sealed class LoginTests : IDisposable
 
     public void Dispose() => Directory.Delete(_controllerData, true);
 
-    private static JsonNode? Action(JsonNode state, string kind) =>
-        state["Actions"]!.AsArray().FirstOrDefault(action => (string?)action!["Kind"] == kind);
-
-    private static async Task<UiClient> ReadyWithProfileAsync(AppHost host, ControllerServer controller)
-    {
-        var ui = await host.ConnectAsync();
-        await ui.ResultAsync("readyAsync", true);
-        await ui.ResultAsync("setProvidedUrlAsync", controller.ProfileLink(ControllerHost.Provider));
-        await ui.StateAsync(s => Action(s, "CredentialsLoginAction") != null);
-        return ui;
-    }
-
     [Fact]
     public async Task BobOnBoardsThisDeviceWithTheCodeOfHisSeedAfterAWrongOneAndLaterSignsInWithoutACode()
     {
         await using var controller = await ControllerHost.StartAsync(_controllerData);
         await using var host = new AppHost();
-        var ui = await ReadyWithProfileAsync(host, controller);
+        var ui = await host.ReadyWithProfileAsync(controller.ProfileLink(ControllerHost.Provider));
 
         await ui.ResultAsync("loginCredentialsAsync", "bob", "bob-password");
         var mfa = Action(await ui.StateAsync(s => Action(s, "MfaLoginAction") != null), "MfaLoginAction")!;
@@ -60,7 +49,7 @@ public sealed class LoginTests : IDisposable
     {
         await using var controller = await ControllerHost.StartAsync(_controllerData, c => c.Users[1].Mfa = "Radius");
         await using var host = new AppHost();
-        var ui = await ReadyWithProfileAsync(host, controller);
+        var ui = await host.ReadyWithProfileAsync(controller.ProfileLink(ControllerHost.Provider));
 
         await ui.ResultAsync("loginCredentialsAsync", "bob", "bob-password");
         var first = (string?)Action(await ui.StateAsync(s => Action(s, "MfaLoginAction") != null), "MfaLoginAction")!["Details"]!["Seed"]!["State"];
@@ -80,7 +69,7 @@ public sealed class LoginTests : IDisposable
     {
         await using var controller = await ControllerHost.StartAsync(_controllerData, c => c.Users[1].Mfa = "Push");
         await using var host = new AppHost();
-        var ui = await ReadyWithProfileAsync(host, controller);
+        var ui = await host.ReadyWithProfileAsync(controller.ProfileLink(ControllerHost.Provider));
 
         await ui.ResultAsync("loginCredentialsAsync", "bob", "bob-password");
         var mfa = Action(await ui.StateAsync(s => Action(s, "MfaLoginAction") != null), "MfaLoginAction")!;
@@ -98,7 +87,7 @@ public sealed class LoginTests : IDisposable
     {
         await using var controller = await ControllerHost.StartAsync(_controllerData, c => c.Users[1].Mfa = "Fido2");
         await using var host = new AppHost();
-        var ui = await ReadyWithProfileAsync(host, controller);
+        var ui = await host.ReadyWithProfileAsync(controller.ProfileLink(ControllerHost.Provider));
 
         await ui.ResultAsync("loginCredentialsAsync", "bob", "bob-password");
         var mfa = Action(await ui.StateAsync(s => Action(s, "MfaLoginAction") != null), "MfaLoginAction")!;

@@ -30,14 +30,11 @@ public sealed class RemedyTests : IDisposable
             });
         });
         var host = new AppHost();
-        var ui = await host.ConnectAsync();
-        await ui.ResultAsync("readyAsync", true);
-        await ui.ResultAsync("setProvidedUrlAsync", controller.ProfileLink(ControllerHost.Provider));
-        await ui.StateAsync(s => s["Actions"]!.AsArray().Any(a => (string?)a!["Kind"] == "CredentialsLoginAction"));
+        var ui = await host.ReadyWithProfileAsync(controller.ProfileLink(ControllerHost.Provider));
         await ui.ResultAsync("loginCredentialsAsync", user, password);
         if (user == "bob")
         {
-            await ui.StateAsync(s => s["Actions"]!.AsArray().Any(a => (string?)a!["Kind"] == "MfaLoginAction"));
+            await ui.StateAsync(s => UiClient.Action(s, "MfaLoginAction") != null);
             await (mfa switch
             {
                 "Push" => ui.ResultAsync("loginMfaPushAsync").ContinueWith(_ => ServiceHost.EventuallyAsync(() => Task.FromResult(controller.ApprovePush(user)))).Unwrap(),
@@ -144,10 +141,7 @@ public sealed class RemedyTests : IDisposable
             c.ClaimsTokenLifetimeSeconds = 40;
         });
         await using var host = new AppHost();
-        var ui = await host.ConnectAsync();
-        await ui.ResultAsync("readyAsync", true);
-        await ui.ResultAsync("setProvidedUrlAsync", controller.ProfileLink(ControllerHost.Provider));
-        await ui.StateAsync(s => Kinds(s).Contains("CredentialsLoginAction"));
+        var ui = await host.ReadyWithProfileAsync(controller.ProfileLink(ControllerHost.Provider));
         await ui.ResultAsync("loginCredentialsAsync", "bob", "bob-password");
         await ui.StateAsync(s => Kinds(s).Contains("MfaLoginAction"));
         await ui.ResultAsync("loginMfaCodeAsync", Tokens.Totp("JBSWY3DPEHPK3PXP", DateTimeOffset.UtcNow));
@@ -173,10 +167,7 @@ public sealed class RemedyTests : IDisposable
             })
         };
         await using var host = new AppHost();
-        var ui = await host.ConnectAsync();
-        await ui.ResultAsync("readyAsync", true);
-        await ui.ResultAsync("setProvidedUrlAsync", controller.ProfileLink(ControllerHost.Provider));
-        await ui.StateAsync(s => Kinds(s).Contains("CredentialsLoginAction"));
+        var ui = await host.ReadyWithProfileAsync(controller.ProfileLink(ControllerHost.Provider));
         await ui.ResultAsync("loginCredentialsAsync", "alice", "alice-password");
 
         var state = await ui.StateAsync(s => Kinds(s).Contains("ProfileConfigurationUpdateAction"));
@@ -193,10 +184,7 @@ public sealed class RemedyTests : IDisposable
             c.Users[0].PasswordExpiresInDays = 5;
         });
         await using var host = new AppHost();
-        var ui = await host.ConnectAsync();
-        await ui.ResultAsync("readyAsync", true);
-        await ui.ResultAsync("setProvidedUrlAsync", controller.ProfileLink(ControllerHost.Provider));
-        await ui.StateAsync(s => Kinds(s).Contains("CredentialsLoginAction"));
+        var ui = await host.ReadyWithProfileAsync(controller.ProfileLink(ControllerHost.Provider));
         await ui.ResultAsync("loginCredentialsAsync", "alice", "alice-password");
 
         var state = await ui.StateAsync(s => Kinds(s).Contains("MessageOfTheDayAction") && Kinds(s).Contains("PasswordExpirationAction"));
