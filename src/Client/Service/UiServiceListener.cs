@@ -21,6 +21,8 @@ namespace Shared.Client.Service;
 public class UiServiceListener : ServiceListener, IServiceListener
 {
     private readonly StatusProvider _statusProvider;
+    private readonly object _sendLock = new();
+    private Task _sent = Task.CompletedTask;
 
     public UiServiceListener(int port, StatusProvider statusProvider)
         : base(new TcpSocketListener(port, "ui", App.App.DefaultQuitOnConnectionLost),
@@ -77,11 +79,17 @@ public class UiServiceListener : ServiceListener, IServiceListener
         }
     }
 
+    /// <summary>
+    /// Sends in the order of the calls, so the UI's last state is the newest.
+    /// </summary>
     private void Notify(string method, params object?[] arguments)
     {
-        foreach (var connection in Connections)
+        lock (_sendLock)
         {
-            _ = NotifyAsync(connection, method, arguments);
+            foreach (var connection in Connections)
+            {
+                _sent = _sent.ContinueWith(_ => NotifyAsync(connection, method, arguments), TaskScheduler.Default).Unwrap();
+            }
         }
     }
 
@@ -97,7 +105,14 @@ public class UiServiceListener : ServiceListener, IServiceListener
         }
     }
 
-    private void SendCurrentState() => Notify("sendCurrentState", CurrentStateContract.FromStatusProvider(_statusProvider));
+    private void SendCurrentState()
+    {
+        lock (_sendLock)
+        {
+            Notify("sendCurrentState", CurrentStateContract.FromStatusProvider(_statusProvider));
+        }
+    }
+
     private void SendStoredSettings(string? blob) => Notify("sendStoredSettings", blob);
     private void SendToastNotification(bool success, ToastNotificationType type) => Notify("sendToastNotification", success, type.ToString());
     private void SendUiNavigation(UiNavigationType type) => Notify("sendUiNavigation", type.ToString());
@@ -111,7 +126,11 @@ public class UiServiceListener : ServiceListener, IServiceListener
 
     private Task SendPendingConsumerActionsUpdatedAsync()
     {
-        Notify("pendingConsumerActionsUpdated", CurrentStateContract.FromStatusProvider(_statusProvider).Actions);
+        lock (_sendLock)
+        {
+            Notify("pendingConsumerActionsUpdated", CurrentStateContract.FromStatusProvider(_statusProvider).Actions);
+        }
+
         return Task.CompletedTask;
     }
 
