@@ -122,8 +122,9 @@ public sealed class ControllerServer : IAsyncDisposable
         _app.MapGet("/identity-providers/by-id/{id:guid}", (Guid id) => Provider(p => p.Id == id));
         _app.MapPost("/authentication/", async (HttpRequest request) => Authenticate(await BodyAsync(request), false));
         _app.MapGet("/saml/sso", (string provider, string? username, string? password) => SingleSignOn(provider, username, password));
+        // A browser sign-in is renewed only at the identity provider's page.
         _app.MapGet("/authentication/refresh-token", (HttpRequest request) =>
-            WithUser(request, user => user.RenewalNeedsMfa ? Json(new JsonObject()) : ClaimsTokenAnswer(user)));
+            WithUser(request, user => user.RenewalNeedsMfa || IsSamlUser(user) ? Json(new JsonObject()) : ClaimsTokenAnswer(user)));
         _app.MapGet("/authorization/", (HttpRequest request) => WithUser(request, Authorize));
         _app.MapPost("/authentication/on-boarding/otp/initialize/", async (HttpRequest request) => InitializeOnBoarding(await BodyAsync(request)));
         _app.MapPost("/authentication/on-boarding/otp/", async (HttpRequest request) =>
@@ -147,9 +148,7 @@ public sealed class ControllerServer : IAsyncDisposable
         _app.MapPost("/authentication/enter-password", async (HttpRequest request) =>
         {
             var body = await BodyAsync(request);
-            return WithUser(request, user => (string?)body["password"] == user.Password
-                ? Json(ClaimsTokenBody(user, GrantedClaims(request, body)))
-                : Error(401, "The password is not correct."));
+            return WithUser(request, user => EnterPasswordRefusal(user, body) ?? Json(ClaimsTokenBody(user, GrantedClaims(request, body))));
         });
         _app.MapPost("/certificate-authority/csr/client/", async (HttpRequest request) =>
         {
@@ -204,8 +203,7 @@ public sealed class ControllerServer : IAsyncDisposable
         {
             if (body["saml_response"] == null)
             {
-                return Results.Content(new JsonObject { ["location"] = $"https://127.0.0.1:{Port}/saml/sso?provider={providerName}" }
-                    .ToJsonString(), "application/json", statusCode: 303);
+                return SendToIdentityProvider(providerName!);
             }
 
             var assertion = Tokens.Verify((string?)body["saml_response"], ServingCa.Key);
@@ -217,7 +215,7 @@ public sealed class ControllerServer : IAsyncDisposable
         }
         else if (_config.IdentityProviders.FirstOrDefault(p => p.Name == providerName)?.Type == "Certificate")
         {
-            user = CertificateUser(body, providerName!);
+            user = CertificateUser(body, providerName!, (string?)body["device_id"]);
             if (user == null)
             {
                 return Error(401, "The certificate is not accepted.", new JsonObject { ["failure_type"] = "Login" });
@@ -279,11 +277,47 @@ public sealed class ControllerServer : IAsyncDisposable
         return Json(answer);
     }
 
+    private bool IsSamlUser(UserConfig user) => _config.IdentityProviders.Any(p => p.Name == user.IdentityProvider && p.Type == "Saml");
+
+    private IResult SendToIdentityProvider(string provider) =>
+        Results.Content(new JsonObject { ["location"] = $"https://127.0.0.1:{Port}/saml/sso?provider={provider}" }.ToJsonString(),
+            "application/json", statusCode: 303);
+
+    /// <summary>
+    /// A remedy's password again, proven the way the user signs in: the password, the browser's
+    /// response (without one the user is sent to the identity provider's page) or the certificate's
+    /// signature of "PROVIDER|CLAIM_SUFFIX|SIGNED_AT" in signed_data.
+    /// </summary>
+    private IResult? EnterPasswordRefusal(UserConfig user, JsonObject body)
+    {
+        if (body["saml_response"] is { } response)
+        {
+            var assertion = Tokens.Verify((string?)response, ServingCa.Key);
+            return (string?)assertion?["username"] == user.Username ? null : Error(401, "The identity provider's response is not valid.");
+        }
+
+        if (body["signed_data"] is { } signedData)
+        {
+            return JsonNode.Parse((string)signedData!) is JsonObject proof &&
+                   CertificateUser(proof, user.IdentityProvider, (string?)body["claim_suffix"])?.Username == user.Username
+                ? null
+                : Error(401, "The certificate is not accepted.");
+        }
+
+        if (body["password"] == null && IsSamlUser(user))
+        {
+            return SendToIdentityProvider(user.IdentityProvider);
+        }
+
+        return (string?)body["password"] == user.Password ? null : Error(401, "The password is not correct.");
+    }
+
     /// <summary>
     /// The user of a certificate provider whose certificate this CA issued, when the client signed
-    /// "PROVIDER|DEVICE|SIGNED_AT" with its key within the last five minutes.
+    /// "PROVIDER|SUBJECT|SIGNED_AT" with its key within the last five minutes; the subject is the
+    /// device at sign-in.
     /// </summary>
-    private UserConfig? CertificateUser(JsonObject body, string providerName)
+    private UserConfig? CertificateUser(JsonObject body, string providerName, string? subject)
     {
         var signedAt = (long?)body["signed_at"] ?? 0;
         if (ServingCa.CheckUserCertificate((string?)body["certificate"]) is not var (username, key) ||
@@ -294,7 +328,7 @@ public sealed class ControllerServer : IAsyncDisposable
 
         using (key)
         {
-            var signed = Encoding.UTF8.GetBytes($"{providerName}|{(string?)body["device_id"]}|{signedAt}");
+            var signed = Encoding.UTF8.GetBytes($"{providerName}|{subject}|{signedAt}");
             try
             {
                 return key.VerifyData(signed, Convert.FromBase64String((string?)body["signature"] ?? ""), HashAlgorithmName.SHA256,

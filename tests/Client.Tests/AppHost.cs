@@ -61,12 +61,12 @@ public sealed class AppHost : IAsyncDisposable
     /// <summary>
     /// A UI that is ready and has added the profile link, once its credentials sign-in is asked.
     /// </summary>
-    public async Task<UiClient> ReadyWithProfileAsync(string profileLink)
+    public async Task<UiClient> ReadyWithProfileAsync(string profileLink, string loginKind = "CredentialsLoginAction")
     {
         var ui = await ConnectAsync();
         await ui.ResultAsync("readyAsync", true);
         await ui.ResultAsync("setProvidedUrlAsync", profileLink);
-        await ui.StateAsync(s => UiClient.Action(s, "CredentialsLoginAction") != null);
+        await ui.StateAsync(s => UiClient.Action(s, loginKind) != null);
         return ui;
     }
 
@@ -134,6 +134,22 @@ public sealed class UiClient : IDisposable
     {
         await ServiceHost.EventuallyAsync(() => Task.FromResult(State is { } state && condition(state)), seconds);
         return State!;
+    }
+
+    /// <summary>
+    /// Plays the browser: the user signs in at the count-th link sent to the UI, and the client's
+    /// link that the identity provider's page leads to is handed back.
+    /// </summary>
+    public async Task FollowSamlLinkAsync(int count, string username, string password)
+    {
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(Notifications.Count(n => n.Method == "sendSamlLink") == count));
+        var link = (string)Notifications.Last(n => n.Method == "sendSamlLink").Params[0]!;
+        using var browser = new HttpClient(new HttpClientHandler
+        {
+            AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator
+        });
+        var clientLink = (await browser.GetAsync($"{link}&username={username}&password={password}")).Headers.Location!.ToString();
+        await ResultAsync("setMimeUrlAsync", clientLink, true);
     }
 
     private async Task SendAsync(JsonNode message)

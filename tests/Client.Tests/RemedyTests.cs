@@ -18,26 +18,41 @@ public sealed class RemedyTests : IDisposable
     private static JsonNode? Remedy(JsonNode state, string kind) =>
         state["Actions"]!.AsArray().FirstOrDefault(action => (string?)action!["Details"]!["Kind"] == kind);
 
-    private async Task<(GatewayServer, ControllerServer, AppHost, UiClient)> SignInAsync(string user, string password, string mfa = "Totp")
+    /// <summary>
+    /// A gateway for site-a, the controller and a UI with the provider's profile.
+    /// </summary>
+    private async Task<(GatewayServer, ControllerServer, AppHost, UiClient)> StartAsync(Action<ControllerConfig> change,
+        string provider = ControllerHost.Provider, string loginKind = "CredentialsLoginAction")
     {
         var gateway = GatewayServer.Start(_controllerData);
         var controller = await ControllerHost.StartAsync(_controllerData, c =>
         {
-            c.Users[1].Mfa = mfa;
+            change(c);
             c.Sites[0]["gateways"] = new JsonArray(new JsonObject
             {
                 ["name"] = "gateway-a", ["host"] = $"127.0.0.1:{gateway.Port}", ["vpn_protocol"] = "Tcp", ["weight"] = 100
             });
         });
         var host = new AppHost();
-        var ui = await host.ReadyWithProfileAsync(controller.ProfileLink(ControllerHost.Provider));
+        Directory.CreateDirectory(Path.Combine(host.DataDirectory, "certificates"));
+        foreach (var certificate in Directory.EnumerateFiles(controller.CertificatesDirectory))
+        {
+            File.Copy(certificate, Path.Combine(host.DataDirectory, "certificates", Path.GetFileName(certificate)));
+        }
+
+        return (gateway, controller, host, await host.ReadyWithProfileAsync(controller.ProfileLink(provider), loginKind));
+    }
+
+    private async Task<(GatewayServer, ControllerServer, AppHost, UiClient)> SignInAsync(string user, string password, string mfa = "Totp")
+    {
+        var (gateway, controller, host, ui) = await StartAsync(c => c.Users[1].Mfa = mfa);
         await ui.ResultAsync("loginCredentialsAsync", user, password);
         if (user == "bob")
         {
             await ui.StateAsync(s => UiClient.Action(s, "MfaLoginAction") != null);
             await (mfa switch
             {
-                "Push" => ui.ResultAsync("loginMfaPushAsync").ContinueWith(_ => ServiceHost.EventuallyAsync(() => Task.FromResult(controller.ApprovePush(user)))).Unwrap(),
+                "Push" => ui.ResultAsync("loginMfaPushAsync").ContinueWith(_ => ServiceHost.EventuallyAsync(() => Task.FromResult(controller.ApprovePush(user))), TaskScheduler.Default).Unwrap(),
                 "Fido2" => ui.ResultAsync("loginMfaFido2PinAsync", "1234"),
                 _ => ui.ResultAsync("loginMfaCodeAsync", Tokens.Totp("JBSWY3DPEHPK3PXP", DateTimeOffset.UtcNow))
             });
@@ -130,6 +145,62 @@ public sealed class RemedyTests : IDisposable
 
         await ui.ResultAsync("respondReasonAsync", (string)Remedy(state, "RemedyReason")!["Id"]!, "month-end report");
         await ui.StateAsync(s => Remedy(s, "RemedyEnterPassword") == null && Remedy(s, "RemedyReason") == null);
+    }
+
+    [Fact]
+    public async Task ThePasswordAgainIsTheSignInsCertificateOpenedWithItsPinWhichIsNotKept()
+    {
+        var (gateway, controller, host, ui) = await StartAsync(c =>
+        {
+            c.IdentityProviders.Add(new IdentityProviderConfig { Name = "certs", Type = "Certificate" });
+            c.Users.Add(new UserConfig { Username = "dave", Password = "dave-pin", IdentityProvider = "certs", Sites = ["site-a"] });
+        }, "certs", "CertificateLoginAction");
+        await using var _ = gateway;
+        await using var __ = controller;
+        await using var ___ = host;
+        await ui.ResultAsync("loginCertificateAsync", "dave");
+        await ui.StateAsync(s => UiClient.Action(s, "CertificateLoginAction")?["Details"]!["ErrorMessage"] != null);
+        await ui.ResultAsync("loginCertificatePinAsync", "dave-pin");
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Logins.Contains("dave")), 20);
+
+        await gateway.PushMethodAsync("password-authentication", new JsonObject { ["message"] = "Your certificate again", ["claimSuffix"] = "cert" });
+        var password = (string)Remedy(await ui.StateAsync(s => Remedy(s, "RemedyEnterPassword") != null), "RemedyEnterPassword")!["Id"]!;
+        await ui.ResultAsync("respondEnterPasswordCertificateAsync", password);
+        await ui.StateAsync(s => Remedy(s, "RemedyEnterPassword")?["Details"]!["ErrorMessage"] != null);
+        Assert.DoesNotContain("cert", gateway.Claims);
+
+        await ui.ResultAsync("respondEnterPasswordCertificateAsync", password, "dave-pin");
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Claims.Contains("cert")));
+    }
+
+    [Fact]
+    public async Task ABrowserSignInAnswersThePasswordAgainAndItsRenewalAtTheIdentityProvider()
+    {
+        var (gateway, controller, host, ui) = await StartAsync(c =>
+        {
+            c.IdentityProviders.Add(new IdentityProviderConfig { Name = "sso", Type = "Saml" });
+            c.Users.Add(new UserConfig { Username = "carol", Password = "carol-password", IdentityProvider = "sso", Sites = ["site-a"] });
+            c.ClaimsTokenLifetimeSeconds = 40;
+        }, "sso", "SamlLoginAction");
+        await using var _ = gateway;
+        await using var __ = controller;
+        await using var ___ = host;
+        await ui.ResultAsync("loginSamlAsync");
+        await ui.FollowSamlLinkAsync(1, "carol", "carol-password");
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Logins.Contains("carol")), 20);
+
+        await gateway.PushMethodAsync("password-authentication", new JsonObject { ["message"] = "Sign in again", ["claimSuffix"] = "sso" });
+        var state = await ui.StateAsync(s => Remedy(s, "RemedyEnterPassword") != null);
+        await ui.ResultAsync("respondEnterPasswordExternalAsync", (string)Remedy(state, "RemedyEnterPassword")!["Id"]!);
+        await ui.FollowSamlLinkAsync(2, "carol", "carol-password");
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Claims.Contains("sso")));
+
+        state = await ui.StateAsync(s => UiClient.Action(s, "TokenRenewalAction") != null, 30);
+        var signIns = controller.RequestCounts["/authentication/"];
+        await ui.ResultAsync("respondRenewExternalAsync", (string)UiClient.Action(state, "TokenRenewalAction")!["Id"]!);
+        await ui.FollowSamlLinkAsync(3, "carol", "carol-password");
+        await ui.StateAsync(s => UiClient.Action(s, "TokenRenewalAction") == null);
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(controller.RequestCounts["/authentication/"] == signIns + 2));
     }
 
     [Fact]

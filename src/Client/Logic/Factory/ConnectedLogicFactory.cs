@@ -21,7 +21,7 @@ namespace Shared.Client.Logic.Factory;
 /// Makes the parts of a signed-in session.
 /// </summary>
 public class ConnectedLogicFactory(ITokenProvider tokenProvider, ICertificateProvider certificateProvider,
-    ISystemInformationProvider systemInformationProvider, ControllerApi controllerApi, IActionCenterSession actionCenter,
+    ISystemInformationProvider systemInformationProvider, ControllerApi controllerApi, IActionCenter actionCenter,
     ISettingsManager settingsManager, Func<Task<IVpnDriver>> getVpnDriverAsync, IDeviceClaimsTokenConsumer deviceClaimsTokenConsumer,
     LogPackageHandler logPackageHandler, Fido2Authenticator securityKey)
 {

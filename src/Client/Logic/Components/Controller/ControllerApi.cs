@@ -670,6 +670,11 @@ namespace Shared.Client.Logic.Components.Controller
 
                 errorMessage = new ErrorMessage(DisplayMessages.InternalError);
             }
+            catch (HttpSeeOtherException)
+            {
+                // The browser answers it: the caller sends the user to the identity provider.
+                throw;
+            }
             catch (HttpException ex)
             {
                 Log.Error($"Request to controller during Password authentication has been rejected. " +

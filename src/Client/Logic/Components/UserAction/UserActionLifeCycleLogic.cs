@@ -1,5 +1,7 @@
+using System.Security.Cryptography;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Contracts.Error;
 using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Login;
@@ -12,8 +14,11 @@ using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.Resources;
 using Shared.Debug;
 using Shared.FIDO2;
+using Shared.Http.Exceptions;
+using Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.UserAction;
 
@@ -21,7 +26,7 @@ namespace Shared.Client.Logic.Components.UserAction;
 /// Turns what the session has for the user into actions of the action center, and carries out
 /// the user's answers. An action waits for its answer off the business loop.
 /// </summary>
-public class UserActionLifeCycleLogic(IActionCenterSession actionCenter, ISettingsManager settingsManager,
+public class UserActionLifeCycleLogic(IActionCenter actionCenter, ISettingsManager settingsManager,
     ControllerApi controllerApi, LoginData loginData, Fido2Authenticator securityKey) : IRemedyConsumer, IAsyncDisposable
 {
     private static readonly TimeSpan OtpTimeout = TimeSpan.FromMinutes(5);
@@ -140,6 +145,11 @@ public class UserActionLifeCycleLogic(IActionCenterSession actionCenter, ISettin
             await actionCenter.RequestNewInputAsync(action).ConfigureAwait(false);
             if (action is TokenRenewalAction renewal && renewal.State != ActionState.Cancelled)
             {
+                if (renewal.Answer?.Kind == AnswerKind.External && loginData.IdentityProvider is SamlProvider saml)
+                {
+                    await RenewThroughBrowserAsync(renewal, saml).ConfigureAwait(false);
+                }
+
                 renewal.Done();
             }
 
@@ -227,15 +237,71 @@ public class UserActionLifeCycleLogic(IActionCenterSession actionCenter, ISettin
                     return e.ErrorMessage;
                 }
             case RemedyEnterPassword password:
-                var (valid, errorMessage) = await controllerApi.ValidateEnterPasswordAsync(new EnterPasswordInfo
+                try
                 {
-                    RemedyProperties = password.Properties, Password = action.Answer?.Value
-                }).ConfigureAwait(false);
-                return valid ? null : errorMessage;
+                    var (valid, errorMessage) = await controllerApi.ValidateEnterPasswordAsync(new EnterPasswordInfo
+                    {
+                        RemedyProperties = password.Properties,
+                        Password = action.Answer?.Kind == AnswerKind.Password ? action.Answer.Value : null,
+                        SignedData = action.Answer?.Kind == AnswerKind.Certificate
+                            ? loginData.IdentityProvider is CertificateIdentityProvider certificate
+                                ? certificate.SignedData(password.Properties.ClaimSuffix, action.Answer.Value)
+                                : throw new ErrorMessageException(DisplayMessages.NoAuthenticationCertificate)
+                            : null,
+                        SamlToken = action.Answer?.Kind == AnswerKind.External ? action.Answer.Value : null
+                    }).ConfigureAwait(false);
+                    return valid ? null : errorMessage;
+                }
+                catch (HttpSeeOtherException e)
+                {
+                    return await BrowserResponseAsync(action, e).ConfigureAwait(false) == null
+                        ? new ErrorMessage(DisplayMessages.SamlFailed)
+                        : await ApplyRemedyAnswerAsync(action).ConfigureAwait(false);
+                }
+                catch (ErrorMessageException e)
+                {
+                    return e.ErrorMessage;
+                }
+                catch (CryptographicException e)
+                {
+                    return new ErrorMessage(e.Message);
+                }
             default:
                 Log.Info($"Remedy '{action.Kind}' answered ({action.Answer?.Kind}).");
                 return null;
         }
+    }
+
+    /// <summary>
+    /// A browser sign-in is renewed at the identity provider's page; its response signs the next
+    /// claims update in.
+    /// </summary>
+    private async Task RenewThroughBrowserAsync(TokenRenewalAction renewal, SamlProvider saml)
+    {
+        try
+        {
+            await controllerApi.UpdateClaimsTokenAsync(saml).ConfigureAwait(false);
+        }
+        catch (HttpSeeOtherException e)
+        {
+            saml.SamlResponse = await BrowserResponseAsync(renewal, e).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// The controller sends the user to the identity provider: its link goes to the UI, and the
+    /// browser's response comes back as the action's next answer.
+    /// </summary>
+    private async Task<string?> BrowserResponseAsync(Ui.ProviderActions.Action action, HttpSeeOtherException e)
+    {
+        if (e.Body.ToObject<SeeOtherContract>()?.Location is not { } location)
+        {
+            return null;
+        }
+
+        actionCenter.SendSamlLink(location, null);
+        await actionCenter.RequestNewInputAsync(action).ConfigureAwait(false);
+        return action.State == ActionState.Cancelled ? null : action.Answer?.Value;
     }
 
     /// <summary>

@@ -1,6 +1,7 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Action = Shared.Client.Logic.Components.Ui.ProviderActions.Action;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Url;
 using StreamJsonRpc;
@@ -47,6 +48,13 @@ public class SetMimeUrlContractLogic(UrlContract contract) : ContractLogic<UrlCo
     {
         if (UrlFormatter.SamlResponse(Contract.Url) is { } samlResponse)
         {
+            if (statusProvider.GetPendingConsumerActions().OfType<Action>().FirstOrDefault(a => a.Answer?.Kind == AnswerKind.External) is
+                { } browserAnswer)
+            {
+                await browserAnswer.SubmitAsync(new UserAnswer(AnswerKind.External, samlResponse)).ConfigureAwait(false);
+                return browserAnswer.Id;
+            }
+
             var action = PendingAction<SamlLoginAction>(statusProvider);
             action.SamlResponse = samlResponse;
             await action.SubmitInputAsync().ConfigureAwait(false);
