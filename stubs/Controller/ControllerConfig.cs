@@ -57,6 +57,13 @@ public class ControllerConfig
     public string? MessageOfTheDay { get; set; }
 
     /// <summary>
+    /// The client update offered in the authorization answer: this file, served over plain HTTP on a
+    /// loopback port of its own (a missing file answers 404). Forced, the client starts it by itself.
+    /// </summary>
+    public string? ClientUpdateFile { get; set; }
+    public bool ForceClientUpdate { get; set; }
+
+    /// <summary>
     /// Device scripts by name: sign-in asks the client to run them, with their checksums. No Verified
     /// DNS Names token comes with them.
     /// </summary>

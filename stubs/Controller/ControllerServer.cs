@@ -44,6 +44,11 @@ public sealed class ControllerServer : IAsyncDisposable
     public int Port { get; private set; }
 
     /// <summary>
+    /// The plain HTTP port of the client update.
+    /// </summary>
+    public int? UpdatePort { get; private set; }
+
+    /// <summary>
     /// How often each path was asked for.
     /// </summary>
     public ConcurrentDictionary<string, int> RequestCounts { get; } = new();
@@ -66,13 +71,20 @@ public sealed class ControllerServer : IAsyncDisposable
         var servingCa = config.ServeWithNextCa && nextCa != null ? nextCa : ca;
         var serverCertificate = servingCa.IssueServerCertificate();
         builder.WebHost.ConfigureKestrel(kestrel =>
-            kestrel.Listen(IPAddress.Loopback, config.Port, listen => listen.UseHttps(serverCertificate)));
+        {
+            kestrel.Listen(IPAddress.Loopback, config.Port, listen => listen.UseHttps(serverCertificate));
+            if (config.ClientUpdateFile != null)
+            {
+                kestrel.Listen(IPAddress.Loopback, 0);
+            }
+        });
         var app = builder.Build();
         var server = new ControllerServer(config, ca, nextCa, app);
         server.MapEndpoints();
         server.WriteUserCertificates();
         await app.StartAsync();
-        server.Port = new Uri(app.Urls.First()).Port;
+        server.Port = app.Urls.Select(url => new Uri(url)).First(url => url.Scheme == "https").Port;
+        server.UpdatePort = app.Urls.Select(url => new Uri(url)).FirstOrDefault(url => url.Scheme == "http")?.Port;
         return server;
     }
 
@@ -115,6 +127,10 @@ public sealed class ControllerServer : IAsyncDisposable
             RequestCounts.AddOrUpdate(context.Request.Path.Value ?? "", 1, (_, count) => count + 1);
             await next(context);
         });
+        _app.MapGet("/client-update/{name}", (string name) =>
+            name == Path.GetFileName(_config.ClientUpdateFile) && File.Exists(_config.ClientUpdateFile)
+                ? Results.File(Path.GetFullPath(_config.ClientUpdateFile), "application/octet-stream")
+                : Error(404, "There is no such client update."));
         _app.MapGet("/certificate-authority/ca/", () => Json(new JsonObject { ["certificate"] = Ca.Base64Pem }));
         _app.MapGet("/certificate-authority/ca/next", (HttpRequest request) => WithUser(request, _ =>
             NextCa == null ? Error(404, "There is no next CA.") : Json(new JsonObject { ["certificate"] = NextCa.Base64Pem })));
@@ -509,7 +525,8 @@ public sealed class ControllerServer : IAsyncDisposable
                     ["entitlements"] = new JsonArray(new JsonObject
                     {
                         ["name"] = $"{site["name"]} for {user.Username}", ["policy_names"] = new JsonArray("stand-in policy")
-                    })
+                    }),
+                    ["apps"] = site["apps"]?.DeepClone() ?? new JsonObject()
                 }
             }, ServingCa.Key));
         }
@@ -519,7 +536,11 @@ public sealed class ControllerServer : IAsyncDisposable
             ["entitlement_tokens"] = tokens,
             ["client_settings"] = _config.ClientSettings?.DeepClone(),
             ["profile_settings"] = _config.ProfileSettings?.DeepClone(),
-            ["message_of_the_day"] = _config.MessageOfTheDay
+            ["message_of_the_day"] = _config.MessageOfTheDay,
+            ["client_update_url"] = _config.ClientUpdateFile == null
+                ? null
+                : $"http://127.0.0.1:{UpdatePort}/client-update/{Path.GetFileName(_config.ClientUpdateFile)}",
+            ["force_client_update"] = _config.ForceClientUpdate
         });
     }
 

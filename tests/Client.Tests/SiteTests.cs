@@ -63,6 +63,11 @@ public sealed class SiteTests : IDisposable
         await using var host = new ServiceHost();
         await ConnectAsync(host, controller, gateway);
 
+        await gateway.PushMethodAsync("app-update", new JsonObject
+        {
+            ["apps"] = new JsonObject { ["crm"] = new JsonObject { ["name"] = "CRM", ["url"] = "https://crm.site-a.internal/" } }
+        });
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(host.StatusProvider.AppShortcutStore.StoredAppExists("crm")));
         await gateway.PushMethodAsync("display-message", new JsonObject { ["message"] = "Update your browser.", ["actionIdentifier"] = "a1" });
         await gateway.PushMethodAsync("send-logs", new JsonObject { ["id"] = "log-1", ["hostname"] = "127.0.0.1" });
         await gateway.PushMethodAsync("otel-config", new JsonObject { ["collectorIpv4"] = "127.0.0.1", ["collectorPort"] = gateway.Collector.Port });
@@ -71,6 +76,11 @@ public sealed class SiteTests : IDisposable
             .OfType<Shared.Client.Logic.Components.Ui.ProviderActions.RemedyAction>()
             .Any(action => action.Remedy.Message == "Update your browser.")));
         await ServiceHost.EventuallyAsync(() => Task.FromResult(File.Exists(Path.Combine(controller.LogsDirectory, "log-1.zip"))), 20);
+        using (var logs = System.IO.Compression.ZipFile.OpenRead(Path.Combine(controller.LogsDirectory, "log-1.zip")))
+        {
+            Assert.Contains("https://crm.site-a.internal/", new StreamReader(logs.GetEntry("shortcuts.json")!.Open()).ReadToEnd());
+        }
+
         await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Collector.Traces.Any(body => body.Contains("\"signin.complete\""))), 30);
     }
 

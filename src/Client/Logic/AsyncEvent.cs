@@ -34,4 +34,7 @@ public static class AsyncEvent
             await handler(argument).ConfigureAwait(false);
         }
     }
+
+    public static Task InvokeAsync<T1, T2, T3>(Func<T1, T2, T3, Task>? handlers, T1 first, T2 second, T3 third) =>
+        Shared.Extensions.CollectionExtensions.InvokeAsync(handlers, first, second, third);
 }

@@ -1,3 +1,5 @@
+using Shared.Client.Logic.Components.ControlChannel.Contracts;
+
 namespace Shared.Client.Tokens;
 
 /// <summary>
@@ -83,6 +85,11 @@ public class SiteEntitlements
     public int TotalCount { get; set; }
     public List<Entitlement> Entitlements { get; set; } = [];
     public List<Entitlement> BrokeredEntitlements { get; set; } = [];
+
+    /// <summary>
+    /// The site's apps, in the form of the gateway's app update.
+    /// </summary>
+    public Dictionary<string, AppContract> Apps { get; set; } = [];
 
     public string ToEntitlementLogString() =>
         $"Site '{SiteName}': {TotalCount} entitlement(s): {string.Join(", ", Entitlements.Concat(BrokeredEntitlements).Select(e => e.Name))}";

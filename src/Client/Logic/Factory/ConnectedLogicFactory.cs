@@ -5,6 +5,7 @@ using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.DeviceNetwork;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Sites;
+using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.VpnDriver;
@@ -21,7 +22,7 @@ namespace Shared.Client.Logic.Factory;
 /// Makes the parts of a signed-in session.
 /// </summary>
 public class ConnectedLogicFactory(ITokenProvider tokenProvider, ICertificateProvider certificateProvider,
-    ISystemInformationProvider systemInformationProvider, ControllerApi controllerApi, IActionCenter actionCenter,
+    ISystemInformationProvider systemInformationProvider, ControllerApi controllerApi, ActionCenter actionCenter,
     ISettingsManager settingsManager, Func<Task<IVpnDriver>> getVpnDriverAsync, IDeviceClaimsTokenConsumer deviceClaimsTokenConsumer,
     LogPackageHandler logPackageHandler, Fido2Authenticator securityKey)
 {
@@ -55,7 +56,7 @@ public class ConnectedLogicFactory(ITokenProvider tokenProvider, ICertificatePro
     }
 
     public ClientAppLogic CreateClientAppLogic(ITokenProvider sessionTokenProvider, SitesLogic sitesLogic,
-        UserActionLifeCycleLogic userActionLifeCycleLogic) => new(sessionTokenProvider, sitesLogic, userActionLifeCycleLogic);
+        UserActionLifeCycleLogic userActionLifeCycleLogic) => new(sessionTokenProvider, sitesLogic, userActionLifeCycleLogic, _clientAppSource, actionCenter);
 
     public ControllerLogic CreateControllerLogic(LoginData loginData, UserActionLifeCycleLogic userActionLifeCycleLogic,
         SiteStatusProvider siteStatusProvider) =>

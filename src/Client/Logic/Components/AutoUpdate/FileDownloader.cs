@@ -26,8 +26,12 @@ public class FileDownloader {
 
   public FileDownloader(string downloadDestinationPath) {
     _downloadDestinationPath = downloadDestinationPath;
+  }
+
+  // The shared client is set up once: it refuses changes after its first request.
+  static FileDownloader() {
     Client.MaxResponseContentBufferSize = (long)4.5E+08;
-		Client.Timeout = _timeout;
+		Client.Timeout = TimeSpan.FromMinutes(15.0);
     string applicationVersion = Regex.Replace(ApplicationVersion.Current().Version, "[^\\u0000-\\u007F]+", string.Empty);
     ProductHeaderValue httpProductValue = new ProductHeaderValue("EvsatixClient", applicationVersion);
     Client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue(httpProductValue));
@@ -124,13 +128,8 @@ public class FileDownloader {
     }
     _downloading = true;
     string filePath = _downloadDestinationPath;
-    var directoryInfo = Directory.GetParent(filePath);
-
-    if (directoryInfo == null) {
-      Log.Error("Failed to get parent directory for download path: " + filePath);
-      _downloading = false;
-      return;
-    }
+    // The destination is the directory the file is written into.
+    var directoryInfo = new DirectoryInfo(filePath);
     if (!directoryInfo.Exists) {
       directoryInfo.Create();
       SetFolderPermission(directoryInfo.FullName);

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.ClientApps.Interfaces;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
 using Shared.Client.Logic.Components.Controller.Exceptions;
@@ -27,10 +28,12 @@ namespace Shared.Client.Logic.Components.UserAction;
 /// the user's answers. An action waits for its answer off the business loop.
 /// </summary>
 public class UserActionLifeCycleLogic(IActionCenter actionCenter, ISettingsManager settingsManager,
-    ControllerApi controllerApi, LoginData loginData, Fido2Authenticator securityKey) : IRemedyConsumer, IAsyncDisposable
+    ControllerApi controllerApi, LoginData loginData, Fido2Authenticator securityKey)
+    : IRemedyConsumer, IUserActionInteractionProvider, IAsyncDisposable
 {
     private static readonly TimeSpan OtpTimeout = TimeSpan.FromMinutes(5);
     private readonly List<(IAction Action, Task Answer)> _shown = [];
+    private List<RemedyAction> _interaction = [];
 
     public Task ConsumeAsync(IConsumable consumable)
     {
@@ -72,6 +75,46 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ISettingsManag
         }
 
         return Task.CompletedTask;
+    }
+
+    public Task CreateUserInteractionAsync(IConsumable consumable, IUserActionEndListener listener, ConsumableProperties properties) =>
+        CreateMultipleUserInteractionsAsync([consumable], listener, properties);
+
+    /// <summary>
+    /// An app's remedies, shown in place of the ones of the app before; the listener hears when one
+    /// of them is answered, and not when it is dismissed.
+    /// </summary>
+    public Task CreateMultipleUserInteractionsAsync(List<IConsumable> consumables, IUserActionEndListener listener, ConsumableProperties properties)
+    {
+        TryRemoveExisting();
+        var actions = consumables.OfType<Remedy>().Select(remedy => new RemedyAction(remedy) { Properties = properties }).ToList();
+        lock (_shown)
+        {
+            _interaction = actions;
+            _shown.AddRange(actions.Select(action => ((IAction)action, Task.Run(async () =>
+            {
+                if (await AnswerRemedyAsync(action).ConfigureAwait(false))
+                {
+                    listener.UserActionFinished();
+                }
+            }))));
+        }
+
+        return Task.CompletedTask;
+    }
+
+    public void TryRemoveExisting()
+    {
+        List<RemedyAction> existing;
+        lock (_shown)
+        {
+            (existing, _interaction) = (_interaction, []);
+        }
+
+        foreach (var action in existing)
+        {
+            _ = actionCenter.RemoveRequestAsync(action);
+        }
     }
 
     public async Task ConsumeAsync(IEnumerable<IConsumable> consumables)
@@ -167,7 +210,7 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ISettingsManag
     /// asks again with its error. A message read or a reason given ends the remedy, and an answer
     /// ends its one-of group.
     /// </summary>
-    private async Task AnswerRemedyAsync(RemedyAction action)
+    private async Task<bool> AnswerRemedyAsync(RemedyAction action)
     {
         try
         {
@@ -181,20 +224,21 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ISettingsManag
                 await actionCenter.RequestNewInputAsync(action).ConfigureAwait(false);
                 if (action.State is ActionState.Cancelled or ActionState.Finished)
                 {
-                    return;
+                    return false;
                 }
 
                 action.ErrorMessage = await ApplyRemedyAnswerAsync(action).ConfigureAwait(false);
                 if (action.ErrorMessage == null)
                 {
                     await actionCenter.RemoveRequestAsync(action).ConfigureAwait(false);
-                    return;
+                    return true;
                 }
             }
         }
         catch (Exception e)
         {
             Log.Error($"Remedy '{action.Kind}' failed: {e.Message}");
+            return false;
         }
     }
 

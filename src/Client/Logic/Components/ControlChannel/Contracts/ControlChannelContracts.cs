@@ -1,4 +1,6 @@
 using System.Text.Json.Serialization;
+using Shared.Client.App.Connection.LiveApps.Empower.Types;
+using Shared.Client.Logic.Components.ClientApps.Remedies;
 
 namespace Shared.Client.Logic.Components.ControlChannel.Contracts;
 
@@ -74,12 +76,16 @@ public class SessionRemovedContract
 }
 
 /// <summary>
-/// An app a site offers: its name and the address it opens.
+/// An app a site offers: its name, the address it opens, how the UI opens it, whether the admin
+/// blocks it, and the remedies asked for before it opens. Entitlement tokens carry the same form.
 /// </summary>
 public class AppContract
 {
     [JsonPropertyName("name")] public string? Name { get; set; }
     [JsonPropertyName("url")] public string? Url { get; set; }
+    [JsonPropertyName("type")] public AppShortcutType Type { get; set; }
+    [JsonPropertyName("blocked")] public bool Blocked { get; set; }
+    [JsonPropertyName("remedies")] public List<ClientAppRemedy> Remedies { get; set; } = [];
 }
 
 public class AppsContract

@@ -46,8 +46,8 @@ namespace Shared.Client.Logic.Components.Ui.Interfaces
     }
 
     /// <summary>
-    /// A shortcut handler for a machine without a user's desktop: it hands the link to whoever shows
-    /// web links and reports that nothing was opened here.
+    /// A shortcut handler for a machine without a user's desktop: the link goes to whoever shows web
+    /// links (the UI opens it), and the launch fails when nobody takes it.
     /// </summary>
     public class HeadlessShortcutHandler : IShortcutHandler
     {
@@ -55,9 +55,9 @@ namespace Shared.Client.Logic.Components.Ui.Interfaces
 
         public Task<bool> HandleUrlAsync(string url)
         {
-            Debug.Log.Info($"No desktop to open '{url}' on.");
+            Debug.Log.Info($"Handing '{url}' to the UI.");
             WeblinkActivated?.Invoke(url);
-            return Task.FromResult(false);
+            return Task.FromResult(WeblinkActivated != null);
         }
     }
 }

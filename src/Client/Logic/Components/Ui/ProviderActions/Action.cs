@@ -287,6 +287,11 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         public object? Seed { get; set; }
 
         public ErrorMessage? ErrorMessage { get; set; }
+
+        /// <summary>
+        /// The app the remedy is asked for, when it is one of an app's.
+        /// </summary>
+        public UserAction.Types.ConsumableProperties? Properties { get; init; }
     }
 
     /// <summary>

@@ -1,3 +1,5 @@
+using Shared.Client.Logic.Components.UserAction.Interfaces;
+
 namespace Shared.Client.Logic.Components.UserAction.Types;
 
 /// <summary>
@@ -29,7 +31,7 @@ public class RemedyProperties
 /// What a gateway asks the user to do for access: its message, the action it answers and the group
 /// of alternatives it belongs to.
 /// </summary>
-public abstract record Remedy(string? Message, string? ActionIdentifier, string? GroupId);
+public abstract record Remedy(string? Message, string? ActionIdentifier, string? GroupId) : IConsumable;
 
 public record RemedyDisplayMessage(string? Message, string? ActionIdentifier, string? GroupId = null)
     : Remedy(Message, ActionIdentifier, GroupId);
@@ -49,6 +51,13 @@ public record RemedyReason(string? Message, RemedyProperties Properties, string?
 public class ConsumableProperties
 {
     public DateTimeOffset Created { get; } = DateTimeOffset.UtcNow;
+
+    /// <summary>
+    /// Set for an app's remedies: the app's name, shown over the whole window, and dismissible.
+    /// </summary>
+    public bool ShowFullscreen { get; init; }
+    public string? DisplayName { get; init; }
+    public bool Dismissible { get; init; }
 }
 
 public class OtpRequestInformation

@@ -16,8 +16,10 @@ public class CurrentStateContract
     public string? SelectedProfile { get; set; }
     public SessionDetails? Session { get; set; }
     public List<UserActionStateContract> Actions { get; set; } = [];
+    public IReadOnlyList<Logic.Components.ClientApps.ClientApp> Shortcuts { get; set; } = [];
     public SettingsStateContract? Settings { get; set; }
     public UiControllerSettingsContract? ControllerSettings { get; set; }
+    public UpdateClientData? Update { get; set; }
     public string? Error { get; set; }
 
     public static CurrentStateContract FromStatusProvider(StatusProvider statusProvider)
@@ -34,6 +36,7 @@ public class CurrentStateContract
             Session = statusProvider.SessionDetailsHandler.SessionDetails,
             Actions = actions.OfType<IUserAction>()
                 .Select(action => new UserActionStateContract { Id = action.Id, Kind = action.GetType().Name, Details = action }).ToList(),
+            Shortcuts = statusProvider.AppShortcutStore.Shortcuts,
             Settings = new SettingsStateContract
             {
                 AutoStart = statusProvider.AppSettings.AutoStart,
@@ -44,6 +47,7 @@ public class CurrentStateContract
                 HasPendingVersionUpdate = statusProvider.HasPendingVersionUpdate
             },
             ControllerSettings = UiControllerSettingsContract.FromControllerSettings(statusProvider.ClientSettings),
+            Update = statusProvider.AppSettings.UpdateClientData,
             Error = actions.FindFirstLoginAction()?.ErrorMessage?.Message ?? setup.ErrorMessage
         };
     }
