@@ -57,6 +57,11 @@ public class ControllerConfig
     public string? MessageOfTheDay { get; set; }
 
     /// <summary>
+    /// A DNS suffix of the machine's resolver that marks a trusted network: the client suspends there.
+    /// </summary>
+    public string? TrustedNetworkCheckDnsSuffix { get; set; }
+
+    /// <summary>
     /// The client update offered in the authorization answer: this file, served over plain HTTP on a
     /// loopback port of its own (a missing file answers 404). Forced, the client starts it by itself.
     /// </summary>

@@ -537,6 +537,7 @@ public sealed class ControllerServer : IAsyncDisposable
             ["client_settings"] = _config.ClientSettings?.DeepClone(),
             ["profile_settings"] = _config.ProfileSettings?.DeepClone(),
             ["message_of_the_day"] = _config.MessageOfTheDay,
+            ["trusted_network_check_dns_suffix"] = _config.TrustedNetworkCheckDnsSuffix,
             ["client_update_url"] = _config.ClientUpdateFile == null
                 ? null
                 : $"http://127.0.0.1:{UpdatePort}/client-update/{Path.GetFileName(_config.ClientUpdateFile)}",

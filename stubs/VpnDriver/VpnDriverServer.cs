@@ -11,7 +11,8 @@ namespace VpnDriverStandIn;
 /// The stand-in for the TUN driver process: newline-delimited JSON-RPC on a loopback port. It
 /// carries no traffic. It takes hello, deploy, undeploy, disconnect, send-to, setloglevel and
 /// log-extra-info, and answers a deploy with a status that shows each deployed site up through
-/// its first gateway. It has no tunnels to gateways, so what is sent to them goes nowhere.
+/// its first gateway. It has no tunnels to gateways, so what is sent to them goes nowhere. It can
+/// tell its clients that it pauses and resumes.
 /// </summary>
 public sealed class VpnDriverServer : IAsyncDisposable
 {
@@ -36,6 +37,17 @@ public sealed class VpnDriverServer : IAsyncDisposable
     public ConcurrentQueue<string> Calls { get; } = new();
 
     public static VpnDriverServer Start(int port = 0) => new(port);
+
+    /// <summary>
+    /// Tells every client that the driver pauses, or resumes.
+    /// </summary>
+    public async Task PauseAsync(bool pause)
+    {
+        foreach (var client in _clients.Where(client => !client.IsDisposed))
+        {
+            await client.NotifyAsync("pause", pause).ConfigureAwait(false);
+        }
+    }
 
     private async Task AcceptAsync()
     {

@@ -26,14 +26,15 @@ public sealed class ServiceHost : IAsyncDisposable
 
     /// <summary>
     /// A new data directory, removed at the end, or one that a test keeps across services; the
-    /// proxy driver, or the TUN driver on its port.
+    /// proxy driver, or the TUN driver on its port; the machine's resolver file, or another.
     /// </summary>
-    public ServiceHost(string? dataDirectory = null, int? tunDriverPort = null)
+    public ServiceHost(string? dataDirectory = null, int? tunDriverPort = null, string resolvConf = "/etc/resolv.conf")
     {
         _ownsDataDirectory = dataDirectory == null;
         DataDirectory = dataDirectory ?? Directory.CreateTempSubdirectory("client-test-").FullName;
         Port = FreePort();
-        _service = Shared.Program.CreateService(DataDirectory, Port, PlatformTools, out var statusProvider, tunDriverPort);
+        _service = Shared.Program.CreateService(DataDirectory, Port, PlatformTools, out var statusProvider, tunDriverPort,
+            new Shared.Client.DeviceClaims.Interfaces.LinuxSystemInformationProvider(resolvConf));
         StatusProvider = statusProvider;
         _service.StartServiceAsync().GetAwaiter().GetResult();
     }

@@ -85,6 +85,31 @@ public sealed class SiteTests : IDisposable
     }
 
     [Fact]
+    public async Task OnATrustedNetworkTheTunnelsCloseAndLeavingItDeploysThemAndLogsInAnew()
+    {
+        var resolvConf = Path.Combine(_controllerData, "resolv.conf");
+        await File.WriteAllTextAsync(resolvConf, "search home.example\n");
+        await using var gateway = GatewayServer.Start(_controllerData);
+        await using var controller = await ControllerHost.StartAsync(_controllerData, c =>
+        {
+            c.TrustedNetworkCheckDnsSuffix = "corp.example";
+            c.Sites[0]["gateways"] = new JsonArray(new JsonObject
+            {
+                ["name"] = "gateway-a", ["host"] = $"127.0.0.1:{gateway.Port}", ["vpn_protocol"] = "Tcp", ["weight"] = 100
+            });
+        });
+        await using var host = new ServiceHost(resolvConf: resolvConf);
+        await ConnectAsync(host, controller, gateway);
+
+        await File.WriteAllTextAsync(resolvConf, "search home.example corp.example\n");
+        await ServiceHost.EventuallyAsync(async () => (bool)(await host.ResultAsync("get-status"))["Suspended"]! && gateway.ConnectionCount == 0, 45);
+
+        await File.WriteAllTextAsync(resolvConf, "search home.example\n");
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Logins.Count == 2 && gateway.ConnectionCount == 1), 45);
+        Assert.False((bool)(await host.ResultAsync("get-status"))["Suspended"]!);
+    }
+
+    [Fact]
     public async Task TheSiteMovesToAHealthierGatewayAndComesBackAfterADroppedTunnel()
     {
         await using var gatewayA = GatewayServer.Start(_controllerData);
@@ -111,10 +136,32 @@ public sealed class SiteTests : IDisposable
         await using var host = new ServiceHost(tunDriverPort: driver.Port);
 
         await ConnectAsync(host, controller, null);
-        Assert.Equal(["hello", "deploy"], driver.Calls.Take(2));
+        Assert.Equal(["hello", "setloglevel", "deploy"], driver.Calls.Take(3));
         Assert.Equal(0, gateway.ConnectionCount);
 
         await host.ResultAsync("remove-config");
         await ServiceHost.EventuallyAsync(() => Task.FromResult(driver.Calls.Contains("undeploy")), 15);
+    }
+
+    [Fact]
+    public async Task TheTunDriversPauseHoldsTheSessionAndADriverThatIsBackGetsTheSitesAgain()
+    {
+        var driver = VpnDriverStandIn.VpnDriverServer.Start();
+        await using var gateway = GatewayServer.Start(_controllerData);
+        await using var controller = await StartControllerAsync(_controllerData, gateway);
+        await using var host = new ServiceHost(tunDriverPort: driver.Port);
+        await ConnectAsync(host, controller, null);
+
+        await driver.PauseAsync(true);
+        await ServiceHost.EventuallyAsync(async () => (bool)(await host.ResultAsync("get-status"))["Suspended"]!);
+        await driver.PauseAsync(false);
+        await ServiceHost.EventuallyAsync(async () => !(bool)(await host.ResultAsync("get-status"))["Suspended"]!);
+
+        var port = driver.Port;
+        await driver.DisposeAsync();
+        await Task.Delay(2000);
+        await using var back = VpnDriverStandIn.VpnDriverServer.Start(port);
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(back.Calls.Contains("deploy")), 20);
+        Assert.Equal("alice", await host.StatusAsync("User"));
     }
 }

@@ -24,7 +24,7 @@ namespace Shared.Client.Logic.Factory;
 public class ConnectedLogicFactory(ITokenProvider tokenProvider, ICertificateProvider certificateProvider,
     ISystemInformationProvider systemInformationProvider, ControllerApi controllerApi, ActionCenter actionCenter,
     ISettingsManager settingsManager, Func<Task<IVpnDriver>> getVpnDriverAsync, IDeviceClaimsTokenConsumer deviceClaimsTokenConsumer,
-    LogPackageHandler logPackageHandler, Fido2Authenticator securityKey)
+    LogPackageHandler logPackageHandler, Fido2Authenticator securityKey, IPlatformTools platformTools)
 {
     private readonly ClientAppSource _clientAppSource = new();
 
@@ -36,7 +36,7 @@ public class ConnectedLogicFactory(ITokenProvider tokenProvider, ICertificatePro
     public IDeviceNetworkLogic CreateDeviceNetworkLogic(SiteStatusProvider siteStatusProvider) =>
         new DeviceNetworkLogic(tokenProvider, siteStatusProvider, systemInformationProvider);
 
-    public VpnDriverLogic CreateVpnDriverLogic(SiteStatusProvider siteStatusProvider) => new(siteStatusProvider, getVpnDriverAsync);
+    public VpnDriverLogic CreateVpnDriverLogic(SiteStatusProvider siteStatusProvider) => new(siteStatusProvider, getVpnDriverAsync, platformTools);
 
     public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData) =>
         new(actionCenter, settingsManager, controllerApi, loginData, securityKey);

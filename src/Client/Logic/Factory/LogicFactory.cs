@@ -111,7 +111,7 @@ public class LogicFactory
             _appConfiguration.SecureStorage, settingsManager, _appConfiguration.ConfiguratorManager, telemetry.Signin);
         var connectedLogicFactory = new ConnectedLogicFactory(tokenProvider, certificateProvider, _systemInformationProvider,
             controllerApi, actionCenter, settingsManager, () => _vpnDriver.GetValueAsync(), deviceClaimsHandler, _logPackageHandler,
-            new Fido2Authenticator(_appConfiguration.SecureStorage));
+            new Fido2Authenticator(_appConfiguration.SecureStorage), _appConfiguration.PlatformTools);
         Log.Debug($"Creating the session of {profile.ToLogString()}.");
         return await SessionLogic.CreateAsync(actionCenter, profile, tokenProvider, deviceClaimsHandler, loginLogicFactory,
             connectedLogicFactory, _appConfiguration, _versionUpdateLogic, StatusProvider, new SessionDetailsHandler(),

@@ -20,6 +20,7 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
     private Dictionary<string, SiteStatus> _sites = [];
     private string _siteConfigJson = "";
     private bool _changed;
+    private bool _suspended;
 
     public SiteStatusProvider(ITokenProvider tokenProvider, ICertificateProvider certificateProvider)
     {
@@ -33,7 +34,18 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
     /// </summary>
     public event Action<SiteConfig>? OnSiteConfigChanged;
 
-    public bool Suspended { get; set; }
+    /// <summary>
+    /// A change goes to the driver at once: suspended it carries no site, resumed it deploys anew.
+    /// </summary>
+    public bool Suspended
+    {
+        get => _suspended;
+        set
+        {
+            _suspended = value;
+            UpdateSiteConfig();
+        }
+    }
 
     public SiteConfig? SiteConfig { get; private set; }
 

@@ -20,6 +20,7 @@ public class TunVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication
     public event NetworkIdleStatusDelegate? OnNetworkIdleStatus;
     public event ControlChannelMessageReceivedDelegate? OnControlChannelMessageReceived;
     public event ControlChannelErrorReceivedDelegate? OnControlChannelErrorReceived;
+    public event VpnDriverCommunication.PauseOrResumeDelegate? OnPauseOrResumeReceived;
 
     public TunVpnDriver(VpnDriverCommunication communication)
     {
@@ -29,6 +30,7 @@ public class TunVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication
         communication.OnSendToMessageReceived += (siteId, message) => OnControlChannelMessageReceived?.Invoke(siteId, message);
         communication.OnSendToErrorReceived += siteId => OnControlChannelErrorReceived?.Invoke(siteId);
         communication.OnNetworkIdleStatusReceived += secondsIdle => OnNetworkIdleStatus?.Invoke(secondsIdle);
+        communication.OnPauseOrResumeReceived += pause => OnPauseOrResumeReceived?.Invoke(pause);
         communication.OnStatusChanged += status =>
         {
             Connected = status == VpnDriverCommunicationStatus.Connected;
@@ -70,6 +72,8 @@ public class TunVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication
     }
 
     public Task SetLogLevelAsync(LogLevel logLevel) => _communication.SetLogLevelAsync(logLevel);
+
+    public Task LogExtraInfoAsync() => _communication.LogExtraInfoAsync();
 
     public async Task GatewayDisconnectedAsync(List<DisconnectedGateway> disconnectedSites)
     {

@@ -1,4 +1,6 @@
+using Shared.Base.Exceptions;
 using Shared.Base.Types;
+using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider;
@@ -11,20 +13,24 @@ namespace Shared.Client.Logic.Components.VpnDriver;
 
 /// <summary>
 /// Drives the VPN driver with the session's site config and hands the states it reports to the
-/// site status provider. A deployment waits for the tunnels, so it runs off the business loop.
+/// site status provider. A deployment waits for the tunnels, so it runs off the business loop. A
+/// driver whose link is lost gets the sites again once it is back; its pause holds the session.
 /// </summary>
 public class VpnDriverLogic : IAsyncDisposable
 {
     private readonly SiteStatusProvider _siteStatusProvider;
     private readonly Func<Task<IVpnDriver>> _getDriverAsync;
+    private readonly IPlatformTools _platformTools;
     private IVpnDriver? _driver;
     private SiteConfig? _pendingConfig;
     private Task? _deployment;
+    private bool _lost;
 
-    public VpnDriverLogic(SiteStatusProvider siteStatusProvider, Func<Task<IVpnDriver>> getDriverAsync)
+    public VpnDriverLogic(SiteStatusProvider siteStatusProvider, Func<Task<IVpnDriver>> getDriverAsync, IPlatformTools platformTools)
     {
         _siteStatusProvider = siteStatusProvider;
         _getDriverAsync = getDriverAsync;
+        _platformTools = platformTools;
         _pendingConfig = siteStatusProvider.SiteConfig;
         _siteStatusProvider.OnSiteConfigChanged += HandleSiteConfigChanged;
     }
@@ -47,6 +53,11 @@ public class VpnDriverLogic : IAsyncDisposable
             _driver.OnSiteStatusChanged += HandleSiteStatusChanged;
             _driver.OnNetworkIdleStatus += HandleNetworkIdleStatus;
             _driver.OnError += HandleError;
+            _driver.OnConnectionChanged += HandleConnectionChanged;
+            if (_driver is TunVpnDriver tunDriver)
+            {
+                tunDriver.OnPauseOrResumeReceived += HandlePauseOrResume;
+            }
         }
 
         if (_deployment is { IsCompleted: false })
@@ -70,10 +81,22 @@ public class VpnDriverLogic : IAsyncDisposable
             try
             {
                 await _driver.ConnectAsync().ConfigureAwait(false);
+                await _driver.SetLogLevelAsync(Enum.TryParse(Log.Level.ToString(), out LogLevel level) ? level : LogLevel.Info)
+                    .ConfigureAwait(false);
+            }
+            catch (IOException e) when (_lost)
+            {
+                Log.Debug($"The VPN driver '{_driver.DriverName}' is not back yet: {e.Message}");
+                _pendingConfig ??= siteConfig;
+                return;
             }
             catch (IOException e)
             {
                 throw new VpnDriverMalfunctionException($"Cannot reach the VPN driver '{_driver.DriverName}': {e.Message}");
+            }
+            catch (OperationFailedException e)
+            {
+                Log.Warn($"The VPN driver '{_driver.DriverName}' keeps its log level: {e.Message}");
             }
         }
 
@@ -83,10 +106,31 @@ public class VpnDriverLogic : IAsyncDisposable
             : Task.Run(() => driver.SynchronizeSiteConfigAsync(siteConfig));
     }
 
-    public Task LogExtraInfoAsync()
+    public async Task LogExtraInfoAsync()
     {
         Log.Info($"VPN driver '{_driver?.DriverName}': connected {_driver?.Connected}, out of sync {_driver?.OutOfSync}.");
-        return Task.CompletedTask;
+        if (_driver is TunVpnDriver { Connected: true } tunDriver)
+        {
+            await tunDriver.LogExtraInfoAsync().ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// A lost link takes the sites again once the driver is back.
+    /// </summary>
+    private void HandleConnectionChanged(bool connected)
+    {
+        _lost = !connected;
+        if (_lost)
+        {
+            Log.Warn($"The link to the VPN driver '{_driver?.DriverName}' is lost.");
+            _pendingConfig ??= _siteStatusProvider.SiteConfig;
+        }
+    }
+
+    private void HandlePauseOrResume(bool pause)
+    {
+        _platformTools.Pause = pause;
     }
 
     private void HandleSiteConfigChanged(SiteConfig siteConfig)
@@ -110,7 +154,7 @@ public class VpnDriverLogic : IAsyncDisposable
     }
 
     /// <summary>
-    /// Tears the session's tunnels down.
+    /// Tears the session's tunnels down; a driver that is gone carries none.
     /// </summary>
     public async ValueTask DisposeAsync()
     {
@@ -123,6 +167,15 @@ public class VpnDriverLogic : IAsyncDisposable
         _driver.OnSiteStatusChanged -= HandleSiteStatusChanged;
         _driver.OnNetworkIdleStatus -= HandleNetworkIdleStatus;
         _driver.OnError -= HandleError;
-        await _driver.UnDeployAsync().ConfigureAwait(false);
+        _driver.OnConnectionChanged -= HandleConnectionChanged;
+        if (_driver is TunVpnDriver tunDriver)
+        {
+            tunDriver.OnPauseOrResumeReceived -= HandlePauseOrResume;
+        }
+
+        if (_driver.Connected)
+        {
+            await _driver.UnDeployAsync().ConfigureAwait(false);
+        }
     }
 }
