@@ -22,6 +22,11 @@ public sealed class ControlChannel(CertificateAuthority ca)
     /// </summary>
     public ConcurrentQueue<string> Claims { get; } = new();
 
+    /// <summary>
+    /// The sites of each unreachable-sites notification, comma-separated.
+    /// </summary>
+    public ConcurrentQueue<string> UnreachableSites { get; } = new();
+
     public static byte[] Notification(string method, JsonNode parameters) =>
         [0, .. Encoding.UTF8.GetBytes(new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method, ["params"] = parameters }.ToJsonString())];
 
@@ -43,6 +48,11 @@ public sealed class ControlChannel(CertificateAuthority ca)
 
         var method = (string)message["method"]!;
         Console.WriteLine($"Control channel: {method}");
+        if (method == "unreachable-sites")
+        {
+            UnreachableSites.Enqueue(string.Join(",", message["params"]?["sites"]?.AsArray().Select(site => (string?)site) ?? []));
+        }
+
         if (message["id"] is not { } id)
         {
             return null;

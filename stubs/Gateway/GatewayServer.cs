@@ -58,6 +58,8 @@ public sealed class GatewayServer : IAsyncDisposable
     /// </summary>
     public ConcurrentQueue<string> Logins => _controlChannel.Logins;
 
+    public ConcurrentQueue<string> UnreachableSites => _controlChannel.UnreachableSites;
+
     public ConcurrentQueue<string> Claims => _controlChannel.Claims;
 
     /// <summary>

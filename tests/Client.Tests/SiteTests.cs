@@ -85,7 +85,7 @@ public sealed class SiteTests : IDisposable
     }
 
     [Fact]
-    public async Task OnATrustedNetworkTheTunnelsCloseAndLeavingItDeploysThemAndLogsInAnew()
+    public async Task OnATrustedNetworkTheTunnelsCloseAndLeavingItDeploysThemAndTheChangedDeviceClaimsRenewTheEntitlements()
     {
         var resolvConf = Path.Combine(_controllerData, "resolv.conf");
         await File.WriteAllTextAsync(resolvConf, "search home.example\n");
@@ -104,9 +104,35 @@ public sealed class SiteTests : IDisposable
         await File.WriteAllTextAsync(resolvConf, "search home.example corp.example\n");
         await ServiceHost.EventuallyAsync(async () => (bool)(await host.ResultAsync("get-status"))["Suspended"]! && gateway.ConnectionCount == 0, 45);
 
-        await File.WriteAllTextAsync(resolvConf, "search home.example\n");
+        var authorizations = controller.RequestCounts["/authorization/"];
+        await File.WriteAllTextAsync(resolvConf, "search office.example\n");
         await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Logins.Count == 2 && gateway.ConnectionCount == 1), 45);
         Assert.False((bool)(await host.ResultAsync("get-status"))["Suspended"]!);
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(controller.RequestCounts["/authorization/"] > authorizations), 20);
+    }
+
+    [Fact]
+    public async Task TheGatewayOfAReachedSiteHearsOfTheSiteWhoseGatewayCannotBeReached()
+    {
+        await using var gateway = GatewayServer.Start(_controllerData);
+        await using var controller = await ControllerHost.StartAsync(_controllerData, c =>
+        {
+            c.Users[0].Sites = ["site-a", "site-b"];
+            foreach (var (site, port) in new[] { (c.Sites[0], gateway.Port), (c.Sites[1], ServiceHost.FreePort()) })
+            {
+                site["gateways"] = new JsonArray(new JsonObject
+                {
+                    ["name"] = $"gateway-{site["name"]}", ["host"] = $"127.0.0.1:{port}", ["vpn_protocol"] = "Tcp", ["weight"] = 100
+                });
+            }
+        });
+        await using var host = new ServiceHost();
+        await host.ResultAsync("send-config",
+            new { ProfileLink = controller.ProfileLink(ControllerHost.Provider), Username = "alice", Password = "alice-password" });
+
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.UnreachableSites.Contains("site-b")), 30);
+        Assert.Equal("Unreachable", (string?)(await host.ResultAsync("get-status"))["Sites"]!.AsArray()
+            .First(site => (string?)site!["Name"] == "site-b")!["State"]);
     }
 
     [Fact]

@@ -6,6 +6,7 @@ using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Cryptography;
 using Shared.Debug;
+using Shared.Utility.Json;
 
 namespace Shared.Client.DeviceClaims;
 
@@ -23,7 +24,8 @@ public class DeviceClaimsHandler(ISystemInformationProvider systemInformationPro
     public DeviceClaimsToken? DeviceClaimsToken { get; private set; }
 
     /// <summary>
-    /// The claims the controller has are out of date.
+    /// The claims the controller has are out of date: a new gathering (on schedule, or after a
+    /// network change) found them changed.
     /// </summary>
     public event Action? DeviceClaimsNeedUpdate;
 
@@ -70,8 +72,14 @@ public class DeviceClaimsHandler(ISystemInformationProvider systemInformationPro
             Log.Info($"On-demand claim '{claim}' is not known here. Skipping.");
         }
 
+        var previous = DeviceClaimsToken;
         DeviceClaimsToken = new DeviceClaimsToken(claims);
         DeviceClaimsUpdated?.Invoke(DeviceClaimsToken);
+        if (previous != null && Serializer.ToJson(previous.Claims) != Serializer.ToJson(claims))
+        {
+            Log.Info("The device's claims changed.");
+            DeviceClaimsNeedUpdate?.Invoke();
+        }
     }
 
     private async Task<List<(string, string)>> RunScriptsAsync(List<OnDemandClaimContract> scripts,

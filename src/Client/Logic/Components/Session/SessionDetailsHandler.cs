@@ -1,5 +1,6 @@
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Tokens;
+using Shared.Vpn;
 
 namespace Shared.Client.Logic.Components.Session;
 
@@ -13,11 +14,13 @@ public class SessionDetailsHandler
     public event Action? OnSessionDetailsUpdated;
 
     /// <summary>
-    /// Sites reached through a fallback gateway, and sites that cannot be reached.
+    /// The sites still reached, which the others fall back on, and the sites that cannot be reached.
     /// </summary>
     public event Action<List<string>, List<string>>? OnSitesUnreachableUpdated;
 
     public SessionDetails SessionDetails { get; } = new();
+
+    private List<string> _unreachableSites = [];
 
     public void OnNewClaimsToken(AuthenticationData? authenticationData)
     {
@@ -39,10 +42,22 @@ public class SessionDetailsHandler
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// A site that the driver reports down with an error cannot be reached through its gateways;
+    /// a change of those sites is told once.
+    /// </summary>
     public void UpdateSites(List<SiteStatus> sites)
     {
         SessionDetails.Sites = sites;
         OnWebStatusUpdated?.Invoke();
+        var unreachable = sites.Where(site => site.Status == "down" && site.VpnErrorCode != VpnErrorCode.None).Select(site => site.Name!)
+            .ToList();
+        if (!unreachable.SequenceEqual(_unreachableSites))
+        {
+            _unreachableSites = unreachable;
+            OnSitesUnreachableUpdated?.Invoke(sites.Where(site => site.SiteState == SiteState.Connected).Select(site => site.Name!).ToList(),
+                unreachable);
+        }
     }
 
     public void Suspend(bool byPolicy)

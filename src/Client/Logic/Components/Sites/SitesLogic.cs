@@ -20,6 +20,14 @@ public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic u
     : IAsyncDisposable
 {
     private readonly List<SiteStatus> _sites = [];
+    private readonly Dictionary<string, DateTimeOffset> _downSince = [];
+    private List<string> _unreachableSites = [];
+
+    /// <summary>
+    /// Due while no site can be reached: the session is asked about failover then, and again each
+    /// half minute.
+    /// </summary>
+    private readonly RetryTimer _allSitesUnavailableTimer = new(30, RetryTimer.TimerState.Paused);
 
     /// <summary>
     /// The control channel of each site whose tunnel is up, by site name.
@@ -46,7 +54,7 @@ public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic u
     /// A changed set replaces the sites. A site whose tunnel is up gets its gateway's control
     /// channel; the channels of the others end. Each pass runs the channels.
     /// </summary>
-    public Task SynchronizeSitesAsync(Types.Sites? desiredSites, bool changed, Time currentTime)
+    public async Task SynchronizeSitesAsync(Types.Sites? desiredSites, bool changed, Time currentTime)
     {
         if (changed && desiredSites != null)
         {
@@ -58,7 +66,11 @@ public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic u
             gatewayLogic.Process(currentTime);
         }
 
-        return Task.CompletedTask;
+        if (_allSitesUnavailableTimer.IsDue(currentTime))
+        {
+            _allSitesUnavailableTimer.Start(currentTime);
+            await AsyncEvent.InvokeAsync(OnAllSitesUnavailableAsync).ConfigureAwait(false);
+        }
     }
 
     private void ReplaceSites(Types.Sites desiredSites)
@@ -84,12 +96,17 @@ public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic u
             }
         }
 
+        var unreachable = MarkUnreachable(GetSites());
         foreach (var site in _sites.Where(s => s.SiteState == SiteState.Connected && s.Gateway != null && !_gatewayLogics.ContainsKey(s.Name!)))
         {
             var gatewayLogic = gatewayLogicFactory.CreateGatewayLogic(site.Name!, site.Gateway!, $"{site.Name}/{site.Gateway}", clientAppSource);
             if (gatewayLogic != null)
             {
                 _gatewayLogics[site.Name!] = gatewayLogic;
+                if (unreachable.Count > 0)
+                {
+                    gatewayLogic.NotifySitesUnreachableUpdated(unreachable);
+                }
             }
         }
     }
@@ -118,26 +135,49 @@ public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic u
 
     public void ResetAllSitesDownTimeStamp()
     {
-        GetSites().ForEach(site => site.DownSince = null);
+        _downSince.Clear();
+        MarkUnreachable(GetSites());
     }
 
     /// <summary>
-    /// Marks the sites reached through a fallback gateway and those that cannot be reached.
+    /// Marks the sites that cannot be reached, here and for the gateways of the others; with none
+    /// left to reach, the session is asked about failover.
     /// </summary>
     public void NotifySitesUnreachableUpdated(List<string> fallbackSites, List<string> unreachableSites)
     {
+        _unreachableSites = unreachableSites;
         var sites = GetSites();
-        foreach (var site in sites)
-        {
-            site.Unreachable = unreachableSites.Contains(site.Name ?? "");
-            site.DownSince = site.Unreachable ? site.DownSince ?? DateTimeOffset.UtcNow : null;
-        }
-
-        var unreachable = sites.Where(site => site.Unreachable).Select(site => new SiteIdentifier(site.Name, site.Id)).ToList();
+        var unreachable = MarkUnreachable(sites);
+        _allSitesUnavailableTimer.State = sites.Count > 0 && unreachable.Count == sites.Count
+            ? RetryTimer.TimerState.Due
+            : RetryTimer.TimerState.Paused;
         foreach (var gatewayLogic in _gatewayLogics.Values)
         {
             gatewayLogic.NotifySitesUnreachableUpdated(unreachable);
         }
+    }
+
+    /// <summary>
+    /// The driver reports each site anew, so the marks are set again on what it reported.
+    /// </summary>
+    private List<SiteIdentifier> MarkUnreachable(List<SiteStatus> sites)
+    {
+        foreach (var site in sites)
+        {
+            site.Unreachable = _unreachableSites.Contains(site.Name ?? "");
+            if (!site.Unreachable)
+            {
+                _downSince.Remove(site.Name ?? "");
+            }
+            else if (!_downSince.ContainsKey(site.Name!))
+            {
+                _downSince[site.Name!] = DateTimeOffset.UtcNow;
+            }
+
+            site.DownSince = _downSince.TryGetValue(site.Name ?? "", out var since) ? since : null;
+        }
+
+        return sites.Where(site => site.Unreachable).Select(site => new SiteIdentifier(site.Name, site.Id)).ToList();
     }
 
     /// <summary>
