@@ -56,7 +56,7 @@ public class ConnectedLogicFactory(ITokenProvider tokenProvider, ICertificatePro
     }
 
     public ClientAppLogic CreateClientAppLogic(ITokenProvider sessionTokenProvider, SitesLogic sitesLogic,
-        UserActionLifeCycleLogic userActionLifeCycleLogic) => new(sessionTokenProvider, sitesLogic, userActionLifeCycleLogic, _clientAppSource, actionCenter);
+        UserActionLifeCycleLogic userActionLifeCycleLogic) => new(userActionLifeCycleLogic, _clientAppSource, actionCenter);
 
     public ControllerLogic CreateControllerLogic(LoginData loginData, UserActionLifeCycleLogic userActionLifeCycleLogic,
         SiteStatusProvider siteStatusProvider) =>

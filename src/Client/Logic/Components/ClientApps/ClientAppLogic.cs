@@ -3,11 +3,9 @@ using Shared.Client.Logic.Components.ClientApps.Interaction;
 using Shared.Client.Logic.Components.ClientApps.Interaction.Exceptions;
 using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.ControlChannel.Contracts;
-using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.UserAction.Types;
-using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Debug;
 
@@ -27,8 +25,7 @@ public class ClientAppLogic : IDisposable
     private readonly ConcurrentQueue<Func<Task>> _presses = new();
     private List<ClientApp> _entitledApps = [];
 
-    public ClientAppLogic(ITokenProvider tokenProvider, SitesLogic sitesLogic, UserActionLifeCycleLogic userActionLifeCycleLogic,
-        ClientAppSource clientAppSource, ActionCenter actionCenter)
+    public ClientAppLogic(UserActionLifeCycleLogic userActionLifeCycleLogic, ClientAppSource clientAppSource, ActionCenter actionCenter)
     {
         _clientAppSource = clientAppSource;
         _actionCenter = actionCenter;
