@@ -164,17 +164,18 @@ public class SitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic u
     {
         foreach (var site in sites)
         {
-            site.Unreachable = _unreachableSites.Contains(site.Name ?? "");
-            if (!site.Unreachable)
+            var name = site.Name ?? "";
+            site.Unreachable = _unreachableSites.Contains(name);
+            if (site.Unreachable)
             {
-                _downSince.Remove(site.Name ?? "");
+                _downSince.TryAdd(name, DateTimeOffset.UtcNow);
             }
-            else if (!_downSince.ContainsKey(site.Name!))
+            else
             {
-                _downSince[site.Name!] = DateTimeOffset.UtcNow;
+                _downSince.Remove(name);
             }
 
-            site.DownSince = _downSince.TryGetValue(site.Name ?? "", out var since) ? since : null;
+            site.DownSince = site.Unreachable ? _downSince[name] : null;
         }
 
         return sites.Where(site => site.Unreachable).Select(site => new SiteIdentifier(site.Name, site.Id)).ToList();
