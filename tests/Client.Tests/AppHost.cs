@@ -128,12 +128,13 @@ public sealed class UiClient : IDisposable
     }
 
     /// <summary>
-    /// Waits until the state last pushed satisfies the condition.
+    /// Waits until a state pushed satisfies the condition, and returns that state.
     /// </summary>
     public async Task<JsonNode> StateAsync(Func<JsonNode, bool> condition, int seconds = 20)
     {
-        await ServiceHost.EventuallyAsync(() => Task.FromResult(State is { } state && condition(state)), seconds);
-        return State!;
+        JsonNode? held = null;
+        await ServiceHost.EventuallyAsync(() => Task.FromResult((held ??= State is { } state && condition(state) ? state : null) != null), seconds);
+        return held!;
     }
 
     /// <summary>

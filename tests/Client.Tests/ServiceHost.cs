@@ -88,12 +88,14 @@ public sealed class ServiceHost : IAsyncDisposable
     /// </summary>
     public static async Task EventuallyAsync(Func<Task<bool>> condition, int seconds = 10)
     {
-        for (var i = 0; i < seconds * 10 && !await condition(); i++)
+        var held = await condition();
+        for (var i = 0; i < seconds * 10 && !held; i++)
         {
             await Task.Delay(100);
+            held = await condition();
         }
 
-        Assert.True(await condition());
+        Assert.True(held);
     }
 
     public async Task<string?> StatusAsync(string field) => (string?)(await ResultAsync("get-status"))[field];

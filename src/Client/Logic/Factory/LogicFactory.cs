@@ -55,6 +55,11 @@ public class LogicFactory
         _processLoopWait = processLoopWait;
         OsInformation = osInformation;
         TelemetryBootstrapper = telemetryBootstrapper;
+        TelemetryBootstrapper.CollectorTargets = () => (setup.CurrentSessionLogic?.TokenProvider.AuthorizationData?.Tokens ?? [])
+            .Select(token => token.SiteInfo.OtelCollector.Endpoint).OfType<OtelCollectorEndpoint>()
+            .SelectMany(endpoint => new[] { endpoint.Ipv4, endpoint.Ipv6 }
+                .Where(ip => System.Net.IPAddress.TryParse(ip, out _)).Select(ip => new OtlpCollectorTarget(ip!, endpoint.Port)))
+            .Distinct().ToList();
 
         SetupLogic = new SetupLogic(setup, appConfiguration.SettingsManager, () => CreateControllerLoginApi(new TokenProvider(), null).Item1);
         StatusProvider = new StatusProvider(SetupLogic, logPackageHandler, appConfiguration.SettingsManager,
@@ -99,11 +104,6 @@ public class LogicFactory
     {
         var tokenProvider = new TokenProvider();
         var telemetry = new SessionTelemetryScope(TelemetryBootstrapper.ActivitySource, profile.Name);
-        TelemetryBootstrapper.CollectorTargets = () => (tokenProvider.AuthorizationData?.Tokens ?? [])
-            .Select(token => token.SiteInfo.OtelCollector.Endpoint).OfType<OtelCollectorEndpoint>()
-            .SelectMany(endpoint => new[] { endpoint.Ipv4, endpoint.Ipv6 }
-                .Where(ip => System.Net.IPAddress.TryParse(ip, out _)).Select(ip => new OtlpCollectorTarget(ip!, endpoint.Port)))
-            .Distinct().ToList();
         var (controllerLoginApi, controllerApi, certificateProvider, deviceClaimsHandler) = CreateControllerLoginApi(tokenProvider, telemetry.Signin);
         var actionCenter = new ActionCenter(_shortcutHandler);
         var settingsManager = _appConfiguration.SettingsManager;

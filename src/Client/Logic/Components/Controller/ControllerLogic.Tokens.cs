@@ -30,6 +30,11 @@ public partial class ControllerLogic
         }
 
         CheckTokenValidity();
+        if (_tokenUpdateStatus == TokenUpdateStatus.RefreshClaimsToken && OnRefreshSelectedProfile?.Invoke() == true)
+        {
+            Log.Info("The claims token is due on a fallback profile, so the group's preferred profile is tried first.");
+            return;
+        }
 
         if (_tokenUpdateStatus == TokenUpdateStatus.StartTokenRenewal)
         {

@@ -45,12 +45,13 @@ public class Profile
     public string? Grouping { get; set; }
 
     /// <summary>
-    /// Stable for the same controller address, identity provider and name.
+    /// Stable for the same controller address and identity provider, so a profile renamed by its
+    /// collective stays the same profile.
     /// </summary>
     [JsonIgnore]
     public string ExtractedId =>
         Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(
-            $"{ControllerUrl.Url}\n{IdentityProvider?.Name}\n{Name}")))[..16];
+            $"{ControllerUrl.Url}\n{IdentityProvider?.Name}")))[..16];
 }
 
 public static class ProfileExtensions

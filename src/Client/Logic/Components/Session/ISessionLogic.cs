@@ -4,6 +4,7 @@ using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Provider.Interfaces;
 
 namespace Shared.Client.Logic.Components.Session;
 
@@ -15,11 +16,13 @@ public interface ISessionLogic
     IActionCenter ActionCenter { get; }
     ControllerDefinedClientSettings? ClientSettings { get; }
     string? HelpUrl { get; }
-    Profile Profile { get; }
+    Profile Profile { get; set; }
     SessionDetailsHandler SessionDetailsHandler { get; }
     ConnectionStatus ConnectionStatus { get; }
     bool IsSuspended { get; }
     DateTimeOffset UnavailableAt { get; set; }
+    ITokenProvider TokenProvider { get; }
+    Task<bool?> IsControllerReachable(CancellationToken cancellationToken);
     Task LogExtraInfoAsync(string systemTempDir);
     Task ProcessAsync(Time currentTime);
     void Logout(bool removeCredentials, ErrorMessage? errorMessage = null);

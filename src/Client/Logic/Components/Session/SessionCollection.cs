@@ -21,6 +21,14 @@ public class SessionCollection
 
     public Profile? SelectedProfile { get; protected set; }
 
+    /// <summary>
+    /// Set when the selected profile is selected again, so that the session is chosen anew among
+    /// its group.
+    /// </summary>
+    public bool SelectionRefreshed { get; set; }
+
+    public IReadOnlyList<ISessionLogic> Sessions => SessionLogics;
+
     public ISessionLogic? CurrentSessionLogic
     {
         get => _currentSessionLogic;
@@ -40,11 +48,20 @@ public class SessionCollection
     /// <summary>
     /// The sessions of the selected profile, or of every profile in its group.
     /// </summary>
-    public IEnumerable<ISessionLogic> GetSessionsForCurrentProfile()
+    public IEnumerable<ISessionLogic> GetSessionsForCurrentProfile() => SessionLogics.Where(IsInSelection);
+
+    public bool IsInSelection(ISessionLogic session)
     {
         var selected = SelectedProfile;
-        return SessionLogics.Where(session => selected != null &&
-                                          (session.Profile == selected ||
-                                           selected.Grouping != null && session.Profile.Grouping == selected.Grouping));
+        return selected != null && (session.Profile.ExtractedId == selected.ExtractedId ||
+                                    selected.Grouping != null && session.Profile.Grouping == selected.Grouping);
+    }
+
+    public void ResetAllUnavailableAtForCurrentProfileGroup()
+    {
+        foreach (var session in GetSessionsForCurrentProfile())
+        {
+            session.UnavailableAt = default;
+        }
     }
 }

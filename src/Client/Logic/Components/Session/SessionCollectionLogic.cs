@@ -8,8 +8,9 @@ using Shared.Debug;
 namespace Shared.Client.Logic.Components.Session;
 
 /// <summary>
-/// Runs the session of the selected profile: starts one when a profile is selected, ends it when
-/// the selection goes or changes, and forwards the UI's commands to it. The user is idle for as long
+/// Runs the session of the selected profile, or of the member of its group that answers: starts
+/// one when a profile is selected or the selection is refreshed, ends those outside the selection,
+/// and forwards the UI's commands to the current one. The user is idle for as long
 /// as no command came.
 /// </summary>
 public class SessionCollectionLogic : IAsyncDisposable
@@ -18,6 +19,7 @@ public class SessionCollectionLogic : IAsyncDisposable
     private readonly Func<Profile, Task<ISessionLogic>> _createSessionAsync;
     private DateTimeOffset _lastUserActivity = DateTimeOffset.UtcNow;
     private bool _failoverPending;
+    private CancellationTokenSource _selectionCancellation = new();
 
     public event SendCurrentStateDelegate? OnSendCurrentState;
     public event Action? OnFinishProfileSwitch;
@@ -46,9 +48,14 @@ public class SessionCollectionLogic : IAsyncDisposable
     public async Task<bool> ProcessAsync(Time currentTime)
     {
         var selectedProfile = _sessionCollection.SelectedProfile;
-        if (CurrentSessionLogic != null && CurrentSessionLogic.Profile.ExtractedId != selectedProfile?.ExtractedId)
+        foreach (var session in _sessionCollection.Sessions.Where(session => !_sessionCollection.IsInSelection(session)).ToList())
         {
-            await EndCurrentSessionAsync().ConfigureAwait(false);
+            if (session == CurrentSessionLogic)
+            {
+                _sessionCollection.CurrentSessionLogic = null;
+            }
+
+            await EndSessionAsync(session).ConfigureAwait(false);
         }
 
         if (selectedProfile == null)
@@ -56,9 +63,21 @@ public class SessionCollectionLogic : IAsyncDisposable
             return false;
         }
 
-        if (CurrentSessionLogic == null)
+        if (IsManuallyTriggeredFallback)
         {
-            await StartSessionAsync(selectedProfile).ConfigureAwait(false);
+            IsManuallyTriggeredFallback = false;
+            if (IsFallbackSession())
+            {
+                Log.Info("Reconnecting to the preferred profile of the group as asked.");
+                _sessionCollection.ResetAllUnavailableAtForCurrentProfileGroup();
+                _sessionCollection.SelectionRefreshed = true;
+            }
+        }
+
+        if (CurrentSessionLogic == null || _sessionCollection.SelectionRefreshed)
+        {
+            _sessionCollection.SelectionRefreshed = false;
+            await SelectSessionAsync(selectedProfile).ConfigureAwait(false);
         }
 
         var wasLoggedIn = CurrentSessionLogic!.ConnectionStatus.IsLoggedIn();
@@ -74,16 +93,63 @@ public class SessionCollectionLogic : IAsyncDisposable
         return true;
     }
 
-    private async Task StartSessionAsync(Profile profile)
+    /// <summary>
+    /// A profile of a group takes the first member whose controller answers: the selected one
+    /// first, then the others, those marked unavailable last and the longest marked first. With
+    /// none answering, or DNS itself silent, the session stays as it is.
+    /// </summary>
+    private async Task SelectSessionAsync(Profile selectedProfile)
     {
-        Log.Info($"Starting the session of {profile.ToLogString()}.");
         ProfileSelectionOngoing = true;
-        var session = await _createSessionAsync(profile).ConfigureAwait(false);
-        _sessionCollection.AddSession(session);
-        _sessionCollection.CurrentSessionLogic = session;
+        if (_selectionCancellation.IsCancellationRequested)
+        {
+            _selectionCancellation = new CancellationTokenSource();
+        }
+
+        var members = _sessionCollection.Profiles.OfType<Profile>().Where(profile =>
+            selectedProfile.Grouping != null && profile.Grouping == selectedProfile.Grouping && profile.ExtractedId != selectedProfile.ExtractedId)
+            .Prepend(selectedProfile).ToList();
+        var sessions = new List<ISessionLogic>();
+        foreach (var member in members)
+        {
+            sessions.Add(await GetOrCreateSessionAsync(member).ConfigureAwait(false));
+        }
+
+        var chosen = sessions.Count == 1 ? sessions[0] : null;
+        foreach (var session in sessions.Count == 1 ? [] : sessions.OrderBy(session => session.UnavailableAt).ToList())
+        {
+            var reachable = await session.IsControllerReachable(_selectionCancellation.Token).ConfigureAwait(false);
+            if (reachable == true)
+            {
+                chosen = session;
+            }
+
+            if (reachable != false || !ProfileSelectionOngoing)
+            {
+                break;
+            }
+        }
+
         ProfileSelectionOngoing = false;
+        chosen ??= CurrentSessionLogic ?? sessions[0];
+        var previous = CurrentSessionLogic;
+        if (chosen == previous)
+        {
+            return;
+        }
+
+        Log.Info($"Starting the session of {chosen.Profile.ToLogString()}.");
+        _sessionCollection.CurrentSessionLogic = chosen;
+        if (previous != null)
+        {
+            // The session left ends; one fresh in its place keeps its profile's mark for the group.
+            await EndSessionAsync(previous).ConfigureAwait(false);
+            var member = members.FirstOrDefault(profile => profile.ExtractedId == previous.Profile.ExtractedId) ?? previous.Profile;
+            (await GetOrCreateSessionAsync(member).ConfigureAwait(false)).UnavailableAt = previous.UnavailableAt;
+        }
+
         _lastUserActivity = DateTimeOffset.UtcNow;
-        OnProfileSelected?.Invoke(profile.ExtractedId);
+        OnProfileSelected?.Invoke(selectedProfile.ExtractedId);
         OnFinishProfileSwitch?.Invoke();
         if (_failoverPending)
         {
@@ -94,11 +160,16 @@ public class SessionCollectionLogic : IAsyncDisposable
         OnSendCurrentState?.Invoke();
     }
 
-    private Task EndCurrentSessionAsync()
+    private async Task<ISessionLogic> GetOrCreateSessionAsync(Profile profile)
     {
-        var session = CurrentSessionLogic!;
-        _sessionCollection.CurrentSessionLogic = null;
-        return EndSessionAsync(session);
+        var session = _sessionCollection.Sessions.FirstOrDefault(session => session.Profile.ExtractedId == profile.ExtractedId);
+        if (session == null)
+        {
+            session = await _createSessionAsync(profile).ConfigureAwait(false);
+            _sessionCollection.AddSession(session);
+        }
+
+        return session;
     }
 
     private async Task EndSessionAsync(ISessionLogic session)
@@ -110,13 +181,13 @@ public class SessionCollectionLogic : IAsyncDisposable
     }
 
     /// <summary>
-    /// The setup changed on the business loop: a session whose profile is no longer selected ends
-    /// now, while the loop stays in setup.
+    /// The setup changed on the business loop: a current session outside the selected profile's
+    /// group ends now, while the loop stays in setup.
     /// </summary>
     public void HandleSetupUpdated()
     {
         var session = CurrentSessionLogic;
-        if (session == null || session.Profile.ExtractedId == _sessionCollection.SelectedProfile?.ExtractedId)
+        if (session == null || _sessionCollection.IsInSelection(session))
         {
             return;
         }
@@ -170,6 +241,7 @@ public class SessionCollectionLogic : IAsyncDisposable
     public void AbortProfileSelection()
     {
         ProfileSelectionOngoing = false;
+        _selectionCancellation.Cancel();
     }
 
     public void MarkFailoverPending()
@@ -195,9 +267,10 @@ public class SessionCollectionLogic : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        if (CurrentSessionLogic != null)
+        _sessionCollection.CurrentSessionLogic = null;
+        foreach (var session in _sessionCollection.Sessions.ToList())
         {
-            await EndCurrentSessionAsync().ConfigureAwait(false);
+            await EndSessionAsync(session).ConfigureAwait(false);
         }
     }
 }

@@ -104,11 +104,13 @@ public class SessionLogic : IStateLogic, ISessionLogic
     /// </summary>
     public bool IsSuspended => _siteStatusProvider?.Suspended ?? false;
 
-    public Profile Profile { get; }
+    public Profile Profile { get; set; }
 
     public DateTimeOffset UnavailableAt { get; set; }
 
     public Guid? RetryGuid { get; set; }
+
+    public ITokenProvider TokenProvider => _tokenProvider;
 
     public ControllerDefinedClientSettings? ClientSettings
     {

@@ -75,7 +75,8 @@ public class Setup : SessionCollection
     }
 
     /// <summary>
-    /// Selecting another profile than the current one starts a profile switch.
+    /// Selecting another profile than the current one starts a profile switch; selecting the same
+    /// one again refreshes the selection.
     /// </summary>
     public void SetProfile(Profile profile)
     {
@@ -83,16 +84,25 @@ public class Setup : SessionCollection
         {
             StartProfileSwitch();
         }
+        else if (SelectedProfile != null)
+        {
+            SelectionRefreshed = true;
+        }
 
         SelectedProfile = profile;
         SynchronizeProfile(profile);
     }
 
     /// <summary>
-    /// Puts the profile in the list in place of the one with its id.
+    /// Puts the profile in the list, and in its sessions, in place of the one with its id.
     /// </summary>
     public void SynchronizeProfile(Profile profile)
     {
+        foreach (var session in SessionLogics.Where(session => session.Profile.ExtractedId == profile.ExtractedId))
+        {
+            session.Profile = profile;
+        }
+
         var index = Profiles.ToList().FindIndex(p => p?.ExtractedId == profile.ExtractedId);
         if (index < 0)
         {
@@ -188,14 +198,6 @@ public class Setup : SessionCollection
     }
 
     public Task DeleteProfileConfigurationsAsync() => GetAndDeleteProfileConfigurationsAsync();
-
-    public void ResetAllUnavailableAtForCurrentProfileGroup()
-    {
-        foreach (var session in GetSessionsForCurrentProfile())
-        {
-            session.UnavailableAt = default;
-        }
-    }
 
     /// <summary>
     /// The selected profile takes the provider as the last sign-in left it.
