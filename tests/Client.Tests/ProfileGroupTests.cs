@@ -89,6 +89,10 @@ public sealed class ProfileGroupTests : IDisposable
             Assert.True(DateTimeOffset.UtcNow - unavailableSince >= TimeSpan.FromMinutes(1));
             await SignInAsync(ui);
             Assert.Equal(1, Count(first));
+
+            // The first answered, so only the second's failure counts: no failover for another minute.
+            await Task.Delay(TimeSpan.FromSeconds(30));
+            Assert.DoesNotContain("CredentialsLoginAction", Kinds(ui.State!));
         }
     }
 }

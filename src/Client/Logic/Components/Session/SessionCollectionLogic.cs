@@ -121,7 +121,9 @@ public class SessionCollectionLogic : IAsyncDisposable
             var reachable = await session.IsControllerReachable(_selectionCancellation.Token).ConfigureAwait(false);
             if (reachable == true)
             {
+                // It answers, so it is no longer unavailable.
                 chosen = session;
+                chosen.UnavailableAt = default;
             }
 
             if (reachable != false || !ProfileSelectionOngoing)
