@@ -146,8 +146,7 @@ public class SessionCollectionLogic : IAsyncDisposable
         {
             // The session left ends; one fresh in its place keeps its profile's mark for the group.
             await EndSessionAsync(previous).ConfigureAwait(false);
-            var member = members.FirstOrDefault(profile => profile.ExtractedId == previous.Profile.ExtractedId) ?? previous.Profile;
-            (await GetOrCreateSessionAsync(member).ConfigureAwait(false)).UnavailableAt = previous.UnavailableAt;
+            (await GetOrCreateSessionAsync(previous.Profile).ConfigureAwait(false)).UnavailableAt = previous.UnavailableAt;
         }
 
         _lastUserActivity = DateTimeOffset.UtcNow;
