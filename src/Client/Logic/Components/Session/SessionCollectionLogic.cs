@@ -115,23 +115,7 @@ public class SessionCollectionLogic : IAsyncDisposable
             sessions.Add(await GetOrCreateSessionAsync(member).ConfigureAwait(false));
         }
 
-        var chosen = sessions.Count == 1 ? sessions[0] : null;
-        foreach (var session in sessions.Count == 1 ? [] : sessions.OrderBy(session => session.UnavailableAt).ToList())
-        {
-            var reachable = await session.IsControllerReachable(_selectionCancellation.Token).ConfigureAwait(false);
-            if (reachable == true)
-            {
-                // It answers, so it is no longer unavailable.
-                chosen = session;
-                chosen.UnavailableAt = default;
-            }
-
-            if (reachable != false || !ProfileSelectionOngoing)
-            {
-                break;
-            }
-        }
-
+        var chosen = sessions.Count == 1 ? sessions[0] : await FirstAnsweringAsync(sessions).ConfigureAwait(false);
         ProfileSelectionOngoing = false;
         chosen ??= CurrentSessionLogic ?? sessions[0];
         var previous = CurrentSessionLogic;
@@ -159,6 +143,30 @@ public class SessionCollectionLogic : IAsyncDisposable
         }
 
         OnSendCurrentState?.Invoke();
+    }
+
+    /// <summary>
+    /// Null when none answers, DNS itself is silent, or the choice is aborted.
+    /// </summary>
+    private async Task<ISessionLogic?> FirstAnsweringAsync(List<ISessionLogic> sessions)
+    {
+        foreach (var session in sessions.OrderBy(session => session.UnavailableAt).ToList())
+        {
+            var reachable = await session.IsControllerReachable(_selectionCancellation.Token).ConfigureAwait(false);
+            if (reachable == true)
+            {
+                // It answers, so it is no longer unavailable.
+                session.UnavailableAt = default;
+                return session;
+            }
+
+            if (reachable == null || !ProfileSelectionOngoing)
+            {
+                return null;
+            }
+        }
+
+        return null;
     }
 
     private async Task<ISessionLogic> GetOrCreateSessionAsync(Profile profile)
