@@ -39,7 +39,9 @@ public sealed class SessionTests : IDisposable
         await ConfigureAsync(host, controller);
 
         await SignedInAsync(host);
-        var status = await host.ResultAsync("get-status");
+        // The sites show once the session has its site config, a moment after it signed in.
+        System.Text.Json.Nodes.JsonNode status = null!;
+        await ServiceHost.EventuallyAsync(async () => (status = await host.ResultAsync("get-status"))["Sites"]!.AsArray().Count > 0);
         Assert.Equal("site-a", (string?)status["Sites"]![0]!["Name"]);
         Assert.Single(status["Sites"]!.AsArray());
         Assert.Single(Directory.GetFiles(Path.Combine(host.DataDirectory, "secure", "client-certificates")));
