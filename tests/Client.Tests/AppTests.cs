@@ -65,6 +65,10 @@ public sealed class AppTests : IDisposable
                                          (string?)s["Session"]!["Sites"]!.AsArray().SingleOrDefault()?["Status"] == "up");
         Assert.Equal("alice", (string?)state["Session"]!["Username"]);
         Assert.Equal("site-a", (string?)(await ui.ResultAsync("getEntitlementsAsync"))![0]!["SiteName"]);
+        await Task.Delay(1000);
+        var webStatusCount = ui.Notifications.Count(n => n.Method == "webStatusUpdated");
+        await Task.Delay(1000);
+        Assert.Equal(webStatusCount, ui.Notifications.Count(n => n.Method == "webStatusUpdated"));
 
         await ui.ResultAsync("suspendAsync");
         await ui.StateAsync(s => (bool)s["Suspended"]!);

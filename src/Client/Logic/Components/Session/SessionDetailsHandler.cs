@@ -1,5 +1,6 @@
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Tokens;
+using Shared.Utility.Json;
 using Shared.Vpn;
 
 namespace Shared.Client.Logic.Components.Session;
@@ -21,6 +22,7 @@ public class SessionDetailsHandler
     public SessionDetails SessionDetails { get; } = new();
 
     private List<string> _unreachableSites = [];
+    private string? _webStatusJson;
 
     public void OnNewClaimsToken(AuthenticationData? authenticationData)
     {
@@ -49,7 +51,7 @@ public class SessionDetailsHandler
     public void UpdateSites(List<SiteStatus> sites)
     {
         SessionDetails.Sites = sites;
-        OnWebStatusUpdated?.Invoke();
+        WebStatusUpdated();
         var unreachable = sites.Where(site => site.Status == "down" && site.VpnErrorCode != VpnErrorCode.None).Select(site => site.Name!)
             .ToList();
         if (!unreachable.SequenceEqual(_unreachableSites))
@@ -94,7 +96,21 @@ public class SessionDetailsHandler
     private void Updated()
     {
         OnSessionDetailsUpdated?.Invoke();
-        OnWebStatusUpdated?.Invoke();
+        WebStatusUpdated();
+    }
+
+    /// <summary>
+    /// The sites come at every pass of the business loop: only a change of what the UI is shown is
+    /// told.
+    /// </summary>
+    private void WebStatusUpdated()
+    {
+        var json = SessionDetails.ToJson();
+        if (json != _webStatusJson)
+        {
+            _webStatusJson = json;
+            OnWebStatusUpdated?.Invoke();
+        }
     }
 }
 
