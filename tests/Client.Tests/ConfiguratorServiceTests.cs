@@ -39,15 +39,20 @@ public class ConfiguratorServiceTests
     }
 
     [Fact]
-    public async Task SendConfigWithAnInvalidLinkAnswersTheReasonAndStoresNothing()
+    public async Task SendConfigWithAnInvalidLinkOrAnEmptyCertificatePathAnswersTheReasonAndStoresNothing()
     {
         await using var host = new ServiceHost();
 
         var answer = await host.ResultAsync("send-config", new { ProfileLink = "https://127.0.0.1:8443/?idp=local" });
+        var emptyPathAnswer = await host.ResultAsync("send-config", new { AuthenticationCertificatePath = "" });
+        var config = await host.ResultAsync("get-config");
 
         Assert.False((bool)answer["Success"]!);
         Assert.Equal("The profile link is not valid.", (string?)answer["Results"]![0]!["Response"]);
-        Assert.Null((await host.ResultAsync("get-config"))["ProfileLink"]);
+        Assert.False((bool)emptyPathAnswer["Success"]!);
+        Assert.Equal("An authentication certificate path is needed.", (string?)emptyPathAnswer["Results"]![0]!["Response"]);
+        Assert.Null(config["ProfileLink"]);
+        Assert.Null(config["AuthenticationCertificateName"]);
     }
 
     [Fact]

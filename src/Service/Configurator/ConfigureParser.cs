@@ -108,12 +108,17 @@ public class ConfigureParser
 
     private async Task<ParseResultContract> ParseAuthenticationCertificateAsync(string path, string? password)
     {
+        if (path.Length == 0)
+        {
+            return new ParseResultContract { Success = false, Response = "An authentication certificate path is needed." };
+        }
+
         try
         {
             var name = await _configuratorManager.StoreAuthenticationCertAsync(path, password).ConfigureAwait(false);
             return new ParseResultContract { Success = true, Response = $"The authentication certificate '{name}' was stored." };
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or System.Security.Cryptography.CryptographicException)
         {
             Log.Warn($"Failed to store the authentication certificate: {e.Message}");
             return new ParseResultContract { Success = false, Response = $"The authentication certificate could not be read: {e.Message}" };
