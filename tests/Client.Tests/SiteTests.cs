@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using GatewayStandIn;
+using Shared.Debug;
 
 namespace Client.Tests;
 
@@ -186,6 +187,7 @@ public sealed class SiteTests : IDisposable
         var port = driver.Port;
         await driver.DisposeAsync();
         await Task.Delay(2000);
+        Assert.Single(File.ReadLines(Log.FilePath!), line => line.Contains("The link to the VPN driver 'TUN Driver' is lost."));
         await using var back = VpnDriverStandIn.VpnDriverServer.Start(port);
         await ServiceHost.EventuallyAsync(() => Task.FromResult(back.Calls.Contains("deploy")), 20);
         Assert.Equal("alice", await host.StatusAsync("User"));

@@ -98,6 +98,8 @@ public class VpnDriverLogic : IAsyncDisposable
             {
                 Log.Warn($"The VPN driver '{_driver.DriverName}' keeps its log level: {e.Message}");
             }
+
+            _lost = false;
         }
 
         var driver = _driver;
@@ -116,13 +118,14 @@ public class VpnDriverLogic : IAsyncDisposable
     }
 
     /// <summary>
-    /// A lost link takes the sites again once the driver is back.
+    /// A lost link takes the sites again once the driver is back. A refused connection reads as a
+    /// link that is lost at once, so the loss is told only while the link was up.
     /// </summary>
     private void HandleConnectionChanged(bool connected)
     {
-        _lost = !connected;
-        if (_lost)
+        if (!connected && !_lost)
         {
+            _lost = true;
             Log.Warn($"The link to the VPN driver '{_driver?.DriverName}' is lost.");
             _pendingConfig ??= _siteStatusProvider.SiteConfig;
         }
