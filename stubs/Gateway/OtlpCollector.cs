@@ -3,6 +3,7 @@ using System.Net;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace GatewayStandIn;
@@ -38,6 +39,8 @@ public sealed class OtlpCollector : IAsyncDisposable
         collector.Port = new Uri(collector._app.Urls.First()).Port;
         return collector;
     }
+
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
 
     public async ValueTask DisposeAsync() => await _app.DisposeAsync();
 }

@@ -7,25 +7,30 @@ using GatewayStandIn;
 // prints each body it receives.
 await using var gateway = GatewayServer.Start(args[0], int.Parse(args[1]));
 Console.WriteLine($"Gateway on 127.0.0.1:{gateway.Port}, OTLP collector on http://127.0.0.1:{gateway.Collector.Port}/v1/traces");
-while (Console.ReadLine() is { } line)
+// Ctrl-C and SIGTERM reach the collector's web host, whose shutdown ends the stand-in as the end of
+// standard input does.
+await await Task.WhenAny(Task.Run(async () =>
 {
-    var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-    switch (words.FirstOrDefault())
+    while (Console.ReadLine() is { } line)
     {
-        case "routes":
-            await gateway.PushAsync(GatewayServer.Routes, Packets.Routes(words.Skip(1)));
-            break;
-        case "excluded":
-            await gateway.PushAsync(GatewayServer.ExcludedRoutes, Packets.Routes(words.Skip(1)));
-            break;
-        case "push":
-            await gateway.PushMethodAsync(words[1], System.Text.Json.Nodes.JsonNode.Parse(string.Join(' ', words.Skip(2)))!);
-            break;
-        case "health":
-            await gateway.PushAsync(GatewayServer.AppHealth, Packets.AppHealth(uint.Parse(words[1]), uint.Parse(words[2])));
-            break;
-        case "drop":
-            gateway.DropConnections();
-            break;
+        var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        switch (words.FirstOrDefault())
+        {
+            case "routes":
+                await gateway.PushAsync(GatewayServer.Routes, Packets.Routes(words.Skip(1)));
+                break;
+            case "excluded":
+                await gateway.PushAsync(GatewayServer.ExcludedRoutes, Packets.Routes(words.Skip(1)));
+                break;
+            case "push":
+                await gateway.PushMethodAsync(words[1], System.Text.Json.Nodes.JsonNode.Parse(string.Join(' ', words.Skip(2)))!);
+                break;
+            case "health":
+                await gateway.PushAsync(GatewayServer.AppHealth, Packets.AppHealth(uint.Parse(words[1]), uint.Parse(words[2])));
+                break;
+            case "drop":
+                gateway.DropConnections();
+                break;
+        }
     }
-}
+}), gateway.Collector.WaitForShutdownAsync());
