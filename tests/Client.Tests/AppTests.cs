@@ -44,6 +44,23 @@ public sealed class AppTests : IDisposable
     }
 
     [Fact]
+    public async Task AUiThatReplacesAnUnansweringOneHearsOfTheSessionStartedBeforeIt()
+    {
+        await using var controller = await ControllerHost.StartAsync(_controllerData);
+        await using var host = new AppHost();
+        var stalled = await host.ConnectAsync(answerPings: false);
+        await stalled.ResultAsync("readyAsync", true);
+        await stalled.ResultAsync("setProvidedUrlAsync", controller.ProfileLink(ControllerHost.Provider));
+        await stalled.StateAsync(s => Action(s, "CredentialsLoginAction") != null);
+
+        await host.App.RestartServiceListenerIfNeededAsync();
+        var ui = await host.ConnectAsync();
+        await ui.ResultAsync("portalBannerShown");
+
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(ui.Notifications.Any(n => n.Method == "webStatusUpdated")));
+    }
+
+    [Fact]
     public async Task AliceSignsInFromTheUiWithAProfileLinkThenSuspendsResumesLogsOutAndQuits()
     {
         await using var gateway = GatewayServer.Start(_controllerData);

@@ -17,7 +17,7 @@ public sealed class ProfileCreationTests : IDisposable
         Path.Combine(host.DataDirectory, "secure", "ca", Convert.ToHexStringLower(Encoding.UTF8.GetBytes(hostname)));
 
     [Fact]
-    public async Task ALinkBecomesTheSelectedProfileWithItsCaPinnedAndSurvivesARestart()
+    public async Task ALinkBecomesTheSelectedProfileWithItsCaPinnedAndSurvivesARestartWithAManagedAppConfig()
     {
         await using var controller = await ControllerHost.StartAsync(_controllerData);
         var dataDirectory = Directory.CreateTempSubdirectory("client-test-").FullName;
@@ -31,8 +31,12 @@ public sealed class ProfileCreationTests : IDisposable
                 Assert.Equal(controller.Ca.Base64Pem, await File.ReadAllTextAsync(CaFileOf(host, "127.0.0.1")));
             }
 
+            // A managed app config that names no profile link leaves the configured one as it is.
+            await File.WriteAllTextAsync(Path.Combine(dataDirectory, "managed-app-config.json"),
+                "{\"ag_use_safari_for_external_authentication\": \"true\"}");
             await using var restarted = new ServiceHost(dataDirectory);
             await ServiceHost.EventuallyAsync(async () => await restarted.StatusAsync("Profile") == "127.0.0.1-local");
+            Assert.Equal(controller.ProfileLink(ControllerHost.Provider), (string?)(await restarted.ResultAsync("get-config"))["ProfileLink"]);
         }
         finally
         {

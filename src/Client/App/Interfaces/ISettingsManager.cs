@@ -156,8 +156,8 @@ public interface ISettingsManager
                                      && useSafari.Equals("true", StringComparison.OrdinalIgnoreCase);
 
             // The value is a semicolon-separated list, so "a;b" gives two default profiles and
-            // "a;" keeps an empty entry. If the key is absent, DefaultProfiles keeps its previous
-            // value.
+            // "a;" keeps an empty entry; they take the place of the configured controller URL. If
+            // the key is absent, DefaultProfiles and the controller URL keep their previous values.
             if (config.TryGetValue(ManagedAppConfigControllerUrl, out var controllerUrls) &&
                 !string.IsNullOrEmpty(controllerUrls))
             {
@@ -165,11 +165,11 @@ public interface ISettingsManager
                 DefaultProfiles = profileLinks.ToList();
                 Log.Info("Found managed profile links: " +
                          string.Join(", ", DefaultProfiles.Select(LogPackageHandler.TruncateProfileLink)));
+                ControllerUrl = null;
             }
 
             // The raw config is stored last. If anything above throws, it stays unchanged and the
             // same input is not treated as already applied next time.
-            ControllerUrl = null;
             ManagedAppConfig = provisionedConfig;
         }
         catch (Exception ex)

@@ -53,6 +53,9 @@ public class FileDownloader {
     }
 
     string? previousFilePath = null;
+    // Set once the file is this attempt's to write: an earlier download is only ever deleted after
+    // it was backed up.
+    bool writesFile = false;
     try {
       if (_lastETag != null) {
         Log.Info($"We already have a file with ETag: {_lastETag}. Downloading file headers only to compare tags.");
@@ -70,6 +73,7 @@ public class FileDownloader {
         File.Delete(previousFilePath);
         File.Move(filePath, previousFilePath);
       }
+      writesFile = true;
       using (HttpResponseMessage response = await Client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead)) {
         if (!response.IsSuccessStatusCode) {
           throw new Exception($"Download failed with status code '{(int)response.StatusCode} {response.StatusCode}'.");
@@ -102,7 +106,9 @@ public class FileDownloader {
       Log.Error($"Error during file download. {e}");
       try
       {
-        File.Delete(filePath);
+        if (writesFile) {
+          File.Delete(filePath);
+        }
         if (previousFilePath != null)
         {
           File.Move(previousFilePath, filePath);

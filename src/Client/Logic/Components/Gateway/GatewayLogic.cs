@@ -179,7 +179,7 @@ namespace Shared.Client.Logic.Components.Gateway
 
         private void HandleDeviceClaimsTokenUpdated(DeviceClaimsToken? deviceClaimsToken)
         {
-            if (deviceClaimsToken == null || _tokenProvider.EntitlementTokensValidity is TokenValidity.Valid or TokenValidity.WillExpireSoon)
+            if (deviceClaimsToken == null || _tokenProvider.EntitlementTokensValidity is not (TokenValidity.Valid or TokenValidity.WillExpireSoon))
             {
                 Log.Debug(_debugName.CreateCallerLog("Not updating device claims because tokens are not valid yet."));
                 return;
@@ -412,24 +412,21 @@ namespace Shared.Client.Logic.Components.Gateway
 
             if (_tokenAction == TokenActions.Login && !_waitingClaimsTokenUpdate)
             {
-                // Aborted means an expired entitlement token. It skips the logging and falls
-                // through to the token check below.
+                // Aborted means an expired entitlement token. Login stays set, and the renewed
+                // token lets a later pass log in.
                 var loginResult = HandleLoginRequest(controlChannelClient);
 
-                if (loginResult != ProcessResult.Aborted)
+                if (loginResult == ProcessResult.Failed)
                 {
-                    if (loginResult == ProcessResult.Failed)
-                    {
-                        Log.Info(_debugName.CreateCallerLog("Rejected the login request."));
-                    }
-                    
-                    if (loginResult != ProcessResult.Success)
-                    {
-                        return loginResult;
-                    }
-
-                    Log.Info(_debugName.CreateCallerLog("Successfully logged in."));
+                    Log.Info(_debugName.CreateCallerLog("Rejected the login request."));
                 }
+                
+                if (loginResult != ProcessResult.Success)
+                {
+                    return loginResult;
+                }
+
+                Log.Info(_debugName.CreateCallerLog("Successfully logged in."));
 
                 // Tokens that arrived after this login started were not part of it. They are sent
                 // with an update in this same pass.

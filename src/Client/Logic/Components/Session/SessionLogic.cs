@@ -316,11 +316,20 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
         _siteStatusProvider?.Dispose();
 
+        if (_deviceNetworkLogic != null)
+        {
+            _deviceNetworkLogic.OnSuspendAsync -= HandleNetworkSuspendAsync;
+            _deviceNetworkLogic.OnResume -= HandleNetworkResume;
+            _deviceNetworkLogic.OnIpAddressChange -= HandleIpAddressChange;
+            _deviceNetworkLogic.Dispose();
+        }
+
         if (_vpnDriverLogic != null)
         {
             await _vpnDriverLogic.DisposeAsync().ConfigureAwait(false);
         }
 
+        _clientAppLogic?.Dispose();
         _controllerLoginApi.Dispose();
 
         await _sessionTelemetry.DisposeAsync();

@@ -235,7 +235,7 @@ public class StatusProvider : IActionCenterConsumer
         }
 
         if (SessionDetailsHandler is { } sessionDetailsHandler)
-            sessionDetailsHandler.OnWebStatusUpdated -= OnWebStatusUpdated;
+            sessionDetailsHandler.OnWebStatusUpdated -= NotifyOnWebStatusUpdated;
 
         // A null session only detaches. Nothing is attached until a later session arrives.
         if (sessionLogic == null)
@@ -245,7 +245,7 @@ public class StatusProvider : IActionCenterConsumer
         }
 
         if (sessionLogic.SessionDetailsHandler is { } sessionDetailsHandlerNew)
-            sessionDetailsHandlerNew.OnWebStatusUpdated += OnWebStatusUpdated;
+            sessionDetailsHandlerNew.OnWebStatusUpdated += NotifyOnWebStatusUpdated;
 
         // Raised once after attaching, so listeners read the new session's web status without
         // waiting for its first update.
@@ -660,6 +660,12 @@ public class StatusProvider : IActionCenterConsumer
             return;
         }
         OnSendSamlLink?.Invoke(url, instance);
+    }
+
+    private void NotifyOnWebStatusUpdated()
+    {
+        Log.Trace("[NotifyOnWebStatusUpdated]");
+        OnWebStatusUpdated?.Invoke();
     }
 
     private void NotifyOnSendWeblink(string url)

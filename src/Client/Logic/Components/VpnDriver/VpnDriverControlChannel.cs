@@ -143,6 +143,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
 
         public void Dispose()
         {
+            _vpnDriverCommunication.OnControlChannelMessageReceived -= FilterIncomingMessage;
+            _vpnDriverCommunication.OnControlChannelErrorReceived -= Disconnect;
+            _vpnDriverCommunication.OnConnectionChanged -= ConnectionChanged;
             try
             {
                 // Cancels pending reads and completes the writer. Later reads fail with
