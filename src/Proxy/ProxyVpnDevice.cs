@@ -62,6 +62,7 @@ public class ProxyVpnDevice : IVpnDevice
     private bool _proxyRunning;
 
     private volatile bool _keepConnecting = true;
+    private int _connectingSites;
 
     private const string _debugName = "VPN Proxy Device";
     private const string _dnsPolicyFallbackServer = "169.254.254.169";
@@ -426,11 +427,12 @@ public class ProxyVpnDevice : IVpnDevice
             // This is the same list object Logout locks while unregistering sites.
             lock (_vpnDeployment.Sites)
             {
-                // The site must already be registered, because the indexer throws
-                // KeyNotFoundException otherwise.
-                var site = _vpnProxySites[contract.SiteId];
-                Log.Debug("SendToServer / " + site.Name + " : " + noCredMessage);
-                res = site.SendTo(Serializer.ToJson(contract.Message));
+                // A site that is not registered (yet) sends nothing, which is reported below.
+                if (_vpnProxySites.TryGetValue(contract.SiteId, out var site))
+                {
+                    Log.Debug("SendToServer / " + site.Name + " : " + noCredMessage);
+                    res = site.SendTo(Serializer.ToJson(contract.Message));
+                }
             }
         }
 
@@ -618,11 +620,17 @@ public class ProxyVpnDevice : IVpnDevice
         _keepConnecting = true;
         lock (_vpnProxySites)
         {
-            // The proxy is reset only when gateways are registered. The dictionary is cleared so
-            // the wait loop below waits for fresh registrations.
+            // The proxy is reset only when gateways are registered, and their tunnels are closed.
+            // The dictionary is cleared so the wait loop below waits for fresh registrations.
             if (_vpnProxySites.Count > 0)
             {
                 SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+                foreach (var proxySite in _vpnProxySites.Values)
+                {
+                    proxySite.Logout();
+                    proxySite.CloseTunnel(false);
+                }
+
                 _vpnProxySites.Clear();
             }
         }
@@ -645,14 +653,14 @@ public class ProxyVpnDevice : IVpnDevice
         // While disabled, PAC URLs reported by the proxy are only stored in _currentPacUrl. They
         // are applied to the OS after DNS setup, at the call below.
         _proxyPacUpdateDisabled = true;
-        // This polls every 500 ms and returns only once at least one site has registered in
-        // ConnectSiteAsync.
+        // This polls every 500 ms and returns once at least one site has registered in
+        // ConnectSiteAsync, or once no site is still trying to connect.
         bool waitConnection = true;
         do
         {
             lock (_vpnProxySites)
             {
-                waitConnection = _vpnProxySites.Count == 0;
+                waitConnection = _vpnProxySites.Count == 0 && _connectingSites > 0;
             }
 
             Thread.Sleep(500);
@@ -852,7 +860,18 @@ public class ProxyVpnDevice : IVpnDevice
 
         // Each connection runs on its own background thread, so the close callback and the deploy
         // loop never block on ConnectAsync.
-        var thread = new Thread(() => { ConnectSiteAsync(site).ConfigureAwait(false).GetAwaiter().GetResult(); });
+        Interlocked.Increment(ref _connectingSites);
+        var thread = new Thread(() =>
+        {
+            try
+            {
+                ConnectSiteAsync(site).ConfigureAwait(false).GetAwaiter().GetResult();
+            }
+            finally
+            {
+                Interlocked.Decrement(ref _connectingSites);
+            }
+        });
         thread.IsBackground = true;
         thread.Start();
 
@@ -1039,8 +1058,8 @@ public class ProxyVpnDevice : IVpnDevice
 
     private void SdpProxyLoop()
     {
-        // sdp_proxy_run blocks for the life of the proxy, and a nonzero result is raised as an
-        // exception on this background thread.
+        // sdp_proxy_run blocks for the life of the proxy, and a nonzero result is logged as an
+        // error.
         _proxyRunning = true;
 
         if (_proxyPtr != nint.Zero)
@@ -1048,7 +1067,7 @@ public class ProxyVpnDevice : IVpnDevice
             int err = SdpProxyWrapper.sdp_proxy_run(_proxyPtr);
             if (err != 0)
             {
-                throw new ApplicationException("SdpProxy Aborted!");
+                Log.Error(_debugName.CreateCallerLog("SdpProxy Aborted!"));
             }
         }
 

@@ -94,16 +94,24 @@ public class ProxyVpnDriver : IVpnDriver, IAsyncDisposable, IVpnDriverControlCha
             return;
         }
 
-        // Stored before deploying. If DeployAsync throws, this config is still held, so the same
-        // config is skipped on the next call and OutOfSync stays true.
-        _siteConfig = siteConfig;
         Log.Debug($"Site Config received to deploy '{siteConfig}'");
         var siteConfigToDeploy = SiteConfigToDeploy.ConvertToVpnDeployment(siteConfig);
         var siteConfigToString = Serializer.ToJson(siteConfigToDeploy, null);
         Log.Debug("Deploying '" + siteConfigToString + "'.");
 
-        await _proxyVpnDevice.DeployAsync(siteConfigToString, _siteConfig.ClientCertificateP12,
-            _siteConfig.CaCert).ConfigureAwait(false);
+        // Stored before deploying. If DeployAsync throws, it is dropped again, so the same config
+        // is deployed on the next call.
+        _siteConfig = siteConfig;
+        try
+        {
+            await _proxyVpnDevice.DeployAsync(siteConfigToString, _siteConfig.ClientCertificateP12,
+                _siteConfig.CaCert).ConfigureAwait(false);
+        }
+        catch
+        {
+            _siteConfig = null;
+            throw;
+        }
         // Cleared only after the device finishes deploying.
         OutOfSync = false;
     }

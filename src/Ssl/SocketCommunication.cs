@@ -73,8 +73,15 @@ public class SocketCommunication : ICommunication, IDisposable
         }
 
         // WaitOne returns true when the connect attempt finished within _timeout ms and false when
-        // the wait ran out; only false throws below.
+        // the wait ran out. Then the socket is closed, which ends the attempt still pending.
         bool isTimeout = result.AsyncWaitHandle.WaitOne(_timeout);
+        if (!isTimeout)
+        {
+            Debug.Log.Debug("Connect [" + _debugName + "]: Connection failed.");
+            _socket.Close();
+            throw new IOException("Connection failed.");
+        }
+
         try
         {
             _socket.EndConnect(result);
@@ -82,12 +89,7 @@ public class SocketCommunication : ICommunication, IDisposable
         catch (SocketException exc)
         {
             Debug.Log.Debug("Connect [" + _debugName + "] Exception: " + exc.Message);
-        }
-
-        if (!isTimeout)
-        {
-            Debug.Log.Debug("Connect [" + _debugName + "]: Connection failed.");
-            throw new IOException("Connection failed.");
+            throw new IOException("Connection failed.", exc);
         }
     }
 

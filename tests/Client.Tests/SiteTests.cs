@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using GatewayStandIn;
 using Shared.Debug;
@@ -54,6 +56,28 @@ public sealed class SiteTests : IDisposable
 
         await host.ResultAsync("remove-config");
         await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.ConnectionCount == 0), 15);
+    }
+
+    [Fact]
+    public async Task ANewDeploymentWhileTheSiteIsConnectedReplacesItsTunnel()
+    {
+        await using var gateway = GatewayServer.Start(_controllerData);
+        ControllerStandIn.ControllerConfig? config = null;
+        await using var controller = await ControllerHost.StartAsync(_controllerData, c =>
+        {
+            config = c;
+            c.EntitlementTokenLifetimeSeconds = 40;
+            c.Sites[0]["gateways"] = new JsonArray(new JsonObject
+            {
+                ["name"] = "gateway-a", ["host"] = $"127.0.0.1:{gateway.Port}", ["vpn_protocol"] = "Tcp", ["weight"] = 100
+            });
+        });
+        await using var host = new ServiceHost();
+        await ConnectAsync(host, controller, gateway);
+
+        config!.Sites[0]["routes"] = new JsonArray("10.11.0.0/16");
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.Logins.Count == 2), 30);
+        await ServiceHost.EventuallyAsync(() => Task.FromResult(gateway.ConnectionCount == 1));
     }
 
     [Fact]
@@ -191,5 +215,22 @@ public sealed class SiteTests : IDisposable
         await using var back = VpnDriverStandIn.VpnDriverServer.Start(port);
         await ServiceHost.EventuallyAsync(() => Task.FromResult(back.Calls.Contains("deploy")), 20);
         Assert.Equal("alice", await host.StatusAsync("User"));
+    }
+
+    [Fact]
+    public async Task AConnectionToTheTunDriversPortThatIsRefusedOrNotAnsweredFailsWithinItsTimeout()
+    {
+        using var refused = new Shared.Service.TcpClientCommunicationFactory(ServiceHost.FreePort()).Create();
+        await Assert.ThrowsAsync<IOException>(() => refused.ConnectAsync());
+
+        // A listener whose backlog is full leaves the next connection unanswered.
+        using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        listener.Listen(0);
+        var port = ((IPEndPoint)listener.LocalEndPoint!).Port;
+        using var queued = new TcpClient();
+        await queued.ConnectAsync(IPAddress.Loopback, port);
+        using var unanswered = new Shared.Service.TcpClientCommunicationFactory(port).Create();
+        await Assert.ThrowsAsync<IOException>(() => Task.Run(() => unanswered.ConnectAsync()).WaitAsync(TimeSpan.FromSeconds(20)));
     }
 }

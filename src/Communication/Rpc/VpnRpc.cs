@@ -23,7 +23,7 @@ public class VpnRpc(object target, ITextCommunicationFactory communicationFactor
         {
             await communication.ConnectAsync().ConfigureAwait(false);
         }
-        catch (System.Net.Sockets.SocketException e)
+        catch (Exception e) when (e is System.Net.Sockets.SocketException or IOException)
         {
             communication.Dispose();
             throw new IOException(e.Message, e);

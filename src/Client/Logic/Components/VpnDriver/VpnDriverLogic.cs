@@ -5,7 +5,6 @@ using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Vpn;
-using Shared.Client.Vpn.Exceptions;
 using Shared.Debug;
 using Shared.Vpn;
 
@@ -84,15 +83,12 @@ public class VpnDriverLogic : IAsyncDisposable
                 await _driver.SetLogLevelAsync(Enum.TryParse(Log.Level.ToString(), out LogLevel level) ? level : LogLevel.Info)
                     .ConfigureAwait(false);
             }
-            catch (IOException e) when (_lost)
+            catch (IOException e)
             {
+                HandleConnectionChanged(false);
                 Log.Debug($"The VPN driver '{_driver.DriverName}' is not back yet: {e.Message}");
                 _pendingConfig ??= siteConfig;
                 return;
-            }
-            catch (IOException e)
-            {
-                throw new VpnDriverMalfunctionException($"Cannot reach the VPN driver '{_driver.DriverName}': {e.Message}");
             }
             catch (OperationFailedException e)
             {
@@ -118,8 +114,8 @@ public class VpnDriverLogic : IAsyncDisposable
     }
 
     /// <summary>
-    /// A lost link takes the sites again once the driver is back. A refused connection reads as a
-    /// link that is lost at once, so the loss is told only while the link was up.
+    /// A lost link takes the sites again once the driver is back. A driver that cannot be reached
+    /// is one whose link is lost, and the loss is told once until the driver is reached again.
     /// </summary>
     private void HandleConnectionChanged(bool connected)
     {
