@@ -26,7 +26,7 @@ public class SetupLogic
     private readonly Setup _currentSetup;
     private readonly ISettingsManager _settingsManager;
     private readonly Func<IControllerLoginApi> _controllerLoginApiFactory;
-    private readonly RetryTimer _headlessRetryRetryTimer;
+    private readonly RetryTimer _headlessRetryTimer;
 
     public event Action? OnSetupWillBeUpdated;
     public event SetupUpdated? OnSetupUpdated;
@@ -48,7 +48,7 @@ public class SetupLogic
         _settingsManager = settingsManager;
         _controllerLoginApiFactory = controllerLoginApiFactory;
 
-        _headlessRetryRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.TimerState.Due);
+        _headlessRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.TimerState.Due);
 
         RetrieveSetupAsync();
     }
@@ -61,7 +61,7 @@ public class SetupLogic
             {
                 // Headless clients start the retry timer on each retrieval. ProcessAsync uses it
                 // to schedule the next attempt.
-                _headlessRetryRetryTimer.Start(Time.GetTimeInSecondsSinceStart());
+                _headlessRetryTimer.Start(Time.GetTimeInSecondsSinceStart());
             }
 
             // Pending administrator configurations are applied before preloading, so the profile
@@ -252,7 +252,7 @@ public class SetupLogic
 
             var controllerUrl = UrlFormatter.ValidateControllerUrl(url, collectivesControlledByAdmin, out var urlConfig);
             var controllerUrlWithSpa = new ControllerUrl(controllerUrl, urlConfig.Spa);
-            var (identityProvider, controllerVersion, controllerCaFingerprint) =
+            var (identityProvider, caCertificate, controllerCaFingerprint) =
                 (null as IdentityProvider, null as string, null as string);
 
             // The factory may return null. In that case the profile is stored without identity
@@ -266,7 +266,7 @@ public class SetupLogic
                 }
                 else
                 {
-                    (identityProvider, controllerVersion, controllerCaFingerprint) =
+                    (identityProvider, caCertificate, controllerCaFingerprint) =
                         await controllerLoginApi.InitializeControllerAsync(controllerUrlWithSpa, urlConfig.CaFingerprint,
                             urlConfig.IdentityProviderName, urlConfig.NextCaFingerprint).ConfigureAwait(false);
                 }
@@ -277,9 +277,9 @@ public class SetupLogic
             var profileName = urlConfig.ProfileName ?? controllerUrl.Host + "-" + identityProvider?.Name;
             var profile = new Profile(profileName, controllerUrlWithSpa,
                 controllerCaFingerprint ?? urlConfig.CaFingerprint, identityProvider);
-            await _currentSetup.StoreProfileAsync(profile, controllerVersion).ConfigureAwait(false);
+            await _currentSetup.StoreProfileAsync(profile, caCertificate).ConfigureAwait(false);
             // The headless retry backoff restarts only after a profile was actually stored.
-            _headlessRetryRetryTimer.ResetToDefault();
+            _headlessRetryTimer.ResetToDefault();
             return profile;
         }
         catch (UrlException ex)
@@ -538,21 +538,20 @@ public class SetupLogic
             return;
         }
 
-        string? loginToken = null;
         var controllerLoginApi = _controllerLoginApiFactory.Invoke();
         try
         {
-            var (identityProvider, controllerVersion, _) = (null as IdentityProvider, null as string, null as string);
+            var (identityProvider, caCertificate, _) = (null as IdentityProvider, null as string, null as string);
             if (controllerLoginApi != null)
             {
-                (identityProvider, controllerVersion, _) =
+                (identityProvider, caCertificate, _) =
                     await controllerLoginApi.InitializeControllerAsync(profile.ControllerUrl, profile.CaFingerprint,
-                            profile.IdentityProviderName, loginToken)
+                            profile.IdentityProviderName)
                         .ConfigureAwait(false);
             }
 
             await _currentSetup.StoreProfileAsync(new Profile(profile, identityProvider, configuringCollectiveIdentifier),
-                controllerVersion).ConfigureAwait(false);
+                caCertificate).ConfigureAwait(false);
         }
         finally
         {
@@ -636,7 +635,7 @@ public class SetupLogic
         else if (_settingsManager.IsService || _settingsManager.IsWeb)
         {
             // This is a headless client so retry finding the profiles.
-            if (!_headlessRetryRetryTimer.IsDue(currentTime))
+            if (!_headlessRetryTimer.IsDue(currentTime))
             {
                 return false;
             }
