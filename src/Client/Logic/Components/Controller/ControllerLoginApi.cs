@@ -78,7 +78,7 @@ public class ControllerLoginApi(
     /// Every caller needs the controller URL. checkAll additionally requires the identity provider,
     /// which initialization or LoginAsync sets.
     /// </summary>
-    private void IsOperationValid(bool checkAll = false)
+    private void EnsureOperationValid(bool checkAll = false)
     {
         if (_controllerUrl == null)
         {
@@ -211,8 +211,6 @@ public class ControllerLoginApi(
         }
         catch (ApiVersionIncompatibleException e)
         {
-            newCertificate = null;
-
             Log.Error($"Incompatible API version with controller '{controllerUrl}'. Details: {e.Message}]");
             throw new ErrorMessageException(DisplayMessages.ApiIncompatibleError);
         }
@@ -279,10 +277,10 @@ public class ControllerLoginApi(
 
     public async Task LoginAsync(LoginData loginData, AuthenticationDisplayMessages displayMessages)
     {
-        IsOperationValid();
+        EnsureOperationValid();
 
         // The login data's provider replaces the one from initialization. The token phases below
-        // check for it with IsOperationValid(true).
+        // check for it with EnsureOperationValid(true).
         _identityProvider = loginData.IdentityProvider;
         
         Log.Info($"Logging in using '{_identityProvider?.Name}'.");
@@ -584,7 +582,7 @@ public class ControllerLoginApi(
 
     private async Task RetrieveEntitlementTokenCoreAsync(LoginData loginData)
     {
-        IsOperationValid(true);
+        EnsureOperationValid(true);
 
         try
         {
@@ -663,7 +661,7 @@ public class ControllerLoginApi(
 
     private async Task UpdateVpnTokenCoreAsync()
     {
-        IsOperationValid(true);
+        EnsureOperationValid(true);
 
         try
         {
@@ -712,7 +710,7 @@ public class ControllerLoginApi(
 
     private IdentityProvider GetRequiredIdentityProvider()
     {
-        IsOperationValid(checkAll: true);
+        EnsureOperationValid(checkAll: true);
         return _identityProvider ?? throw new InvalidOperationException("Login must be called before completing identity-provider dependent operations.");
     }
 

@@ -11,11 +11,11 @@ public interface IControllerLoginApi : IDisposable
 {
     /// <summary>
     /// Pins the controller's CA (checked against the fingerprint, or the next one) and resolves the
-    /// identity provider by name. Returns the provider, the controller version and the fingerprint
-    /// of the CA that was pinned.
+    /// identity provider by name. Returns the provider, the CA certificate fetched (null when it was
+    /// already loaded) and the fingerprint that it matched.
     /// </summary>
     Task<(IdentityProvider, string?, string?)> InitializeControllerAsync(ControllerUrl controllerUrl,
-        string? caFingerprint = null, string loginName = "", string? nextCaFingerprint = null);
+        string? caFingerprint = null, string identityProviderName = "", string? nextCaFingerprint = null);
 
     bool IsControllerInitialized();
 

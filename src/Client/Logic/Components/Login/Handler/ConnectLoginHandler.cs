@@ -104,7 +104,7 @@ public abstract class ConnectLoginHandler<T> : LoginHandler<T> where T : class, 
                     Debug.Log.Warn("Login data identity provider name is null. Cannot initialize controller.");
                     return;
                 }
-                await LoginApi.InitializeControllerAsync(loginData.ControllerUrl, loginName: loginData.IdentityProvider.Name).ConfigureAwait(false);
+                await LoginApi.InitializeControllerAsync(loginData.ControllerUrl, identityProviderName: loginData.IdentityProvider.Name).ConfigureAwait(false);
             }
         }
         finally
