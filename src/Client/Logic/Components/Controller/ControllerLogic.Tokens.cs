@@ -1,3 +1,4 @@
+using Shared.Base.Types;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Provider.Interfaces;
@@ -20,7 +21,7 @@ public partial class ControllerLogic
     /// </summary>
     private static readonly TimeSpan RenewalMargin = TimeSpan.FromSeconds(30);
 
-    private async Task InternalProcessAsync(Shared.Base.Types.Time currentTime)
+    private async Task InternalProcessAsync(Time currentTime)
     {
         InitializeProviderHandler();
 

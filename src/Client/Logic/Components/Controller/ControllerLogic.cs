@@ -1,44 +1,52 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Shared.Base.Types;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Debug;
 using Shared.Http.Exceptions;
+using Shared.Ssl.Exceptions;
 
 namespace Shared.Client.Logic.Components.Controller;
 
 public partial class ControllerLogic
 {
-    private readonly Logic.Components.Controller.Types.ControllerUrl _controllerUrl;
-    private readonly Logic.IdentityProviders.IdentityProvider _identityProvider;
-    private IdentityProviders.Handler.ProviderHandler _providerHandler;
+    private readonly ControllerUrl _controllerUrl;
+    private readonly IdentityProvider _identityProvider;
+    private ProviderHandler _providerHandler;
 
     private TokenUpdateStatus _tokenUpdateStatus;
-    private readonly UserAction.UserActionLifeCycleLogic _userActionLifeCycleLogic;
+    private readonly UserActionLifeCycleLogic _userActionLifeCycleLogic;
     private readonly ITokenProvider _tokenProvider;
     private readonly ICertificateProvider _certificateProvider;
-    private readonly Shared.Base.Types.RetryTimer _controllerRetryTimer;
-    private readonly Shared.Base.Types.RetryTimer _updateDeviceClaimsRetryTimer;
+    private readonly RetryTimer _controllerRetryTimer;
+    private readonly RetryTimer _updateDeviceClaimsRetryTimer;
     private readonly ControllerApi _controllerApi;
     private readonly ISiteStatusProvider _siteStatusProvider;
 
-    public event Components.Ui.LogoutDelegate OnLogout;
-    public event Components.Ui.RefreshSelectedProfileDelegate OnRefreshSelectedProfile;
+    public event LogoutDelegate OnLogout;
+    public event RefreshSelectedProfileDelegate OnRefreshSelectedProfile;
     /// <summary>
     /// Starts with a handler returning false, so the event is never null when invoked.
     /// </summary>
     public event Func<Task<bool>> OnCollectiveFailoverTriggeredAsync = () => Task.FromResult(false);
     private bool _checkNextCaCertificate = true;
     
-    public ControllerLogic(Types.ControllerUrl controllerUrl, Logic.IdentityProviders.IdentityProvider identityProvider,
-        ControllerApi controllerApi, UserAction.UserActionLifeCycleLogic userActionLifeCycleLogic, ITokenProvider tokenProvider,
+    public ControllerLogic(ControllerUrl controllerUrl, IdentityProvider identityProvider,
+        ControllerApi controllerApi, UserActionLifeCycleLogic userActionLifeCycleLogic, ITokenProvider tokenProvider,
         ICertificateProvider certificateProvider, ISiteStatusProvider siteStatusProvider, int updateDeviceClaimsFrequencySeconds)
     {
         _controllerUrl = controllerUrl;
@@ -51,9 +59,9 @@ public partial class ControllerLogic
         _tokenProvider.EntitlementTokensValidity = TokenValidity.Valid;
         // Created in the Due state, so the first ProcessAsync call passes the due check at once.
         // The bounds are 1 and 60.
-        _controllerRetryTimer = new Shared.Base.Types.RetryTimerIncreasing((Shared.Base.Types.TimePassed)1d, (Shared.Base.Types.TimePassed)60d, Shared.Base.Types.RetryTimer.TimerState.Due);
+        _controllerRetryTimer = new RetryTimerIncreasing(1, 60, RetryTimer.TimerState.Due);
         // Starts Running rather than Due. ForceDeviceClaimUpdate sets it to Due to skip the wait.
-        _updateDeviceClaimsRetryTimer = new Shared.Base.Types.RetryTimer((Shared.Base.Types.TimePassed)(double)updateDeviceClaimsFrequencySeconds, Shared.Base.Types.RetryTimer.TimerState.Running);
+        _updateDeviceClaimsRetryTimer = new RetryTimer(updateDeviceClaimsFrequencySeconds, RetryTimer.TimerState.Running);
         _certificateProvider = certificateProvider;
     }
 
@@ -101,7 +109,7 @@ public partial class ControllerLogic
         _controllerRetryTimer.ResetToDefault();
     }
 
-    public async Task ProcessAsync(Shared.Base.Types.Time currentTime)
+    public async Task ProcessAsync(Time currentTime)
     {
         if (!_controllerRetryTimer.IsDue(currentTime))
         {
@@ -116,7 +124,7 @@ public partial class ControllerLogic
             await InternalProcessAsync(currentTime);
             _controllerRetryTimer.ResetToDefault();
         }
-        catch (Ssl.Exceptions.CertificateInvalidException e) when (e.InvalidCa)
+        catch (CertificateInvalidException e) when (e.InvalidCa)
         {
             // The CA fallback toggles. The first invalid-CA failure switches to the next CA, and a
             // failure with the next CA switches back to NoUpdate, so retries alternate between the
@@ -180,10 +188,10 @@ public partial class ControllerLogic
         // is pending.
         _tokenUpdateStatus = TokenUpdateStatus.WaitingForMfa;
         await _userActionLifeCycleLogic.TokenRenewalResultAsync(null).ConfigureAwait(false);
-        await _userActionLifeCycleLogic.ConsumeAsync(new Components.Controller.Types.RenewalMfaConsumable(onBoardingRestErrorContract?.OtpMessage,
+        await _userActionLifeCycleLogic.ConsumeAsync(new RenewalMfaConsumable(onBoardingRestErrorContract?.OtpMessage,
             HandleNewClaimsTokenAsync, HandleAuthenticationForMfaExpired, () =>
             {
-                OnLogout?.Invoke(false, new Ui.Types.ErrorMessage(DisplayMessages.InternalError));
+                OnLogout?.Invoke(false, new ErrorMessage(DisplayMessages.InternalError));
             }, async () =>
             {
                 await AsyncEvent.InvokeAsync(OnCollectiveFailoverTriggeredAsync).ConfigureAwait(false);
@@ -201,11 +209,11 @@ public partial class ControllerLogic
         // With no warning, any pending password-expiration prompt is removed.
         if (authResponse.PasswordWarning == null)
         {
-            await _userActionLifeCycleLogic.RemoveRequestsAsync(typeof(Ui.ProviderActions.PasswordExpirationAction)).ConfigureAwait(false);
+            await _userActionLifeCycleLogic.RemoveRequestsAsync(typeof(PasswordExpirationAction)).ConfigureAwait(false);
         }
         else
         {
-            await _userActionLifeCycleLogic.ConsumeAsync(new Components.Controller.Types.PasswordWarningConsumable(authResponse.PasswordWarning.Message, authResponse.PasswordWarning.Expires)).ConfigureAwait(false);
+            await _userActionLifeCycleLogic.ConsumeAsync(new PasswordWarningConsumable(authResponse.PasswordWarning.Message, authResponse.PasswordWarning.Expires)).ConfigureAwait(false);
         }
         
         // A new claims token leads on to the entitlement update and re-arms the next-CA check.
@@ -273,7 +281,7 @@ public partial class ControllerLogic
         return _checkNextCaCertificate;
     }
 
-    private bool ShouldUpdateDeviceClaims(Shared.Base.Types.Time time)
+    private bool ShouldUpdateDeviceClaims(Time time)
     {
         // A suspended site or an expired claims token skips the device claims update even when the
         // timer is due.
@@ -284,7 +292,7 @@ public partial class ControllerLogic
 
     public void ForceDeviceClaimUpdate()
     {
-        _updateDeviceClaimsRetryTimer.State = Shared.Base.Types.RetryTimer.TimerState.Due;
+        _updateDeviceClaimsRetryTimer.State = RetryTimer.TimerState.Due;
     }
 
     private async Task InitiateTokenRenewalAsync()
@@ -293,7 +301,7 @@ public partial class ControllerLogic
         // status to UpdateClaimsToken.
         _tokenUpdateStatus = TokenUpdateStatus.TokenRenewalOngoing;
         await _userActionLifeCycleLogic.ConsumeAsync(
-            new Components.Controller.Types.TokenRenewalConsumable(() =>
+            new TokenRenewalConsumable(() =>
             {
                 _tokenUpdateStatus = TokenUpdateStatus.UpdateClaimsToken;
             }));
