@@ -30,7 +30,7 @@ public class FileDownloader {
 
   // The shared client is set up once: it refuses changes after its first request.
   static FileDownloader() {
-    Client.MaxResponseContentBufferSize = (long)4.5E+08;
+    Client.MaxResponseContentBufferSize = 450_000_000;
 		Client.Timeout = TimeSpan.FromMinutes(15.0);
     string applicationVersion = Regex.Replace(ApplicationVersion.Current().Version, "[^\\u0000-\\u007F]+", string.Empty);
     ProductHeaderValue httpProductValue = new ProductHeaderValue("EvsatixClient", applicationVersion);
@@ -100,8 +100,7 @@ public class FileDownloader {
         File.Delete(previousFilePath);
       }
     }
-    catch (Exception ex) {
-      Exception e = ex;
+    catch (Exception e) {
       _downloading = false;
       Log.Error($"Error during file download. {e}");
       try
