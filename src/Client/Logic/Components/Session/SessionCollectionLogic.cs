@@ -214,7 +214,7 @@ public class SessionCollectionLogic : IAsyncDisposable
         return current != null && current.ExtractedId != _sessionCollection.SelectedProfile?.ExtractedId;
     }
 
-    public DateTimeOffset? GetFirstUnavailableAtAtInGroup()
+    public DateTimeOffset? GetFirstUnavailableAtInGroup()
     {
         var unavailable = _sessionCollection.GetSessionsForCurrentProfile()
             .Select(session => session.UnavailableAt)

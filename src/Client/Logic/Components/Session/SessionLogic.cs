@@ -169,16 +169,14 @@ public class SessionLogic : IStateLogic, ISessionLogic
     {
         get
         {
-            switch (_vpnDriverLogic?.Status)
+            if (_vpnDriverLogic?.Status == LogicStatus.Working)
             {
-                case LogicStatus.Working:
-                    return LogicStatus.Working;
+                return LogicStatus.Working;
             }
 
-            switch (_sitesLogic?.Status)
+            if (_sitesLogic?.Status == LogicStatus.Working)
             {
-                case LogicStatus.Working:
-                    return LogicStatus.Working;
+                return LogicStatus.Working;
             }
 
             return LogicStatus.Idle;
@@ -428,7 +426,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
     /// authentication data, disables both checks. User inactivity is checked before network
     /// inactivity, and both use the same threshold.
     /// </summary>
-    public async Task EvaluateIdleTimeoutAsync(int userSecondsIdle, Shared.Base.Types.Time currentTime)
+    public async Task EvaluateIdleTimeoutAsync(int userSecondsIdle, Time currentTime)
     {
         if (!_internalState.ConnectionStatus.IsDisconnected() || IsSuspended)
         {
@@ -710,7 +708,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
     /// Credentials are kept only when the identity provider implements IRememberMe with RememberMe
     /// set.
     /// </summary>
-    private async Task IdleTimeoutLogoutAsync(Shared.Base.Types.Time currentTime)
+    private async Task IdleTimeoutLogoutAsync(Time currentTime)
     {
         var rememberMe = (Profile.IdentityProvider as IRememberMe)?.RememberMe ?? false;
         Logout(removeCredentials: !rememberMe,
@@ -738,8 +736,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
             var configurationEnforced = authorizationData?.ProfileSettings?.Force is true ||
                                         _clientType == ClientType.Headless;
             await _statusProvider.NotifyOnProfileConfigurationsUpdatedAsync(authorizationData?.ProfileSettings,
-                    ConfiguringCollectiveIdentifier, configurationEnforced)
-                ;
+                    ConfiguringCollectiveIdentifier, configurationEnforced);
         }
         else if (authorizationData?.ProfileSettings is { ControlledByAdmin: true })
         {
@@ -837,7 +834,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         // With no profile marked unavailable, the period becomes 0 and no failover happens.
         // DateTimeOffset subtraction compares instants, so mixing Now and UtcNow values does not
         // skew the result.
-        var firstUnavailableAt = _statusProvider.GetFirstUnavailableAtAtInGroup() ?? DateTimeOffset.Now;
+        var firstUnavailableAt = _statusProvider.GetFirstUnavailableAtInGroup() ?? DateTimeOffset.Now;
         // For example, a first failure 30 seconds ago gives 0.5 minutes, which is below the
         // minimum.
         var retryingPeriodInMinutes = (DateTimeOffset.Now - firstUnavailableAt).TotalMinutes;
@@ -870,7 +867,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
     /// next pass. An InvalidOperationException is logged and not rethrown, after the controller and
     /// login logic are disposed.
     /// </summary>
-    public async Task ProcessAsync(Shared.Base.Types.Time currentTime)
+    public async Task ProcessAsync(Time currentTime)
     {
         await UpdateToQueuedStateAsync();
         try
@@ -907,7 +904,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
     /// everything after it is skipped until resume. Controller, VPN driver, sites and client apps
     /// run in that order each pass.
     /// </summary>
-    internal async Task ProcessSubLogicAsync(Shared.Base.Types.Time currentTime)
+    internal async Task ProcessSubLogicAsync(Time currentTime)
     {
         if (!_platformTools.ShouldIBeRunning)
         {
@@ -958,7 +955,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
     /// An incompatible driver is only logged and the session stays up. A malfunction queues a
     /// logout that keeps the stored credentials.
     /// </summary>
-    private async Task ProcessVpnDriverAsync(Shared.Base.Types.Time currentTime)
+    private async Task ProcessVpnDriverAsync(Time currentTime)
     {
         try
         {
@@ -978,7 +975,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         }
     }
 
-    internal async Task ProcessLoggingInAsync(Shared.Base.Types.Time currentTime)
+    internal async Task ProcessLoggingInAsync(Time currentTime)
     {
         if (_loginLogic == null)
         {
