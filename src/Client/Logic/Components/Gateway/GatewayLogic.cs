@@ -179,7 +179,7 @@ namespace Shared.Client.Logic.Components.Gateway
 
         private void HandleDeviceClaimsTokenUpdated(DeviceClaimsToken? deviceClaimsToken)
         {
-            if (deviceClaimsToken == null || _tokenProvider.EntitlementTokensValidity is not (TokenValidity.Valid or TokenValidity.WillExpireSoon))
+            if (deviceClaimsToken == null || _tokenProvider.EntitlementTokensValidity is not (TokenValidity.Valid or TokenValidity.Expiring))
             {
                 Log.Debug(_debugName.CreateCallerLog("Not updating device claims because tokens are not valid yet."));
                 return;
