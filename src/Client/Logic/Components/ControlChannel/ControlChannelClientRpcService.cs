@@ -196,9 +196,9 @@ public class ControlChannelClientRpcService(IControlChannelRemedyEvents receiver
 	}
 
 	/// <summary>
-	/// JsonNode.Deserialize returns null for a JSON null payload. Throwing
-	/// RemoteInvocationException here sends the server an InvalidRequest error rather than letting
-	/// a null contract reach the handlers.
+	/// JsonNode.Deserialize returns null for a JSON null payload. Throwing LocalRpcException here
+	/// sends the server an InvalidRequest error rather than letting a null contract reach the
+	/// handlers.
 	/// </summary>
 	private static T ConvertToContract<T>(JsonNode node)
 	{

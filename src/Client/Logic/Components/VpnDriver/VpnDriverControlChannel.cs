@@ -107,21 +107,21 @@ namespace Shared.Client.Logic.Components.VpnDriver
                 // call.
                 while ((endOfMessageIndex = _sendBuffer.IndexOf('\n')) != -1)
                 {
-                    var message2 = _sendBuffer.Substring(0, endOfMessageIndex);
+                    var line = _sendBuffer.Substring(0, endOfMessageIndex);
                     _sendBuffer = _sendBuffer.Substring(endOfMessageIndex + 1);
                     // Skips the empty lines produced by consecutive newlines.
-                    if (message2.Length == 0)
+                    if (line.Length == 0)
                     {
                         continue;
                     }
                     System.Text.Json.JsonDocument messageDocument;
                     try
                     {
-                        messageDocument = System.Text.Json.JsonDocument.Parse(message2);
+                        messageDocument = System.Text.Json.JsonDocument.Parse(line);
                     }
                     catch (System.Text.Json.JsonException ex)
                     {
-                        Log.Error($"'{_siteId}': control-channel SendMessage failed to parse a {message2.Length}-byte line as JSON; dropping it. {ex.Message}");
+                        Log.Error($"'{_siteId}': control-channel SendMessage failed to parse a {line.Length}-byte line as JSON; dropping it. {ex.Message}");
                         continue; // Ignore invalid messages, since the appd could potentially send them
                     }
                     var contract = new VpnDriverControlChannelMessageContract

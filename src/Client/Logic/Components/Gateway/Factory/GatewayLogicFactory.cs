@@ -43,17 +43,17 @@ public class GatewayLogicFactory : IGatewayLogicFactory
 		{
 			return null;
 		}
-		var client = new ControlChannel.Factory.ControlChannelFactory(entitlementToken?.SiteInfo.ApiVersion, siteId, gatewayName, debugName,
+		var controlChannelFactory = new ControlChannel.Factory.ControlChannelFactory(entitlementToken?.SiteInfo.ApiVersion, siteId, gatewayName, debugName,
 			_vpnCommunicationFactory, _remedyConsumer, _siteStatusProvider, _tokenProvider, clientAppSource,
 			_logPackageHandler);
 
 		// The timers are created per call, so each GatewayLogic gets its own retry state.
-		var minimumAliveTimeout = new RetryTimerIncreasing(1, 30);
-		var minimumDiscoTimeout = new RetryTimerIncreasing(3, 10);
+		var reconnectRetryTimer = new RetryTimerIncreasing(1, 30);
+		var unreachableSiteTimer = new RetryTimerIncreasing(3, 10);
 		Log.Info(LogExtensions.CreateCallerLog(debugName, "Connected to '" + gatewayName + "'"));
 
-		return new GatewayLogic(siteId, gatewayName, debugName, client, _tokenProvider, _deviceTokenConsumer,
-			minimumAliveTimeout, minimumDiscoTimeout);
+		return new GatewayLogic(siteId, gatewayName, debugName, controlChannelFactory, _tokenProvider, _deviceTokenConsumer,
+			reconnectRetryTimer, unreachableSiteTimer);
 	}
 
 	/// <summary>
