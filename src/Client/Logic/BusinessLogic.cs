@@ -26,7 +26,7 @@ public class BusinessLogic : IStateLogic, IAsyncDisposable
     private readonly bool _waitForReady;
     private BusinessLogicState _queuedState;
 
-    public static BusinessLogic CreateAsync(SetupLogic setupLogic, StatusProvider statusProvider,
+    public static BusinessLogic Create(SetupLogic setupLogic, StatusProvider statusProvider,
         SessionCollectionLogic sessionCollectionLogic, int processLoopWait, bool waitForReady = true)
     {
         return new BusinessLogic(setupLogic, statusProvider, sessionCollectionLogic, processLoopWait, waitForReady);
@@ -69,7 +69,7 @@ public class BusinessLogic : IStateLogic, IAsyncDisposable
         _statusProvider.OnShutdown -= HandleOnShutdown;
         Log.Debug("Dispose completed");
 
-        System.GC.SuppressFinalize(this);
+        GC.SuppressFinalize(this);
     }
 
     public void Shutdown()

@@ -81,7 +81,7 @@ public class LogicFactory
 
     public BusinessLogic CreateBusinessLogic(bool waitForReady)
     {
-        return BusinessLogic.CreateAsync(SetupLogic, StatusProvider, SessionCollectionLogic, _processLoopWait, waitForReady);
+        return BusinessLogic.Create(SetupLogic, StatusProvider, SessionCollectionLogic, _processLoopWait, waitForReady);
     }
 
     /// <summary>
