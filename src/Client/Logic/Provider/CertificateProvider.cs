@@ -138,7 +138,7 @@ public class CertificateProvider : ICertificateProvider
     public async Task<bool> RetrieveVpnCertificateAsync(IVpnCertificateFetcher fetcher, ISecureStorage storage,
         string? storageName)
     {
-        var host = _tokenProvider.ClaimsToken?.Info.DistinguishedName;
+        var distinguishedName = _tokenProvider.ClaimsToken?.Info.DistinguishedName;
         var previousCertificate = await storage.FetchClientCertificateAsync(storageName).ConfigureAwait(false);
         // A stored certificate is reused unless a VPN certificate update is forced. A forced
         // update always generates a new key pair, even when one is stored.
@@ -146,13 +146,13 @@ public class CertificateProvider : ICertificateProvider
             CertificationForceUpdate != CertificationForceUpdate.VpnCert)
         {
             VpnCertificate = previousCertificate;
-            Log.Info($"VPN certificate found in secure storage for '{host}'.");
+            Log.Info($"VPN certificate found in secure storage for '{distinguishedName}'.");
             return true;
         }
 
         Log.Info(VpnCertificate == null
-            ? $"No VPN certificate found in secure storage for '{host}'. Generating a new key pair."
-            : $"VPN certificate needs to be updated for '{host}'. Generating a new key pair.");
+            ? $"No VPN certificate found in secure storage for '{distinguishedName}'. Generating a new key pair."
+            : $"VPN certificate needs to be updated for '{distinguishedName}'. Generating a new key pair.");
         var newRsaKeyPair =
             StratusTelemetry.RunActivityWithCurrentMetadata("evsatix.signin.vpn_certificate.generate_key_pair",
                 _sslProvider.GenerateKeyPair);
@@ -162,20 +162,20 @@ public class CertificateProvider : ICertificateProvider
             await SignVpnCertificateAsync(newRsaKeyPair.PublicKey, fetcher).ConfigureAwait(false);
         if (!success || signedVpnCertificate == null)
         {
-            Log.Error($"VPN certificate signing for '{host}' has failed.");
+            Log.Error($"VPN certificate signing for '{distinguishedName}' has failed.");
             // Assigns the field directly, so no update event fires. The force flag stays set, so
             // the next call tries again.
             _vpnCertificate = previousCertificate;
             return false;
         }
 
-        Log.Info($"New VPN certificate for '{host}' is retrieved from controller.");
+        Log.Info($"New VPN certificate for '{distinguishedName}' is retrieved from controller.");
         Log.Debug(signedVpnCertificate);
 
         // Reset only after successful signing.
         CertificationForceUpdate = CertificationForceUpdate.NoUpdate;
 
-        Log.Info($"VPN certificate retrieved for {host}.");
+        Log.Info($"VPN certificate retrieved for {distinguishedName}.");
 
         // Combines the new key pair with the signed certificate, and the result is stored under
         // storageName.

@@ -14,8 +14,8 @@ public static class SiteParser
     {
         var name = entitlementToken.SiteInfo.Name;
 
-        var sites = entitlementToken.SiteInfo.Routes;
-        var excludedSites = entitlementToken.SiteInfo.ExcludedRoutes;
+        var routes = entitlementToken.SiteInfo.Routes;
+        var excludedRoutes = entitlementToken.SiteInfo.ExcludedRoutes;
 
         var ipV4 = entitlementToken.TokenInfo.AllocatedIpv4;
         var ipV6 = entitlementToken.TokenInfo.AllocatedIpv6;
@@ -25,7 +25,7 @@ public static class SiteParser
         // If the token has no gateways, null is passed on rather than an empty list. Entries
         // missing a name or host are dropped with a warning. The protocol is passed as lowercase
         // text.
-        var tempGateways = gatewaysInfo?
+        var gateways = gatewaysInfo?
             .Where(gatewayInfo =>
             {
                 if (gatewayInfo.Name != null && gatewayInfo.Host != null) return true;
@@ -48,8 +48,8 @@ public static class SiteParser
             })
             .Select(broker => new ConnectionBroker(broker.Name!, broker.Host!)).ToList();
 
-        return new SiteDefinition(name, ipV4, ipV6, tempGateways, connectionBrokerList,
+        return new SiteDefinition(name, ipV4, ipV6, gateways, connectionBrokerList,
             entitlementToken.SiteInfo.EntitlementBasedRouting,
-            sites, excludedSites, spaConfigWithMode);
+            routes, excludedRoutes, spaConfigWithMode);
     }
 }
