@@ -166,9 +166,8 @@ namespace Shared.Client.Logic.Components.Ui
             // Returns the first match only. AddAction folds a grouped user action with a known id
             // into the existing one, so a grouped id is normally held once.
             return _actions
-                    .Where(action => action is IUserAction)
-                    .Cast<IUserAction>()
-                    .FirstOrDefault(ua => ua.Id == id);
+                    .OfType<IUserAction>()
+                    .FirstOrDefault(action => action.Id == id);
         }
 
         public List<IAction> GetPendingConsumerActions()
