@@ -31,17 +31,17 @@ public class ControllerDefinedClientSettings
     /// </summary>
     public override string ToString()
     {
-        const string Seperator = ", ";
+        const string Separator = ", ";
         return
-            $"{nameof(ListEntitlements)}: {ListEntitlements}{Seperator}" +
-            $"{nameof(AttentionLevel)}: {AttentionLevel}{Seperator}" +
-            $"{nameof(AutoStart)}: {AutoStart}{Seperator}" +
-            $"{nameof(ShowAddAndRemoveProfiles)}: {ShowAddAndRemoveProfiles}{Seperator}" +
-            $"{nameof(SamlAutoSignIn)}: {SamlAutoSignIn}{Seperator}" +
-            $"{nameof(KeepMeSignedIn)}: {KeepMeSignedIn}{Seperator}" +
-            $"{nameof(Quit)}: {Quit}{Seperator}" +
-            $"{nameof(SignOut)}: {SignOut}{Seperator}" +
-            $"{nameof(SuspendAndResume)}: {SuspendAndResume}{Seperator}" +
+            $"{nameof(ListEntitlements)}: {ListEntitlements}{Separator}" +
+            $"{nameof(AttentionLevel)}: {AttentionLevel}{Separator}" +
+            $"{nameof(AutoStart)}: {AutoStart}{Separator}" +
+            $"{nameof(ShowAddAndRemoveProfiles)}: {ShowAddAndRemoveProfiles}{Separator}" +
+            $"{nameof(SamlAutoSignIn)}: {SamlAutoSignIn}{Separator}" +
+            $"{nameof(KeepMeSignedIn)}: {KeepMeSignedIn}{Separator}" +
+            $"{nameof(Quit)}: {Quit}{Separator}" +
+            $"{nameof(SignOut)}: {SignOut}{Separator}" +
+            $"{nameof(SuspendAndResume)}: {SuspendAndResume}{Separator}" +
             $"{nameof(NewUserOnboarding)}: {NewUserOnboarding}";
     }
 }

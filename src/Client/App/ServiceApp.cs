@@ -21,13 +21,13 @@ public class ServiceApp : ApplicationContext, ISystemService
     /// Passes false to the base, so the logic factory is asked not to wait for ready.
     /// </summary>
     public ServiceApp(StatusProvider statusProvider, IServiceServerCommunicationFactory communicationServerFactory,
-        IConfiguratorManager configurationManager, IPlatformTools platformTools, LogicFactory logicFactory,
+        IConfiguratorManager configuratorManager, IPlatformTools platformTools, LogicFactory logicFactory,
         string? workingDirectory = null) : base(logicFactory, false)
     {
-        _serviceUiHandler = new ServiceUiHandler(statusProvider, configurationManager, platformTools);
+        _serviceUiHandler = new ServiceUiHandler(statusProvider, configuratorManager, platformTools);
         _serviceListener = new ServiceListener(
             communicationServerFactory,
-            new HeadlessConnectionFactory(new ConfigureParser(configurationManager, statusProvider.AppSettings.Setup),
+            new HeadlessConnectionFactory(new ConfigureParser(configuratorManager, statusProvider.AppSettings.Setup),
                 _serviceUiHandler),
             workingDirectory);
     }
