@@ -476,13 +476,12 @@ namespace Shared.Proxy
         }
 
         /// <summary>
-        /// pos becomes the payload length, the bytes after the four-byte header. The type byte is
-        /// not checked here. Packets under four bytes are dropped, and unknown subtypes are
-        /// ignored.
+        /// The payload is the bytes after the four-byte header. The type byte is not checked here.
+        /// Packets under four bytes are dropped, and unknown subtypes are ignored.
         /// </summary>
         public void HandleControlPacket(byte[] packet, int len, bool checkHeader = false)
         {
-            int pos;
+            int payloadLength;
 
             if (len < CTRL_MSG_HDR_SIZE)
             {
@@ -501,11 +500,11 @@ namespace Shared.Proxy
                     Log.Info(LogExtensions.CreateCallerLog(_debugName, "Invalid control packet."));
                     return;
                 }
-                pos = expectedlen;
+                payloadLength = expectedlen;
             }
             else
             {
-                pos = len - CTRL_MSG_HDR_SIZE;
+                payloadLength = len - CTRL_MSG_HDR_SIZE;
             }
 
 
@@ -540,13 +539,7 @@ namespace Shared.Proxy
 
                 case VpnSubTypeRulesInPlace:
                     Log.Debug(LogExtensions.CreateCallerLog(_debugName, "RULES"));
-                    if (this._tunnelRulesReady)
-                    {
-                    }
-                    else
-                    {
-                        this._tunnelRulesReady = true;
-                    }
+                    this._tunnelRulesReady = true;
 
 
                     break;
@@ -556,7 +549,7 @@ namespace Shared.Proxy
 
                     // The payload must hold the compression byte plus at least one byte of
                     // message.
-                    if (pos < 2)
+                    if (payloadLength < 2)
                     {
                         Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Empty JSONRPC Packet."));
                         break;
@@ -569,7 +562,7 @@ namespace Shared.Proxy
 
                     const int pos_off = CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE;
                     // Message length excludes the compression byte.
-                    int len_off = pos - 1;
+                    int len_off = payloadLength - 1;
                     int packet_offset = pos_off;
                     if (compression != Uncompressed)
                     {
@@ -620,14 +613,14 @@ namespace Shared.Proxy
 
                         // An empty payload reads as uncompressed with no entries, which clears
                         // every dynamic route of that kind.
-                        byte compression_r = pos > 0 ? packet[CTRL_MSG_HDR_SIZE] : (byte) 0;
+                        byte compression_r = payloadLength > 0 ? packet[CTRL_MSG_HDR_SIZE] : (byte) 0;
                         Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Compression '{(int)compression_r}'"));
 
                         byte[] data_r = packet;
 
                         const int pos_off_r = CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE;
-                        int len_off_r = pos > 0
-                            ? (pos - CTRL_COMPRESSION_HDR_SIZE)
+                        int len_off_r = payloadLength > 0
+                            ? (payloadLength - CTRL_COMPRESSION_HDR_SIZE)
                             : 0;
 
                         int packet_offset_r = pos_off_r;
@@ -748,7 +741,7 @@ namespace Shared.Proxy
 
                         // A fragment too short for its header also discards any message being
                         // reassembled, so the next fragment starts fresh.
-                        if (pos <= (CTRL_FRAGMENT_HDR_SIZE + 5))
+                        if (payloadLength <= (CTRL_FRAGMENT_HDR_SIZE + 5))
                         {
                             Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Too short fragment"));
 
@@ -762,7 +755,7 @@ namespace Shared.Proxy
                         // outstanding including it, which on the first fragment is the whole
                         // message length.
                         UInt32 fragtotallen = (uint)GetUInt32(packet, 6);
-                        UInt32 datalen = (UInt32)(pos - CTRL_FRAGMENT_HDR_SIZE);
+                        UInt32 datalen = (UInt32)(payloadLength - CTRL_FRAGMENT_HDR_SIZE);
                         ulong fragremaining = (ulong)fragtotallen + datalen;
 
                         // A position of zero means no reassembly is in progress, so this fragment
@@ -857,7 +850,7 @@ namespace Shared.Proxy
                         // The payload is one byte followed by two big-endian 32-bit counts, total
                         // apps at offset 5 and unhealthy apps at offset 9, so it must be exactly
                         // nine bytes.
-                        if (pos == 9)
+                        if (payloadLength == 9)
                         {
                             if (this._currentVpnGateway != null)
                             {
@@ -1024,14 +1017,14 @@ namespace Shared.Proxy
             if (len > 100)
             {
                 //compress the data iff > 100 bytes
-                int r = SslWrapper.shim_pack(2, data, len, packet, 5, len);
+                int r = SslWrapper.shim_pack(ZlibCompression, data, len, packet, 5, len);
 
                 if (r > 0)
                 {
                     // compression was succsessful
 
                     len = r;            /* New length */
-                    packet[4] = 0x02;   /* CTRL_COMPRESSED */
+                    packet[4] = ZlibCompression;   /* CTRL_COMPRESSED */
                 }
             }
 
