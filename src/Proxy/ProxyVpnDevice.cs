@@ -194,8 +194,8 @@ public class ProxyVpnDevice : IVpnDevice
     {
         // The param is the GCHandle allocated for the VpnProxySite in ConnectSiteAsync, so its
         // Target is that site.
-        var controlGcHandle = GCHandle.FromIntPtr(param);
-        var proxySite = (VpnProxySite)controlGcHandle.Target!;
+        var siteGcHandle = GCHandle.FromIntPtr(param);
+        var proxySite = (VpnProxySite)siteGcHandle.Target!;
 
         Log.Debug(
             $"Vpn Control Packet Received on site: '{proxySite?.Name}' ControlPacketLen: {len}");
@@ -212,8 +212,8 @@ public class ProxyVpnDevice : IVpnDevice
 
         // Here the param is the GCHandle allocated for the device itself in ConnectSiteAsync. The
         // site is then looked up by the native gateway id.
-        var controlGcHandle = GCHandle.FromIntPtr(param);
-        var device = (ProxyVpnDevice?)controlGcHandle.Target;
+        var deviceGcHandle = GCHandle.FromIntPtr(param);
+        var device = (ProxyVpnDevice?)deviceGcHandle.Target;
         var site = device?.GetProxySiteByVpnId(id);
 
         // During a redeploy, closes are not turned into reconnects, because the redeploy tears
@@ -585,8 +585,8 @@ public class ProxyVpnDevice : IVpnDevice
 
     private async Task RedeployAsync(bool newSites = true)
     {
-        string? c = null;
-        string? d = null;
+        string? firstIp4 = null;
+        string? firstIp6 = null;
 
         if (_vpnDeployment == null)
         {
@@ -600,9 +600,8 @@ public class ProxyVpnDevice : IVpnDevice
             {
                 _sites.Statuses?.Clear();
                 var siteOrder = _vpnDeployment.Sites ?? [];
-                foreach (var siteItem in siteOrder)
+                foreach (var site in siteOrder)
                 {
-                    var site = siteItem;
                     if (site.Name == null)
                     {
                         Log.Warn($"Cannot redeploy site with null name. Skipping.");
@@ -637,15 +636,15 @@ public class ProxyVpnDevice : IVpnDevice
 
         foreach (var vpnSite in _vpnDeployment?.Sites ?? [])
         {
-            if (c == null) c = vpnSite.Ip4;
-            if (d == null) d = vpnSite.Ip6;
+            if (firstIp4 == null) firstIp4 = vpnSite.Ip4;
+            if (firstIp6 == null) firstIp6 = vpnSite.Ip6;
             Log.Info($"Site '{vpnSite.Name}' Dynamic routes: " + vpnSite.EntitlementBasedRouting);
 
             var proxySite = new VpnProxySite(vpnSite, this);
             ReconnectSite(proxySite);
 
-            _ip4 = c;
-            _ip6 = d;
+            _ip4 = firstIp4;
+            _ip6 = firstIp6;
         }
 
         Log.Info("Allocated IPv4: " + _ip4 + " IPv6: " + _ip6);
@@ -912,8 +911,8 @@ public class ProxyVpnDevice : IVpnDevice
                 // There are two handles. The site's handle is unwrapped by the control-packet
                 // callback and the device's handle by the close callback. Both must stay allocated
                 // for as long as the gateway can call back.
-                var controlGcHandle = GCHandle.Alloc(site);
-                var gcHandle = GCHandle.Alloc(this);
+                var siteGcHandle = GCHandle.Alloc(site);
+                var deviceGcHandle = GCHandle.Alloc(this);
                 site.ProxySiteId = SdpProxyWrapper.sdp_proxy_add_gateway(
                     _proxyPtr,
                     site.Name ?? "",
@@ -921,9 +920,9 @@ public class ProxyVpnDevice : IVpnDevice
                     site.Ip6 ?? "",
                     site.Tunnel,
                     vpnCtrlCallback,
-                    GCHandle.ToIntPtr(controlGcHandle),
+                    GCHandle.ToIntPtr(siteGcHandle),
                     vpnCloseCallback,
-                    GCHandle.ToIntPtr(gcHandle)
+                    GCHandle.ToIntPtr(deviceGcHandle)
                 );
 
                 Log.Info("Site '" + site.Name + "' registered in SdpProxy");
@@ -1012,46 +1011,46 @@ public class ProxyVpnDevice : IVpnDevice
         }
     }
 
-    public void AddSiteRoute(long siteId, string? routeIp4)
+    public void AddSiteRoute(long siteId, string? route)
     {
         if (_proxyPtr != nint.Zero)
         {
-            // routeIp4 -> 192.168.100.0/24
-            var ipAddrV = routeIp4.Split('/');
-            Log.Debug($"Adding route {routeIp4} through site {siteId}");
+            // route -> 192.168.100.0/24
+            var ipAddrV = route.Split('/');
+            Log.Debug($"Adding route {route} through site {siteId}");
             SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, ipAddrV[0], ipAddrV[1], siteId);
         }
     }
 
-    public void AddSiteExcludedRoute(long siteId, string? routeIp4)
+    public void AddSiteExcludedRoute(long siteId, string? route)
     {
         if (_proxyPtr != nint.Zero)
         {
-            // routeIp4 -> 192.168.100.0/24
-            var ipAddrV = routeIp4.Split('/');
-            Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
+            // route -> 192.168.100.0/24
+            var ipAddrV = route.Split('/');
+            Log.Debug($"Adding Excluded route {route} through site {siteId}");
             SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, ipAddrV[0], ipAddrV[1], siteId);
         }
     }
 
-    public void RemoveSiteRoute(long siteId, string? routeIp4)
+    public void RemoveSiteRoute(long siteId, string? route)
     {
         if (_proxyPtr != nint.Zero)
         {
-            // routeIp4 -> 192.168.100.0/24
-            var ipAddrV = routeIp4.Split('/');
-            Log.Debug($"Removing route {routeIp4} from site {siteId}");
+            // route -> 192.168.100.0/24
+            var ipAddrV = route.Split('/');
+            Log.Debug($"Removing route {route} from site {siteId}");
             SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, ipAddrV[0], ipAddrV[1], siteId);
         }
     }
 
-    public void RemoveSiteExcludedRoute(long siteId, string? routeIp4)
+    public void RemoveSiteExcludedRoute(long siteId, string? route)
     {
         if (_proxyPtr != nint.Zero)
         {
-            // routeIp4 -> 192.168.100.0/24
-            var ipAddrV = routeIp4.Split('/');
-            Log.Debug($"Removing Excluded route {routeIp4} from site {siteId}");
+            // route -> 192.168.100.0/24
+            var ipAddrV = route.Split('/');
+            Log.Debug($"Removing Excluded route {route} from site {siteId}");
             SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, ipAddrV[0], ipAddrV[1], siteId);
         }
     }
