@@ -74,8 +74,8 @@ public class SocketCommunication : ICommunication, IDisposable
 
         // WaitOne returns true when the connect attempt finished within _timeout ms and false when
         // the wait ran out. Then the socket is closed, which ends the attempt still pending.
-        bool isTimeout = result.AsyncWaitHandle.WaitOne(_timeout);
-        if (!isTimeout)
+        bool completed = result.AsyncWaitHandle.WaitOne(_timeout);
+        if (!completed)
         {
             Debug.Log.Debug("Connect [" + _debugName + "]: Connection failed.");
             _socket.Close();
@@ -196,8 +196,7 @@ public class SocketCommunication : ICommunication, IDisposable
     {
         CheckConnected();
         
-        const int bufferSize = BufferSize;
-        var bufferSegment = new ArraySegment<byte>(new byte[bufferSize]);
+        var bufferSegment = new ArraySegment<byte>(new byte[BufferSize]);
         
         try
         {

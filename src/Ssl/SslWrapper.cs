@@ -16,17 +16,17 @@ public static class SslWrapper
     [DllImport(DLLNAME, EntryPoint = "shim_connect")]
     public static extern uint shim_connect_native(ref ConnectArgs args, ref SpaArgs spa, out VpnDriverError vpnDriverError);
     [DllImport(DLLNAME, EntryPoint = "shim_disconnect")]
-    public static extern void shim_disconnect(uint b);
+    public static extern void shim_disconnect(uint handle);
     [DllImport(DLLNAME, EntryPoint = "shim_get_last_error")]
-    public static extern void shim_get_last_error(uint b, out VpnDriverError error);
+    public static extern void shim_get_last_error(uint handle, out VpnDriverError error);
     [DllImport(DLLNAME, EntryPoint = "shim_get_nat_mode")]
-    private static extern IntPtr shim_get_nat_mode_native(uint b);
+    private static extern IntPtr shim_get_nat_mode_native(uint handle);
     [DllImport(DLLNAME, EntryPoint = "shim_fd_read")]
     public static extern int shim_fd_read(int fd, byte[] buf, int len, int timeout);
     [DllImport(DLLNAME, EntryPoint = "shim_read")]
-    public static extern int shim_read(uint b, byte[] buf, int len, int timeout);
+    public static extern int shim_read(uint handle, byte[] buf, int len, int timeout);
     [DllImport(DLLNAME, EntryPoint = "shim_write")]
-    public static extern int shim_write(uint b, byte[] buf, int len, int timeout);
+    public static extern int shim_write(uint handle, byte[] buf, int len, int timeout);
     [DllImport(DLLNAME, EntryPoint = "shim_pkcs12_create")]
     public static extern string shim_pkcs12_create(string clientCertificate, string clientPrivateKey);
     [DllImport(DLLNAME, EntryPoint = "shim_rsa_keygen")]
@@ -42,7 +42,7 @@ public static class SslWrapper
     [DllImport(DLLNAME, EntryPoint = "shim_get_ssl_version")]
     public static extern string shim_get_ssl_version();
     [DllImport(DLLNAME, EntryPoint = "shim_read_packet")]
-    public static extern int shim_read_packet(uint b, byte[] buf, int len, int timeout);
+    public static extern int shim_read_packet(uint handle, byte[] buf, int len, int timeout);
     [DllImport(DLLNAME, EntryPoint = "shim_unpack")]
     public static extern int shim_unpack(byte compressionAlgorithm, byte[] inbuf, int inpos, int inlen, byte[] outbuf, int outlen);
     [DllImport(DLLNAME, EntryPoint = "shim_pack")]
@@ -99,10 +99,10 @@ public static class SslWrapper
     /// Returns null when the native side returns a null pointer; otherwise the string is read as
     /// ANSI.
     /// </summary>
-    public static string shim_get_nat_mode(uint b)
+    public static string shim_get_nat_mode(uint handle)
     {
-        var nst = shim_get_nat_mode_native(b);
-        return nst == IntPtr.Zero ? null : Marshal.PtrToStringAnsi(nst);
+        var natMode = shim_get_nat_mode_native(handle);
+        return natMode == IntPtr.Zero ? null : Marshal.PtrToStringAnsi(natMode);
     }
 
     /// <summary>
