@@ -18,7 +18,7 @@ public sealed class TunnelOtlpUplinkSink : ITelemetryDataSink, IAsyncDisposable
     /// flush. It is only written while _flushGate is held.
     /// </summary>
     private OtlpCollectorTarget? _storedTarget;
-    private readonly Func<IList<OtlpCollectorTarget>> _getCurrentEndpoint;
+    private readonly Func<IList<OtlpCollectorTarget>> _getCurrentTargets;
     private readonly TelemetrySpool _spool;
     private readonly HttpClient _httpClient;
     private readonly int _maxInMemoryEntries;
@@ -32,13 +32,13 @@ public sealed class TunnelOtlpUplinkSink : ITelemetryDataSink, IAsyncDisposable
     private readonly Queue<byte[]> _buffer = new Queue<byte[]>();
 
     public TunnelOtlpUplinkSink(
-        Func<IList<OtlpCollectorTarget>> getCurrentEndpoint,
+        Func<IList<OtlpCollectorTarget>> getCurrentTargets,
         TelemetrySpool spool,
         HttpClient httpClient,
         TimeSpan? flushInterval = null,
         int maxInMemoryEntries = 200)
     {
-        ArgumentNullException.ThrowIfNull(getCurrentEndpoint);
+        ArgumentNullException.ThrowIfNull(getCurrentTargets);
         ArgumentNullException.ThrowIfNull(spool);
         ArgumentNullException.ThrowIfNull(httpClient);
         if (maxInMemoryEntries <= 0)
@@ -46,7 +46,7 @@ public sealed class TunnelOtlpUplinkSink : ITelemetryDataSink, IAsyncDisposable
             throw new ArgumentOutOfRangeException(nameof(maxInMemoryEntries), "Must be greater than zero.");
         }
 
-        this._getCurrentEndpoint = getCurrentEndpoint;
+        this._getCurrentTargets = getCurrentTargets;
         this._spool = spool;
         this._httpClient = httpClient;
         this._maxInMemoryEntries = maxInMemoryEntries;
@@ -98,7 +98,7 @@ public sealed class TunnelOtlpUplinkSink : ITelemetryDataSink, IAsyncDisposable
         {
             try
             {
-                IList<OtlpCollectorTarget> targets = this._getCurrentEndpoint();
+                IList<OtlpCollectorTarget> targets = this._getCurrentTargets();
                 // An empty candidate list also forgets the stored target, so no collector is
                 // preferred once candidates return.
                 if (targets.Count == 0)
