@@ -314,13 +314,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
         _siteStatusProvider?.Dispose();
 
-        if (_deviceNetworkLogic != null)
-        {
-            _deviceNetworkLogic.OnSuspendAsync -= HandleNetworkSuspendAsync;
-            _deviceNetworkLogic.OnResume -= HandleNetworkResume;
-            _deviceNetworkLogic.OnIpAddressChange -= HandleIpAddressChange;
-            _deviceNetworkLogic.Dispose();
-        }
+        ReleaseDeviceNetworkLogic();
 
         if (_vpnDriverLogic != null)
         {
@@ -1158,15 +1152,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
                 }).ConfigureAwait(false);
                 break;
             case DisconnectingState:
-                if (_deviceNetworkLogic != null)
-                {
-                    _deviceNetworkLogic.OnSuspendAsync -= HandleNetworkSuspendAsync;
-                    _deviceNetworkLogic.OnResume -= HandleNetworkResume;
-                    _deviceNetworkLogic.OnIpAddressChange -= HandleIpAddressChange;
-                    _deviceNetworkLogic.Dispose();
-                }
-
-                _deviceNetworkLogic = null;
+                ReleaseDeviceNetworkLogic();
 
                 if (_vpnDriverLogic != null)
                 {
@@ -1190,6 +1176,19 @@ public class SessionLogic : IStateLogic, ISessionLogic
                 _clientAppLogic = null;
                 break;
         }
+    }
+
+    private void ReleaseDeviceNetworkLogic()
+    {
+        if (_deviceNetworkLogic != null)
+        {
+            _deviceNetworkLogic.OnSuspendAsync -= HandleNetworkSuspendAsync;
+            _deviceNetworkLogic.OnResume -= HandleNetworkResume;
+            _deviceNetworkLogic.OnIpAddressChange -= HandleIpAddressChange;
+            _deviceNetworkLogic.Dispose();
+        }
+
+        _deviceNetworkLogic = null;
     }
 
     /// <summary>
