@@ -58,7 +58,6 @@ public partial class ControllerLogic
         _tokenProvider.ClaimsTokenValidity = TokenValidity.Valid;
         _tokenProvider.EntitlementTokensValidity = TokenValidity.Valid;
         // Created in the Due state, so the first ProcessAsync call passes the due check at once.
-        // The bounds are 1 and 60.
         _controllerRetryTimer = new RetryTimerIncreasing(1, 60, RetryTimer.TimerState.Due);
         // Starts Running rather than Due. ForceDeviceClaimUpdate sets it to Due to skip the wait.
         _updateDeviceClaimsRetryTimer = new RetryTimer(updateDeviceClaimsFrequencySeconds, RetryTimer.TimerState.Running);
